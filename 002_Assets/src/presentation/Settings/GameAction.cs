@@ -1,0 +1,41 @@
+using UnityEngine;
+namespace WarOfTimes.Presentation.Settings
+{
+    public enum GameAction
+    {
+        CameraUp = 0,
+        CameraDown = 1,
+        CameraLeft = 2,
+        CameraRight = 3,
+        RotateLeft = 4,
+        RotateRight = 5,
+        ResetNorth = 6,
+        AttackMove = 7,
+        Stop = 8,
+        HoldPosition = 9,
+        Formation = 10,
+        Stance = 11,
+        IdleWorker = 12,
+        BuildMenu = 13,
+        BattleCry = 14,
+        Train1 = 15,
+        Train2 = 16,
+        Train3 = 17,
+        Train4 = 18,
+        Train5 = 19,
+        JumpToAlert = 20,
+        Pause = 21,
+        SpeedDown = 22,
+        SpeedUp = 23,
+        AiOverlay = 24,
+        Menu = 25,
+        SelectArmy = 26,
+        SelectInfantry = 27,
+        SelectRanged = 28,
+        SelectCavalry = 29,
+        SelectSiege = 30,
+        SelectWorkers = 31,
+        SelectIdleWorkers = 32,
+        SelectNavy = 33,
+    }
+}

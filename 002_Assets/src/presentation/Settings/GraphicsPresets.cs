@@ -1,0 +1,4 @@
+namespace WarOfTimes.Presentation.Settings
+{
+    public enum GraphicsPreset { Low, Medium, High, Ultra }
+}

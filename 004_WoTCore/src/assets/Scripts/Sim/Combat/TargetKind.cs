@@ -1,0 +1,9 @@
+namespace WarOfTimes.Sim.Combat
+{
+    public enum TargetKind : byte
+    {
+        None = 0,
+        Unit = 1,
+        Building = 2,
+    }
+}
