@@ -60,7 +60,7 @@ namespace WarOfTimes.Sim.Spike
 
             return new GameSimulation(new MatchSettings
             {
-                Map = new MapSettings(0, MapSize.Simulation, players),
+                Map = new MapSettings(0, MapSize.Large, players),
                 Fog = fog,
             }, data, map);
         }
@@ -123,8 +123,8 @@ namespace WarOfTimes.Sim.Spike
 
             // March: each side attack-moves through the other's start.
             var first = new TurnBundle(sim.Turn);
-            first.Commands.Add(Command.Move(0, (int[])ga.Clone(), centreB + (centreB - centreA), attackMove: true));
-            first.Commands.Add(Command.Move(1, (int[])gb.Clone(), centreA + (centreA - centreB), attackMove: true));
+            first.Commands.Add(Command.Move(0, (int[])ga.Clone(), centreB + (centreB - centreA), attack: true));
+            first.Commands.Add(Command.Move(1, (int[])gb.Clone(), centreA + (centreA - centreB), attack: true));
             sim.RunTurn(first);
 
             int start = sim.Tick;
@@ -163,7 +163,7 @@ namespace WarOfTimes.Sim.Spike
             foreach (int u in group)
             {
                 if (!sim.Units.Alive[u] || sim.Combat.TargetKindOf(u) != TargetKind.Unit) continue;
-                if (sim.Combat.BattleCryTarget(u, out Fix64 dist, requireClosing: false) < 0 || dist <= sim.UnitDefOf(u).Attack.Range) continue;
+                if (sim.Combat.BattleCryTarget(u, out Fix64 dist, false) < 0 || dist <= sim.UnitDefOf(u).Attack.Range) continue;
                 (ready ??= new List<int>()).Add(u);
             }
             return ready == null ? null : Command.BattleCry(player, ready.ToArray());

@@ -72,7 +72,7 @@ namespace WarOfTimes.AI
 
         private void MarkBusy(int unit) { _busy.Add(unit); _busyUntil.Add(_ctx.Turn + 4); }
 
-        public void Request(int defIndex, FixVec2 near, BuildPriority priority, int builders)
+        public void Request(int defIndex, FixVec2 near, BuildPriority priority, int builders = 1)
         {
             foreach (var r in _requests) if (r.DefIndex == defIndex && r.Priority == priority) return;
             _requests.Add(new BuildRequest
@@ -153,7 +153,7 @@ namespace WarOfTimes.AI
                 if (!_ctx.CanSpend(cost))
                 {
                     if (Waiting.Length == 0) { _ctx.Reserve(cost); Waiting = def.Id; WaitingCost = cost; }
-                    if (req.Priority < BuildPriority.Economy) continue;   // a lower priority does not hold up the rest
+                    if (req.Priority < BuildPriority.Farm) continue;   // a lower priority does not hold up the rest
                     break;                                    // let the gold come rather than skip the needs
                 }
 

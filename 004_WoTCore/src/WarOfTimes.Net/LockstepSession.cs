@@ -7,6 +7,8 @@ using WarOfTimes.Sim.Commands;
 using WarOfTimes.Data;
 
 namespace WarOfTimes.Net {
+    using Math = System.Math;
+
     /// <summary>
     /// Lockstep coordination over an <see cref="ITransport"/>. The host owns the run;
     /// each peer simulates only once it holds every player's input for the turn, so

@@ -4,10 +4,7 @@ using WarOfTimes.Data;
 using WarOfTimes.Math;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;
-using WarOfTimes.Sim.Entities;
 using WarOfTimes.Sim.Economy;
-using WarOfTimes.Sim.Game;
-using WarOfTimes.Sim.Jobs;
 using WarOfTimes.Sim.Map;
 
 namespace WarOfTimes.AI
@@ -92,7 +89,7 @@ namespace WarOfTimes.AI
             StaffEndlessMines(ResourceType.Iron, IronSlots, _ctx.Profile.IronStockHigh);
             StaffEndlessMines(ResourceType.Coal, CoalSlots, _ctx.Profile.CoalStockHigh);
             AssignIdle();
-            if (_ctx.Profile.Difficulty != Difficulty.Easy) Rebalance();
+            if (_ctx.Profile.Difficulty != AIDifficulty.Easy) Rebalance();
             RequestDropOffs();
             RequestFarms();
         }
@@ -115,15 +112,15 @@ namespace WarOfTimes.AI
                 if (_build.IsBusy(u.Id)) { Builders++; continue; }
                 switch (u.Task)
                 {
-                    case WorkerTask.Constructing:
-                    case WorkerTask.Repairing:
+                    case WorkerTask.Build:
+                    case WorkerTask.Repair:
                         Builders++;
                         break;
-                    case WorkerTask.Farming:
+                    case WorkerTask.Farm:
                         _on[(int)ResourceType.Food]++;
                         _gatherers[(int)ResourceType.Food].Add(u.Id);
                         break;
-                    case WorkerTask.WorkingAt:
+                    case WorkerTask.Mine:
                         // Tied to a mine: counted against the mine's resource. One at a
                         // building that is gone or no mine is treated as idle.
                         if (!view.TryGetOwnBuilding(u.TaskTarget, out var sitAt) || sitAt.Mine < 0)
@@ -132,7 +129,7 @@ namespace WarOfTimes.AI
                         _gatherers[sitAt.Mine].Add(u.Id);
                         if (sitAt.Deposit < 0 || view.NodeAmount(sitAt.Deposit) <= 0) _endless[sitAt.Mine]++;
                         break;
-                    case WorkerTask.Gathering:
+                    case WorkerTask.Gather:
                     {
                         var def = u.TaskTarget >= 0 ? view.NodeDef(u.TaskTarget) : null;
                         if (def == null) { _idle.Add(u.Id); break; }
@@ -176,7 +173,7 @@ namespace WarOfTimes.AI
             foreach (var tc in _ctx.TownCentres) queued += CountQueued(tc);
             int have = _ctx.WorkerCount + queued;
 
-            int cap = _ctx.Profile.Difficulty == Difficulty.Easy ? 1 : 2;
+            int cap = _ctx.Profile.Difficulty == AIDifficulty.Easy ? 1 : 2;
             var cost = _ctx.UnitCost(_ctx.Worker);
             foreach (var tc in _ctx.TownCentres)
             {
@@ -397,7 +394,7 @@ namespace WarOfTimes.AI
         }
 
         public static ResourceKind KindFor(ResourceType r)
-            => r == ResourceType.Wood ? ResourceKind.Wood : r == ResourceType.Gold ? ResourceKind.Gold
+            => r == ResourceType.Wood ? ResourceKind.Tree : r == ResourceType.Gold ? ResourceKind.Gold
              : r == ResourceType.Stone ? ResourceKind.Stone : ResourceKind.Berries;
 
         /// <summary>
@@ -473,7 +470,7 @@ namespace WarOfTimes.AI
             var view = _ctx.View;
             int far = 0, worst = -1;
             foreach (var w in _gatherers[(int)r])
-                if (view.TryGetOwnUnit(w, out var u) && u.Task == WorkerTask.Gathering && u.TaskTarget >= 0)
+                if (view.TryGetOwnUnit(w, out var u) && u.Task == WorkerTask.Gather && u.TaskTarget >= 0)
                 {
                     if (DropOffDistanceTiles(r, view.NodeCenter(u.TaskTarget)) > maxTiles) { far++; if (worst < 0) worst = u.TaskTarget; }
                 }

@@ -159,17 +159,17 @@ public sealed class PlayerState
     {
         r.Ints(_stock, ResourceCount);
         r.Ints(_gathered, ResourceCount);
-        PopUsed = r.Int();
-        PopHousing = r.Int();
-        Capital = r.Int(minimum: -1);
-        GraceTicksLeft = r.Int(minimum: -1);
+        PopUsed = r.Int(int.MinValue, int.MaxValue);
+        PopHousing = r.Int(int.MinValue, int.MaxValue);
+        Capital = r.Int(-1, int.MaxValue);
+        GraceTicksLeft = r.Int(-1, int.MaxValue);
         Defeated = r.Bool();
-        DefeatedTurn = r.Int(minimum: -1);
-        DefeatedBy = r.Int(minimum: -1, maximum: 255);
-        UnitsKilled = r.Int(minimum: 0);
-        UnitsLost = r.Int();
-        BuildingsDestroyed = r.Int(minimum: 0);
-        BuildingsLost = r.Int(minimum: 0);
-        BuildingsCaptured = r.Int(minimum: 0);
+        DefeatedTurn = r.Int(-1, int.MaxValue);
+        DefeatedBy = r.Int(-1, 255);
+        UnitsKilled = r.Int(0, int.MaxValue);
+        UnitsLost = r.Int(int.MinValue, int.MaxValue);
+        BuildingsDestroyed = r.Int(0, int.MaxValue);
+        BuildingsLost = r.Int(0, int.MaxValue);
+        BuildingsCaptured = r.Int(0, int.MaxValue);
     }
 }

@@ -251,8 +251,8 @@ public sealed class ResourceWorld
 
     internal void Load(SnapshotReader r)
     {
-        Version = r.Int();
-        DepletedCount = r.Int(minimum: 0);
+        Version = r.Int(int.MinValue, int.MaxValue);
+        DepletedCount = r.Int(0, int.MaxValue);
         r.Ints(_amount, _amount.Length);                    // amounts restored in place
         r.Fixes(_animalHp, _animalHp.Length);
     }

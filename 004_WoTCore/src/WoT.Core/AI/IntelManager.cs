@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using WarOfTimes.Math;
 using WarOfTimes.Sim.Commands;
-using WarOfTimes.Sim.Defs;
 
 namespace WarOfTimes.AI
 {

@@ -1016,7 +1016,7 @@ namespace WarOfTimes.AI
             if (armies.Length > 0)
             {
                 Order(Command.Simple(_ctx.Player, CommandType.SetStance, armies,
-                    (byte)(loose ? Stance.Aggressive : Stance.HoldFire)));
+                    (byte)(loose ? Stance.Aggressive : Stance.Passive)));
                 Order(Command.Move(_ctx.Player, armies, to, true));
             }
             int[] siege = Active(s, IsSiege);
@@ -1378,7 +1378,7 @@ namespace WarOfTimes.AI
         private void BeginRetreat(Squad s, bool home = false)
         {
             var view = _ctx.View;
-            if (s.Mission != SquadMission.None && s.Mission != SquadMission.Reinforce
+            if (s.Mission != SquadMission.Defend && s.Mission != SquadMission.Reinforce
                 && s.LaunchValue > 0 && s.Value * 2 < s.LaunchValue)
                 FailedAttacks++;        // came back badly beaten
             // An attack still worth going again with pulls back to regroup

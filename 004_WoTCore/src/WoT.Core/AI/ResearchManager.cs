@@ -1,4 +1,5 @@
 using WarOfTimes.Data;
+using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;
 
 namespace WarOfTimes.AI
@@ -50,7 +51,7 @@ namespace WarOfTimes.AI
             if (bestTech < 0) { return; }
             Cost cost = _ctx.Data.Techs[bestTech].Cost;
             if (!_ctx.CanSpend(cost)) { Hold(cost); return; }
-            if (me.CheckResearch(bestBuilding.Id, bestTech) != CommandError.None) { return; }
+            if (me.CheckResearch(bestBuilding.Id, bestTech) != ResearchResult.Ok) { return; }
             if (!_ctx.Issue(Command.Research(_ctx.Player, bestBuilding.Id, bestTech, -1)))
             {
                 return;
@@ -87,7 +88,7 @@ namespace WarOfTimes.AI
             if (from == 1 && GunpowderSavingSince < 0) { GunpowderSavingSince = _ctx.Seconds; _ctx.Note("saving for " + name); }
             if (from == 2 && IndustrialSavingSince < 0) { IndustrialSavingSince = _ctx.Seconds; _ctx.Note("saving for " + name); }
             _ctx.ResearchWaiting = cost;
-            if (!_ctx.CanSpend(cost) || _ctx.Capital.Research >= 0 || !_ctx.CanAct || v.CheckResearch(_ctx.Capital.Id, techId) != CommandError.None)
+            if (!_ctx.CanSpend(cost) || _ctx.Capital.Research >= 0 || !_ctx.CanAct || v.CheckResearch(_ctx.Capital.Id, techId) != ResearchResult.Ok)
             {
                 Hold(cost);
                 return true;

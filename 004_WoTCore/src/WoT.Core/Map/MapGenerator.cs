@@ -1051,7 +1051,7 @@ public sealed class MapGenerator
             for (int r = 0; r < _map.Resources.Count && !changed; r++)
             {
                 var node = _map.Resources[r];
-                if (node.Kind is ResourceKind.None) continue;
+                if (node.Kind is ResourceKind.Tree) continue;
                 spot.Clear();
                 if (node.Kind == ResourceKind.Deer)
                 {

@@ -152,7 +152,7 @@ namespace WarOfTimes.Sim
         {
             foreach (int u in OwnActive(c))
             {
-                int engaged = Combat.BattleCryTarget(u, out _, mustBeInRange: true);
+                int engaged = Combat.BattleCryTarget(u, out _, true);
                 if (engaged < 0) continue;
                 if (Combat.TargetKindOf(u) != TargetKind.Unit || Combat.TargetOf(u) != engaged)
                 {

@@ -216,7 +216,7 @@ namespace WarOfTimes.Sim
             if (p.Territory != before) _sim.Territory.MarkDirty();
             if (t.IsUpgrade) _sim.UpgradeUnits((byte)owner, t.UpgradeFrom, t.UpgradeTo);
             Event(SimEventType.ResearchFinished, at, t, p.Era, -1);
-            if (t.Advance) Event(SimEventType.AgeAdvanced, at, t, p.Era, t.PicksCiv ? civ : -1);
+            if (t.Advance) Event(SimEventType.EraAdvanced, at, t, p.Era, t.PicksCiv ? civ : -1);
         }
 
         void Event(SimEventType type, Building at, TechDef t, int era, int civ)

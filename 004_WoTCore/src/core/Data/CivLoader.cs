@@ -631,7 +631,7 @@ namespace WarOfTimes.Data
                 Add(ref h, b.Id); Add(ref h, b.Name); h.Add(b.Size); Add(ref h, b.Cost); h.Add(b.BuildTime);
                 h.Add(b.Hp); h.Add(b.Pop); h.Add(b.Territory); h.Add(b.Sight); h.Add(b.Eye); h.Add(b.FarmRate); h.Add(b.Gate);
                 h.Add((b.Blocks ? 1 : 0) | (b.Level ? 2 : 0) | (b.IsWall ? 4 : 0) | (b.IsGate ? 8 : 0));
-                for (int i = 0; i < b.DropOff.Length; i++) h.Add(b.DropOff[i] ? 1 : 0);
+                for (int i = 0; i < b.DropOff.Count; i++) h.Add(b.DropOff[i] ? 1 : 0);
                 h.Add(b.Trains.Count);
                 foreach (int t in b.Trains) h.Add(t);
                 Add(ref h, b.Attack);

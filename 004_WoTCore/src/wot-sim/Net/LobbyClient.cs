@@ -64,7 +64,7 @@ public sealed class LobbyClient : IDisposable
     public void RequestList(int gameProtocol, ulong dataHash, bool watchable = false)
     {
         var writer = new ByteWriter(64);
-        writer.Byte((byte)LobbyMsg.RequestList);
+        writer.Byte((byte)LobbyMsg.List);
         writer.VarInt(gameProtocol);
         writer.UInt64(dataHash);
         writer.Byte((byte)(watchable ? 1 : 0));
@@ -183,7 +183,7 @@ public sealed class LobbyClient : IDisposable
         if (_hosting) throw new InvalidOperationException("already hosting");
         _hosting = true;
         _direct = direct;
-        _hostRelay = new RelayTransport(this, direct, hosting: true);
+        _hostRelay = new RelayTransport(this, direct, host: true);
         _humans = 1;
         var writer = new ByteWriter(64);
         writer.Byte((byte)LobbyMsg.Register);
@@ -202,7 +202,7 @@ public sealed class LobbyClient : IDisposable
         if (!LobbyProtocol.TryParseHostTicket(hostTicket, out _adoptCode, out _adoptSecret)) return null;
         _hosting = _adopting = true;
         _direct = direct;
-        _hostRelay = new RelayTransport(this, direct, hosting: true);
+        _hostRelay = new RelayTransport(this, direct, host: true);
         _humans = 1;
         _open = false;
         SendAdopt();
@@ -347,7 +347,7 @@ public sealed class LobbyClient : IDisposable
         frames.AddRange(_lastRelay);
         if (frames.Count == 0) return null;
         var writer = new ByteWriter(64);
-        writer.Byte((byte)LobbyMsg.Session);
+        writer.Byte((byte)LobbyMsg.LastWords);
         int size = 0;
         int kept = 0;
         foreach (var frame in frames)
@@ -538,7 +538,7 @@ public sealed class LobbyClient : IDisposable
             try
             {
                 var reader = new ByteReader(bytes, 1, bytes.Length - 1);
-                if ((LobbyMsg)bytes[0] == LobbyMsg.Refused)
+                if ((LobbyMsg)bytes[0] == LobbyMsg.Error)
                 {
                     reader.Byte();
                     return "the lobby refused the connection: " + reader.String();

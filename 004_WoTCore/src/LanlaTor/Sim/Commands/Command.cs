@@ -134,7 +134,7 @@ namespace WarOfTimes.Sim.Commands
                 case CommandType.Repair: return $"P{Player} Repair x{Units.Length} building {Id}";
                 case CommandType.Train: return $"P{Player} Train {Extra}x kind {Arg} at {Id}";
                 case CommandType.CancelTrain: return $"P{Player} CancelTrain slot {Extra} at {Id}";
-                case CommandType.SetRally: return $"P{Player} SetRally {Id} mode {Arg} {(Arg == (byte)RallyMode.Point ? Target.ToString() : Extra.ToString())}";
+                case CommandType.SetRally: return $"P{Player} SetRally {Id} mode {Arg} {(Arg == (byte)Buildings.RallyKind.Point ? Target.ToString() : Extra.ToString())}";
                 case CommandType.Delete: return $"P{Player} Delete {Id}";
                 case CommandType.Attack: return $"P{Player} Attack x{Units.Length} {(Arg == 0 ? "unit" : "building")} {Id}";
                 case CommandType.Garrison: return $"P{Player} Garrison x{Units.Length} in {Id}";

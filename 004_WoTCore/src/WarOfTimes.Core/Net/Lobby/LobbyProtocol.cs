@@ -5,6 +5,8 @@ using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 namespace WarOfTimes.Net.Lobby
 {
+    using Math = System.Math;
+
     public static class LobbyProtocol
     {
         public const int Version = 3;

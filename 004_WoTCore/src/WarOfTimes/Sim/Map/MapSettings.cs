@@ -1,14 +1,6 @@
 using System;
 
 namespace WarOfTimes.Sim.Map {
-    /// <summary>Battlefield scale.</summary>
-    public enum MapSize : byte
-        {
-        Large,
-        Medium,
-        Small
-    }
-
     /// <summary>
     /// Deterministic map recipe: same settings must produce the same terrain hash on
     /// every platform. All parameters are integral.
@@ -42,7 +34,7 @@ namespace WarOfTimes.Sim.Map {
         {
             if (Players < 1 || Players > 8)
                 throw new ArgumentOutOfRangeException(nameof(Players), "1 to 8 players");
-            if ((int)Size > (int)MapSize.Small)
+            if ((int)Size > (int)MapSize.Large)
                 throw new ArgumentOutOfRangeException(nameof(Size));
             if ((int)River > 2)
                 throw new ArgumentOutOfRangeException(nameof(River));

@@ -392,7 +392,7 @@ namespace WarOfTimes.Net.Lobby
                 { Send(c, Error(LobbyMsg.Adopt, "its host is still connected (try again)")); return; }
                 // Tell the old host it was replaced, then orphan the match.
                 var w = new ByteWriter(64);
-                w.Byte((byte)LobbyMsg.Adopted);
+                w.Byte((byte)LobbyMsg.Replaced);
                 w.String(code);
                 Send(m.Host, w.ToArray());
                 Orphan(m, recentlySilent && sinceLast < _o.AdoptSilenceMs
@@ -423,7 +423,7 @@ namespace WarOfTimes.Net.Lobby
                     && m.Listing.GameProtocol == protocol && m.Listing.DataHash == hash && found.Count < 100)
                     found.Add(m);
             var w = new ByteWriter(64);
-            w.Byte((byte)LobbyMsg.Matches);
+            w.Byte((byte)LobbyMsg.MatchList);
             w.VarUInt((ulong)found.Count);
             foreach (var m in found) Info(m).Write(w);
             Send(c, w.ToArray());
@@ -450,7 +450,7 @@ namespace WarOfTimes.Net.Lobby
             };
             // The joiner learns the whole match along with its ticket.
             var w = new ByteWriter(64);
-            w.Byte((byte)LobbyMsg.Joined);
+            w.Byte((byte)LobbyMsg.JoinInfo);
             w.UInt64(ticket);
             w.Byte((byte)(_o.Punch ? 1 : 0));
             Info(m).Write(w);

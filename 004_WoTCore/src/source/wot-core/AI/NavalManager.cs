@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using WarOfTimes.Data;
 using WarOfTimes.Math;
+using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Economy;
@@ -469,7 +470,7 @@ namespace WarOfTimes.AI
                     !_ctx.HasMinesFor(v.UnitCost(_ctx.Data.Techs[next].UpgradeTo))))
                 next = -1;
             if (next >= 0 && _warships.Count >= 3 && dock.QueueCount == 0
-                && v.CheckResearch(dock.Id, next) == CheckResult.Ok
+                && v.CheckResearch(dock.Id, next) == ResearchResult.Ok
                 && _ctx.CanSpend(_ctx.Data.Techs[next].Cost)
                 && _ctx.Issue(Command.Research(_ctx.Player, dock.Id, next, -1)))
                 _ctx.Spend(_ctx.Data.Techs[next].Cost);
