@@ -3,6 +3,7 @@ using WarOfTimes.Data;
 using WarOfTimes.Math;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
+using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Sim.Pathing;
 using Xunit;
@@ -34,6 +35,61 @@ namespace WarOfTimes.Tests
             _w.Finish(b);
             return b;
         }
+
+        // ---- through the game, as the program joins it ----
+
+        static GameSimulation Game() => new GameSimulation(new MatchSettings { Map = new MapSettings(5, MapSize.Small, 2) });
+
+        /// <summary>A spot near player 0's capital where a house may go.</summary>
+        static void Spot(GameSimulation sim, out int x, out int y)
+        {
+            var cap = sim.CapitalOf(0);
+            for (int r = cap.Size + 1; ; r++)
+                for (y = cap.Y - r; y <= cap.Y + r; y++)
+                    for (x = cap.X - r; x <= cap.X + r; x++)
+                        if (sim.CheckPlacement(0, Def("house").Index, x, y) == PlacementResult.Ok) return;
+        }
+
+        static void Turn(GameSimulation sim, Command c)
+        {
+            var t = new TurnBundle(sim.Turn);
+            t.Commands.Add(c);
+            sim.RunTurn(t);
+        }
+
+        [Fact]
+        public void ABuildOrderBlocksItsTilesUntilTheBuildingIsDeleted()
+        {
+            var sim = Game();
+            int worker = 0;
+            while (sim.Units.Owner[worker] != 0 || !sim.UnitDefOf(worker).IsWorker) worker++;
+            Spot(sim, out int x, out int y);
+            Turn(sim, Command.Build(0, new[] { worker }, Def("house").Index, x, y));
+            int id = sim.Buildings.At(x + 1, y + 1);
+            Assert.Equal(sim.Buildings.Count - 1, id);
+            Assert.True(sim.Units.Grid.IsBlocked(x + 1, y + 1));
+            Assert.Equal(0, sim.Buildings.NearestDropOff(0, ResourceType.Wood, sim.Buildings[id].Center));  // the capital, id = player
+
+            Turn(sim, Command.Delete(0, id));
+            Assert.Equal(-1, sim.Buildings.At(x + 1, y + 1));
+            Assert.False(sim.Units.Grid.IsBlocked(x + 1, y + 1));
+        }
+
+        [Fact]
+        public void ASnapshotGivesTheSameHashAndKeepsAGateOpenToItsOwner()
+        {
+            var sim = Game();
+            Spot(sim, out int x, out int y);
+            sim.PlaceFinishedBuilding(0, Def("palisade_gate").Index, x, y);
+            Turn(sim, Command.Train(0, 0, Data.Unit("worker").Kind));
+            var back = GameSimulation.FromSnapshot(sim.SaveSnapshot(), Data);
+            Assert.Equal(sim.Buildings.ComputeHash(), back.Buildings.ComputeHash());
+            Assert.Equal(sim.ComputeHash(), back.ComputeHash());
+            Assert.False(back.Units.Grid.IsBlockedFor(x, y, 0));
+            Assert.True(back.Units.Grid.IsBlockedFor(x, y, 1));
+        }
+
+        // ---- the rules, on a blank map ----
 
         [Fact]
         public void FoundationsIndexAndBlockTheirTilesAndRemovalFreesThemButNotAResource()
