@@ -44,7 +44,8 @@ namespace WarOfTimes.Sim
         private int[] _boostEnd;        // ...and the last tick it counts
         private int[] _best;            // lowest progress score since the order (lower is nearer)
         private int[] _stall;           // ticks since _best last improved
-        private int[] _arrivedAt;       // goal cell the unit stopped at, -1 once it moves on
+        private int[] _fieldVersion;    // grid version of the field _best was scored on
+        private bool[] _arrived;        // stopped at (or as near as it got to) _goalPoint
 
         // Scratch for one Step.
         private FixVec2[] _step;
@@ -76,13 +77,13 @@ namespace WarOfTimes.Sim
             _boostEnd = new int[capacity];
             _best = new int[capacity];
             _stall = new int[capacity];
-            _arrivedAt = new int[capacity];
+            _arrived = new bool[capacity];
+            _fieldVersion = new int[capacity];
             _step = new FixVec2[capacity];
             _skip = new bool[capacity];
             _stop = new bool[capacity];
             _arrive = new bool[capacity];
             _hash = new SpatialHash(Grid);
-            for (int u = 0; u < capacity; u++) _arrivedAt[u] = -1;
         }
 
         partial void ResetMovement(int u)
@@ -106,7 +107,7 @@ namespace WarOfTimes.Sim
         {
             Goal[u] = -1;
             _direct[u] = false;
-            _arrivedAt[u] = -1;
+            _arrived[u] = false;
             Velocity[u] = FixVec2.Zero;
         }
 
@@ -130,10 +131,10 @@ namespace WarOfTimes.Sim
             _goalPoint[u] = point;
             _cap[u] = cap;
             _direct[u] = false;
-            _arrivedAt[u] = -1;
+            _arrived[u] = false;
             _best[u] = int.MaxValue;
             _stall[u] = 0;
-            CacheOf(u).Request(cell, Owner[u], cap);
+            _fieldVersion[u] = CacheOf(u).Request(cell, Owner[u], cap).GridVersion;
         }
 
         /// <summary>
@@ -167,7 +168,7 @@ namespace WarOfTimes.Sim
             Goal[u] = -1;
             _direct[u] = true;
             _goalPoint[u] = target;
-            _arrivedAt[u] = -1;
+            _arrived[u] = false;
             _best[u] = int.MaxValue;
             _stall[u] = 0;
         }
@@ -221,9 +222,8 @@ namespace WarOfTimes.Sim
                 if (_skip[u]) continue;
                 if (_stop[u])
                 {
-                    int at = _arrive[u] ? Goal[u] : -1;
                     Halt(u);
-                    _arrivedAt[u] = at;
+                    _arrived[u] = _arrive[u];
                 }
                 FixVec2 from = Position[u];
                 FixVec2 to = Slide(u, from, from + _step[u]);
@@ -270,6 +270,12 @@ namespace WarOfTimes.Sim
             {
                 FlowFieldCache cache = CacheOf(u);
                 FlowField field = cache.Peek(Goal[u], Owner[u], _cap[u]) ?? cache.Request(Goal[u], Owner[u], _cap[u]);
+                if (field.GridVersion != _fieldVersion[u])
+                {
+                    _fieldVersion[u] = field.GridVersion;   // the walls changed: costs start over
+                    _best[u] = int.MaxValue;
+                    _stall[u] = 0;
+                }
                 FixVec2 dir = field.DirectionAt(cell);
                 if (dir.IsZero)
                 {
@@ -342,8 +348,8 @@ namespace WarOfTimes.Sim
         /// <summary>
         /// Half of every overlap with a unit on the same kind of ground, pushed apart along the
         /// line between them, capped at the unit's radius per tick. A moving unit that touches a
-        /// unit already stopped at its goal cell stops too, so a crowd sent to one cell settles
-        /// around it instead of pressing into it.
+        /// unit already stopped at the same goal point stops too, so a crowd sent to one point
+        /// settles around it instead of pressing into it.
         /// </summary>
         private FixVec2 Separate(int u, Fix64 widest)
         {
@@ -370,7 +376,7 @@ namespace WarOfTimes.Sim
                         Fix64 distance = Fix64.Sqrt(distanceSquared);
                         FixVec2 dir = distance.Raw == 0 ? Apart(u, j) : apart / distance;
                         push += dir * ((reach - distance) / 2);
-                        if (chains && !IsMoving(j) && _arrivedAt[j] == Goal[u])
+                        if (chains && _arrived[j] && _goalPoint[j] == _goalPoint[u])
                             _stop[u] = _arrive[u] = true;
                     }
                 }
@@ -472,7 +478,8 @@ namespace WarOfTimes.Sim
                 h.Add(_boostEnd[u]);
                 h.Add(_best[u]);
                 h.Add(_stall[u]);
-                h.Add(_arrivedAt[u]);
+                h.Add(_fieldVersion[u]);
+                h.Add(_arrived[u] ? 1 : 0);
             }
         }
 
@@ -486,7 +493,8 @@ namespace WarOfTimes.Sim
             s.Ints("BoostEnd", _boostEnd, n);
             s.Ints("Best", _best, n);
             s.Ints("Stall", _stall, n);
-            s.Ints("ArrivedAt", _arrivedAt, n);
+            s.Ints("FieldVersion", _fieldVersion, n);
+            s.Bools("Arrived", _arrived, n);
         }
 
         partial void LoadMovement(SnapshotReader r)
@@ -499,7 +507,8 @@ namespace WarOfTimes.Sim
             r.Ints(_boostEnd, n);
             r.Ints(_best, n);
             r.Ints(_stall, n);
-            r.Ints(_arrivedAt, n);
+            r.Ints(_fieldVersion, n);
+            r.Bools(_arrived, n);
         }
     }
 }
