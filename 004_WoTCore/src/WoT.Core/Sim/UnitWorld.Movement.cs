@@ -228,7 +228,9 @@ namespace WarOfTimes.Sim
                 FixVec2 from = Position[u];
                 FixVec2 to = Slide(u, from, from + _step[u]);
                 Position[u] = to;
-                Velocity[u] = new FixVec2((to.X - from.X) * TicksPerSecond, (to.Z - from.Z) * TicksPerSecond);
+                // A unit that stopped stands still from now on, whatever its last step was.
+                Velocity[u] = _stop[u] ? FixVec2.Zero
+                    : new FixVec2((to.X - from.X) * TicksPerSecond, (to.Z - from.Z) * TicksPerSecond);
             }
         }
 
