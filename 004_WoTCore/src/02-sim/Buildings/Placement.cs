@@ -106,10 +106,12 @@ namespace WarOfTimes.Sim.Buildings
         /// <summary>
         /// An outcrop: the footprint's mean ground stands the hill's height above the mean ground of the corners
         /// on the square ring its radius out (corners off the map are left out). Read before levelling, which
-        /// keeps the mean, so the answer does not change once the building stands.
+        /// keeps the mean, so the answer does not change once the building stands. The AI asks about spots whose
+        /// footprint runs off the map: those are no hill.
         /// </summary>
         private bool IsHill(HillDef hill, int x, int y, int size)
         {
+            if (x < 0 || y < 0 || x + size > _map.Width || y + size > _map.Height) return false;
             long site = MeanCorner(x, y, size);
             int r = hill.Radius;
             long sum = 0;
