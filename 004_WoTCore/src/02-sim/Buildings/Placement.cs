@@ -249,7 +249,7 @@ namespace WarOfTimes.Sim.Buildings
             int sx = System.Math.Sign(dx), sy = System.Math.Sign(dy);
             int ax = System.Math.Abs(dx), ay = System.Math.Abs(dy);
             int diagonal = System.Math.Min(ax, ay), steps = System.Math.Max(ax, ay);
-            var tiles = new List<int>(System.Math.Min(steps + 1, System.Math.Max(maxLength, 0)));
+            var tiles = new List<int>();
             int x = x0, y = y0;
             for (int i = 0; i <= steps && tiles.Count < maxLength; i++)
             {
