@@ -355,7 +355,7 @@ namespace WarOfTimes.AI
                 Cost c = _ctx.UnitCost(pick);
                 bool isRam = pick == _ctx.Ram;
                 if (isRam ? !CanBuyRam() : !_ctx.CanSpend(c)) { continue; }
-                if (!_ctx.Issue(Command.Train(_ctx.Player, b.Id, pick, 1))) { return; }
+                if (!_ctx.Issue(Command.Train(_ctx.Player, b.Id, _ctx.View.TrainKind(pick), 1))) { return; }
                 if (isRam) { _ctx.Release(_held); _held = _held.MinusClamped(c); _ctx.Reserve(_held); _ramReserved = false; }
                 _ctx.Spend(c);
                 have[pick] += _ctx.ValueOf(pick);

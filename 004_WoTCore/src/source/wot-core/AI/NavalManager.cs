@@ -533,7 +533,7 @@ namespace WarOfTimes.AI
             if (kind < 0) return false;
             Cost cost = _ctx.UnitCost(kind);
             if (!_ctx.CanSpend(cost)) return false;
-            if (!_ctx.Issue(Command.Train(_ctx.Player, dock.Id, kind, 1))) return false;
+            if (!_ctx.Issue(Command.Train(_ctx.Player, dock.Id, _ctx.View.TrainKind(kind), 1))) return false;
             _ctx.Spend(cost);
             return true;
         }
