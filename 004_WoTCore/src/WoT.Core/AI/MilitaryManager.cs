@@ -1016,7 +1016,7 @@ namespace WarOfTimes.AI
             if (armies.Length > 0)
             {
                 Order(Command.Simple(_ctx.Player, CommandType.SetStance, armies,
-                    (byte)(loose ? Stance.Aggressive : Stance.Passive)));
+                    (byte)(loose ? Stance.Aggressive : Stance.HoldGround)));
                 Order(Command.Move(_ctx.Player, armies, to, true));
             }
             int[] siege = Active(s, IsSiege);
