@@ -349,7 +349,8 @@ namespace WarOfTimes.Sim
 
         /// <summary>
         /// Half of every overlap with a unit on the same kind of ground, pushed apart along the
-        /// line between them, capped at the unit's radius per tick. A moving unit that touches a
+        /// line between them (and sideways for a moving unit, past one ahead of it), capped at
+        /// the unit's radius per tick. A moving unit that touches a
         /// unit already stopped at the same goal point stops too, so a crowd sent to one point
         /// settles around it instead of pressing into it.
         /// </summary>
@@ -358,7 +359,8 @@ namespace WarOfTimes.Sim
             FixVec2 pos = Position[u];
             Fix64 radius = RadiusOf(Kind[u]);
             bool naval = IsNaval(u);
-            bool chains = Goal[u] >= 0;
+            bool chains = Goal[u] >= 0, moving = IsMoving(u);
+            FixVec2 heading = Facing[u];
             int ring = (int)(((radius + widest).Raw + Grid.CellSize.Raw - 1) / Grid.CellSize.Raw);
             Grid.CellOf(pos, out int cx, out int cy);
             FixVec2 push = FixVec2.Zero;
@@ -377,7 +379,12 @@ namespace WarOfTimes.Sim
                         if (distanceSquared >= reach * reach) continue;
                         Fix64 distance = Fix64.Sqrt(distanceSquared);
                         FixVec2 dir = distance.Raw == 0 ? Apart(u, j) : apart / distance;
-                        push += dir * ((reach - distance) / 2);
+                        Fix64 share = (reach - distance) / 2;
+                        push += dir * share;
+                        // Someone in the way: step to the right as well, so two units meeting
+                        // head on pass each other instead of pushing to a standstill.
+                        if (moving && FixVec2.Dot(heading, apart).Raw < 0)
+                            push += new FixVec2(heading.Z, -heading.X) * share;
                         if (chains && _arrived[j] && _goalPoint[j] == _goalPoint[u])
                             _stop[u] = _arrive[u] = true;
                     }
