@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using WarOfTimes.Math;
 using WarOfTimes.Sim.Pathing;
@@ -33,7 +32,8 @@ namespace WarOfTimes.Sim
             new FixVec2(Fix64.Zero, -Fix64.One), new FixVec2(Fix64.FromRaw(46341), Fix64.FromRaw(-46341)),
         };
 
-        /// <summary>The shared flow fields over <see cref="Grid"/> (land units).</summary>
+        /// <summary>The flow fields shared by units heading for the same cell: over <see cref="Grid"/>
+        /// for land units, over <see cref="WaterGrid"/> for ships (null without one, as in the spikes).</summary>
         public FlowFieldCache Fields, WaterFields;
 
         // Per unit, indexed like the storage arrays.
