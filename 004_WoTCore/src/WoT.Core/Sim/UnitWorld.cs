@@ -177,7 +177,8 @@ namespace WarOfTimes.Sim
         /// Sends the group to slots of its formation (the first unit's), centred on the target and facing
         /// the way the group walks. Ranks fill front first in kind order, so the low kinds (spears) lead;
         /// within a rank the units take columns in their left-to-right order, so their paths do not cross.
-        /// A slot past the map's edge is pulled onto it; one on a blocked cell falls back to the target itself.
+        /// A slot on a cell blocked for the player falls back to the target itself, rather than to whatever
+        /// open cell lies nearest it, maybe across the wall; MoveTo finds the open cell near the target.
         /// </summary>
         private void GroupMove(byte player, int[] units, FixVec2 target, bool attack)
         {
@@ -226,10 +227,8 @@ namespace WarOfTimes.Sim
                     FixVec2 slot = target + right * (spacing * (2 * i - inRank + 1) / 2)
                                           + forward * (spacing * (ranks - 1 - 2 * r) / 2);
                     var grid = GridOf(u);
-                    slot = new FixVec2(Fix64.Clamp(slot.X, Fix64.Zero, grid.WorldWidth - Fix64.Epsilon),
-                                       Fix64.Clamp(slot.Z, Fix64.Zero, grid.WorldHeight - Fix64.Epsilon));
                     grid.CellOf(slot, out int x, out int y);
-                    if (grid.IsBlocked(x, y)) slot = target;
+                    if (grid.IsBlockedFor(x, y, player)) slot = target;
                     Holding[u] = false;
                     MoveTo(u, slot, CapFor(Position[u], slot), attack);
                 }
