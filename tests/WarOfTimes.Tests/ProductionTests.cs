@@ -91,7 +91,7 @@ namespace WarOfTimes.Tests
             Assert.True(sim.Research.HasResearched(0, tech));
             Assert.Equal(5, sim.Research.CarryBonus(0));
             Assert.Single(tc.Queue);
-            Assert.False(tc.TrainStarted);
+            Assert.True(tc.TrainProgress <= sim.Dt);                     // started at most a tick ago
         }
 
         [Fact]
