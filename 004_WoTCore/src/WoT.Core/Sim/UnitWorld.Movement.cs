@@ -20,6 +20,9 @@ namespace WarOfTimes.Sim
         /// stand on instead (a click on a tree, a formation slot in a wall).</summary>
         private const int GoalSearchRings = 8;
 
+        /// <summary>How many cells down the field a unit looks for a straight line to walk.</summary>
+        private const int LookAhead = 32;
+
         /// <summary>Room a capped search leaves for detours, in path cost (10 per cell).</summary>
         private const int CapSlack = 100;
 
@@ -45,6 +48,7 @@ namespace WarOfTimes.Sim
         private int[] _best;            // lowest progress score since the order (lower is nearer)
         private int[] _stall;           // ticks since _best last improved
         private int[] _fieldVersion;    // grid version of the field _best was scored on
+        private int[] _via;             // the field cell walked straight at, -1 to choose one
         private bool[] _arrived;        // stopped at (or as near as it got to) _goalPoint
 
         // Scratch for one Step.
@@ -79,6 +83,7 @@ namespace WarOfTimes.Sim
             _stall = new int[capacity];
             _arrived = new bool[capacity];
             _fieldVersion = new int[capacity];
+            _via = new int[capacity];
             _step = new FixVec2[capacity];
             _skip = new bool[capacity];
             _stop = new bool[capacity];
@@ -134,6 +139,7 @@ namespace WarOfTimes.Sim
             _arrived[u] = false;
             _best[u] = int.MaxValue;
             _stall[u] = 0;
+            _via[u] = -1;
             _fieldVersion[u] = CacheOf(u).Request(cell, Owner[u], cap).GridVersion;
         }
 
@@ -275,6 +281,7 @@ namespace WarOfTimes.Sim
                 if (field.GridVersion != _fieldVersion[u])
                 {
                     _fieldVersion[u] = field.GridVersion;   // the walls changed: costs start over
+                    _via[u] = -1;
                     _best[u] = int.MaxValue;
                     _stall[u] = 0;
                 }
@@ -291,12 +298,15 @@ namespace WarOfTimes.Sim
                     return Velocity[u].IsZero ? FixVec2.Zero : Facing[u] * stepLength;
                 }
                 score = field.CostAt(cell) * 10;
-                int next = cell + Fix64.Sign(dir.Z) * grid.Width + Fix64.Sign(dir.X);
-                if (next != Goal[u])
-                {
-                    target = grid.CellCenter(next);
-                    final = false;
-                }
+                // Walk straight at a cell further down the field, so open ground is crossed in a
+                // line rather than in the field's eight directions. It is chosen again on
+                // reaching it, after a replan, and when a push has put it out of view.
+                int via = _via[u];
+                if (via < 0 || via == cell
+                    || (((Tick + u) & 7) == 0 && !InClearView(grid, pos, PointOf(u, grid, via), Owner[u])))
+                    _via[u] = via = FarthestInView(u, grid, field, cell, dir);
+                target = PointOf(u, grid, via);
+                final = via == Goal[u];
             }
 
             if (score < _best[u])
@@ -319,6 +329,47 @@ namespace WarOfTimes.Sim
             }
             Facing[u] = delta / length;
             return Facing[u] * stepLength;
+        }
+
+        private FixVec2 PointOf(int u, NavGrid grid, int cell) => cell == Goal[u] ? _goalPoint[u] : grid.CellCenter(cell);
+
+        /// <summary>
+        /// The farthest cell, up to <see cref="LookAhead"/> steps down the field from the unit's
+        /// cell, that it sees in clear view along with every step before it; at least the first.
+        /// </summary>
+        private int FarthestInView(int u, NavGrid grid, FlowField field, int cell, FixVec2 dir)
+        {
+            int best = cell + Fix64.Sign(dir.Z) * grid.Width + Fix64.Sign(dir.X);
+            for (int k = 1, probe = best; k < LookAhead && probe != Goal[u]; k++)
+            {
+                dir = field.DirectionAt(probe);
+                if (dir.IsZero) break;
+                probe += Fix64.Sign(dir.Z) * grid.Width + Fix64.Sign(dir.X);
+                if (!InClearView(grid, Position[u], PointOf(u, grid, probe), Owner[u])) break;
+                best = probe;
+            }
+            return best;
+        }
+
+        /// <summary>
+        /// Whether the straight line between two points crosses only cells open to the owner,
+        /// sampled every quarter cell, and passes no corner between two closed cells.
+        /// </summary>
+        private static bool InClearView(NavGrid grid, FixVec2 a, FixVec2 b, int owner)
+        {
+            FixVec2 delta = b - a;
+            int samples = 1 + (int)(delta.Length.Raw * 4 / grid.CellSize.Raw);
+            grid.CellOf(a, out int px, out int py);
+            for (int i = 1; i <= samples; i++)
+            {
+                grid.CellOf(a + delta * Fix64.Ratio(i, samples), out int x, out int y);
+                if (grid.IsBlockedFor(x, y, owner)
+                    || (x != px && y != py && (grid.IsBlockedFor(x, py, owner) || grid.IsBlockedFor(px, y, owner))))
+                    return false;
+                px = x;
+                py = y;
+            }
+            return true;
         }
 
         /// <summary>How many ticks without headway a unit keeps trying: long enough to cross a
@@ -488,6 +539,7 @@ namespace WarOfTimes.Sim
                 h.Add(_best[u]);
                 h.Add(_stall[u]);
                 h.Add(_fieldVersion[u]);
+                h.Add(_via[u]);
                 h.Add(_arrived[u] ? 1 : 0);
             }
         }
@@ -503,6 +555,7 @@ namespace WarOfTimes.Sim
             s.Ints("Best", _best, n);
             s.Ints("Stall", _stall, n);
             s.Ints("FieldVersion", _fieldVersion, n);
+            s.Ints("Via", _via, n);
             s.Bools("Arrived", _arrived, n);
         }
 
@@ -517,6 +570,7 @@ namespace WarOfTimes.Sim
             r.Ints(_best, n);
             r.Ints(_stall, n);
             r.Ints(_fieldVersion, n);
+            r.Ints(_via, n);
             r.Bools(_arrived, n);
         }
     }
