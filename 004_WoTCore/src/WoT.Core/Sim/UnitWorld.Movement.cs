@@ -259,9 +259,10 @@ namespace WarOfTimes.Sim
 
         /// <summary>
         /// This tick's steering step for a moving unit. Along a field it heads for the centre of
-        /// the next cell, which keeps it off the corners the field steps around; in the goal cell,
-        /// or steering direct, it heads for the point itself. Arrival, an unreachable goal and a
-        /// stall are only marked here and applied in the second pass.
+        /// a cell down the field in clear view, which keeps it off the corners the field steps
+        /// around; in the goal cell, or steering direct, it heads for the point itself. Headway is
+        /// scored by the field cost of its cell, or by its distance to the point. Arrival, an
+        /// unreachable goal and a stall are only marked here and applied in the second pass.
         /// </summary>
         private FixVec2 Steer(int u)
         {
