@@ -73,8 +73,7 @@ namespace WarOfTimes.Tests
             var sim = Sim();
             var g = sim.Units.Grid;
             var (x0, y0) = OpenSquare(sim, 13, 20);
-            int wall = sim.Data.Buildings.First(b => b.Id == "palisade_wall").Index, gate = wall + 1;
-            Assert.Equal("palisade_gate", sim.Data.Buildings[gate].Id);
+            int wall = sim.Data.Buildings.First(b => b.Id == "palisade_wall").Index, gate = sim.Data.Buildings.First(b => b.Id == "palisade_gate").Index;
             for (int i = 1; i < 12; i++)   // a pen with its gate in the middle of the near side
                 foreach (var (x, y) in new[] { (x0 + i, y0 + 1), (x0 + i, y0 + 11), (x0 + 1, y0 + i), (x0 + 11, y0 + i) })
                     if (sim.Buildings.At(x, y) < 0) sim.PlaceFinishedBuilding(0, x == x0 + 6 && y == y0 + 1 ? gate : wall, x, y);
@@ -139,12 +138,8 @@ namespace WarOfTimes.Tests
             var w = stress.World;
             var start = (FixVec2[])w.Position.Clone();
             for (int t = 0; t < 150; t++) stress.Step();
-            for (int u = 0; u < w.Count; u++)
-            {
-                Assert.NotEqual(start[u], w.Position[u]);
-                w.Grid.CellOf(w.Position[u], out int x, out int y);
-                Assert.False(w.Grid.IsBlocked(x, y));
-            }
+            Assert.All(Enumerable.Range(0, w.Count), u => Assert.NotEqual(start[u], w.Position[u]));
+            Assert.DoesNotContain(Enumerable.Range(0, w.Count), u => w.Grid.IsBlocked(w.Grid.CellIndexOf(w.Position[u])));
         }
     }
 }
