@@ -49,18 +49,14 @@ namespace WarOfTimes.Tests
             Assert.Equal(PlacementResult.Ok, Check());
 
             int t = map.Index(x + 1, y + 1), c = map.CornerIndex(x + 1, y + 1);
-            map.Occupant[t] = 0;                                            // a tree (or any node) on a water tile: water first
-            foreach (var (kind, result) in new[] { (TerrainKind.Water, PlacementResult.Water), (TerrainKind.Ford, PlacementResult.Water),
-                                                   (TerrainKind.Cliff, PlacementResult.Cliff) })
-            {
-                map.Terrain[t] = kind;
-                Assert.Equal(result, Check());
-            }
-            map.Terrain[t] = TerrainKind.Grass;
-            Assert.Equal(PlacementResult.ResourceInTheWay, Check());
+            var ground = map.Terrain[t];
+            map.Occupant[t] = 0;                                  // a node on water, a ford or a cliff: the terrain is named
+            map.Terrain[t] = TerrainKind.Water; Assert.Equal(PlacementResult.Water, Check());
+            map.Terrain[t] = TerrainKind.Ford; Assert.Equal(PlacementResult.Water, Check());
+            map.Terrain[t] = TerrainKind.Cliff; Assert.Equal(PlacementResult.Cliff, Check());
+            map.Terrain[t] = ground; Assert.Equal(PlacementResult.ResourceInTheWay, Check());
             map.Occupant[t] = -1;
-            map.CornerHeight[c] += Fix64.FromInt(2);
-            Assert.Equal(PlacementResult.TooSteep, Check());
+            map.CornerHeight[c] += Fix64.FromInt(2); Assert.Equal(PlacementResult.TooSteep, Check());
             map.CornerHeight[c] -= Fix64.FromInt(2);
 
             var cap1 = sim.CapitalOf(1);
@@ -71,10 +67,10 @@ namespace WarOfTimes.Tests
             // A dock needs water along one whole side of its footprint.
             Assert.Equal(PlacementResult.NeedsShore, Check(dock));
             for (int i = 0; i < 3; i++) map.Terrain[map.Index(x - 1, y + i)] = TerrainKind.Water;
-            Assert.Equal(PlacementResult.Ok, sim.Placement.Check(0, Def("dock"), x, y, false));
+            Assert.Equal(PlacementResult.Ok, Check(dock));
             Assert.Equal(new FixVec2(-Fix64.One, Fix64.Zero), sim.Placement.ShoreFacing(x, y, 3));
             map.Terrain[map.Index(x - 1, y + 2)] = TerrainKind.Grass;
-            Assert.Equal(PlacementResult.NeedsShore, sim.Placement.Check(0, Def("dock"), x, y, false));
+            Assert.Equal(PlacementResult.NeedsShore, Check(dock));
         }
 
         [Fact]
