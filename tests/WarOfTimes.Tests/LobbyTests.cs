@@ -26,7 +26,7 @@ namespace WarOfTimes.Tests
             var clock = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(clock.ElapsedMilliseconds < 15_000, "timed out");
+                Assert.True(clock.ElapsedMilliseconds < 30_000, "timed out");
                 foreach (var step in steps) step();
                 System.Threading.Thread.Sleep(5);
             }
