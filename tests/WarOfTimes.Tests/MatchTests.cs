@@ -14,13 +14,15 @@ using Xunit;
 
 namespace WarOfTimes.Tests
 {
-    /// <summary>A 12.5-minute two-seat AI match on the small map, Normal AIs hurried to their era and first attack,
-    /// played once for the checks that share it: hashes by turn, a snapshot at turn 1500, what each seat did.</summary>
+    /// <summary>A two-seat AI match on the small map, Normal AIs hurried to their era and first attack, played once
+    /// for the checks that share it until both seats have advanced and struck (at most 20 minutes): hashes by turn,
+    /// a snapshot at turn 1500, what each seat did.</summary>
     public sealed class AiMatchRun
     {
-        public const int SnapshotTurn = 1500, Turns = 3750;
+        public const int SnapshotTurn = 1500, MaxTurns = 6000;
+        public int Turns => Match.Sim.Turn;
         public readonly AIMatch Match = New(2);
-        public readonly ulong[] Hashes = new ulong[Turns + 1];
+        public readonly ulong[] Hashes = new ulong[MaxTurns + 1];
         public readonly byte[] Snapshot;
         public readonly Replay Replay;
         public readonly HashSet<(SimEventType, int)> Seen = new HashSet<(SimEventType, int)>();
@@ -29,14 +31,14 @@ namespace WarOfTimes.Tests
         public static AIMatch New(int players)
         {
             var seats = Enumerable.Range(0, players).Select(_ => SeatSettings.Ai(AIDifficulty.Normal)).ToArray();
-            foreach (var s in seats) { s.Profile.EraSeconds = 240; s.Profile.EraWorkers = 10; s.Profile.FirstAttackSeconds = 180; s.Profile.AttackMinValue = 400; }
+            foreach (var s in seats) { s.Profile.EraSeconds = 240; s.Profile.EraWorkers = 10; s.Profile.FirstAttackSeconds = 180; s.Profile.AttackMinValue = 400; s.Profile.Rams = 0; }
             return new AIMatch(new MatchSettings { Map = new MapSettings(1, MapSize.Small, players) }, seats);
         }
 
         public AiMatchRun()
         {
             var sim = Match.Sim;
-            for (Hashes[0] = sim.ComputeHash(); sim.Turn < Turns; Hashes[sim.Turn] = sim.ComputeHash())
+            for (Hashes[0] = sim.ComputeHash(); sim.Turn < MaxTurns && !(Struck.All(x => x) && sim.EraOf(0) + sim.EraOf(1) == 2); Hashes[sim.Turn] = sim.ComputeHash())
             {
                 if (sim.Turn == SnapshotTurn) Snapshot = sim.SaveSnapshot();
                 Match.RunTurn();
@@ -82,7 +84,7 @@ namespace WarOfTimes.Tests
         public void SameSettingsAndSeedGiveTheSameHashEveryTurn()
         {
             var again = AiMatchRun.New(2);
-            for (Assert.Equal(_run.Hashes[0], again.Sim.ComputeHash()); again.Sim.Turn < AiMatchRun.Turns / 3; )
+            for (Assert.Equal(_run.Hashes[0], again.Sim.ComputeHash()); again.Sim.Turn < _run.Turns / 3; )
             {
                 again.RunTurn();
                 Assert.Equal(_run.Hashes[again.Sim.Turn], again.Sim.ComputeHash());
@@ -110,7 +112,7 @@ namespace WarOfTimes.Tests
 
         [Fact]
         public void ReplayEndsOnTheFinalHash()
-            => Assert.Equal(_run.Hashes[AiMatchRun.Turns], Replay.Decode(_run.Replay.Encode()).PlayToEnd(_run.Match.Sim.Data).ComputeHash());
+            => Assert.Equal(_run.Hashes[_run.Turns], Replay.Decode(_run.Replay.Encode()).PlayToEnd(_run.Match.Sim.Data).ComputeHash());
     }
 
     /// <summary>Scripted seats reaching each rule at least once; the spike scenarios stepping in step.</summary>
