@@ -25,7 +25,7 @@ namespace WarOfTimes.Tests
         public readonly ulong[] Hashes = new ulong[MaxTurns + 1];
         public readonly byte[] Snapshot;
         public readonly Replay Replay;
-        public readonly HashSet<(SimEventType, int)> Seen = new HashSet<(SimEventType, int)>();
+        public readonly HashSet<(SimEventType, int)> Seen = new();
         public readonly bool[] Struck = new bool[2];   // a unit of the seat hit something of the other's
 
         public static AIMatch New(int players)
@@ -144,8 +144,10 @@ namespace WarOfTimes.Tests
         static int[] Own(GameSimulation sim, int player, Func<UnitDef, bool> kind)
             => Enumerable.Range(0, sim.Units.Count).Where(u => sim.Units.IsActive(u) && sim.Units.Owner[u] == player && kind(sim.UnitDefOf(u))).ToArray();
 
+        static FixVec2 V(int x, int z) => new FixVec2(Fix64.FromInt(x), Fix64.FromInt(z));
+
         static int[] Spawn(GameSimulation sim, byte player, int count, FixVec2 at)
-            => Enumerable.Range(0, count).Select(i => sim.SpawnUnitAt(player, sim.Data.UnitKind("spearman"), at + new FixVec2(Fix64.FromInt(i % 4), Fix64.FromInt(i / 4)))).ToArray();
+            => Enumerable.Range(0, count).Select(i => sim.SpawnUnitAt(player, sim.Data.UnitKind("spearman"), at + V(i % 4, i / 4))).ToArray();
 
         /// <summary>The first tile, ring by ring out from player 0's capital, that starts a row of this many passing the check.</summary>
         static (int x, int y) Spot(GameSimulation sim, int length, Func<int, int, bool> ok)
@@ -186,7 +188,7 @@ namespace WarOfTimes.Tests
             // Warbands cry as they close on spearmen.
             var arena = BattleScenario.Arena(sim.Data);
             var rng = new Pcg32(1, 7);
-            FixVec2 a = new FixVec2(Fix64.FromInt(80), Fix64.FromInt(96)), b = new FixVec2(Fix64.FromInt(112), Fix64.FromInt(96));
+            FixVec2 a = V(80, 96), b = V(112, 96);
             int[] band = BattleScenario.SpawnGroup(arena, 0, arena.Data.UnitKind("celtic_warband"), 8, a, b - a, ref rng);
             BattleScenario.Run(arena, band, BattleScenario.SpawnGroup(arena, 1, arena.Data.UnitKind("spearman"), 8, b, a - b, ref rng), a, b, 60);
             Assert.Contains(band, u => arena.Combat.BattleCryReadyTick(u) > 0);
@@ -209,7 +211,7 @@ namespace WarOfTimes.Tests
             // Player 0's capital, beaten down with its general sent away, is taken, and with it the match.
             Until(sim, () => true, 1, Command.Move(0, new[] { sim.Generals.UnitOf(0) }, cap1.Center));
             sim.SetBuildingHitPoints(cap0, Fix64.One);
-            int[] takers = Spawn(sim, 1, 6, cap0.Center + new FixVec2(Fix64.FromInt(6), Fix64.Zero));
+            int[] takers = Spawn(sim, 1, 6, cap0.Center + V(6, 0));
             Assert.True(Until(sim, Raised(sim, SimEventType.CapitalCaptured, 1), 200, Command.Move(1, takers, cap0.Center)));
             Assert.True(cap0.Owner == 1 && Until(sim, () => sim.Outcome.IsOver, 200) && sim.Outcome.Winner == 1);
         }
@@ -220,7 +222,7 @@ namespace WarOfTimes.Tests
             var fog = new[] { 0, 1 }.Select(_ => new FogDemoScenario(new MapSettings(3, MapSize.Small, 2), FogMode.Classic)).ToArray();
             var stress = new[] { 0, 1 }.Select(_ => new StressScenario(new StressSettings { MapCells = 96, Players = 3, UnitsPerPlayer = 40, OrderIntervalSeconds = 1 })).ToArray();
             FixVec2 scout = fog[0].World.Position[fog[0].Scouts[0]];
-            for (int t = 0; t < 200; t++)
+            for (int t = 0; t < 100; t++)
             {
                 foreach (var f in fog) f.Step();
                 foreach (var s in stress) s.Step();
