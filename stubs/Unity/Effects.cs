@@ -1,0 +1,131 @@
+// Stands in for the Unity engine (a host engine that can't be had here): particles and audio. Nothing is
+// simulated or heard: particle systems count what they emit, audio sources hold what they are told to play.
+namespace UnityEngine
+{
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha, time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; private set; }
+        public GradientAlphaKey[] alphaKeys { get; private set; }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+    }
+
+    public class AnimationCurve
+    {
+        public readonly float timeStart, valueStart, timeEnd, valueEnd;
+        AnimationCurve(float t0, float v0, float t1, float v1) { timeStart = t0; valueStart = v0; timeEnd = t1; valueEnd = v1; }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(timeStart, valueStart, timeEnd, valueEnd);
+    }
+
+    public class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; }
+    }
+
+    [RequireComponent(typeof(ParticleSystemRenderer))]
+    public class ParticleSystem : Component
+    {
+        public struct MinMaxCurve
+        {
+            public float constant, curveMultiplier;
+            public AnimationCurve curve;
+            public MinMaxCurve(float constant) : this() { this.constant = constant; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        public struct MinMaxGradient
+        {
+            public Color color;
+            public Gradient gradient;
+            public MinMaxGradient(Color color) : this() { this.color = color; }
+            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        public struct EmitParams
+        {
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public float startSize { get; set; }
+            public float startLifetime { get; set; }
+            public Color32 startColor { get; set; }
+        }
+
+        // Modules are held by the system, so setting a member on a copy sets it on the system, as in Unity.
+        public sealed class MainModule
+        {
+            public bool playOnAwake = true, loop = true;
+            public ParticleSystemSimulationSpace simulationSpace;
+            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+            public int maxParticles = 1000;
+            public MinMaxCurve gravityModifier, startSpeed = 5f;
+        }
+        public sealed class EmissionModule { public bool enabled = true; }
+        public sealed class ShapeModule { public bool enabled = true; }
+        public sealed class ColorOverLifetimeModule { public bool enabled; public MinMaxGradient color; }
+        public sealed class SizeOverLifetimeModule { public bool enabled; public MinMaxCurve size; }
+        public sealed class LimitVelocityOverLifetimeModule { public bool enabled; public MinMaxCurve drag; }
+
+        public MainModule main { get; } = new MainModule();
+        public EmissionModule emission { get; } = new EmissionModule();
+        public ShapeModule shape { get; } = new ShapeModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
+
+        public bool isPlaying { get; private set; }
+        public int emitted { get; private set; }
+        public void Play() => isPlaying = true;
+        public void Emit(EmitParams emitParams, int count) => emitted += count;
+    }
+
+    public class AudioClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public bool isPlaying { get; private set; }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public float panStereo { get; set; }
+        public float spatialBlend { get; set; }
+        public float time { get; set; }
+        public int playCount { get; private set; }
+        public void Play() { isPlaying = clip != null; playCount++; }
+        public void Stop() => isPlaying = false;
+    }
+
+    public class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    // 002 imports this namespace and uses nothing in it; Unity's mixer asset is what lives here.
+    public class AudioMixer : Object { }
+}
