@@ -4,13 +4,13 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using WarOfTimes.AI;
 using WarOfTimes.Math;
-using WarOfTimes.Presentation.Alerts;
 using WarOfTimes.Presentation.Settings;
 using WarOfTimes.Presentation.UI;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Sim.Vision;
+using FogMode = WarOfTimes.Sim.Vision.FogMode;
 
 namespace WarOfTimes.Presentation.Match
 {
@@ -48,7 +48,6 @@ namespace WarOfTimes.Presentation.Match
         private readonly Label[] _armyCounts = new Label[8];
         private readonly int[] _armyTally = new int[8];
         private readonly List<VisualElement> _captureBars = new List<VisualElement>();
-        private readonly List<Alert> _shownAlerts = new List<Alert>();
 
         private readonly List<Cell> _cells = new List<Cell>();
         private MenuPage _builtPage = (MenuPage)(-1);

@@ -15,6 +15,7 @@ using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Economy;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Sim.Vision;
+using FogMode = WarOfTimes.Sim.Vision.FogMode;
 
 namespace WarOfTimes.Presentation.Match
 {

@@ -14,8 +14,6 @@ using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Economy;
-using ToolMode = WarOfTimes.Presentation.Match.BuildController.Mode;
-using ToolBarState = WarOfTimes.Presentation.Match.BuildController.BarState;
 
 namespace WarOfTimes.Presentation.Match
 {

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using WarOfTimes.Data;
 using WarOfTimes.Math;
-using WarOfTimes.Presentation.Hud;
 using WarOfTimes.Presentation.Settings;
 using WarOfTimes.Presentation.World;
 using WarOfTimes.Sim;

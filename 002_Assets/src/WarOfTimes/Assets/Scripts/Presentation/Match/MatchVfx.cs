@@ -2,7 +2,6 @@ using System;
 using WarOfTimes.Math;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
-using WarOfTimes.Sim.Entities;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Presentation.World;
 using UnityEngine;

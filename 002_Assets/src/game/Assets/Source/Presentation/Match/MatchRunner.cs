@@ -7,7 +7,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using WarOfTimes.AI;
-using WarOfTimes.Data.Definitions;
 using WarOfTimes.Presentation.World;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;

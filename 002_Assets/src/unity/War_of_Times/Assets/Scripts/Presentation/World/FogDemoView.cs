@@ -4,6 +4,7 @@ using WarOfTimes.Sim.Spike;
 using WarOfTimes.Sim.Vision;
 using UnityEngine;
 using UnityEngine.Rendering;
+using FogMode = WarOfTimes.Sim.Vision.FogMode;
 
 namespace WarOfTimes.Presentation.World
 {

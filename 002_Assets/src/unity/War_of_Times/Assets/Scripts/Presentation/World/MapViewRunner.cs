@@ -7,6 +7,7 @@ using WarOfTimes.Sim.Vision;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Object = UnityEngine.Object;
+using FogMode = WarOfTimes.Sim.Vision.FogMode;
 
 namespace WarOfTimes.Presentation.World
 {
