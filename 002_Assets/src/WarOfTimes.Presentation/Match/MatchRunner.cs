@@ -18,7 +18,7 @@ namespace WarOfTimes.Presentation.Match
 
             void Shot(string id, float seconds, TrailerLook look, Func<MatchRunner, AIMatch> setup, Action<MatchRunner, float> direct)
             {
-                shots.Add(new TrailerShot(id, seconds, look, setup, direct));
+                Add(id, seconds, look, setup, direct, shots);
             }
 
             Shot("a1_valley", 5f, TrailerLook.Dawn,

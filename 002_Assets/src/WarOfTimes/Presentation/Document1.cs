@@ -83,11 +83,6 @@ namespace WarOfTimes.Presentation.Match
 
         private void RowAttack() { _selection.ArmAttack(); }
 
-        private void RowPatrol()
-        {
-            _selection.Send(Command.Simple(0, CommandType.Patrol, _selection.Selected.ToArray(), 0));
-        }
-
         private void RowHoldPosition()
         {
             _selection.Send(Command.Simple(0, CommandType.HoldPosition, _selection.Selected.ToArray(), 0));
@@ -126,7 +121,7 @@ namespace WarOfTimes.Presentation.Match
 
         private static readonly ResourceKind[] BotKinds =
         {
-            ResourceKind.Food, ResourceKind.Food, ResourceKind.Gold, ResourceKind.Iron, ResourceKind.Coal
+            ResourceKind.Berries, ResourceKind.Berries, ResourceKind.Gold, ResourceKind.Coal
         };
 
         private static readonly string[] Tips =

@@ -39,11 +39,11 @@ namespace WarOfTimes.Presentation.Match
             for (int seat2 = 0; seat2 < _ai.Length; seat2++)
             {
                 if (seat2 == LocalPlayer || _ai[seat2] != null) continue;
-                if (_session.SeatStatus(seat2) != LockstepSession.SeatKind.Bot) continue;
+                if (_session.SeatStatus(seat2) != LockstepSession.SeatKind.AI) continue;
                 AIProfile profile = AIProfile.ForSeat(_sim.Settings, seat2) ??
                                     AIProfile.For(AIDifficulty.Normal, AIPersonality.Balanced);
                 _ai[seat2] = new AIPlayer(new PlayerView(_sim, seat2), profile, _sim.Settings.Map.Seed,
-                                          AIMode.Free);
+                                          AIMode.Full);
                 Note($"P{seat2 + 1}: {AiName(profile)} (now run here)", true);
             }
             SaveRejoinInfo(true);
@@ -95,7 +95,7 @@ namespace WarOfTimes.Presentation.Match
             if (KeyBindings.Pressed(GameAction.JumpToAlert) && _alerts.Latest(60f, out var latest))
                 _rig.SnapTo(latest.At, _rig.Distance, _rig.Yaw);
 
-            if (_session == null || !_session.IsHost || _session.State != LockstepSession.SessionState.Live) return;
+            if (_session == null || !_session.IsHost || _session.State != LockstepSession.SessionState.Running) return;
             if (KeyBindings.Pressed(GameAction.Pause)) _session.SetPaused(!_session.IsPaused);
             bool slower = KeyBindings.Pressed(GameAction.SpeedDown);
             bool faster = KeyBindings.Pressed(GameAction.SpeedUp);
@@ -130,7 +130,7 @@ namespace WarOfTimes.Presentation.Match
             for (int i = 0; i < _sim.Events.Count; i++)
             {
                 SimEventType type = _sim.Events[i].Type;
-                if (type == SimEventType.Scar || type == SimEventType.Destroyed)
+                if (type == SimEventType.BuildingPlaced || type == SimEventType.BuildingDestroyed)
                     return true;
             }
             return false;
@@ -252,8 +252,8 @@ namespace WarOfTimes.Presentation.Match
                         else
                         {
                             int kind = _sim.Resources.FindNearest(
-                                which == 1 ? ResourceKind.Wood : ResourceKind.Food, producer.Center,
-                                range: 40);
+                                which == 1 ? ResourceKind.Tree : ResourceKind.Berries, producer.Center,
+                                40);
                             if (kind >= 0)
                             {
                                 FixVec2 at = _sim.Resources.Center(kind);
@@ -277,7 +277,7 @@ namespace WarOfTimes.Presentation.Match
                     { dist = FixVec2.DistanceSquared(own, _sim.Map.StartPosition(p)); baited = _sim.Map.StartPosition(p); }
                 if (dist != Fix64.MaxValue)
                 {
-                    _session.Submit(Command.Move(0, soldiers.ToArray(), baited, attackMove: true));
+                    _session.Submit(Command.Move(0, soldiers.ToArray(), baited, attack: true));
                     return;
                 }
             }
@@ -294,9 +294,9 @@ namespace WarOfTimes.Presentation.Match
             {
                 FixVec2 spot = _sim.Map.StartPosition(me) +
                     FixVec2.FromInts(_botRng.Range(-100, 101), _botRng.Range(-100, 101));
-                _session.Submit(Command.Move(0, raid.ToArray(), spot, attackMove: what == 6));
+                _session.Submit(Command.Move(0, raid.ToArray(), spot, attack: what == 6));
             }
-            else if (what < 9) _session.Submit(Command.Simple(0, CommandType.DefensiveStance,
+            else if (what < 9) _session.Submit(Command.Simple(0, CommandType.SetStance,
                                                               raid.ToArray(), (byte)_botRng.NextInt(4)));
             else _session.Submit(Command.Simple(0, CommandType.HoldPosition, raid.ToArray(), 0));
         }
@@ -304,8 +304,8 @@ namespace WarOfTimes.Presentation.Match
         private void BotGather(int u)
         {
             FixVec2 workerAt = _sim.Units.Position[u];
-            int kind = _sim.Resources.FindNearest(BotKinds[_botRng.NextInt(BotKinds.Length)], workerAt, range: 60);
-            if (kind < 0) kind = _sim.Resources.FindNearest(ResourceKind.Wood, workerAt, range: 120);
+            int kind = _sim.Resources.FindNearest(BotKinds[_botRng.NextInt(BotKinds.Length)], workerAt, 60);
+            if (kind < 0) kind = _sim.Resources.FindNearest(ResourceKind.Tree, workerAt, 120);
             _botOrdered[u] = _sim.Turn;
             if (kind >= 0) _session.Submit(Command.Gather(0, new[] { u }, kind));
         }
@@ -322,7 +322,7 @@ namespace WarOfTimes.Presentation.Match
             Fix64 best = Fix64.MaxValue;
             foreach (int w in workers)
             {
-                if (_sim.Workers.TaskOf(w) == WorkerTask.Building) continue;
+                if (_sim.Workers.TaskOf(w) == WorkerTask.Build) continue;
                 Fix64 d = FixVec2.DistanceSquared(_sim.Units.Position[w], at);
                 if (d < best) { best = d; builder = w; }
             }

@@ -130,8 +130,6 @@ namespace WarOfTimes.Presentation.World
                     return Rock;
                 case TerrainKind.Cliff:
                     return Cliff;
-                case TerrainKind.River:
-                    return Riverbed;
                 default:
                     if (map.Water[tile] != WaterKind.Sea)
                         return Riverbed;

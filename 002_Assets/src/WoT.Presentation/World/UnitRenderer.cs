@@ -10,6 +10,8 @@ using WarOfTimes.Sim.Map;
 
 namespace WarOfTimes.Presentation.World
 {
+    using Math = System.Math;
+
     // Unit bodies as instanced meshes (one mesh per unit kind and era, team colour from a
     // per-instance property), plus selection rings and move markers.
     public sealed class UnitRenderer
@@ -233,9 +235,9 @@ namespace WarOfTimes.Presentation.World
                 _matrices[r] = Matrix4x4.TRS(Position[i] + Vector3.up * 0.08f, Quaternion.identity, new Vector3(size, 1f, size));
                 var colour = Color.Lerp(TeamColours.For(units.Owner[i]), Color.white, 0.45f).linear;
                 _colours[r] = new Vector4(colour.r, colour.g, colour.b, 0.9f);
-                if (++r == Batch) { Submit(ring, _ring, r, RingColorId, colours: false); r = 0; }
+                if (++r == Batch) { Submit(ring, _ring, r, RingColorId); r = 0; }
             }
-            if (r > 0) Submit(ring, _ring, r, RingColorId, colours: false);
+            if (r > 0) Submit(ring, _ring, r, RingColorId);
             if (Sim != null && !NoHealthBars) DrawHealthBars(ring, camera, units, selected);
 
             // Expired markers are dropped; live ones grow and fade out.
@@ -251,7 +253,7 @@ namespace WarOfTimes.Presentation.World
                 _colours[m] = new Vector4(colour.r, colour.g, colour.b, 1f - t);
                 m++;
             }
-            if (m > 0) Submit(ring, _ring, m, RingColorId, colours: false);
+            if (m > 0) Submit(ring, _ring, m, RingColorId);
         }
 
         // The pose packed for the shader:
@@ -292,17 +294,16 @@ namespace WarOfTimes.Presentation.World
         bool WorkCycle(int i, out float hz, out float degrees)
         {
             hz = degrees = 0f;
-            if (Sim == null || !Sim.Workers.IsWorker(i) || Sim.Workers.PhaseOf(i) != WorkerPhase.Task) return false;
+            if (Sim == null || !Sim.Workers.IsWorker(i) || Sim.Workers.PhaseOf(i) != WorkerPhase.Working) return false;
             switch (Sim.Workers.TaskOf(i))
             {
-                case WorkerTask.Fish: hz = 2.2f; degrees = 8f; return true;
                 case WorkerTask.Build: hz = 0.55f; degrees = 26f; return true;
-                case WorkerTask.Chop:
+                case WorkerTask.Gather:
                     // The swing depends on what is being gathered.
                     int target = Sim.Workers.TargetOf(i);
                     var kind = target < 0 || target >= Sim.Resources.Count ? 0 : (ResourceKind)Sim.Resources.Kind(target);
-                    if (kind == ResourceKind.Timber || kind == ResourceKind.Fruit || kind == ResourceKind.Livestock) { hz = 0.9f; degrees = 14f; }
-                    else if (kind == ResourceKind.Stone || kind == ResourceKind.Ore && !Sim.Resources.IsAlive(target)) { hz = 0.7f; degrees = 26f; }
+                    if (kind == ResourceKind.Tree || kind == ResourceKind.Berries || kind == ResourceKind.Deer) { hz = 0.9f; degrees = 14f; }
+                    else if (kind == ResourceKind.Stone || kind == ResourceKind.Gold && !Sim.Resources.IsAlive(target)) { hz = 0.7f; degrees = 26f; }
                     else { hz = 1.4f; degrees = 8f; }
                     return true;
                 default: return false;
@@ -357,7 +358,7 @@ namespace WarOfTimes.Presentation.World
                 var at = Position[i] + Vector3.up * atHeight;
                 // Higher rank gives a thicker border.
                 float width = 0.08f + 0.05f * combat.Rank(i);
-                if (n + 2 > Batch) { Submit(rp, _bar, n, RingColorId, colours: false); n = 0; }
+                if (n + 2 > Batch) { Submit(rp, _bar, n, RingColorId); n = 0; }
                 _matrices[n] = Matrix4x4.TRS(at, toward, new Vector3(1.3f + width, 1f, 0.17f + width));
                 _colours[n++] = BarBack;
                 var fill = Sim.Data.Units[units.Kind[i]].IsGeneral
@@ -369,7 +370,7 @@ namespace WarOfTimes.Presentation.World
                     new Vector3(1.3f * hp, 1f, 0.17f));
                 _colours[n++] = new Vector4(fill.r, fill.g, fill.b, 0.95f);
             }
-            if (n > 0) Submit(rp, _bar, n, RingColorId, colours: false);
+            if (n > 0) Submit(rp, _bar, n, RingColorId);
         }
 
         static bool IsSelected(IReadOnlyList<int> selected, int unit)
@@ -432,9 +433,9 @@ namespace WarOfTimes.Presentation.World
                     if (!Shown[i] || !workers.IsWorker(i) || workers.CarryOf(i) <= 0 || (int)workers.CarryTypeOf(i) != k || !InView(Position[i])) continue;
                     _matrices[n] = UnitMatrix(i);
                     _colours[n] = Vector4.one;
-                    if (++n == Batch) { Submit(rp, _loads[k], n, TeamColorId, colours: false); n = 0; }
+                    if (++n == Batch) { Submit(rp, _loads[k], n, TeamColorId); n = 0; }
                 }
-                if (n > 0) Submit(rp, _loads[k], n, TeamColorId, colours: false);
+                if (n > 0) Submit(rp, _loads[k], n, TeamColorId);
             }
             if (IdlePlayer < 0) return;
             var idle = new RenderParams(_unitMaterial) { shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off, receiveShadows = false };
@@ -448,9 +449,9 @@ namespace WarOfTimes.Presentation.World
                 if (!Shown[i] || units.Owner[i] != IdlePlayer || !workers.IsIdle(i) || !InView(Position[i])) continue;
                 _matrices[m] = Matrix4x4.TRS(Position[i] + Vector3.up * (2.45f + lift), spin, Vector3.one);
                 _colours[m] = Vector4.one;
-                if (++m == Batch) { Submit(idle, _idleMarker, m, TeamColorId, colours: false); m = 0; }
+                if (++m == Batch) { Submit(idle, _idleMarker, m, TeamColorId); m = 0; }
             }
-            if (m > 0) Submit(idle, _idleMarker, m, TeamColorId, colours: false);
+            if (m > 0) Submit(idle, _idleMarker, m, TeamColorId);
         }
 
         bool InView(Vector3 p)

@@ -8,6 +8,8 @@ using WarOfTimes.Data;
 
 namespace WarOfTimes.Presentation.Match
 {
+    using Math = System.Math;
+
     /// <summary>
     /// What the player is shouted about: an army, workers or a building under attack,
     /// a building finished, training stalling for want of houses, a capital being
@@ -138,10 +140,10 @@ namespace WarOfTimes.Presentation.Match
             for (int i = 0; i < events.Count; i++)
             {
                 SimEvent e = events[i];
-                if (e.Type != SimEventType.EraReached && e.Type != SimEventType.Researched) continue;
+                if (e.Type != SimEventType.EraAdvanced && e.Type != SimEventType.ResearchFinished) continue;
                 Vector3 at = new Vector3(e.Position.X.ToFloat(), 0, e.Position.Z.ToFloat());
                 string era = e.Era >= 0 && e.Era < sim.Data.Eras.Count ? sim.Data.Eras[e.Era].Name : "a new era";
-                if (e.Type == SimEventType.EraReached)
+                if (e.Type == SimEventType.EraAdvanced)
                     Raise(e.Player == player ? $"You have reached the {era}" : $"Player {e.Player + 1} has reached the {era}",
                         e.Player == player ? Good : Warning, at, e.Player == player ? "era" : null);
                 else if (e.Player == player && e.Tech >= 0 && e.Tech < sim.Data.Techs.Count

@@ -10,6 +10,8 @@ using WarOfTimes.Sim.Map;
 
 namespace WarOfTimes.Presentation.Match
 {
+    using Math = System.Math;
+
     // Every sound the match makes, which clip, how loud, and which ones group up so a
     // thousand arrows read as a wave of arrows and not a thousand arrows.
     //
@@ -284,11 +286,11 @@ namespace WarOfTimes.Presentation.Match
 
             switch (e.Type)
             {
-                case SimEventType.Attack:
+                case SimEventType.AttackLanded:
                     if (e.Damage.Raw > 0) Hit(sim, e, at);
                     break;
 
-                case SimEventType.Death:
+                case SimEventType.UnitDied:
                     UnitDef dead = UnitKind(sim, e.UnitKind);
                     if (dead == null) { Play("death_light", at); break; }
                     if (dead.Naval) Play(BigShip(dead) ? "ship_sink_large" : "ship_sink_small", at);
@@ -304,11 +306,11 @@ namespace WarOfTimes.Presentation.Match
                     }
                     break;
 
-                case SimEventType.Construction:
+                case SimEventType.BuildingPlaced:
                     if (own) Play("building_placed");
                     break;
 
-                case SimEventType.Built:
+                case SimEventType.BuildingFinished:
                     BuildingDef built = BuildingKind(sim, e.BuildingKind);
                     string mat = built != null && IsStone(built) ? "building_finished_stone" : "building_finished_wood";
                     // A wall is a line of them going up at once; none of its pieces is
@@ -318,7 +320,7 @@ namespace WarOfTimes.Presentation.Match
                     else Play(mat, at);
                     break;
 
-                case SimEventType.Captured:
+                case SimEventType.BuildingDestroyed:
                     BuildingDef lost = BuildingKind(sim, e.BuildingKind);
                     Play(lost == null ? "destroyed_timber"
                         : IsWallPiece(lost) ? "destroyed_wall"
@@ -326,7 +328,7 @@ namespace WarOfTimes.Presentation.Match
                         : IsStone(lost) ? "destroyed_stone" : "destroyed_timber", at);
                     break;
 
-                case SimEventType.Trained:
+                case SimEventType.UnitTrained:
                     if (own)
                     {
                         UnitDef u = UnitKind(sim, e.UnitKind);
@@ -343,21 +345,21 @@ namespace WarOfTimes.Presentation.Match
                     }
                     break;
 
-                case SimEventType.MatchEnded:
+                case SimEventType.CapitalCaptured:
                     // Heard close if it was yours; someone else's is a far-off horn,
                     // unless it was won over you.
                     if (own || local < 0) Play("horn_capital_captured");
                     else if (e.OtherPlayer != local) Far("horn_capital_captured");
                     break;
 
-                case SimEventType.CapitalCaptured:
+                case SimEventType.CapitalLost:
                     if (own) Play("horn_capital_lost");
                     break;
 
-                case SimEventType.Depleted:
-                    Play(e.ResourceKind == ResourceKind.Wood ? "depleted_wood"
+                case SimEventType.ResourceDepleted:
+                    Play(e.ResourceKind == ResourceKind.Tree ? "depleted_wood"
                         : e.ResourceKind == ResourceKind.Fish ? "depleted_fish"
-                        : e.ResourceKind == ResourceKind.Stone || e.ResourceKind == ResourceKind.Iron || e.ResourceKind == ResourceKind.Salt ? "depleted_stone"
+                        : e.ResourceKind == ResourceKind.Stone ? "depleted_stone"
                         : "depleted_food", at);
                     break;
 
@@ -369,7 +371,7 @@ namespace WarOfTimes.Presentation.Match
                     if (own) Group(1, e.Building, "garrison_in", at);
                     break;
 
-                case SimEventType.GarrisonExited:
+                case SimEventType.GarrisonLeft:
                     if (own) Group(2, e.Building, "garrison_out", at);
                     break;
 
@@ -403,7 +405,7 @@ namespace WarOfTimes.Presentation.Match
             {
                 BuildingDef b = e.Target >= 0 && e.Target < sim.Buildings.Count ? sim.Buildings[e.Target].Def : null;
                 bool stone = b != null && IsStone(b);
-                if (e.Attack == AttackKind.Battering)
+                if (attacker?.Attack?.BuildingsOnly == true)
                 {
                     Play(stone ? "ram_stone" : "ram_wood", at);
                     // Its weight on the return swing - gunpowder does none: no gun
@@ -432,7 +434,7 @@ namespace WarOfTimes.Presentation.Match
 
             Armour ar = ArmourOf(victim);
             bool shield = CarriesShield(victim) && _rng.Next(3) == 0;
-            if (e.Attack == AttackKind.Melee || e.Attack == AttackKind.Battering)
+            if (e.Attack == AttackKind.Melee)
                 Play(attacker != null && HitsHeavy(attacker) ? "melee_heavy"
                     : shield ? "melee_shield"
                     : ar == Armour.Plate ? "melee_plate" : ar == Armour.Mail ? "melee_mail" : "melee_cloth", at);
@@ -638,7 +640,7 @@ namespace WarOfTimes.Presentation.Match
 
         // ---- Playing ----------------------------------------------------------------
 
-        private void Play(string name, Vector3? at, float gain = 1f, float pitch = 1f)
+        private void Play(string name, Vector3? at = null, float gain = 1f, float pitch = 1f)
         {
             if (Muted != null && Muted.Contains(name)) return;
             if (!_cues.TryGetValue(name, out Cue cue)) return;

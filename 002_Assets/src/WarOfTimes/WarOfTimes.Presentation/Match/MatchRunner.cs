@@ -425,7 +425,7 @@ namespace WarOfTimes.Presentation.Match
 
 			if (trains)
 			{
-				facts.Add(b.Rally == RallyKind.Resource ? "rally: gather a resource" : b.Rally == RallyKind.Point ? "rally: a point" : "no rally point");
+				facts.Add(b.Rally == RallyKind.Node ? "rally: gather a resource" : b.Rally == RallyKind.Point ? "rally: a point" : "no rally point");
 			}
 
 			if (b.Def.Garrison > 0)

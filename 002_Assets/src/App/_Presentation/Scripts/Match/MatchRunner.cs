@@ -74,10 +74,10 @@ namespace WarOfTimes.Presentation.Match
         {
             var m = new AIMatch(new MatchSettings
             {
-                Map = new MapSettings(seed, MapSize.Tiny, 2),
+                Map = new MapSettings(seed, MapSize.Small, 2),
                 Fog = FogMode.None,
             }, new[] { new SeatSettings { Profile = Profile(AIPersonality.Balanced, "chinese") },
-                       new SeatSettings { Profile = Profile(AIPersonality.Aggressive, "english") } });
+                       new SeatSettings { Profile = Profile(AIPersonality.Rusher, "english") } });
             int turns = minutes * 60 * 1000 / TurnMsOf(m.Sim);
             for (int t = 0; t < turns && !m.IsOver; t++) m.RunTurn();
             if (!ai) for (int p = 0; p < m.Ai.Length; p++) m.Ai[p] = null;
@@ -97,7 +97,7 @@ namespace WarOfTimes.Presentation.Match
         {
             var sim = new GameSimulation(new MatchSettings
             {
-                Map = new MapSettings(seed, MapSize.Tiny, 2),
+                Map = new MapSettings(seed, MapSize.Small, 2),
                 Fog = FogMode.None,
             }, GameData.Default);
             Rich(sim);
@@ -289,7 +289,7 @@ namespace WarOfTimes.Presentation.Match
         internal void BatteryOrders(float t)
         {
             if (TOnce("hold", t, -1.5f))
-                TOrder(Command.Simple(0, CommandType.Hold, _tB.ToArray(), 0));
+                TOrder(Command.Simple(0, CommandType.HoldPosition, _tB.ToArray(), 0));
             if (TOnce("fire", t, -1.5f))
                 TOrder(Command.AttackUnit(1, _tA.ToArray(), _tB[_tB.Count / 2]));
         }
@@ -347,7 +347,7 @@ namespace WarOfTimes.Presentation.Match
             var res = _sim.Resources;
             for (int i = 0; i < res.Count; i++)
             {
-                if (res.IsDepleted(i) || res.Kind(i) != ResourceKind.Forest) continue;
+                if (res.IsDepleted(i) || res.Kind(i) != ResourceKind.Tree) continue;
                 var p = res.Center(i);
                 var at = new Vector2(p.X.ToFloat(), p.Z.ToFloat());
                 bool near = false;
@@ -427,7 +427,7 @@ namespace WarOfTimes.Presentation.Match
                 for (int x = x0; x < x0 + w; x++)
                 {
                     var k = map.Terrain[map.Index(x, y)];
-                    if (k == TerrainKind.Water || k == TerrainKind.DeepWater || k == TerrainKind.Coast)
+                    if (k == TerrainKind.Water)
                         return false;
                     float hgt = map.CornerHeight[y * (map.Width + 1) + x].ToFloat();
                     if (hgt < min) min = hgt;

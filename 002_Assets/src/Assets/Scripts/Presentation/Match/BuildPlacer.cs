@@ -102,7 +102,8 @@ namespace WarOfTimes.Presentation.Match
             GameSimulation sim = _sim();
             BuildingDef def = Def;
 
-            _hasSpot = !overUi && _world.Raycast(_camera.ScreenPointToRay(pointer), out Vector3 hit);
+            Vector3 hit = default;
+            _hasSpot = !overUi && _world.Raycast(_camera.ScreenPointToRay(pointer), out hit);
             if (!_hasSpot) { Message = null; return null; }
 
             float t = TerrainMeshBuilder.TileSize;
@@ -228,7 +229,7 @@ namespace WarOfTimes.Presentation.Match
         {
             Cost each = sim.BuildingCost(player, def.Gate).Times(3);
             int dx = 0, dy = 0;
-            bool ok = sim.Map.InBounds(_x, _y) && sim.GateRun(player, def.Index, _x, _y, ref dx, ref dy);
+            bool ok = sim.Map.InBounds(_x, _y) && sim.GateRun(player, def.Index, _x, _y, out dx, out dy);
             bool afford = sim.Player(player).CanAfford(each);
             bool good = ok && afford;
             if (ok) for (int i = -1; i <= 1; i++) _tiles.Add((_x + i * dx, _y + i * dy, good));
@@ -302,7 +303,7 @@ namespace WarOfTimes.Presentation.Match
             var at = new Vector2((x + size * 0.5f) * t, (y + size * 0.5f) * t);
             Nearest(sim, player, at, w => sim.Workers.IsIdle(w), AutoIdle, chosen);
             if (chosen.Count == 0)
-                Nearest(sim, player, at, w => { WorkerTask k = sim.Workers.TaskOf(w); return k == WorkerTask.Gathering || k == WorkerTask.Chopping; }, AutoGatherers, chosen);
+                Nearest(sim, player, at, w => { WorkerTask k = sim.Workers.TaskOf(w); return k == WorkerTask.Gather; }, AutoGatherers, chosen);
             chosen.Sort();   // the same order on every peer, which keeps the sim deterministic
             return chosen.ToArray();
         }
@@ -324,18 +325,18 @@ namespace WarOfTimes.Presentation.Match
         public static string Describe(PlacementResult r) => r switch
         {
             PlacementResult.OutOfBounds => "Off the map",
-            PlacementResult.OutsideTerritory => "Outside your territory",
+            PlacementResult.NotOwnTerritory => "Outside your territory",
             PlacementResult.Water => "Can't build on water",
             PlacementResult.Cliff => "Can't build on a cliff",
             PlacementResult.TooSteep => "Too steep",
-            PlacementResult.Occupied => "A building is in the way",
-            PlacementResult.ResourceInWay => "A tree, mine or animal is in the way",
+            PlacementResult.BuildingInTheWay => "A building is in the way",
+            PlacementResult.ResourceInTheWay => "A tree, mine or animal is in the way",
             PlacementResult.CannotAfford => "Not enough resources",
-            PlacementResult.CivCannot => "Your civ can't build this",
+            PlacementResult.NotThisCiv => "Your civ can't build this",
             PlacementResult.NeedsShore => "Needs a shore: water along one side",
-            PlacementResult.EraLocked => "Needs a later era",
-            PlacementResult.NeedsOwnDeposit => "Must cover a gold or stone deposit or its rubble",
-            PlacementResult.NeedsRubble => "Only a mine can be built on rubble",
+            PlacementResult.NeedsEra => "Needs a later era",
+            PlacementResult.NeedsDeposit => "Must cover a gold or stone deposit or its rubble",
+            PlacementResult.Rubble => "Only a mine can be built on rubble",
             _ => r.ToString()
         };
 

@@ -198,7 +198,7 @@ namespace WarOfTimes.Presentation.Match
         void CycleViewPlayer()
         {
             _viewPlayer = _viewPlayer + 1 >= _sim.Players ? -1 : _viewPlayer + 1;
-            if (_viewPlayer >= 0) _fogView.UpdateTarget(_sim.Vision, _viewPlayer, follow: true);
+            if (_viewPlayer >= 0) _fogView.UpdateTarget(_sim.Vision, _viewPlayer, snap: true);
         }
 
         void ReviveGeneral()

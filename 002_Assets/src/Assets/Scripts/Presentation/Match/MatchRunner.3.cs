@@ -33,7 +33,7 @@ namespace WarOfTimes.Presentation.Match
             if (_rig == null) _rig = viewCamera.gameObject.AddComponent<RtsCamera>();
             _feed.Played += (e, at) =>
             {
-                if (e.Type == SimEventType.Shot) Shot(e, at);
+                if (e.Type == SimEventType.AttackLanded) Shot(e, at);
                 _audio?.OnEvent(e, at);
                 _vfx?.OnEvent(e, at);
             };
@@ -101,7 +101,7 @@ namespace WarOfTimes.Presentation.Match
                 ai[i] = i < humans ? (sbyte)-1 : AIProfile.ToSetting(_aiLevels[i], _aiPersonalities[i] ?? AIProfile.RandomPersonality(_seed, i));
             return new MatchSettings
             {
-                Map = new MapSettings(_seed, _size, _players, RiverMode.Auto),
+                Map = new MapSettings(_seed, _size, _players, RiverMode.Random),
                 Fog = _fog,
                 Start = _start,
                 AiDifficulty = ai,
@@ -479,7 +479,7 @@ namespace WarOfTimes.Presentation.Match
                 if (_bot) BotOrders();
                 if (!_session.TryTakeTurn(_sim.Turn, out TurnBundle bundle))
                 {
-                    if (_session.Waiting == LockstepSession.WaitReason.NetworkStalled)
+                    if (_session.Waiting == LockstepSession.WaitReason.Players)
                     {
                         _stalledFor += dt;
                         if (_stalledFor > 0.25f && _stalledFor - dt <= 0.25f) _stalls++;
@@ -563,7 +563,7 @@ namespace WarOfTimes.Presentation.Match
                     // your own seat plays itself only when asked to
                     if (_aiSelf) profile = AIProfile.For(AIDifficulty.Normal, AIPersonality.Balanced);
                 }
-                else if (_session.IsHost && _session.SeatStatus(i) == LockstepSession.SeatKind.Open)
+                else if (_session.IsHost && _session.SeatStatus(i) == LockstepSession.SeatKind.AI)
                     // a host's open seat gets the AI the match set up for it
                     profile = AIProfile.ForSeat(_sim.Settings, i);
                 if (profile == null) continue;
@@ -583,12 +583,12 @@ namespace WarOfTimes.Presentation.Match
                 if (_session.IsHost && i != LocalPlayer)
                 {
                     var status = _session.SeatStatus(i);
-                    if (status == LockstepSession.SeatKind.Disconnected && _ai[i] == null)
+                    if (status == LockstepSession.SeatKind.Dropped && _ai[i] == null)
                     {
                         _ai[i] = new AIPlayer(new PlayerView(_sim, i), AIProfile.For(AIDifficulty.Normal, AIPersonality.Balanced), _sim.Settings.Map.Seed, AIMode.Caretaker);
                         Note($"P{i + 1} dropped: a caretaker AI holds their base");
                     }
-                    else if (status == LockstepSession.SeatKind.Connected && _ai[i] != null
+                    else if (status == LockstepSession.SeatKind.Human && _ai[i] != null
                              && _ai[i].Mode == AIMode.Caretaker)
                     {
                         _ai[i] = null;

@@ -338,13 +338,13 @@ namespace WarOfTimes.Presentation.Match
             // well into its duel: never a blank menu.
             if (_mode != Mode.Menu || _dioramaThread != null || _noDiorama) return;
             ulong seed = (uint)Environment.TickCount * 2654435761UL + 17;
-            MatchSettings settings = new MatchSettings { Map = new MapSettings(seed, MapSize.Small, 2, RiverMode.None) };
+            MatchSettings settings = new MatchSettings { Map = new MapSettings(seed, MapSize.Small, 2, RiverMode.Random) };
             try
             {
                 _dioramaNext = new AIMatch(settings, new[]
                 {
-                    SeatSettings.Ai(AIDifficulty.Normal, AIPersonality.Balanced, AIMode.Normal),
-                    SeatSettings.Ai(AIDifficulty.Normal, AIPersonality.Economic, AIMode.Normal),
+                    SeatSettings.Ai(AIDifficulty.Normal, AIPersonality.Balanced, AIMode.Full),
+                    SeatSettings.Ai(AIDifficulty.Normal, AIPersonality.Expander, AIMode.Full),
                 });
             }
             catch (Exception e)
@@ -409,7 +409,7 @@ namespace WarOfTimes.Presentation.Match
             }
             _dioramaYaw += DioramaTurnRate * dt;
             UnityEngine.Vector3 look = DioramaSubject(_dioramaShot);
-            float offset = _page == MenuPage.Home ? 0.32f : 0.62f;
+            float offset = _page == MenuPage.Main ? 0.32f : 0.62f;
             _dioramaOffset = UnityEngine.Mathf.Lerp(_dioramaOffset, offset, 1 - UnityEngine.Mathf.Exp(-2.5f * dt));
             UnityEngine.Vector3 dir = UnityEngine.Quaternion.Euler(0f, _dioramaYaw, 0f) * UnityEngine.Vector3.right;
             _rig.PitchOverride = DioramaPitch;

@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace WarOfTimes.Presentation.Stress
 {
+    using Math = System.Math;
+
     /// <summary>
     /// A vaguely-a-man mesh for DrawMeshInstanced, built from boxes: legs, body, belt, arms, hands,
     /// head, helmet and an upright rifle with a bayonet.

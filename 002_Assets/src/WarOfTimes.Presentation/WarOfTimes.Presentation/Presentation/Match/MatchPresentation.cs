@@ -214,7 +214,7 @@ namespace WarOfTimes.Presentation.Match
 
             string status = null;
             if (_lobbyJoining && _lobby != null)
-                status = $"Joining: {_lobby.Phase}{(_lobby.Phase == LobbyClient.JoinPhase.Cgnat ? " (direct connection; the relay after 5 s)" : "")}...";
+                status = $"Joining: {_lobby.Phase}{(_lobby.Phase == LobbyClient.JoinPhase.Punching ? " (direct connection; the relay after 5 s)" : "")}...";
             else if (_lobby != null && _lobbyList == null && _lobby.State == LobbyClient.Status.Connecting)
                 status = "Contacting the lobby...";
 

@@ -71,13 +71,13 @@ namespace WarOfTimes.Presentation.Match
                 {
                     switch (_session.Waiting)
                     {
-                        case LockstepSession.WaitReason.OnPeer:
+                        case LockstepSession.WaitReason.Players:
                             if (_stalledFor > 0.5f) centre = "Waiting for player...";
                             break;
-                        case LockstepSession.WaitReason.HostPaused:
+                        case LockstepSession.WaitReason.Paused:
                             centre = _session.IsHost ? "Paused  (" + K(GameAction.Pause) + " to resume)" : "Paused by the host";
                             break;
-                        case LockstepSession.WaitReason.RepairPause:
+                        case LockstepSession.WaitReason.Recovering:
                             centre = _session.SnapshotChunksTotal > 0 && !_session.IsHost
                                    ? "Repairing a desync: receiving the host's game " + _session.SnapshotChunksReceived + "/" + _session.SnapshotChunksTotal
                                    : "Repairing a desync...";
@@ -545,7 +545,7 @@ namespace WarOfTimes.Presentation.Match
             foreach (TechDef t in _sim.Data.Techs)
             {
                 if (t.At != b.Def.Index) continue;
-                ResearchResult r = b.Complete ? _sim.CheckResearch(me, b.Id, t.Index) : ResearchResult.NotReady;
+                ResearchResult r = b.Complete ? _sim.CheckResearch(me, b.Id, t.Index) : ResearchResult.WrongBuilding;
                 if (!ShowsResearch(b, t, r)) continue;
                 if (!any) { while (_cells.Count % 6 != 0) _cells.Add(default); any = true; }
                 _cells.Add(ResearchCell(b, t, r, ps));
@@ -554,7 +554,7 @@ namespace WarOfTimes.Presentation.Match
 
         private static bool ShowsResearch(Building b, TechDef t, ResearchResult r)
         {
-            if (r == ResearchResult.AlreadyOwned || r == ResearchResult.NotAllowed || r == ResearchResult.OutdatedEra) return false;
+            if (r == ResearchResult.AlreadyResearched || r == ResearchResult.NotThisCiv) return false;
             if (r == ResearchResult.InProgress && b.Research != t.Index) return false;
             return true;
         }
@@ -570,16 +570,16 @@ namespace WarOfTimes.Presentation.Match
             {
                 // The building worth pointing at: one already busy with this, else
                 // one that could start it now, else one whose queue is full.
-                Building best = null; ResearchResult bestR = ResearchResult.NotReady;
+                Building best = null; ResearchResult bestR = ResearchResult.WrongBuilding;
                 int bestRank = int.MaxValue, count = 0;
                 for (int i = 0; i < _sim.Buildings.Count; i++)
                 {
                     Building b = _sim.Buildings[i];
                     if (!b.Alive || b.Owner != me || b.Def.Index != t.At) continue;
-                    ResearchResult r = b.Complete ? _sim.CheckResearch(me, b.Id, t.Index) : ResearchResult.NotReady;
+                    ResearchResult r = b.Complete ? _sim.CheckResearch(me, b.Id, t.Index) : ResearchResult.WrongBuilding;
                     if (r == ResearchResult.InProgress && b.Research != t.Index) continue;
                     count++;
-                    int rank = b.Research == t.Index ? 0 : r == ResearchResult.Available ? 1 : r == ResearchResult.QueueFull ? 2 : 3;
+                    int rank = b.Research == t.Index ? 0 : r == ResearchResult.Ok ? 1 : r == ResearchResult.Busy ? 2 : 3;
                     if (rank < bestRank) { bestRank = rank; best = b; bestR = r; }
                 }
                 if (best == null || !ShowsResearch(best, t, bestR)) continue;

@@ -420,7 +420,7 @@ namespace WarOfTimes.Presentation.Match
             foreach (int u in rest)
             {
                 // A farmer already on his plot stays put.
-                if (sim.Workers.TaskOf(u) == WorkerTask.Farming) continue;
+                if (sim.Workers.TaskOf(u) == WorkerTask.Farm) continue;
                 Building best = null;
                 float bestD = float.MaxValue;
                 foreach (Building f in frees)
@@ -447,7 +447,7 @@ namespace WarOfTimes.Presentation.Match
             for (int pass = 0; pass < 2 && best < 0; pass++)
                 foreach (int u in pool)
                 {
-                    if (pass == 0 && sim.Workers.TaskOf(u) == WorkerTask.Farming) continue;
+                    if (pass == 0 && sim.Workers.TaskOf(u) == WorkerTask.Farm) continue;
                     float d = Distance(sim, u, b);
                     if (d < bd) { bd = d; best = u; }
                 }

@@ -179,7 +179,7 @@ namespace WarOfTimes.Presentation.World
             float spread = 0f;
             switch (r.Kind)
             {
-                case ResourceKind.Wood:
+                case ResourceKind.Tree:
                     prop = (pick < 0.55f) ? Prop.Conifer : Prop.Broadleaf;
                     scale = 0.8f + pick * 0.45f;
                     spread = 0.5f;

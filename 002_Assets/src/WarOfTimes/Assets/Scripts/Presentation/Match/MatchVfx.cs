@@ -79,7 +79,7 @@ namespace WarOfTimes.Presentation.Match
         {
             switch (e.Type)
             {
-                case SimEventType.Attacked:
+                case SimEventType.AttackLanded:
                     if (e.Damage.Raw <= 0) return;
                     if (e.Attack == AttackKind.Melee) Emit(_fall, at + Vector3.up * 1.1f, 6, Spark, .5f, 3.5f, .30f, 1.5f, .3f);
                     else if (e.Attack == AttackKind.Ranged) Emit(_drift, at + Vector3.up * .4f, 2, Dust, .9f, .8f, .6f, .3f, .3f);
@@ -98,18 +98,7 @@ namespace WarOfTimes.Presentation.Match
                 case SimEventType.ResourceDepleted:
                     Emit(_drift, at + Vector3.up * 2f, 16, Gold, .7f, 1.2f, 1.6f, 2.2f, 2.5f);
                     break;
-                case SimEventType.CaveCollapsed:
-                    Emit(_drift, at + Vector3.up * 1.5f, 36, Stone, 4.5f, 3.5f, 2.6f, .8f, 3.5f);
-                    Emit(_fall,  at + Vector3.up * 3f, 24, Wood, .6f, 6f, 1.4f, 4.5f, 2.5f);
-                    break;
-                case SimEventType.PlayerEliminated:
-                {
-                    var col = TeamColours.For(System.Math.Max(0, e.Player)); col.a = .6f;
-                    Ring(at, 7f, 28, col, 1.6f);
-                    Emit(_drift, at + Vector3.up * 3f, 20, col, 1f, 1.5f, 2.2f, 3f, 3f);
-                    break;
-                }
-                case SimEventType.ConstructionComplete:
+                case SimEventType.BuildingFinished:
                     Emit(_drift, at + Vector3.up * .8f, 10, Dust, 2.4f, 1.8f, 1.8f, .6f, 1.5f);
                     break;
             }

@@ -56,12 +56,11 @@ namespace WarOfTimes.Presentation.Match
         {
             int i = _map.Index(x, y);
             Color c;
-            if (_map.Water[i] == WaterKind.DeepWater) c = new Color(.07f, .17f, .30f);
-            else if (_map.Terrain[i] == TerrainKind.River) c = new Color(.20f, .38f, .48f);
-            else if (_map.Terrain[i] == TerrainKind.Shore) c = new Color(.33f, .50f, .50f);
-            else if (_map.Terrain[i] == TerrainKind.Beach) c = new Color(.69f, .62f, .45f);
+            if (_map.Water[i] == WaterKind.Sea) c = new Color(.07f, .17f, .30f);
+            else if (_map.Water[i] == WaterKind.River) c = new Color(.20f, .38f, .48f);
+            else if (_map.Terrain[i] == TerrainKind.Water) c = new Color(.33f, .50f, .50f);
+            else if (_map.Terrain[i] == TerrainKind.Sand) c = new Color(.69f, .62f, .45f);
             else if (_map.Terrain[i] == TerrainKind.Rock) c = new Color(.47f, .43f, .37f);
-            else if (_map.Terrain[i] == TerrainKind.ForestFloor) c = new Color(.36f, .32f, .28f);
             else c = new Color(.34f, .44f, .22f);
             // Height shading, so ridges read as ridges.
             float h = _map.CornerHeight[_map.CornerIndex(x, y + 1)].ToFloat();
@@ -89,7 +88,7 @@ namespace WarOfTimes.Presentation.Match
             for (int i = 0; i < res.Count; i++)
             {
                 var n = res[i];
-                var c = n.Kind switch { ResourceKind.Wood => TreeColour, ResourceKind.Gold => GoldColour,
+                var c = n.Kind switch { ResourceKind.Tree => TreeColour, ResourceKind.Gold => GoldColour,
                     ResourceKind.Stone => StoneColour, ResourceKind.Coal => CoalColour, _ => new Color32() };
                 if (c.a == 0 || !sim.Resources.IsGatherable(i)) continue;
                 int idx = _map.Index(n.X, n.Y);

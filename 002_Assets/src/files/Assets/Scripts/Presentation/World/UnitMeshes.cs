@@ -45,7 +45,7 @@ namespace WarOfTimes.Presentation.World
             if (def.IsWorker) return Worker();
             if (def.IsGeneral) return GeneralMesh();
             if (def.Attack != null && def.Attack.BuildingsOnly) return BatteringRam();
-            if (def.Armour == ArmourClass.Cavalry) return Rider(true);
+            if (def.Armour == ArmourClass.Mounted) return Rider(true);
             if (def.Attack != null)
             {
                 return def.Attack.Range.ToFloat() > 4f ? Archer() : Swordsman();

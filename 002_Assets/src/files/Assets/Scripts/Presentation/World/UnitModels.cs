@@ -25,7 +25,7 @@ namespace WarOfTimes.Presentation.World
                 var normals = new Vector3[vertCount];
                 var colors = new Color[vertCount];
                 // Three float2 channels per vertex in TEXCOORD0..2.
-                var uv0 = new Vector2[vertCount], uv1 = new Vector2[vertCount], uv2 = new Vector2[vertCount];
+                Vector2[] uv0 = new Vector2[vertCount], uv1 = new Vector2[vertCount], uv2 = new Vector2[vertCount];
                 for (int i = 0; i < vertCount; i++)
                 {
                     verts[i] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());

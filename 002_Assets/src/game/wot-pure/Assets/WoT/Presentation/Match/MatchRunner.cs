@@ -15,7 +15,7 @@ namespace WarOfTimes.Presentation.Match
     {
         // ----- the building you can research this with, for one tech -----------------------
 
-        Cell ResearchCell(Building b, TechDef t, ResearchResult r, PlayerState ps, string where)
+        Cell ResearchCell(Building b, TechDef t, ResearchResult r, PlayerState ps, string where = null)
         {
             int id = b.Id;
             bool here = b.Research == t.Index;
@@ -27,14 +27,14 @@ namespace WarOfTimes.Presentation.Match
                 case ResearchResult.Busy:         blocked = "This building is researching something else"; break;
                 case ResearchResult.NeedsTech:    blocked = "Needs " + string.Join(", ", RequiredNames(t)); break;
                 case ResearchResult.NeedsEra:     blocked = "Needs the " + EraName(t.Era); break;
-                case ResearchResult.CantAfford:   blocked = "Not enough resources yet"; break;
+                case ResearchResult.CannotAfford:   blocked = "Not enough resources yet"; break;
                 case ResearchResult.InProgress:   blocked = "Once the building is finished"; break;
                 default:                           blocked = "The building trains nothing while it researches"; break;
             }
 
             if (t.PicksCiv && here && b.ResearchCiv >= 0 && b.ResearchCiv < _sim.Data.Civs.Count)
                 blocked += "\nYou become " + _sim.Data.Civs[b.ResearchCiv].Name;
-            else if (t.PicksCiv && (r == ResearchResult.Ok || r == ResearchResult.CantAfford))
+            else if (t.PicksCiv && (r == ResearchResult.Ok || r == ResearchResult.CannotAfford))
                 blocked = "Click to choose your civilisation";
 
             if (where != null) blocked = where + "  ·  " + blocked;
@@ -45,7 +45,7 @@ namespace WarOfTimes.Presentation.Match
                 Icon = t.Id,
                 Lit = here,
                 Tip = CostCard(t.Name, "", t.Cost, ps, TechText(t) + $"\nResearch: {t.Time.ToFloat():0.#} s", blocked),
-                Enabled = here || r == ResearchResult.Ok || r == ResearchResult.CantAfford,
+                Enabled = here || r == ResearchResult.Ok || r == ResearchResult.CannotAfford,
                 Lock = r == ResearchResult.NeedsTech || r == ResearchResult.InProgress,
                 Click = () =>
                 {
@@ -74,13 +74,13 @@ namespace WarOfTimes.Presentation.Match
                 parts.Add(e.Type switch
                 {
 
-                    TechEffectType.WorkRate      => $"{pct} {e.Resource.ToString().ToLowerInvariant()} gathering",
-                    TechEffectType.CarryCapacity => $"workers carry {e.Amount} more",
-                    TechEffectType.BuildRate     => $"{pct} faster building and repair",
+                    TechEffectType.Gather        => $"{pct} {e.Resource.ToString().ToLowerInvariant()} gathering",
+                    TechEffectType.Carry         => $"workers carry {e.Amount} more",
+                    TechEffectType.Build         => $"{pct} faster building and repair",
                     TechEffectType.Attack        => $"{pct} attack{who}",
-                    TechEffectType.Armor         => $"{pct} armour{who}",
+                    TechEffectType.Armour        => $"{pct} armour{who}",
                     TechEffectType.Speed         => $"{pct} speed{who}",
-                    TechEffectType.ExpandTerritory => $"territory +{e.Amount} tiles",
+                    TechEffectType.Territory       => $"territory +{e.Amount} tiles",
                     _ => e.Type.ToString(),
                 });
             }
@@ -117,7 +117,7 @@ namespace WarOfTimes.Presentation.Match
             }
             if (!_tabPinned)
             {
-                _tab = buildingIsMine ? HudTab.Train : (selected.Count == 0 || ownUnits ? HudTab.Build : HudTab.Train);
+                _tab = buildingIsMine ? HudTab.Orders : (selected.Count == 0 || ownUnits ? HudTab.Build : HudTab.Orders);
             }
 
             if (armed) _tab = HudTab.Build;

@@ -58,7 +58,7 @@ namespace WarOfTimes.Presentation.World
                 var def = data.Units[i];
                 var attack = def.Attack;
                 if (attack == null || def.Era < gunpowder) continue;
-                if (attack.Type == DamageType.Siege || (def.Naval && attack.IsRanged))
+                if (attack.Type == DamageType.Blast || (def.Naval && attack.IsRanged))
                     s_byKind[i] = Cannon;
                 else if (attack.IsRanged && attack.Type == DamageType.Pierce)
                     s_byKind[i] = Musket;
