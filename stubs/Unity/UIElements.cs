@@ -127,7 +127,7 @@ namespace UnityEngine.UIElements
     public sealed class Painter2D
     {
         public float lineWidth { get; set; } = 1f;
-        public Color strokeColor { get; set; } = Color.black;
+        public Color strokeColor { get; set; } = new Color(0, 0, 0);
         public int strokes { get; private set; }
         public void BeginPath() { }
         public void Arc(Vector2 center, float radius, float startAngle, float endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
@@ -200,7 +200,6 @@ namespace UnityEngine.UIElements
             _children.Insert(Math.Min(index, _children.Count), child);
         }
         public void Remove(VisualElement child) { if (_children.Remove(child)) child.parent = null; }
-        public void RemoveFromHierarchy() => parent?.Remove(this);
         public void Clear() { foreach (var c in _children) c.parent = null; _children.Clear(); }
         public void BringToFront() { var p = parent; if (p != null) { p._children.Remove(this); p._children.Add(this); } }
 
@@ -208,7 +207,6 @@ namespace UnityEngine.UIElements
         public void RemoveFromClassList(string className) => _classes.Remove(className);
         public void EnableInClassList(string className, bool enable) { if (enable) _classes.Add(className); else _classes.Remove(className); }
         public bool ClassListContains(string className) => _classes.Contains(className);
-        public IEnumerable<string> GetClasses() => _classes;
 
         public void SetEnabled(bool value) => enabledSelf = value;
         public void MarkDirtyRepaint() => generateVisualContent?.Invoke(new MeshGenerationContext());
