@@ -27,7 +27,7 @@ namespace WarOfTimes.Presentation.Match
                 case ResearchResult.Busy:         blocked = "This building is researching something else"; break;
                 case ResearchResult.NeedsTech:    blocked = "Needs " + string.Join(", ", RequiredNames(t)); break;
                 case ResearchResult.NeedsEra:     blocked = "Needs the " + EraName(t.Era); break;
-                case ResearchResult.CannotAfford:   blocked = "Not enough resources yet"; break;
+                case ResearchResult.CannotAfford: blocked = "Not enough resources yet"; break;
                 case ResearchResult.InProgress:   blocked = "Once the building is finished"; break;
                 default:                           blocked = "The building trains nothing while it researches"; break;
             }
