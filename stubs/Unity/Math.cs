@@ -102,7 +102,6 @@ namespace UnityEngine
 
         // Unity's order: z about forward, then x about right, then y about up.
         public static Quaternion Euler(float x, float y, float z) => Axis(y, 0, 1, 0) * Axis(x, 1, 0, 0) * Axis(z, 0, 0, 1);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
@@ -261,7 +260,6 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
@@ -297,7 +295,6 @@ namespace UnityEngine
         public static float Pow(float f, float p) => M.Pow(f, p);
         public static float Exp(float p) => M.Exp(p);
         public static float Log(float f) => M.Log(f);
-        public static float Log(float f, float p) => M.Log(f, p);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Round(float f) => M.Round(f);
         public static int RoundToInt(float f) => (int)M.Round(f);

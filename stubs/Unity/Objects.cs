@@ -107,7 +107,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => _children.Count;
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -139,7 +138,6 @@ namespace UnityEngine
     public sealed class TextAsset : Object
     {
         public byte[] bytes { get; set; } = Array.Empty<byte>();
-        public string text => System.Text.Encoding.UTF8.GetString(bytes);
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }

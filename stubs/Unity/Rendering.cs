@@ -75,7 +75,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class Mesh : Object
@@ -93,7 +92,6 @@ namespace UnityEngine
         public void SetNormals(Vector3[] n) => normals = (Vector3[])n.Clone();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetColors(Color[] c) => colors = (Color[])c.Clone();
-        public void SetColors(List<Color32> c) => colors = c.Select(x => (Color)x).ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = (Vector2[])uvs.Clone(); }
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
@@ -143,9 +141,7 @@ namespace UnityEngine
         public void SetColor(int id, Color value) => properties[id] = value;
         public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => properties[id] = value;
-        public void SetFloat(string name, float value) => properties[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => properties[id] = value;
-        public void SetTexture(string name, Texture value) => properties[Shader.PropertyToID(name)] = value;
     }
 
     public class Material : PropertyHolder
@@ -156,10 +152,8 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock : PropertyHolder
     {
-        public void SetBuffer(int id, GraphicsBuffer value) => properties[id] = value;
         public void SetBuffer(string name, GraphicsBuffer value) => properties[Shader.PropertyToID(name)] = value;
         public void SetVectorArray(int id, Vector4[] values) => properties[id] = values.ToArray();
-        public void SetVectorArray(int id, List<Vector4> values) => properties[id] = values.ToArray();
     }
 
     public class Texture : Object
@@ -209,7 +203,6 @@ namespace UnityEngine
         public readonly int count, stride;
         public Array data;
         public GraphicsBuffer(Target target, int count, int stride) { this.count = count; this.stride = stride; }
-        public void SetData(Array data) => this.data = data;
         public void SetData<T>(List<T> data) where T : struct => this.data = data.ToArray();
         public void SetData<T>(T[] data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct => this.data = data.Skip(managedBufferStartIndex).Take(count).ToArray();
         public void Release() { }

@@ -109,7 +109,6 @@ namespace UnityEngine.UIElements
     public sealed class VisualElementStyleSheetSet
     {
         readonly List<StyleSheet> _sheets = new List<StyleSheet>();
-        public int count => _sheets.Count;
         public void Add(StyleSheet sheet) => _sheets.Add(sheet);
     }
 
@@ -229,7 +228,6 @@ namespace UnityEngine.UIElements
             foreach (var c in _children) { var found = c.Q<T>(name, className); if (found != null) return found; }
             return null;
         }
-        public VisualElement Q(string name = null, string className = null) => Q<VisualElement>(name, className);
     }
 
     public class TextElement : VisualElement
@@ -239,7 +237,6 @@ namespace UnityEngine.UIElements
 
     public class Label : TextElement
     {
-        public Label() { }
         public Label(string text) { this.text = text; }
     }
 
@@ -247,7 +244,6 @@ namespace UnityEngine.UIElements
     {
         public static readonly string ussClassName = "unity-button";
         public event Action clicked;
-        public Button() : this(null) { }
         public Button(Action clickEvent) { AddToClassList(ussClassName); focusable = true; if (clickEvent != null) clicked += clickEvent; }
 
         // The host's stand-in for a click: an enabled button runs its clicked handlers.
@@ -296,7 +292,6 @@ namespace UnityEngine.UIElements
     public class ScrollView : VisualElement
     {
         public Vector2 scrollOffset { get; set; }
-        public ScrollView() { }
         public ScrollView(ScrollViewMode scrollViewMode) { }
     }
 
