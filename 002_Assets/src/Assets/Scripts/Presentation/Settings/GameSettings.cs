@@ -51,6 +51,7 @@ namespace WarOfTimes.Presentation.Settings
         /// read, the defaults.</summary>
         public static void Load() => Load(DefaultFile);
 
+        /// <summary>Keeps the settings where <see cref="Load()"/> finds them next start.</summary>
         public void Save() => Save(DefaultFile);
 
         /// <summary>One setting a line, in a fixed order, then the key bindings that differ
@@ -71,7 +72,7 @@ namespace WarOfTimes.Presentation.Settings
 
         public static void Load(string path)
         {
-            Current = new GameSettings();
+            var loaded = new GameSettings();
             string[] l = null;
             try
             {
@@ -79,7 +80,7 @@ namespace WarOfTimes.Presentation.Settings
                 {
                     l = File.ReadAllLines(path);
                     var c = CultureInfo.InvariantCulture;
-                    Current = new GameSettings
+                    loaded = new GameSettings
                     {
                         Graphics = Enum.Parse<GraphicsPreset>(l[0]),
                         Window = Enum.Parse<FullScreenMode>(l[1]),
@@ -95,9 +96,10 @@ namespace WarOfTimes.Presentation.Settings
             }
             catch (Exception)
             {
-                l = null;
+                l = null;   // a broken file: every default, the keys too
             }
-            KeyBindings.Load(l == null ? null : l[9..]);
+            Current = loaded;
+            KeyBindings.Load(l?[9..]);
         }
 
         /// <summary>Puts the settings into the engine. The graphics preset goes on a runtime copy
