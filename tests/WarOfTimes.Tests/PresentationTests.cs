@@ -21,8 +21,8 @@ namespace WarOfTimes.Tests
     /// and the menu's match options. One class, as they share the engine's statics.</summary>
     public class PresentationTests
     {
-        static SimEvent At(int tick, FixVec2 where, int player) =>
-            new SimEvent { Type = SimEventType.UnitDied, Tick = tick, Position = where, Player = player, OtherPlayer = -1 };
+        static SimEvent At(int tick, FixVec2 where, int player, SimEventType type = SimEventType.UnitDied) =>
+            new SimEvent { Type = type, Tick = tick, Position = where, Player = player, OtherPlayer = -1 };
 
         [Fact]
         public void FeedPlaysATurnThroughItsSecondsAsTheViewerMaySee()
@@ -35,6 +35,7 @@ namespace WarOfTimes.Tests
             sim.Events.Add(At(first, mine, 1));        // at player 0's base: seen
             sim.Events.Add(At(first + 1, theirs, 1));  // at the other base: hidden from player 0
             sim.Events.Add(At(first + 1, theirs, 0));  // player 0's own: known wherever it was
+            sim.Events.Add(At(first + 1, theirs, 1, SimEventType.CapitalCaptured));   // news to all
 
             var feed = new MatchFeed();
             var played = new List<(SimEvent e, Vector3 at)>();
@@ -44,15 +45,15 @@ namespace WarOfTimes.Tests
             Assert.Single(played);
             Assert.Equal((mine.X.ToFloat(), 5f, mine.Z.ToFloat()), (played[0].at.x, played[0].at.y, played[0].at.z));
             feed.Update(0.5f);   // the second tick starts half way through the turn
-            Assert.Equal(new[] { 1, 0 }, played.Select(p => p.e.Player));
+            Assert.Equal(new[] { 1, 0, 1 }, played.Select(p => p.e.Player));
 
             played.Clear();
-            feed.Capture(sim, -1, 1f, (x, z) => 0f);   // no player: sees all three
-            feed.Capture(sim, -1, 1f, (x, z) => 0f);   // the view moved on: the first three play at once
-            Assert.Equal(3, played.Count);
+            feed.Capture(sim, -1, 1f, (x, z) => 0f);   // no player: sees all four
+            feed.Capture(sim, -1, 1f, (x, z) => 0f);   // the view moved on: the first four play at once
+            Assert.Equal(4, played.Count);
             feed.Clear();                              // a dropped sim's events never play
             feed.Update(1f);
-            Assert.Equal(3, played.Count);
+            Assert.Equal(4, played.Count);
         }
 
         [Fact]
@@ -71,7 +72,8 @@ namespace WarOfTimes.Tests
             GameSettings back = GameSettings.Current;
             Assert.NotSame(s, back);
             Assert.Equal((GraphicsPreset.Low, FullScreenMode.Windowed, 1600, 900, false, 144, 1.25f, 0.4f, 0f),
-                (back.Graphics, back.Window, back.Width, back.Height, back.VSync, back.FrameCap, back.UiScale, back.SoundVolume, back.AlertVolume));
+                (back.Graphics, back.Window, back.Width, back.Height, back.VSync, back.FrameCap, back.UiScale,
+                 back.SoundVolume, back.AlertVolume));
             Assert.Equal(Key.J, KeyBindings.Get(GameAction.Pause));
 
             File.WriteAllText(path, "garbage");        // an unreadable file: defaults, keys included
@@ -128,8 +130,10 @@ namespace WarOfTimes.Tests
             Assert.Equal(2, Field("_humans").GetValue(runner));
             Click("Players", "6");
 
-            var settings = (MatchSettings)typeof(MatchRunner).GetMethod("NewSettings", Private).Invoke(runner, new object[] { 2 });
-            Assert.Equal((MapSize.Large, 6, WarOfTimes.Sim.Vision.FogMode.None), (settings.Map.Size, settings.Map.Players, settings.Fog));
+            var settings = (MatchSettings)typeof(MatchRunner).GetMethod("NewSettings", Private)
+                .Invoke(runner, new object[] { 2 });   // two humans, as the host starts it
+            Assert.Equal((MapSize.Large, 6, WarOfTimes.Sim.Vision.FogMode.None),
+                (settings.Map.Size, settings.Map.Players, settings.Fog));
             Assert.Equal(-1, settings.AiDifficulty[4]);
             Assert.Equal(WarOfTimes.AI.AIDifficulty.Hard, WarOfTimes.AI.AIProfile.ForSeat(settings, 5).Difficulty);
             UnityEngine.Object.Destroy(runner.gameObject);

@@ -55,7 +55,8 @@ namespace WarOfTimes.Presentation.Match
 
             // null is the -wotAi "off" (an empty seat) and the -wotAiPersonality "random"
             AIDifficulty?[] levels = Values<AIDifficulty>().Select(v => (AIDifficulty?)v).Prepend(null).ToArray();
-            AIPersonality?[] personalities = Values<AIPersonality>().Select(v => (AIPersonality?)v).Prepend(null).ToArray();
+            AIPersonality?[] personalities =
+                Values<AIPersonality>().Select(v => (AIPersonality?)v).Prepend(null).ToArray();
             for (int i = humans; i < _players; i++)
             {
                 int s = i;

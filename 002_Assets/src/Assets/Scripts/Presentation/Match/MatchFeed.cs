@@ -37,8 +37,10 @@ namespace WarOfTimes.Presentation.Match
             for (int i = 0; i < events.Count; i++)
             {
                 SimEvent e = events[i];
-                // A party to an event knows of it wherever it was; anyone else has to see the place.
+                // A party to an event knows of it wherever it was, and a capital falling is news to
+                // all (the audio sounds someone else's as a far-off horn); anyone else has to see the place.
                 if (viewer >= 0 && e.Player != viewer && e.OtherPlayer != viewer
+                    && e.Type != SimEventType.CapitalCaptured
                     && !sim.Vision.IsVisible(viewer, sim.Units.Grid.CellIndexOf(e.Position)))
                     continue;
                 float x = e.Position.X.ToFloat(), z = e.Position.Z.ToFloat();
