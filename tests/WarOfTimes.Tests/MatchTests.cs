@@ -38,7 +38,8 @@ namespace WarOfTimes.Tests
         public AiMatchRun()
         {
             var sim = Match.Sim;
-            for (Hashes[0] = sim.ComputeHash(); sim.Turn < MaxTurns && !(Struck.All(x => x) && sim.EraOf(0) + sim.EraOf(1) == 2); Hashes[sim.Turn] = sim.ComputeHash())
+            Hashes[0] = sim.ComputeHash();
+            while (sim.Turn < MaxTurns && !(Struck.All(x => x) && sim.EraOf(0) + sim.EraOf(1) == 2))
             {
                 if (sim.Turn == SnapshotTurn) Snapshot = sim.SaveSnapshot();
                 Match.RunTurn();
@@ -47,6 +48,7 @@ namespace WarOfTimes.Tests
                     Seen.Add((e.Type, e.Player));
                     Struck[System.Math.Max(0, e.Player)] |= e.Type == SimEventType.AttackLanded && e.Unit >= 0 && e.OtherPlayer != e.Player;
                 }
+                Hashes[sim.Turn] = sim.ComputeHash();
             }
             Replay = Match.FinishRecording();
         }
