@@ -86,7 +86,8 @@ namespace WarOfTimes.Tests
         public void SameSettingsAndSeedGiveTheSameHashEveryTurn()
         {
             var again = AiMatchRun.New(2);
-            for (Assert.Equal(_run.Hashes[0], again.Sim.ComputeHash()); again.Sim.Turn < _run.Turns / 3; )
+            Assert.Equal(_run.Hashes[0], again.Sim.ComputeHash());
+            while (again.Sim.Turn < _run.Turns / 3)
             {
                 again.RunTurn();
                 Assert.Equal(_run.Hashes[again.Sim.Turn], again.Sim.ComputeHash());
