@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using WarOfTimes.Sim.Commands;
 namespace WarOfTimes.Net.Lobby
 {
-    public sealed class LobbyMigrationNetwork : IHostMigrationNetwork, IHostProbe, IHostArbiter
+    public sealed class LobbyMigrationNetwork : IHostMigrationNetwork, IHostProbe, IHostArbiter, System.IDisposable
     {
         private readonly string _lobbyHost;
         private readonly int _lobbyPort;
