@@ -14,6 +14,7 @@ using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using Xunit;
+using Xunit.Abstractions;
 
 namespace WarOfTimes.Tests
 {
@@ -28,6 +29,9 @@ namespace WarOfTimes.Tests
         static long Now => Clock.ElapsedMilliseconds;
         readonly List<Node> _nodes = new List<Node>();
         readonly List<Process> _lobbies = new List<Process>();
+        readonly ITestOutputHelper _out;
+
+        public NetTests(ITestOutputHelper output) => _out = output;
 
         /// <summary>One game: its session and the simulation it runs once the match is on (MatchRunner.UpdateLive).</summary>
         sealed class Node
@@ -125,6 +129,7 @@ namespace WarOfTimes.Tests
 
         public void Dispose()
         {
+            foreach (var n in _nodes) _out.WriteLine(string.Join("\n  ", n.Log.Prepend($"{(n.S?.IsHost == true ? "host" : "peer")} P{n.S?.LocalPlayer + 1} turn {n.Sim?.Turn}:")));
             foreach (var n in _nodes) n.S?.Leave("test over");
             foreach (var p in _lobbies) p.Kill();
         }
@@ -195,6 +200,99 @@ namespace WarOfTimes.Tests
             using var lobby = new LobbyClient("127.0.0.1", port);
             Pump(() => lobby.VersionMismatch != null, N(null, () => lobby.Update(Now)));
             Assert.Contains("lobby protocol 4", lobby.VersionMismatch);
+        }
+
+        /// <summary>MatchRunner.StartHostOnline: host on UDP, list the match in the lobby, keep its ticket for migration.</summary>
+        (Node, LobbyClient) HostOnline(int port, int humans)
+        {
+            var lobby = new LobbyClient("127.0.0.1", port);
+            var listing = new LobbyListing { Name = "net", Size = MapSize.Small, Players = humans, HumansWanted = humans, DataHash = Hash };
+            var host = N(LockstepSession.Host(lobby.HostMatch(listing, LiteNetLibTransport.Host(0)), Settings(humans), humans, Hash), () => lobby.Update(Now));
+            host.S.MigrationNetwork = new LobbyMigrationNetwork("127.0.0.1", port);
+            lobby.Registered += _ => host.S.LobbyTicket = lobby.HostTicket;
+            Pump(() => lobby.Code != null, host);
+            return (host, lobby);
+        }
+
+        /// <summary>MatchRunner.StartJoinCode: the session starts on the transport the lobby hands over.</summary>
+        Node JoinCode(int port, string code, bool relay)
+        {
+            var lobby = new LobbyClient("127.0.0.1", port) { ForceRelay = relay };
+            var n = N(null, () => lobby.Update(Now));
+            lobby.JoinReady += (t, relayed) =>
+            {
+                n.Use(LockstepSession.Join(t, Hash)).Relayed = relayed;
+                n.S.MigrationNetwork = new LobbyMigrationNetwork("127.0.0.1", port);
+            };
+            lobby.JoinByCode(code, LockstepSession.ProtocolVersion, Hash);
+            return n;
+        }
+
+        [Fact]
+        public void LobbyHostsOnlineAndJoinsByCodeThroughTheRelayAndDirectly()
+        {
+            int port = StartLobby();
+            var (a, lobby) = HostOnline(port, 3);
+            var b = JoinCode(port, lobby.Code, relay: true);
+            var c = JoinCode(port, lobby.Code, relay: false);
+            Pump(() => new[] { a, b, c }.All(n => n.Sim?.Turn >= 60), a, b, c);
+            SameState(60, a, b, c);
+            Assert.Equal((true, false), (b.Relayed, c.Relayed));
+            Assert.Equal(0, a.S.Desyncs);
+        }
+
+        [Fact]
+        public void DroppedPlayerRejoinsFromASnapshotAndASpectatorWatches()
+        {
+            var host = LiteNetLibTransport.Host(0);
+            var a = N(LockstepSession.Host(host, Settings(2), 2, Hash));
+            a.S.SpectatorDelayMs = 600;
+            var b = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
+            Pump(() => a.Sim?.Turn >= 30 && b.Sim?.Turn >= 30, a, b);
+            int seat = b.S.LocalPlayer;
+            ulong token = b.S.RejoinToken;
+            b.S.Leave("dropped");
+            Pump(() => a.S.SeatStatus(seat) == LockstepSession.SeatKind.Dropped && a.Sim.Turn >= 60, a);
+
+            var back = N(LockstepSession.Rejoin(LiteNetLibTransport.Join("127.0.0.1", host.Port), seat, token, Hash));
+            var watcher = N(LockstepSession.Spectate(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
+            Pump(() => back.S.Phase == LockstepSession.RejoinPhase.Live && a.S.SeatStatus(seat) == LockstepSession.SeatKind.Human
+                       && back.Sim.Turn >= a.Sim.Turn - 2 && watcher.Sim?.Turn >= 90, a, back, watcher);
+            int turn = back.Sim.Turn;
+            Pump(() => a.Sim.Turn > turn && watcher.Sim.Turn > turn, a, back, watcher);
+            SameState(turn, a, back, watcher);
+            Assert.Equal((1, 1), (a.S.Rejoins, a.S.Spectators));
+        }
+
+        [Fact]
+        public void HostMigratesDirectlyAndThroughTheLobby()
+        {
+            var host = LiteNetLibTransport.Host(0);
+            var a = N(LockstepSession.Host(host, Settings(3), 3, Hash));
+            var b = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
+            var c = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
+            foreach (var n in new[] { a, b, c }) n.S.MigrationNetwork = new DirectMigrationNetwork();
+            Crash(a, host, b, c);
+
+            int port = StartLobby();
+            var (la, lobby) = HostOnline(port, 3);
+            var lb = JoinCode(port, lobby.Code, relay: true);
+            var lc = JoinCode(port, lobby.Code, relay: false);
+            var migrated = (LobbyMigrationNetwork)Crash(la, lobby, lb, lc).S.MigrationNetwork;
+            Assert.Equal((HostClaim.Won, lobby.Code), (migrated.Claim, migrated.HostLobby.Code));   // the listing adopted
+            _nodes.ForEach(n => n.S?.Leave());
+            Assert.Equal(LobbyClient.Status.Disconnected, migrated.HostLobby.State);             // Leave closes what migration opened
+        }
+
+        /// <summary>The host stops dead after turn 30; one player takes over hosting, the other follows.</summary>
+        static Node Crash(Node host, object crash, params Node[] rest)
+        {
+            Pump(() => host.Sim?.Turn >= 30 && rest.All(n => n.Sim?.Turn >= 30), rest.Prepend(host).ToArray());
+            foreach (var n in rest) n.S.HostSilenceMs = 1000;
+            ((dynamic)crash).Abandon();
+            Pump(() => rest.All(n => n.S.Migrations == 1 && n.Sim.Turn >= host.Sim.Turn + 30), rest);
+            SameState(host.Sim.Turn + 30, rest);
+            return Assert.Single(rest, n => n.S.IsHost);
         }
     }
 }
