@@ -149,7 +149,9 @@ public sealed class LobbyClient : IDisposable
             UpdateTime = 10,
             DisconnectTimeout = 10_000,
         };
-        listener.PeerConnectedEvent += peer =>
+        // Connected once the lobby's first word (its ServerInfo) arrives: LiteNetLib answers the connect before the
+        // server can route our frames, and a frame sent at once may be met with PeerNotFound, which drops the link.
+        Action<NetPeer> connected = peer =>
         {
             _server = peer;
             State = Status.Connected;
@@ -160,6 +162,7 @@ public sealed class LobbyClient : IDisposable
         listener.PeerDisconnectedEvent += (peer, info) => OnLobbyLost(LostReason(info));
         listener.NetworkReceiveEvent += (peer, reader, channel, method) =>
         {
+            if (_server == null) connected(peer);
             var data = reader.GetRemainingBytes();
             reader.Recycle();
             try { Handle(data); }
