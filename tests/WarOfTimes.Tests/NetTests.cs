@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using WarOfTimes.Data;
 using WarOfTimes.Math;
@@ -14,24 +12,20 @@ using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using Xunit;
-using Xunit.Abstractions;
+using static WarOfTimes.Net.LockstepSession;
 
 namespace WarOfTimes.Tests
 {
-    /// <summary>
-    /// Real lockstep sessions carrying real simulations, driven as MatchRunner drives them (Update, Attach,
-    /// TryTakeTurn, RunTurn, ReportHash, Submit/SubmitFor), over the loopback hub, UDP and the lobby server on 127.0.0.1.
-    /// </summary>
+    /// <summary>Real lockstep sessions carrying real simulations as MatchRunner drives them, on the hub, UDP and the lobby on 127.0.0.1.</summary>
     public sealed class NetTests : IDisposable
     {
         static readonly ulong Hash = GameData.Default.Hash;
         static readonly Stopwatch Clock = Stopwatch.StartNew();
         static long Now => Clock.ElapsedMilliseconds;
-        readonly List<Node> _nodes = new List<Node>();
-        readonly List<Process> _lobbies = new List<Process>();
-        readonly ITestOutputHelper _out;
-
-        public NetTests(ITestOutputHelper output) => _out = output;
+        const string Lo = "127.0.0.1";
+        static LiteNetLibTransport Dial(int port) => LiteNetLibTransport.Join(Lo, port);
+        readonly List<Node> _nodes = new();
+        readonly List<Process> _lobbies = new();
 
         /// <summary>One game: its session and the simulation it runs once the match is on (MatchRunner.UpdateLive).</summary>
         sealed class Node
@@ -41,25 +35,19 @@ namespace WarOfTimes.Tests
             public Action Before;                        // a lobby client's own pump
             public bool Relayed;
             public int BreakAt = -1;                     // MatchRunner.BreakLocalState after this turn's hash
-            public readonly Dictionary<int, ulong> Hashes = new Dictionary<int, ulong>();
-            public readonly List<string> Log = new List<string>();
+            public readonly Dictionary<int, ulong> Hashes = new();
+            public readonly List<string> Log = new();
 
-            public Node Use(LockstepSession s)
-            {
-                S = s;
-                Sim = null;
-                s.Logged += Log.Add;
-                return this;
-            }
+            public Node Use(LockstepSession s) { S = s; s.Logged += Log.Add; return this; }
 
             public void Step()
             {
                 Before?.Invoke();
                 if (S == null) return;
                 S.Update(Now);
-                if (S.State != LockstepSession.SessionState.Running) return;
+                if (S.State != SessionState.Running) return;
                 if (S.Simulation != null) Sim = S.Simulation;  // a rejoin's, a spectator's or a repair's game
-                else if (!S.IsSpectator && S.Phase == LockstepSession.RejoinPhase.None) S.Attach(Sim = new GameSimulation(S.Settings));
+                else if (!S.IsSpectator && S.Phase == RejoinPhase.None) S.Attach(Sim = new GameSimulation(S.Settings));
                 if (Sim == null) return;
                 for (int i = 0; i < 40 && S.TryTakeTurn(Sim.Turn, out TurnBundle bundle); i++)
                 {
@@ -68,8 +56,7 @@ namespace WarOfTimes.Tests
                     Hashes[Sim.Turn] = hash;
                     S.ReportHash(Sim.Turn - 1, hash);
                     if (Sim.Turn == BreakAt) Sim.Units.Position[0] += FixVec2.FromInts(1, 0);
-                    if (Sim.Turn != 3 || S.IsSpectator) continue;
-                    for (int p = 0; p < Sim.Players; p++)   // a worker for each seat: the player's own, and the host's for AI seats
+                    for (int p = 0; Sim.Turn == 3 && p < Sim.Players; p++)   // a worker for each seat: its player's, or the host's for AI seats
                     {
                         var train = Command.Train(0, Sim.CapitalOf(p).Id, Sim.Data.UnitKind("worker"));
                         if (p == S.LocalPlayer) S.Submit(train);
@@ -78,15 +65,13 @@ namespace WarOfTimes.Tests
                 }
             }
 
-            public override string ToString() => $"{S?.State} turn {Sim?.Turn}: {Log.LastOrDefault()}";
+            public override string ToString() => $"{S?.State} turn {Sim?.Turn} {S?.EndReason} {Log.LastOrDefault()}";
         }
 
         Node N(LockstepSession s = null, Action before = null)
         {
-            var n = new Node { Before = before };
-            if (s != null) n.Use(s);
-            _nodes.Add(n);
-            return n;
+            _nodes.Add(new Node { Before = before });
+            return s == null ? _nodes[^1] : _nodes[^1].Use(s);
         }
 
         static void Pump(Func<bool> done, params Node[] nodes)
@@ -102,34 +87,28 @@ namespace WarOfTimes.Tests
 
         static MatchSettings Settings(int players) => new MatchSettings { Map = new MapSettings(7, MapSize.Small, players) };
 
-        static int Workers(GameSimulation sim, int player)
+        static void SameState(int turn, params Node[] nodes) => Assert.All(nodes, n => Assert.Equal(nodes[0].Hashes[turn], n.Hashes[turn]));
+
+        static void RunTo(int turn, params Node[] nodes) => Pump(() => nodes.All(n => n.Sim?.Turn >= turn), nodes);
+
+        /// <summary>MatchRunner.StartHost with a human seat for each joiner, and StartJoin on each joiner's transport.</summary>
+        Node[] Match(ITransport host, params ITransport[] joiners)
         {
-            int n = 0;
-            for (int u = 0; u < sim.Units.Count; u++)
-                if (sim.Units.Owner[u] == player && sim.Units.IsActive(u) && sim.Units.Kind[u] == sim.Data.UnitKind("worker")) n++;
-            return n;
+            var first = N(Host(host, Settings(joiners.Length + 1), joiners.Length + 1, Hash));
+            return joiners.Select(t => N(Join(t, Hash))).Prepend(first).ToArray();
         }
 
-        static void SameState(int turn, params Node[] nodes)
-        {
-            foreach (var n in nodes) Assert.Equal(nodes[0].Hashes[turn], n.Hashes[turn]);
-        }
-
-        /// <summary>Starts the project's lobby server program on a free 127.0.0.1 port (as LobbyTests does).</summary>
+        /// <summary>Starts the project's lobby server program (as LobbyTests does) on a free port; its first line names it.</summary>
         int StartLobby(string options = "")
         {
-            int port;
-            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
             string dll = Path.Combine(AppContext.BaseDirectory, "WarOfTimes.LobbyServer.dll");
-            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} {options}") { RedirectStandardOutput = true });
+            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port 0 {options}") { RedirectStandardOutput = true });
             _lobbies.Add(server);
-            Assert.Contains("lobby listening", server.StandardOutput.ReadLine());
-            return port;
+            return int.Parse(server.StandardOutput.ReadLine().Split("lobby listening on UDP ")[1].Split(' ')[0]);
         }
 
         public void Dispose()
         {
-            foreach (var n in _nodes) _out.WriteLine(string.Join("\n  ", n.Log.Prepend($"{(n.S?.IsHost == true ? "host" : "peer")} P{n.S?.LocalPlayer + 1} turn {n.Sim?.Turn}:")));
             foreach (var n in _nodes) n.S?.Leave("test over");
             foreach (var p in _lobbies) p.Kill();
         }
@@ -137,30 +116,26 @@ namespace WarOfTimes.Tests
         [Fact]
         public void SinglePlayerAndTwoPlayersOnTheLoopbackHub()
         {
-            var single = N(LockstepSession.Host(new LoopbackHub().Create(), Settings(2), 1, Hash));
-            single.S.SetSpeed(LockstepSession.MaxSpeedPercent);
-            Pump(() => single.Sim?.Turn >= 60, single);
-            Assert.Equal(new[] { 5, 5 }, new[] { Workers(single.Sim, 0), Workers(single.Sim, 1) });   // the start's 4 and the one ordered
+            var single = N(Host(new LoopbackHub().Create(), Settings(2), 1, Hash));   // MatchRunner.StartSinglePlayer
+            single.S.SetSpeed(MaxSpeedPercent);
+            RunTo(60, single);
+            Assert.Equal((7, 7), (single.Sim.Player(0).PopUsed, single.Sim.Player(1).PopUsed));   // the start's 6 and the worker ordered
 
             var hub = new LoopbackHub();
-            var a = N(LockstepSession.Host(hub.Create(), Settings(2), 2, Hash));
-            var b = N(LockstepSession.Join(hub.Create(), Hash));
-            Pump(() => a.Sim?.Turn >= 60 && b.Sim?.Turn >= 60, a, b);
-            SameState(60, a, b, single);
-            Assert.Equal(0, a.S.Desyncs);
-            Assert.True(a.S.HashesCompared > 40);
+            var two = Match(hub.Create(), hub.Create());
+            RunTo(60, two);
+            SameState(60, two.Append(single).ToArray());
+            Assert.Equal((0, true), (two[0].S.Desyncs, two[0].S.HashesCompared > 40));
         }
 
         [Fact]
         public void TwoPlayersOverUdp()
         {
             var host = LiteNetLibTransport.Host(0);
-            var a = N(LockstepSession.Host(host, Settings(2), 2, Hash));
-            var b = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
-            Pump(() => a.Sim?.Turn >= 60 && b.Sim?.Turn >= 60, a, b);
-            SameState(60, a, b);
-            Assert.Equal(0, a.S.Desyncs);
-            Assert.True(a.S.RoundTripMs > 0);
+            var two = Match(host, Dial(host.Port));
+            RunTo(60, two);
+            SameState(60, two);
+            Assert.Equal((0, true), (two[0].S.Desyncs, two[0].S.RoundTripMs > 0));
         }
 
         [Fact]
@@ -168,15 +143,15 @@ namespace WarOfTimes.Tests
         {
             string dumps = Path.Combine(Path.GetTempPath(), "wot-desync-" + Guid.NewGuid().ToString("N"));
             var hub = new LoopbackHub();
-            var a = N(LockstepSession.Host(hub.Create(), Settings(2), 2, Hash));
-            var b = N(LockstepSession.Join(hub.Create(), Hash));
+            var ab = Match(hub.Create(), hub.Create());
+            Node a = ab[0], b = ab[1];
             b.BreakAt = 20;
             a.S.DumpDirectory = b.S.DumpDirectory = dumps;
-            Pump(() => a.S.Desyncs == 1 && b.S.Recoveries == 1 && a.Sim.Turn >= 60 && b.Sim?.Turn >= 60, a, b);
+            Pump(() => a.S.Desyncs == 1 && b.S.Recoveries == 1 && a.Sim.Turn >= 60 && b.Sim.Turn >= 60, a, b);
             SameState(60, a, b);
             Assert.Contains("units", b.S.DesyncSections);
             string local = Directory.GetFiles(dumps, "*-p2.wotsnap").Single(), hostCopy = local.Replace(".wotsnap", "-host.wotsnap");
-            Assert.Contains("snapshot-diff " + Path.GetFileName(local) + " " + Path.GetFileName(hostCopy), File.ReadAllText(Path.ChangeExtension(local, ".txt")));
+            Assert.Contains($"snapshot-diff {Path.GetFileName(local)} {Path.GetFileName(hostCopy)}", File.ReadAllText(Path.ChangeExtension(local, ".txt")));
             Assert.False(SnapshotDiff.Compare(File.ReadAllBytes(local), File.ReadAllBytes(hostCopy), GameData.Default).Identical);
             Directory.Delete(dumps, true);
         }
@@ -185,46 +160,40 @@ namespace WarOfTimes.Tests
         public void PeersOfOtherDataOrVersionsAreRefusedWithTheirReason()
         {
             var hub = new LoopbackHub();
-            var a = N(LockstepSession.Host(hub.Create(), Settings(2), 2, Hash));
-            var otherData = N(LockstepSession.Join(hub.Create(), Hash + 1));
-            Pump(() => otherData.S.State == LockstepSession.SessionState.Ended, a, otherData);
-            Assert.Contains("different game data", otherData.S.EndReason);
+            var otherData = new[] { N(Host(hub.Create(), Settings(2), 2, Hash)), N(Join(hub.Create(), Hash + 1)) };
+            Pump(() => otherData[1].S.State == SessionState.Ended, otherData);
+            Assert.Contains("different game data", otherData[1].S.EndReason);
 
             var host = LiteNetLibTransport.Host(0);
-            var h = N(LockstepSession.Host(host, Settings(2), 2, Hash));
-            var older = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port, 0, LockstepSession.ProtocolVersion - 1), Hash));
-            Pump(() => older.S.State == LockstepSession.SessionState.Ended, h, older);
-            Assert.Contains("game protocol 23", older.S.EndReason);
+            var older = Match(host, LiteNetLibTransport.Join(Lo, host.Port, 0, ProtocolVersion - 1));
+            Pump(() => older[1].S.State == SessionState.Ended, older);
+            Assert.Contains("game protocol 23", older[1].S.EndReason);
 
-            int port = StartLobby("--protocol 4 --gameversion 2.0.0");
-            using var lobby = new LobbyClient("127.0.0.1", port);
+            using var lobby = new LobbyClient(Lo, StartLobby("--protocol 4 --gameversion 2.0.0"));
             Pump(() => lobby.VersionMismatch != null, N(null, () => lobby.Update(Now)));
             Assert.Contains("lobby protocol 4", lobby.VersionMismatch);
         }
 
         /// <summary>MatchRunner.StartHostOnline: host on UDP, list the match in the lobby, keep its ticket for migration.</summary>
-        (Node, LobbyClient) HostOnline(int port, int humans)
+        (Node, LobbyClient, LiteNetLibTransport) HostOnline(int port)
         {
-            var lobby = new LobbyClient("127.0.0.1", port);
-            var listing = new LobbyListing { Name = "net", Size = MapSize.Small, Players = humans, HumansWanted = humans, DataHash = Hash };
-            var host = N(LockstepSession.Host(lobby.HostMatch(listing, LiteNetLibTransport.Host(0)), Settings(humans), humans, Hash), () => lobby.Update(Now));
-            host.S.MigrationNetwork = new LobbyMigrationNetwork("127.0.0.1", port);
+            var (lobby, direct) = (new LobbyClient(Lo, port), LiteNetLibTransport.Host(0));
+            var listing = new LobbyListing { Name = "net", Size = MapSize.Small, Players = 3, HumansWanted = 3, DataHash = Hash };
+            var host = N(Host(lobby.HostMatch(listing, direct), Settings(3), 3, Hash), () => lobby.Update(Now));
+            host.S.MigrationNetwork = new LobbyMigrationNetwork(Lo, port);
             lobby.Registered += _ => host.S.LobbyTicket = lobby.HostTicket;
             Pump(() => lobby.Code != null, host);
-            return (host, lobby);
+            return (host, lobby, direct);
         }
 
         /// <summary>MatchRunner.StartJoinCode: the session starts on the transport the lobby hands over.</summary>
         Node JoinCode(int port, string code, bool relay)
         {
-            var lobby = new LobbyClient("127.0.0.1", port) { ForceRelay = relay };
+            var lobby = new LobbyClient(Lo, port) { ForceRelay = relay };
             var n = N(null, () => lobby.Update(Now));
-            lobby.JoinReady += (t, relayed) =>
-            {
-                n.Use(LockstepSession.Join(t, Hash)).Relayed = relayed;
-                n.S.MigrationNetwork = new LobbyMigrationNetwork("127.0.0.1", port);
-            };
-            lobby.JoinByCode(code, LockstepSession.ProtocolVersion, Hash);
+            lobby.JoinReady += (t, relayed) => n.Use(Join(t, Hash)).Relayed = relayed;
+            lobby.JoinReady += (t, _) => n.S.MigrationNetwork = new LobbyMigrationNetwork(Lo, port);
+            lobby.JoinByCode(code, ProtocolVersion, Hash);
             return n;
         }
 
@@ -232,34 +201,30 @@ namespace WarOfTimes.Tests
         public void LobbyHostsOnlineAndJoinsByCodeThroughTheRelayAndDirectly()
         {
             int port = StartLobby();
-            var (a, lobby) = HostOnline(port, 3);
-            var b = JoinCode(port, lobby.Code, relay: true);
-            var c = JoinCode(port, lobby.Code, relay: false);
-            Pump(() => new[] { a, b, c }.All(n => n.Sim?.Turn >= 60), a, b, c);
+            var (a, lobby, _) = HostOnline(port);
+            Node b = JoinCode(port, lobby.Code, relay: true), c = JoinCode(port, lobby.Code, relay: false);
+            RunTo(60, a, b, c);
             SameState(60, a, b, c);
-            Assert.Equal((true, false), (b.Relayed, c.Relayed));
-            Assert.Equal(0, a.S.Desyncs);
+            Assert.Equal((true, false, 0), (b.Relayed, c.Relayed, a.S.Desyncs));
         }
 
         [Fact]
         public void DroppedPlayerRejoinsFromASnapshotAndASpectatorWatches()
         {
             var host = LiteNetLibTransport.Host(0);
-            var a = N(LockstepSession.Host(host, Settings(2), 2, Hash));
+            var ab = Match(host, Dial(host.Port));
+            Node a = ab[0], b = ab[1];
             a.S.SpectatorDelayMs = 600;
-            var b = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
-            Pump(() => a.Sim?.Turn >= 30 && b.Sim?.Turn >= 30, a, b);
-            int seat = b.S.LocalPlayer;
-            ulong token = b.S.RejoinToken;
+            RunTo(30, a, b);
             b.S.Leave("dropped");
-            Pump(() => a.S.SeatStatus(seat) == LockstepSession.SeatKind.Dropped && a.Sim.Turn >= 60, a);
+            Pump(() => a.S.SeatStatus(1) == SeatKind.Dropped && a.Sim.Turn >= 60, a);
 
-            var back = N(LockstepSession.Rejoin(LiteNetLibTransport.Join("127.0.0.1", host.Port), seat, token, Hash));
-            var watcher = N(LockstepSession.Spectate(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
-            Pump(() => back.S.Phase == LockstepSession.RejoinPhase.Live && a.S.SeatStatus(seat) == LockstepSession.SeatKind.Human
-                       && back.Sim.Turn >= a.Sim.Turn - 2 && watcher.Sim?.Turn >= 90, a, back, watcher);
+            var back = N(Rejoin(Dial(host.Port), 1, b.S.RejoinToken, Hash));   // MatchRunner.BeginRejoin
+            var watcher = N(Spectate(Dial(host.Port), Hash));                   // MatchRunner.BeginSpectating
+            Pump(() => back.S.Phase == RejoinPhase.Live && a.S.SeatStatus(1) == SeatKind.Human && back.Sim.Turn >= a.Sim.Turn - 2
+                       && watcher.Sim?.Turn >= 90, a, back, watcher);
             int turn = back.Sim.Turn;
-            Pump(() => a.Sim.Turn > turn && watcher.Sim.Turn > turn, a, back, watcher);
+            RunTo(turn, a, back, watcher);
             SameState(turn, a, back, watcher);
             Assert.Equal((1, 1), (a.S.Rejoins, a.S.Spectators));
         }
@@ -268,28 +233,25 @@ namespace WarOfTimes.Tests
         public void HostMigratesDirectlyAndThroughTheLobby()
         {
             var host = LiteNetLibTransport.Host(0);
-            var a = N(LockstepSession.Host(host, Settings(3), 3, Hash));
-            var b = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
-            var c = N(LockstepSession.Join(LiteNetLibTransport.Join("127.0.0.1", host.Port), Hash));
-            foreach (var n in new[] { a, b, c }) n.S.MigrationNetwork = new DirectMigrationNetwork();
-            Crash(a, host, b, c);
+            var direct3 = Match(host, Dial(host.Port), Dial(host.Port));
+            foreach (var n in direct3) n.S.MigrationNetwork = new DirectMigrationNetwork();
+            Crash(direct3[0], host.Abandon, direct3[1], direct3[2]);
 
             int port = StartLobby();
-            var (la, lobby) = HostOnline(port, 3);
-            var lb = JoinCode(port, lobby.Code, relay: true);
-            var lc = JoinCode(port, lobby.Code, relay: false);
-            var migrated = (LobbyMigrationNetwork)Crash(la, lobby, lb, lc).S.MigrationNetwork;
+            var (a, lobby, direct) = HostOnline(port);
+            Node b = JoinCode(port, lobby.Code, relay: true), c = JoinCode(port, lobby.Code, relay: false);
+            var migrated = (LobbyMigrationNetwork)Crash(a, () => { lobby.Abandon(); direct.Abandon(); }, b, c).S.MigrationNetwork;
             Assert.Equal((HostClaim.Won, lobby.Code), (migrated.Claim, migrated.HostLobby.Code));   // the listing adopted
             _nodes.ForEach(n => n.S?.Leave());
             Assert.Equal(LobbyClient.Status.Disconnected, migrated.HostLobby.State);             // Leave closes what migration opened
         }
 
         /// <summary>The host stops dead after turn 30; one player takes over hosting, the other follows.</summary>
-        static Node Crash(Node host, object crash, params Node[] rest)
+        static Node Crash(Node host, Action crash, params Node[] rest)
         {
-            Pump(() => host.Sim?.Turn >= 30 && rest.All(n => n.Sim?.Turn >= 30), rest.Prepend(host).ToArray());
+            RunTo(30, rest.Prepend(host).ToArray());
             foreach (var n in rest) n.S.HostSilenceMs = 1000;
-            ((dynamic)crash).Abandon();
+            crash();
             Pump(() => rest.All(n => n.S.Migrations == 1 && n.Sim.Turn >= host.Sim.Turn + 30), rest);
             SameState(host.Sim.Turn + 30, rest);
             return Assert.Single(rest, n => n.S.IsHost);
