@@ -32,6 +32,7 @@ namespace WarOfTimes.Net {
     private readonly Queue<TransportEvent> _events = new Queue<TransportEvent>();
     private readonly Dictionary<int, NetPeer> _peers = new Dictionary<int, NetPeer>();
     private bool _awaitingPunch;
+    private bool _heard, _redialled;   // a joiner's first word from the host; its one redial after a PeerNotFound
     private NetPeer _server;
     private bool _disposed;
     private byte[] _notice;
@@ -59,6 +60,9 @@ namespace WarOfTimes.Net {
         _events.Enqueue(new TransportEvent { Type = TransportEventType.Connected, Peer = seat });
       };
       _listener.PeerDisconnectedEvent += (peer, info) => {
+        // The host answers a connect before it can route our frames: a PeerNotFound before its first word is
+        // that race (it meets about one fresh host in twelve), not a host gone; dial once more.
+        if (!IsHost && !_heard && !_redialled && info.Reason == DisconnectReason.PeerNotFound) { _redialled = true; _net.Connect(peer, ConnectData()); return; }
         int seat = IsHost ? peer.Id + 1 : 0;
         if (IsHost) _peers.Remove(seat); else _server = null;
         // A departing peer's last bytes often arrive folded into the disconnect — the host's
@@ -70,6 +74,7 @@ namespace WarOfTimes.Net {
         _events.Enqueue(new TransportEvent { Type = TransportEventType.Disconnected, Peer = seat });
       };
       _listener.NetworkReceiveEvent += (peer, reader, channel, method) => {
+        _heard = true;
         var data = reader.GetRemainingBytes();
         reader.Recycle();
         _events.Enqueue(new TransportEvent { Type = TransportEventType.Data, Peer = IsHost ? peer.Id + 1 : 0, Data = data });
