@@ -14,8 +14,6 @@ using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Economy;
-using ToolMode = WarOfTimes.Presentation.Match.BuildController.Mode;
-using ToolBarState = WarOfTimes.Presentation.Match.BuildController.BarState;
 
 namespace WarOfTimes.Presentation.Match
 {
@@ -200,7 +198,7 @@ namespace WarOfTimes.Presentation.Match
         void CycleViewPlayer()
         {
             _viewPlayer = _viewPlayer + 1 >= _sim.Players ? -1 : _viewPlayer + 1;
-            if (_viewPlayer >= 0) _fogView.UpdateTarget(_sim.Vision, _viewPlayer, follow: true);
+            if (_viewPlayer >= 0) _fogView.UpdateTarget(_sim.Vision, _viewPlayer, snap: true);
         }
 
         void ReviveGeneral()
