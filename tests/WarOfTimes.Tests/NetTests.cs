@@ -79,7 +79,7 @@ namespace WarOfTimes.Tests
             long end = Now + 20_000;
             while (!done())
             {
-                Assert.True(Now < end, "timed out: " + string.Join(" | ", nodes.Select(n => n.ToString())));
+                Assert.True(Now < end, "timed out: " + string.Join<Node>(" | ", nodes));
                 foreach (var n in nodes) n.Step();
                 Thread.Sleep(1);
             }
@@ -167,7 +167,7 @@ namespace WarOfTimes.Tests
             var host = LiteNetLibTransport.Host(0);
             var older = Match(host, LiteNetLibTransport.Join(Lo, host.Port, 0, ProtocolVersion - 1));
             Pump(() => older[1].S.State == SessionState.Ended, older);
-            Assert.Contains("game protocol 23", older[1].S.EndReason);
+            Assert.Contains($"game protocol {ProtocolVersion - 1}", older[1].S.EndReason);
 
             using var lobby = new LobbyClient(Lo, StartLobby("--protocol 4 --gameversion 2.0.0"));
             Pump(() => lobby.VersionMismatch != null, N(null, () => lobby.Update(Now)));
