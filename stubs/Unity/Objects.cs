@@ -35,6 +35,9 @@ namespace UnityEngine
 
         public static T FindAnyObjectByType<T>() where T : Object =>
             GameObject.s_all.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<T>()).FirstOrDefault(c => c != null);
+
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
+            GameObject.s_all.Where(g => g.activeInHierarchy).SelectMany(g => g._components.OfType<T>()).ToArray();
     }
 
     public class GameObject : Object
@@ -125,9 +128,13 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        // Runs one of the script's messages (Awake, Start, Update, ...) if it declares it.
-        public void Send(string message) =>
-            GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
+        // Runs one of the script's messages (Awake, Start, Update, ...) if it declares it. As in Unity, an
+        // exception a message throws is logged and the frame goes on.
+        public void Send(string message)
+        {
+            try { GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
     }
 
     public class ScriptableObject : Object
@@ -140,6 +147,7 @@ namespace UnityEngine
         public byte[] bytes { get; set; } = Array.Empty<byte>();
     }
 
+    public enum FindObjectsSortMode { None, InstanceID }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
 
@@ -167,7 +175,11 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static event Action quitting;
-        public static void Quit() => quitting?.Invoke();
+        public static event LogCallback logMessageReceived;
+        // Ends the player at the end of this frame (Player.Frame sends OnApplicationQuit, then quitting).
+        public static void Quit() => Player.s_quit = true;
+        internal static void RaiseQuitting() => quitting?.Invoke();
+        internal static void Log(LogType type, object message, string stackTrace = "") => logMessageReceived?.Invoke(message?.ToString(), stackTrace, type);
         public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
 
@@ -211,12 +223,15 @@ namespace UnityEngine
         public static int vSyncCount { get; set; } = 1;
     }
 
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine("warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
+        public static void Log(object message) { Console.WriteLine(message); Application.Log(LogType.Log, message); }
+        public static void LogWarning(object message) { Console.Error.WriteLine("warning: " + message); Application.Log(LogType.Warning, message); }
+        public static void LogError(object message) { Console.Error.WriteLine("error: " + message); Application.Log(LogType.Error, message); }
+        public static void LogException(Exception exception) { Console.Error.WriteLine(exception); Application.Log(LogType.Exception, exception.Message, exception.StackTrace); }
     }
 
     // No assets ship here: every load finds nothing.
@@ -237,14 +252,10 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        static Scene s_active = new Scene { name = "Match" };
+        internal static Scene s_active = new Scene { name = "Match" };
         public static Scene GetActiveScene() => s_active;
 
-        // Unloads every object; the host then builds the named scene as the engine would load it.
-        public static void LoadScene(string sceneName)
-        {
-            foreach (var go in GameObject.s_all.ToArray()) if (go.transform.parent == null) Object.Destroy(go);
-            s_active = new Scene { name = sceneName, buildIndex = s_active.buildIndex };
-        }
+        // At the end of this frame the player unloads every object and the host builds the named scene.
+        public static void LoadScene(string sceneName) => Player.s_loadScene = sceneName;
     }
 }
