@@ -68,7 +68,7 @@ namespace WarOfTimes.GameHost
                 .Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).Select(l => l.Split(' ', 3)));
             var released = new List<ButtonControl>();
             string shown = null;
-            int frames = 0, draws = 0, instances = 0, blits = 0;
+            int frames = 0, blits = 0;
             bool running = true;
             var clock = System.Diagnostics.Stopwatch.StartNew();
             ConsoleCancelEventHandler onCancel = (s, e) => { e.Cancel = true; Application.Quit(); };
@@ -79,7 +79,7 @@ namespace WarOfTimes.GameHost
                 while (running)
                 {
                     if (frames + 1 == maxFrames) Application.Quit(); // the window closes: the last frame quits
-                    int d = Graphics.drawCalls, n = Graphics.instancesDrawn, b = Graphics.blits;
+                    int b = Graphics.blits;
                     running = Player.Frame(1f / fps, () =>
                     {
                         foreach (var c in released) c.Set(false);
@@ -90,7 +90,7 @@ namespace WarOfTimes.GameHost
                     frames++;
                     double ahead = frames / fps - clock.Elapsed.TotalSeconds; // paced as a player's frames are, unless --fast
                     if (!fast && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
-                    (draws, instances, blits) = (Graphics.drawCalls - d, Graphics.instancesDrawn - n, Graphics.blits - b);
+                    blits = Graphics.blits - b;
                     string text = running ? ScreenText() : shown;
                     if (running && screenPath != null && text != shown) File.WriteAllText(screenPath, shown = text);
                 }
@@ -100,8 +100,8 @@ namespace WarOfTimes.GameHost
                 Application.logMessageReceived -= onLog;
                 Console.CancelKeyPress -= onCancel;
             }
-            Console.WriteLine($"GameHost: {scene} scene, {frames} frames ({Time.time:0.0} s), last frame {draws} draws, " +
-                              $"{instances} instances, {blits} blits; {exceptions} exceptions");
+            Console.WriteLine($"GameHost: {scene} scene, {frames} frames ({Time.time:0.0} s), last frame {Graphics.drawn.Count} draws, " +
+                              $"{Graphics.drawn.Sum(x => x.instances)} instances, {blits} blits; {exceptions} exceptions");
             return exceptions > 0 ? 1 : 0;
         }
 

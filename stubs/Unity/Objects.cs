@@ -234,11 +234,13 @@ namespace UnityEngine
         public static void LogException(Exception exception) { Console.Error.WriteLine(exception); Application.Log(LogType.Exception, exception.Message, exception.StackTrace); }
     }
 
-    // No assets ship here: every load finds nothing.
+    // No assets ship here: every load finds nothing, but for one silent placeholder clip in each sound folder (as the
+    // scenes' materials are blank placeholders), so that the game's voices are allocated, played and counted.
     public static class Resources
     {
         public static T Load<T>(string path) where T : Object => null;
-        public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
+        public static T[] LoadAll<T>(string path) where T : Object =>
+            typeof(T) == typeof(AudioClip) ? new[] { (T)(Object)new AudioClip { name = path } } : Array.Empty<T>();
     }
 }
 

@@ -69,6 +69,7 @@ namespace UnityEngine
             Time.time += dt;
             Time.unscaledTime += dt;
             input?.Invoke();
+            Graphics.drawn.Clear();
             Each("Start");
             Each("Update");
             Each("LateUpdate");

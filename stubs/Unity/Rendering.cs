@@ -219,17 +219,18 @@ namespace UnityEngine
         public RenderParams(Material mat) : this() { material = mat; shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; }
     }
 
-    // Draws are counted (meshes and instances), not drawn.
+    // Draws are counted (meshes and instances), not drawn; this frame's are listed (the player clears the list each frame).
     public static class Graphics
     {
         public static int drawCalls, instancesDrawn, blits;
-        static void Count(int instances) { drawCalls++; instancesDrawn += instances; }
-        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) => Count(1);
+        public static readonly List<(string mesh, string material, int instances)> drawn = new List<(string, string, int)>();
+        static void Count(in RenderParams rp, Mesh mesh, int instances) { drawCalls++; instancesDrawn += instances; drawn.Add((mesh?.name, rp.material?.name, instances)); }
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) => Count(rparams, mesh, 1);
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
-            Count(instanceCount < 0 ? instanceData.Length : instanceCount);
+            Count(rparams, mesh, instanceCount < 0 ? instanceData.Length : instanceCount);
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, List<T> instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
-            Count(instanceCount < 0 ? instanceData.Count : instanceCount);
-        public static void RenderMeshPrimitives(in RenderParams rparams, Mesh mesh, int submeshIndex, int instanceCount = 1) => Count(instanceCount);
+            Count(rparams, mesh, instanceCount < 0 ? instanceData.Count : instanceCount);
+        public static void RenderMeshPrimitives(in RenderParams rparams, Mesh mesh, int submeshIndex, int instanceCount = 1) => Count(rparams, mesh, instanceCount);
         public static void Blit(Texture source, RenderTexture dest) => blits++;
         public static void Blit(Texture source, RenderTexture dest, Material mat) => blits++;
     }
