@@ -22,7 +22,12 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (Dead(obj)) return;
-            if (obj is Component c) { c._destroyed = true; c.gameObject._components.Remove(c); (c as MonoBehaviour)?.Send("OnDestroy"); return; }
+            if (obj is Component c)
+            {
+                var mb = c as MonoBehaviour;
+                if (mb != null && mb.enabled && c.gameObject.activeInHierarchy) mb.Send("OnDisable"); // Unity's OnDisable, then OnDestroy
+                c._destroyed = true; c.gameObject._components.Remove(c); mb?.Send("OnDestroy"); return;
+            }
             obj._destroyed = true;
             if (obj is GameObject go)
             {
