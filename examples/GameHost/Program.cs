@@ -91,8 +91,8 @@ namespace WarOfTimes.GameHost
                     double ahead = frames / fps - clock.Elapsed.TotalSeconds; // paced as a player's frames are, unless --fast
                     if (!fast && ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
                     blits = Graphics.blits - b;
-                    string text = running ? ScreenText() : shown;
-                    if (running && screenPath != null && text != shown) File.WriteAllText(screenPath, shown = text);
+                    string text = running && screenPath != null ? ScreenText() : shown; // the screen goes dark at the end: keep its last
+                    if (text != shown) File.WriteAllText(screenPath, shown = text);
                 }
             }
             finally
