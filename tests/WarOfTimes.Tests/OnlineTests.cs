@@ -171,6 +171,12 @@ namespace WarOfTimes.Tests
             back.Exit(90);
             Assert.Equal((600, 0), (host.R("turns"), host.R("desyncs")));
             Assert.True(back.R("turns") >= 600, back.Out);
+
+            using var late = Proc.Game(9, home, "-wotRejoin");   // the match is over: back to the menu, and it works
+            late.WaitFor("rejoin: host disconnected");
+            late.WaitFor("menu diorama");
+            Thread.Sleep(1000);
+            Assert.DoesNotContain("Exception", late.Out);
         }
 
         [Fact]

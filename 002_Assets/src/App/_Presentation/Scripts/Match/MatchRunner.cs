@@ -30,7 +30,7 @@ namespace WarOfTimes.Presentation.Match
                 if (_mode == Mode.Replay) return _viewPlayer;
                 if (Spectating) return _viewPlayer;
                 // Demo and trailer worlds are run by the presentation, the player watching.
-                if (_session == null) return (DioramaOn || TrailerOn) ? -1 : 0;
+                if (_session == null || DioramaOn) return (DioramaOn || TrailerOn) ? -1 : 0;
                 return _session.LocalPlayer;
             }
         }
