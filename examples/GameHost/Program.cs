@@ -122,7 +122,7 @@ namespace WarOfTimes.GameHost
 
         /// <summary>
         /// One line of the input script: "SECONDS key|keydown|keyup KEY", "SECONDS move X Y",
-        /// "SECONDS click|mousedown|mouseup left|right|middle" or "SECONDS button TEXT" (a UI button by its text or name).
+        /// "SECONDS click|mousedown|mouseup left|right|middle" or "SECONDS button TEXT[#N]" (a UI button by its text or name; #N the Nth).
         /// A key or click is held for one frame.
         /// </summary>
         private static void Press(string[] line, List<ButtonControl> released)
@@ -142,7 +142,9 @@ namespace WarOfTimes.GameHost
                     mouse.position.value = new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
                     break;
                 case "button":
-                    var b = Shown().OfType<Button>().FirstOrDefault(e => e.enabledSelf && (Text(e) == what || e.name == what));
+                    string[] nth = what.Split('#'); // "TEXT#N": the Nth button of that text
+                    var b = Shown().OfType<Button>().Where(e => e.enabledSelf && (Text(e) == nth[0] || e.name == nth[0]))
+                        .ElementAtOrDefault(nth.Length > 1 ? int.Parse(nth[1]) - 1 : 0);
                     if (b != null) b.Click(); else Debug.LogWarning("input: no button " + what);
                     break;
             }

@@ -20,7 +20,7 @@ namespace WarOfTimes.Presentation.Settings
         /// <summary>The height at which Auto is 1x: the UI is drawn for a 1080p screen.</summary>
         private const float AutoHeight = 1080f;
 
-        private static readonly string DefaultFile = Path.Combine(
+        private static string DefaultFile => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "War of Times", "settings.txt");
 
         /// <summary>The settings in force. Defaults until <see cref="Load()"/>, so the audio and
