@@ -175,15 +175,15 @@ namespace UnityEngine.InputSystem.Controls
         bool _down;
         int _downFrame = -1, _upFrame = -1;
         public bool isPressed => _any?.Any(b => b.isPressed) ?? _down;
-        public bool wasPressedThisFrame => _any?.Any(b => b.wasPressedThisFrame) ?? _downFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => _any?.Any(b => b.wasReleasedThisFrame) ?? _upFrame == Time.frameCount;
+        public bool wasPressedThisFrame => _any?.Any(b => b.wasPressedThisFrame) ?? _downFrame == Player.s_frames;
+        public bool wasReleasedThisFrame => _any?.Any(b => b.wasReleasedThisFrame) ?? _upFrame == Player.s_frames;
 
-        // The host presses and releases; a change counts as this frame's (Time.frameCount).
+        // The host presses and releases; a change counts as this frame's.
         public void Set(bool down)
         {
             if (down == _down) return;
             _down = down;
-            if (down) _downFrame = Time.frameCount; else _upFrame = Time.frameCount;
+            if (down) _downFrame = Player.s_frames; else _upFrame = Player.s_frames;
         }
     }
 

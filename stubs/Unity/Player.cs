@@ -17,6 +17,7 @@ namespace UnityEngine
         static Action<string> s_build;
         internal static string s_loadScene;
         internal static bool s_quit;
+        internal static int s_frames;   // frames since the process began, never reset: a key pressed in an earlier Boot is not this one's
 
         public static void Boot(string[] commandLine, string scene, Action<string> buildScene)
         {
@@ -65,6 +66,7 @@ namespace UnityEngine
         public static bool Frame(float dt, Action input = null)
         {
             Time.frameCount++;
+            s_frames++;
             Time.deltaTime = Time.unscaledDeltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;

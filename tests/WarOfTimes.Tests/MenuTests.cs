@@ -98,5 +98,82 @@ namespace WarOfTimes.Tests
             Assert.Equal(new sbyte[] { -1, -1, -1 }, settings.AiDifficulty);
             Assert.Contains("3 players", screen);
         }
+        [Fact]
+        public void ReplaysPagePlaysTheChosenReplayAndTheResultsScreenLeavesToTheMenu()
+        {
+            Play(60, "", SmallDuel.Concat(new[] { "-wotSeed", "5" }).ToArray());   // a match to watch, saved as it closes
+            string first = Path.GetFileNameWithoutExtension(Directory.GetFiles(Saved("Replays")).Single());
+
+            // The match is won (player 2 falls the moment it starts): the results, and the way back to the menu
+            Action<string> won = line => { if (line.StartsWith("[Match] match:")) Sim.Defeat(1, 0); };
+            string results = Play(60, "", SmallDuel, won);
+            Assert.Contains("Victory\n", results);
+            Assert.Contains("P1 (you)\nwinner", results);
+            Assert.Contains("P2\nbeaten by P1", results);
+            Assert.Contains("[Keep watching]\n[Watch the replay]\n[Main menu]", results);
+            Assert.DoesNotContain("Victory", Play(70, "2 button Keep watching", SmallDuel, won));
+            string menu = Play(70, "2 button Main menu", SmallDuel, won);
+            Assert.Contains("[Single player]", menu);
+            Assert.DoesNotContain("Victory", menu);
+
+            // The replays page lists them newest first; the oldest is the first match, and it plays to its end
+            int count = Directory.GetFiles(Saved("Replays")).Length;
+            string page = Play(10, "0.1 button Replays");
+            Assert.Equal(count, page.Split("[Watch]").Length - 1);
+            Assert.EndsWith($"{first}  ·  0 KB\n[Watch]\n[Open folder]\n", page);
+            string replay = Play(200, $"0.1 button Replays; 0.2 button Watch#{count}");
+            Assert.Contains($"[Match] replay: {first}.wotreplay", Log);
+            Assert.Contains("replay finished: final state matches the recording", replay);
+        }
+        [Fact]
+        public void SettingsAreAppliedSavedAndKeptAndARebindingWorksInTheNextMatch()
+        {
+            var project = QualitySettings.renderPipeline;   // the project's render pipeline asset, as its quality settings hold it
+            QualitySettings.renderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            QualitySettings.renderPipeline.name = "URP";
+            try
+            {
+                const string change = "0.1 button Settings; 0.2 button Low; 0.3 button Windowed; 0.4 button VSync on; 0.5 button Frame cap: none; " +
+                    "0.6 button Interface; 0.7 button 1.5x; 0.8 button 40%; 0.9 button Keys; 1.0 button W; 1.1 key I; 1.2 button P; 1.3 key K; 1.4 button F9; 1.5 key K";
+                float uiScale = 0;
+                string keys = Play(55, change, atQuit: r => uiScale = UnityEngine.Object.FindAnyObjectByType<UIDocument>().panelSettings.scale);
+                Assert.Contains("Debug overlay (AI, match details): K; swapped with Pause (host) (now F9)", keys);
+                Assert.Contains("Camera forward\n[I]", keys);
+                var pipe = (UniversalRenderPipelineAsset)QualitySettings.renderPipeline;
+                Assert.Equal(("URP (settings)", 0.75f, 1), (pipe.name, pipe.renderScale, pipe.msaaSampleCount));
+                Assert.Equal((FullScreenMode.Windowed, 0, 30, 1.5f), (Screen.fullScreenMode, QualitySettings.vSyncCount, Application.targetFrameRate, uiScale));
+
+                Play(60, change + "; 1.7 button Done");
+                Assert.Equal("Low Windowed 0 0 False 30 1.5 0.4 0.8 CameraUp=I Pause=F9 AiOverlay=K",
+                    string.Join(" ", File.ReadAllLines(Saved("settings.txt"))));
+
+                // A restart: the settings and keys come back, and the match answers to the new keys (I moves the camera)
+                GameSettings.Current.Graphics = GraphicsPreset.Ultra;
+                KeyBindings.ResetAll();
+                Vector3 from = default, to = default;
+                string match = Play(150, "2 keydown I; 2.5 key K; 3 keyup I; 3.5 key F9", SmallDuel,
+                    line => { if (line.StartsWith("[Match] match:")) from = Camera.main.transform.position; }, r => to = Camera.main.transform.position);
+                var s = GameSettings.Current;
+                Assert.Equal((GraphicsPreset.Low, FullScreenMode.Windowed, 30, 1.5f, 0.4f), (s.Graphics, s.Window, s.FrameCap, s.UiScale, s.SoundVolume));
+                Assert.Contains("paused by the host at turn", Log);
+                Assert.Contains("Paused  (F9 to resume)", match);
+                Assert.Contains("AI P2 Normal Balanced: goal", match);
+                Assert.True((to - from).magnitude > 5f, $"camera from {from} to {to}");
+            }
+            finally { QualitySettings.renderPipeline = project; }
+        }
+
+        [Fact]
+        public void MatchKeysPauseChangeSpeedShowTheAiAndOpenTheSettings()
+        {
+            string screen = Play(120, "2 key P; 2.3 key P; 2.6 key F8; 2.9 key F7; 3.2 key F9; 3.5 key F10", SmallDuel);
+            Assert.Contains("paused by the host at turn", Log);
+            Assert.Contains("resumed by the host\n[Match] game speed 200%\n[Match] game speed 100%", Log);
+            Assert.Contains("AI P2 Normal Balanced: goal", screen);
+            Assert.Contains("Settings\n[Graphics]\n[Interface]\n[Keys]", screen);
+            Assert.Contains("[Quit the game]\n[Main menu]\n[Done]", screen);
+            Assert.DoesNotContain("[Quit the game]", Play(120, "2 key F10; 3 key F10", SmallDuel));   // F10 again puts them away
+            Assert.Contains("[Single player]", Play(120, "2 key F10; 3 button Main menu", SmallDuel));
+        }
     }
 }

@@ -40,6 +40,7 @@ namespace WarOfTimes.Presentation.Match
             _icons = new IconRenderer(iconMaterial);
             Settings.GameSettings.Load();
             Settings.GameSettings.Current.Apply();
+            _rig.RebuildKeys(); // the camera took its keys in Awake, before the saved bindings were loaded
             _settings.Closed = () =>
             {
                 _rig.RebuildKeys();
