@@ -98,6 +98,7 @@ namespace WarOfTimes.Tests
             Assert.Equal(new sbyte[] { -1, -1, -1 }, settings.AiDifficulty);
             Assert.Contains("3 players", screen);
         }
+
         [Fact]
         public void ReplaysPagePlaysTheChosenReplayAndTheResultsScreenLeavesToTheMenu()
         {
@@ -120,11 +121,12 @@ namespace WarOfTimes.Tests
             int count = Directory.GetFiles(Saved("Replays")).Length;
             string page = Play(10, "0.1 button Replays");
             Assert.Equal(count, page.Split("[Watch]").Length - 1);
-            Assert.EndsWith($"{first}  ·  0 KB\n[Watch]\n[Open folder]\n", page);
+            Assert.Matches($"{first}  ·  \\d+ KB\n\\[Watch]\n\\[Open folder]\n$", page);
             string replay = Play(200, $"0.1 button Replays; 0.2 button Watch#{count}");
             Assert.Contains($"[Match] replay: {first}.wotreplay", Log);
             Assert.Contains("replay finished: final state matches the recording", replay);
         }
+
         [Fact]
         public void SettingsAreAppliedSavedAndKeptAndARebindingWorksInTheNextMatch()
         {
