@@ -8,6 +8,9 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using Unity.Cinemachine;
 using UnityEngine.UIElements;
 using WarOfTimes.Presentation.Match;
 using WarOfTimes.Presentation.Stress;
@@ -27,9 +30,10 @@ namespace WarOfTimes.GameHost
         private static readonly Dictionary<string, Type> Scenes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
         {
             ["Match"] = typeof(MatchRunner), ["MapView"] = typeof(MapViewRunner), ["Stress"] = typeof(StressRunner),
+            ["Trailer"] = typeof(MatchRunner),
         };
 
-        private const string Usage = "usage: GameHost [--scene match|mapview|stress] [--frames N] [--fps F] [--fast] [--input script.txt] [--screen screen.txt] [game arguments]";
+        private const string Usage = "usage: GameHost [--scene match|mapview|stress|trailer] [--frames N] [--fps F] [--fast] [--input script.txt] [--screen screen.txt] [game arguments]";
 
         public static int Main(string[] args) => Run(args, int.MaxValue);
 
@@ -64,6 +68,8 @@ namespace WarOfTimes.GameHost
             int exceptions = 0;
             LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) exceptions++; };
             Application.logMessageReceived += onLog;
+            Action<string> record = id => MatchRunner.TrailerGo = true; // the recorder: a staged shot rolls at once
+            MatchRunner.TrailerReady += record;
             var script = inputPath == null ? new Queue<string[]>() : new Queue<string[]>(File.ReadAllLines(inputPath)
                 .Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).Select(l => l.Split(' ', 3)));
             var released = new List<ButtonControl>();
@@ -98,6 +104,7 @@ namespace WarOfTimes.GameHost
             finally
             {
                 Application.logMessageReceived -= onLog;
+                MatchRunner.TrailerReady -= record;
                 Console.CancelKeyPress -= onCancel;
             }
             Console.WriteLine($"GameHost: {scene} scene, {frames} frames ({Time.time:0.0} s), last frame {Graphics.drawn.Count} draws, " +
@@ -114,10 +121,26 @@ namespace WarOfTimes.GameHost
             var go = new GameObject(scene);
             go.SetActive(false); // the serialized values are in place before the scripts are enabled
             Component runner = go.AddComponent(Scenes[scene]);
+            if (scene == "Trailer") Trailer(runner, camera);
             foreach (var f in runner.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
                 if (f.IsDefined(typeof(SerializeField)) && f.FieldType == typeof(Material)) f.SetValue(runner, new Material((Shader)null) { name = f.Name });
                 else if (f.IsDefined(typeof(SerializeField)) && f.FieldType == typeof(Camera)) f.SetValue(runner, camera);
             go.SetActive(true);
+        }
+
+        /// <summary>The trailer scene's extras: the runner's trailer mode and noise, the camera's brain, the
+        /// post-processing volume and the runtime copy of the URP asset the trailer may change.</summary>
+        private static void Trailer(Component runner, Camera camera)
+        {
+            runner.GetType().GetField("trailerMode", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(runner, true);
+            runner.GetType().GetField("trailerNoise", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(runner, ScriptableObject.CreateInstance<NoiseSettings>());
+            camera.gameObject.AddComponent<CinemachineBrain>();
+            var profile = new GameObject("Volume").AddComponent<Volume>().profile;
+            profile.components.AddRange(new VolumeComponent[] { ScriptableObject.CreateInstance<DepthOfField>(),
+                ScriptableObject.CreateInstance<WhiteBalance>(), ScriptableObject.CreateInstance<ColorAdjustments>() });
+            var pipe = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            pipe.name = "URP (settings)";
+            QualitySettings.renderPipeline = pipe;
         }
 
         /// <summary>
