@@ -148,10 +148,7 @@ namespace WarOfTimes.Presentation.Match {
             if(_tTime>=_tshot.Seconds+0.25f) {
                 Debug.Log("[Trailer] shot "+_tshot.Id+" finished");
                 TrailerFinished?.Invoke(_tshot.Id);
-                if(string.IsNullOrEmpty(TrailerShotId)) {
-                    var shots=TrailerShots();
-                    PlayTrailerShot(_tshot=shots[(shots.FindIndex(s=>s.Id==_tshot.Id)+1)%shots.Count]);
-                }
+                if(string.IsNullOrEmpty(TrailerShotId))PlayTrailerShot(_tshot);
                 else _tTime=float.NegativeInfinity;
             }
         }
