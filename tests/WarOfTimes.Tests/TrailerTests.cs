@@ -38,8 +38,7 @@ namespace WarOfTimes.Tests
 
         static float ShadowDistance => ((UniversalRenderPipelineAsset)QualitySettings.renderPipeline).shadowDistance;
 
-        // a2_town grows a 24-minute AI match first (about 20 s here); a1_valley and a1_town run the same builder.
-        public static IEnumerable<object[]> Shots => MatchRunner.TrailerShotIds().Where(id => id != "a2_town").Select(id => new object[] { id });
+        public static IEnumerable<object[]> Shots => MatchRunner.TrailerShotIds().Select(id => new object[] { id });
 
         /// <summary>One shot, as a recording takes it: staged, rolled, and closed when it has finished (at most
         /// 9.5 s of shot and 1.75 s of pre- and post-roll: 400 frames at 30 fps).</summary>
@@ -57,13 +56,13 @@ namespace WarOfTimes.Tests
             Assert.Equal(70f, ShadowDistance);
         }
 
-        /// <summary>Without a shot named, the trailer plays one shot after another, in its order.</summary>
+        /// <summary>Without a shot named, the first shot plays and is staged again when it ends.</summary>
         [Fact]
-        public void WholeTrailerGoesOnToTheNextShot()
+        public void UnnamedShotPlaysAgain()
         {
             Environment.SetEnvironmentVariable("WOT_TRAILER_SHADOWS", "0");
             Assert.Equal(0, Program.Run(new[] { "--scene", "trailer", "--fast" }, 240));
-            Assert.Equal(MatchRunner.TrailerShotIds().Take(2), _ready);
+            Assert.Equal(new[] { "a1_valley", "a1_valley" }, _ready);
             Assert.Equal(new[] { "a1_valley" }, _finished);
             Assert.Equal(0f, ShadowDistance);
         }
