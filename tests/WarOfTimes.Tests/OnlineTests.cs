@@ -163,8 +163,7 @@ namespace WarOfTimes.Tests
                 Assert.True(File.Exists(Path.Combine(home, "Documents", "War of Times", "rejoin.txt")));
                 joiner.Kill();
             }
-            host.WaitFor("player 2 disconnected", 30);
-            using var back = Proc.Game(9, home, "-wotRejoin", "-wotBot", "-wotMinutes", "2");
+            using var back = Proc.Game(9, home, "-wotRejoin", "-wotBot", "-wotMinutes", "2");   // at once: refused while the host holds the dead seat, it retries
             back.WaitFor("rejoined: you have your base back from turn");
             host.WaitFor("P2 rejoined");
             host.Exit(90);

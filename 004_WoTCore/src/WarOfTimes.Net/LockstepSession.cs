@@ -3296,7 +3296,7 @@ namespace WarOfTimes.Net {
                     StartCandidate(nowMs);
                     return;
                 }
-                State = SessionState.Ended;
+                State = SessionState.Ended; _transport.Dispose(); // a refused copy hangs up: its connection would hold one of the host's slots
                 EndReason = IsSpectator && reason.StartsWith(MigrationFailedPrefix, StringComparison.Ordinal) ? reason : "rejected by host: " + reason;
                 return;
             }
