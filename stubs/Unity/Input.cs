@@ -26,6 +26,7 @@ namespace UnityEngine.InputSystem
     public class InputDevice : InputControl
     {
         internal readonly Dictionary<string, InputControl> _byPath = new Dictionary<string, InputControl>(StringComparer.OrdinalIgnoreCase);
+        internal static void ResetAll() { foreach (var b in Keyboard.current._byPath.Values.Concat(Mouse.current._byPath.Values).OfType<ButtonControl>()) b.Reset(); }
         internal T Add<T>(T c) where T : InputControl { _byPath[c.name] = c; return c; }
     }
 
@@ -177,6 +178,9 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => _any?.Any(b => b.isPressed) ?? _down;
         public bool wasPressedThisFrame => _any?.Any(b => b.wasPressedThisFrame) ?? _downFrame == Time.frameCount;
         public bool wasReleasedThisFrame => _any?.Any(b => b.wasReleasedThisFrame) ?? _upFrame == Time.frameCount;
+
+        // A new run starts with every button up and no presses from an earlier one's frame numbers.
+        internal void Reset() { _down = false; _downFrame = _upFrame = -1; }
 
         // The host presses and releases; a change counts as this frame's (Time.frameCount).
         public void Set(bool down)

@@ -24,6 +24,7 @@ namespace UnityEngine
             s_build = buildScene;
             s_quit = false;
             Time.frameCount = 0;
+            InputSystem.InputDevice.ResetAll();
             Time.time = Time.unscaledTime = 0f;
             var init = AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a.GetReferencedAssemblies().Any(r => r.Name == "UnityEngine"))
