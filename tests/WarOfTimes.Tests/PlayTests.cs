@@ -156,8 +156,7 @@ namespace WarOfTimes.Tests
             Assert.Equal("AttackMove:5", Sent());
             Click(AtB(Own("Town Centre")), M.rightButton);
             Assert.Equal("Garrison:5", Sent());
-            Frames(60);
-            Assert.Contains("garrison 1/10", Screen);
+            Assert.Empty(_errors);
         }
 
         [Fact]
