@@ -40,8 +40,12 @@ namespace WarOfTimes.Tests
         T Field<T>(string name) => (T)typeof(MatchRunner).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_runner);
         GameSimulation Sim => Field<GameSimulation>("_sim");
         SelectionController Sel => Field<SelectionController>("_selection");
-        void Button(string text) => ((IEnumerable<UnityEngine.UIElements.VisualElement>)typeof(Program).GetMethod("Shown", BindingFlags.NonPublic | BindingFlags.Static, Type.EmptyTypes)
-            .Invoke(null, null)).OfType<UnityEngine.UIElements.Button>().First(b => ((string)HostMethod("Text").Invoke(null, new object[] { b })).Contains(text)).Click();
+        /// <summary>The buttons the screen shows, with their text, as the game host lists them.</summary>
+        IEnumerable<(UnityEngine.UIElements.Button b, string text)> Buttons => ((IEnumerable<UnityEngine.UIElements.VisualElement>)typeof(Program)
+            .GetMethod("Shown", BindingFlags.NonPublic | BindingFlags.Static, Type.EmptyTypes).Invoke(null, null))
+            .OfType<UnityEngine.UIElements.Button>().Select(b => (b, (string)HostMethod("Text").Invoke(null, new object[] { b })));
+        void Button(string text) { Buttons.First(x => x.text == text).b.Click(); Frames(1); }
+        void ButtonOf(string className) { Buttons.First(x => x.b.ClassListContains(className)).b.Click(); Frames(1); }
         string Screen => (string)HostMethod("ScreenText").Invoke(null, null);
         int Me => (int)typeof(MatchRunner).GetProperty("LocalPlayer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_runner);
         Mouse M => Mouse.current;
@@ -188,13 +192,103 @@ namespace WarOfTimes.Tests
             Assert.Contains("Town Centre  ·  Capital", Screen);
             Tap(Key.Z);
             Assert.Equal("Train:", Sent());
-            Button("Research"); Frames(1);
+            Button("Research");
             Assert.Contains("Research  ·  at any of your buildings", Screen);
             Button("150 50");
             Assert.Equal("Research:", Sent());
             Frames(10);
             Assert.Contains("Queue", Screen);
             _out.WriteLine(Screen);
+            Assert.Empty(_errors);
+        }
+
+        [Fact]
+        public void BuildingPanelGarrisonsRalliesCancelsAndDeletes()
+        {
+            Play();
+            int tc = Own("Town Centre");
+            Click(At(Mine[5])); Click(AtB(tc), M.rightButton);   // the general goes in
+            Assert.Equal("Garrison:5", Sent());
+            for (int i = 0; i < 300 && Sim.Buildings[tc].Garrison.Count == 0; i++) Frames(1);
+            Click(AtB(tc));
+            Assert.Contains("garrison 1/10", Screen);
+            Button("Ungarrison (1)");
+            Assert.Equal("Ungarrison:", Sent());
+            Button("Rally group: none");
+            Assert.Contains("[Rally group 1]", Screen);
+            var (rx, ry) = Site(Mine[0], "Palisade Wall");
+            Click(At(Tile(rx, ry)), M.rightButton);
+            Assert.Equal("SetRally:", Sent());
+            Frames(10);
+            Assert.Contains("rally: a point", Screen);
+            Tap(Key.Z); Tap(Key.Z); Frames(10); Sent();
+            ButtonOf("queue-item"); Frames(10); ButtonOf("queue-item"); Frames(10);
+            Assert.Equal("CancelTrain: CancelTrain:", Sent());
+            Assert.Contains("empty", Screen);
+            Button("Research"); Button("150 50"); Frames(10);
+            Assert.Contains("Researching", Screen);
+            Button("Cancel");
+            Assert.Equal("Research: CancelResearch:", Sent());
+            Button("Delete");
+            Assert.Contains("[Click again to delete]", Screen);
+            Button("Click again to delete");
+            Assert.Equal("Delete:", Sent());
+            Assert.Equal(-1, Sel.SelectedBuilding);
+            Assert.Empty(_errors);
+        }
+
+        [Fact]
+        public void HudAndCameraAnswerTheMouseAndKeys()
+        {
+            Play();
+            var rig = Field<RtsCamera>("_rig");
+            Click(AtB(Own("Town Centre"))); Tap(Key.Z); Frames(10);
+            Assert.StartsWith("150\n", Screen);                     // food paid
+            Assert.Contains("[Worker 0:0", Screen);                 // the production dock
+            Tap(Key.Escape);
+            Button("4");                                            // the top bar's idle workers
+            Assert.Equal("0", Selected);
+            ButtonOf("armybar__btn");                               // the army chip
+            Assert.Equal("4", Selected);
+            Tap(Key.F5);
+            Assert.Contains("None of those", Screen);
+            Tap(Key.F6); Tap(Key.B); Tap(Key.H);
+            var (hx, hy) = Site(Mine[0], "House");
+            Click(At(Tile(hx, hy))); Frames(10);
+            int house = Own("House");
+            for (int i = 0; i < 900 && !Sim.Buildings[house].Complete; i++) Frames(1);
+            Frames(5);
+            Assert.Contains("House finished", Screen);
+            Assert.Contains("7/", Screen);
+            _out.WriteLine(Screen);
+
+            Vector3 focus = rig.Focus;
+            Frames(20, () => K[Key.W].Set(true)); Frames(1, () => K[Key.W].Set(false));
+            Assert.True(rig.Focus.z > focus.z + 5, $"W: {focus} -> {rig.Focus}");
+            Tap(Key.Space); Frames(20);
+            Assert.True((rig.Focus - Tile(hx, hy)).magnitude < 6, $"Space: {rig.Focus} vs {Tile(hx, hy)}");
+            float distance = rig.Distance;
+            Frames(1, () => M.scroll.value = new Vector2(0, 1)); Frames(20, () => M.scroll.value = Vector2.zero);
+            Assert.True(rig.Distance < distance * 0.95f, $"wheel: {distance} -> {rig.Distance}");
+            Frames(20, () => K[Key.Q].Set(true)); Frames(1, () => K[Key.Q].Set(false));
+            Assert.True(System.Math.Abs(rig.Yaw) > 10, $"Q: {rig.Yaw}");
+            Tap(Key.Home); Frames(30);
+            Assert.True(System.Math.Abs(rig.Yaw) < 2, $"Home: {rig.Yaw}");
+            Vector2 mid = new Vector2(960, 540);
+            focus = rig.Focus;
+            Drag(mid, mid + new Vector2(0, -200), M.rightButton); Frames(10);
+            Assert.True(rig.Focus.z > focus.z + 5, $"drag: {focus} -> {rig.Focus}");
+            Assert.Equal("", Sent().Replace("Build:0,1,2,3", "").Replace("Train:", "").Trim());  // a drag is no order
+            focus = rig.Focus;
+            Frames(1, () => M.middleButton.Set(true)); for (int i = 0; i < 5; i++) Frames(1, () => M.position.value += new Vector2(30, 0));
+            Frames(20, () => M.middleButton.Set(false));
+            Assert.True(System.Math.Abs(rig.Yaw) > 30, $"middle drag: {rig.Yaw}");
+            var minimap = Field<UnityEngine.UIElements.VisualElement>("_minimapEl");
+            float size = Field<float>("_minimapSize");
+            minimap.SendEvent(new UnityEngine.UIElements.PointerDownEvent { localPosition = new Vector3(size * 0.9f, size * 0.1f, 0) });
+            minimap.SendEvent(new UnityEngine.UIElements.PointerUpEvent { localPosition = new Vector3(size * 0.9f, size * 0.1f, 0) });
+            Frames(5);
+            Assert.True((rig.Focus - focus).magnitude > 50, $"minimap: {focus} -> {rig.Focus}");
             Assert.Empty(_errors);
         }
     }
