@@ -127,6 +127,8 @@ namespace WarOfTimes.Tests
             Assert.Equal("0,1,2,3,4,5", Selected);
             Tap(Key.Digit1, Key.LeftCtrl); Tap(Key.Escape); Tap(Key.Digit1);
             Assert.Equal("0,1,2,3,4,5", Selected);
+            Tap(Key.Escape); Button("1 6");                        // the group's chip
+            Assert.Equal("0,1,2,3,4,5", Selected);
             Tap(Key.Period);
             Assert.Equal("0", Selected);
             Tap(Key.F1);
@@ -160,6 +162,26 @@ namespace WarOfTimes.Tests
             Assert.Equal("AttackMove:5", Sent());
             Click(AtB(Own("Town Centre")), M.rightButton);
             Assert.Equal("Garrison:5", Sent());
+            Click(At(worker)); Tap(Key.B); Tap(Key.H);
+            var (hx, hy) = Site(worker, "House");
+            Click(At(Tile(hx, hy))); Frames(10);
+            Click(At(Mine[1])); Click(AtB(Own("House")), M.rightButton);   // a worker joins the foundation
+            Assert.Equal("Build:0 Gather:1", Sent());
+            Frames(10);
+            Assert.Equal(WorkerTask.Build, Sim.Workers.TaskOf(Mine[1]));
+            int enemyTc = Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
+            Click(At(Mine[4]));                                     // the scout, then the minimap to the enemy
+            Vector3 e = W(Sim.Buildings[enemyTc].Center);
+            float size = Field<float>("_minimapSize"), world = Sim.Map.Width * TerrainMeshBuilder.TileSize;
+            var local = new Vector3(e.x / world * size, size - e.z / world * size, 0);
+            var minimap = Field<UnityEngine.UIElements.VisualElement>("_minimapEl");
+            minimap.SendEvent(new UnityEngine.UIElements.PointerDownEvent { localPosition = local });
+            minimap.SendEvent(new UnityEngine.UIElements.PointerUpEvent { localPosition = local });
+            Frames(30);
+            Click(AtB(enemyTc), M.rightButton);
+            int enemy = Enumerable.Range(0, Sim.Units.Count).First(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] != Me);
+            Click(At(enemy), M.rightButton);
+            Assert.Equal("Attack:4 Attack:4", Sent());   // the building, then the unit
             Assert.Empty(_errors);
         }
 
