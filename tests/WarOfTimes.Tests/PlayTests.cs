@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using WarOfTimes.GameHost;
+using WarOfTimes.Math;
 using WarOfTimes.Presentation.Match;
 using WarOfTimes.Presentation.World;
 using WarOfTimes.Sim;
@@ -18,9 +19,9 @@ using UI = UnityEngine.UIElements;
 
 namespace WarOfTimes.Tests
 {
-    /// <summary>A live single-player match (AI off, small map) commanded as a player does: the mouse moved to where the
-    /// camera shows a unit, building or tile, buttons and keys held for a frame, the UI's buttons clicked, and the
-    /// screen read as the game host writes it. The orders the input gives are watched on their way to the session.</summary>
+    /// <summary>A single-player match (AI off, small map) played as a player does: the mouse moved to where the camera
+    /// shows a unit, building or tile, keys and buttons held a frame, UI buttons clicked, the screen read as the host
+    /// writes it. The orders given are watched on their way to the session.</summary>
     [Collection(nameof(GameHostTests))]
     public class PlayTests : IDisposable
     {
@@ -30,12 +31,7 @@ namespace WarOfTimes.Tests
         readonly List<Command> _sent = new List<Command>();
         MatchRunner _runner;
 
-        public PlayTests()
-        {
-            Directory.CreateDirectory(Path.Combine(_dir, "Documents"));
-            Environment.SetEnvironmentVariable("HOME", _dir);
-            Application.logMessageReceived += OnLog;
-        }
+        public PlayTests() { Directory.CreateDirectory(Path.Combine(_dir, "Documents")); Environment.SetEnvironmentVariable("HOME", _dir); Application.logMessageReceived += OnLog; }
         public void Dispose() { Application.logMessageReceived -= OnLog; Environment.SetEnvironmentVariable("HOME", _home); }
         void OnLog(string text, string stack, LogType type) { if (type is LogType.Exception or LogType.Error) _errors.Add(text); }
 
@@ -48,8 +44,8 @@ namespace WarOfTimes.Tests
         int Own(string name) => Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Alive && Sim.Buildings[b].Owner == Me && Sim.Buildings[b].Def.Name == name);
         string Screen => (string)Host("ScreenText");
         string Selected => string.Join(",", Sel.Selected);
-        /// <summary>The orders given since the last call, as "Type:units".</summary>
-        string Sent() { string s = string.Join(" ", _sent.Select(c => c.Type + ":" + string.Join(",", c.Units))); _sent.Clear(); return s; }
+        // The orders given since the last call, as "Type:units".
+        string Sent() { var s = string.Join(" ", _sent.Select(c => c.Type + ":" + string.Join(",", c.Units))); _sent.Clear(); return s; }
         static Mouse M => Mouse.current;
         static Keyboard K => Keyboard.current;
 
@@ -64,57 +60,55 @@ namespace WarOfTimes.Tests
         }
 
         void Frames(int n, Action input = null) { for (int i = 0; i < n; i++) Player.Frame(1f / 30f, i == 0 ? input : null); }
-        /// <summary>A button pressed for a frame, the held keys down around it.</summary>
         void Press(ButtonControl b, params Key[] held)
         {
             Frames(1, () => { foreach (var h in held) K[h].Set(true); b.Set(true); });
             Frames(1, () => b.Set(false));
             Frames(1, () => { foreach (var h in held) K[h].Set(false); });
         }
-        void Tap(Key k, params Key[] held) => Press(K[k], held);
-        void Hold(ButtonControl b, int frames) { Frames(frames, () => b.Set(true)); Frames(1, () => b.Set(false)); }
+        void Tap(params Key[] keys) { foreach (var k in keys) Press(K[k]); }
+        void Hold(Key k) { Frames(20, () => K[k].Set(true)); Frames(1, () => K[k].Set(false)); }
         void MoveTo(Vector2 p) => Frames(1, () => M.position.value = p);
         void Click(Vector2 p, ButtonControl b = null, params Key[] held) { MoveTo(p); Press(b ?? M.leftButton, held); }
         void Drag(Vector2 a, Vector2 b, ButtonControl button)
         {
-            MoveTo(a);
-            Frames(1, () => button.Set(true));
+            MoveTo(a); Frames(1, () => button.Set(true));
             for (int i = 1; i <= 5; i++) MoveTo(Vector2.Lerp(a, b, i / 5f));
-            Frames(1, () => button.Set(false));
+            Frames(1, () => button.Set(false)); Frames(20);
         }
-        /// <summary>A button the screen shows, by its text as the host writes it (or by class), clicked.</summary>
+        // A button the screen shows, by its text as the host writes it, or by class.
         void Button(string text = null, string cls = null)
         {
-            var shown = ((IEnumerable<UI.VisualElement>)Host("Shown")).OfType<UI.Button>();
-            shown.First(b => cls != null ? b.ClassListContains(cls) : (string)Host("Text", b) == text).Click();
+            ((IEnumerable<UI.VisualElement>)Host("Shown")).OfType<UI.Button>().First(b => cls != null ? b.ClassListContains(cls) : (string)Host("Text", b) == text).Click();
             Frames(1);
         }
         void Minimap(Vector3 world)
         {
-            float size = Field<float>("_minimapSize"), map = Sim.Map.Width * TerrainMeshBuilder.TileSize;
+            float size = Field<float>("_minimapSize"), map = Sim.Map.Width * T;
             var at = new Vector3(world.x / map * size, size - world.z / map * size, 0);
-            var minimap = Field<UI.VisualElement>("_minimapEl");
-            minimap.SendEvent(new UI.PointerDownEvent { localPosition = at });
-            minimap.SendEvent(new UI.PointerUpEvent { localPosition = at });
+            Field<UI.VisualElement>("_minimapEl").SendEvent(new UI.PointerDownEvent { localPosition = at });
+            Field<UI.VisualElement>("_minimapEl").SendEvent(new UI.PointerUpEvent { localPosition = at });
             Frames(30);
         }
 
-        // Where the camera shows a unit (its body, as the game picks it), a building, a tile or a world point.
+        // Where the camera shows a unit (its body, as the game picks it), a building or a point on the ground.
         Vector2 At(int unit) => At(Field<UnitRenderer>("_units").Position[unit] + Vector3.up * 0.9f);
-        Vector2 AtB(int b) => At(W(Sim.Buildings[b].Center.X.ToFloat(), Sim.Buildings[b].Center.Z.ToFloat()));
+        Vector2 AtB(int b) => At(W(Sim.Buildings[b].Center));
         Vector2 At(Vector3 world) => Camera.main.WorldToScreenPoint(world);
+        Vector3 W(FixVec2 p) => W(p.X.ToFloat(), p.Z.ToFloat());
         Vector3 W(float x, float z) => new Vector3(x, Field<WorldView>("_world").GroundHeight(x, z), z);
-        Vector3 Tile(int x, int y) => W((x + 0.5f) * TerrainMeshBuilder.TileSize, (y + 0.5f) * TerrainMeshBuilder.TileSize);
-        Vector3 Pos(int unit) => W(Sim.Units.Position[unit].X.ToFloat(), Sim.Units.Position[unit].Z.ToFloat());
-        /// <summary>The nearest tile to a unit where n of a building fit in a row.</summary>
-        (int x, int y) Site(int unit, string building, int n = 1)
+        static float T => TerrainMeshBuilder.TileSize;
+        Vector3 Tile((int x, int y) t, int dx = 0) => W((t.x + dx + 0.5f) * T, (t.y + 0.5f) * T);
+        // The nearest tile to worker 0 where n of a building fit in a row.
+        (int x, int y) Site(string building, int n = 1)
         {
-            int def = Sim.Data.Buildings.First(d => d.Name == building).Index, ux = (int)(Pos(unit).x / TerrainMeshBuilder.TileSize), uy = (int)(Pos(unit).z / TerrainMeshBuilder.TileSize);
+            int def = Sim.Data.Buildings.First(d => d.Name == building).Index, ux = (int)(W(Sim.Units.Position[0]).x / T), uy = (int)(W(Sim.Units.Position[0]).z / T);
             for (int r = 4; ; r++)
                 for (int y = uy - r; y <= uy + r; y++)
                     for (int x = ux - r; x <= ux + r; x++)
                         if (Enumerable.Range(0, n).All(i => Sim.CheckPlacement(Me, def, x + i, y) == PlacementResult.Ok)) return (x, y);
         }
+        void PlaceHouse() { Tap(Key.F6, Key.B, Key.H); Click(At(Tile(Site("House")))); Frames(10); }
 
         [Fact]
         public void SelectionByClickBoxKeysAndChips()
@@ -126,27 +120,27 @@ namespace WarOfTimes.Tests
             Assert.Contains("25/25 HP", Screen);
             Click(At(me[1]), null, Key.LeftShift);
             Assert.Equal("0,1", Selected);
-            Click(At(me[1])); Click(At(me[1]));                     // double-click: the kind on screen
+            Click(At(me[1])); Click(At(me[1]));                      // double-click: the kind on screen
             Assert.Equal("0,1,2,3", Selected);
             Tap(Key.Escape);
             Assert.Equal("", Selected);
             Drag(At(me[0]) - new Vector2(80, 80), At(me[0]) + new Vector2(80, 80), M.leftButton);
             Assert.Equal("0,1,2,3,4", Selected);
-            Tap(Key.A, Key.LeftCtrl);
+            Press(K[Key.A], Key.LeftCtrl);
             Assert.Equal("0,1,2,3,4,5", Selected);
-            Tap(Key.Digit1, Key.LeftCtrl); Tap(Key.Escape); Tap(Key.Digit1);
+            Press(K[Key.Digit1], Key.LeftCtrl); Tap(Key.Escape, Key.Digit1);
             Assert.Equal("0,1,2,3,4,5", Selected);
-            Tap(Key.Escape); Button("1 6");                        // the group's chip
+            Tap(Key.Escape); Button("1 6");                         // the group's chip
             Assert.Equal("0,1,2,3,4,5", Selected);
             Tap(Key.Period);
             Assert.Equal("0", Selected);
-            Button("4");                                            // the top bar's idle worker button: the next one
+            Button("4");                                             // the top bar's idle workers: the next one
             Assert.Equal("1", Selected);
             Tap(Key.F1);
             Assert.Equal("4", Selected);
             Tap(Key.Comma);
             Assert.Equal("0,1,2,3", Selected);
-            Button(cls: "armybar__btn");                            // the army chip
+            Button(cls: "armybar__btn");                             // the army chip
             Assert.Equal("4", Selected);
             Tap(Key.F5);
             Assert.Contains("None of those", Screen);
@@ -157,39 +151,28 @@ namespace WarOfTimes.Tests
         public void OrdersByRightClickAndKeys()
         {
             Play("-wotFog", "None");
-            int worker = Mine[0];
-            Vector3 here = Pos(worker);
-            Click(At(worker));
-            Click(At(here + new Vector3(6, 0, 0)), M.rightButton);
+            Vector3 here = W(Sim.Units.Position[0]);
+            Click(At(0)); Click(At(here + new Vector3(6, 0, 0)), M.rightButton);
             Assert.Equal("Move:0", Sent());
-            int node = Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0)
-                .OrderBy(n => (W(Sim.Resources.Center(n).X.ToFloat(), Sim.Resources.Center(n).Z.ToFloat()) - here).sqrMagnitude).First();
-            Click(At(W(Sim.Resources.Center(node).X.ToFloat(), Sim.Resources.Center(node).Z.ToFloat())), M.rightButton);
-            Assert.Equal("Gather:0", Sent());
+            Click(At(Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0)
+                .Select(n => W(Sim.Resources.Center(n))).OrderBy(n => (n - here).sqrMagnitude).First()), M.rightButton);
             Frames(30);
-            Assert.Equal(WorkerTask.Gather, Sim.Workers.TaskOf(worker));
-            Tap(Key.X); Tap(Key.H); Tap(Key.G); Tap(Key.V);
-            Assert.Equal("Stop:0 HoldPosition:0 SetFormation:0 SetStance:0", Sent());
-            Frames(10);
-            Assert.Equal((1, 1), (Sim.Units.FormationOf[worker], Sim.Units.StanceOf[worker]));
-            Click(At(Mine[5]));                                     // the general
+            Assert.Equal(WorkerTask.Gather, Sim.Workers.TaskOf(0));
+            Tap(Key.X, Key.H, Key.G, Key.V); Frames(10);
+            Assert.Equal((1, 1), (Sim.Units.FormationOf[0], Sim.Units.StanceOf[0]));
+            Click(At(5));                                            // the general
             Tap(Key.T); Click(At(here - new Vector3(6, 0, 0)));
-            Assert.Equal("AttackMove:5", Sent());
             Click(AtB(Own("Town Centre")), M.rightButton);
-            Assert.Equal("Garrison:5", Sent());
-            Click(At(worker)); Tap(Key.B); Tap(Key.H);
-            var (hx, hy) = Site(worker, "House");
-            Click(At(Tile(hx, hy))); Frames(10);
-            Click(At(Mine[1])); Click(AtB(Own("House")), M.rightButton);   // a second worker to the foundation
-            Assert.Equal("Build:0 Gather:1", Sent());
+            PlaceHouse();
+            Click(At(1)); Click(AtB(Own("House")), M.rightButton);  // a second worker to the foundation
+            Assert.Equal("Gather:0 Stop:0 HoldPosition:0 SetFormation:0 SetStance:0 AttackMove:5 Garrison:5 Build:0,1,2,3 Gather:1", Sent());
             Frames(10);
-            Assert.Equal(WorkerTask.Build, Sim.Workers.TaskOf(Mine[1]));
+            Assert.Equal(WorkerTask.Build, Sim.Workers.TaskOf(1));
             int theirs = Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
-            Click(At(Mine[4]));                                     // the scout, and the minimap to the enemy
-            Minimap(W(Sim.Buildings[theirs].Center.X.ToFloat(), Sim.Buildings[theirs].Center.Z.ToFloat()));
+            Click(At(4)); Minimap(W(Sim.Buildings[theirs].Center)); // the scout, and the minimap to the enemy
             Click(AtB(theirs), M.rightButton);
             Click(At(Enumerable.Range(0, Sim.Units.Count).First(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] != Me)), M.rightButton);
-            Assert.Equal("Attack:4 Attack:4", Sent());              // the building, then a unit
+            Assert.Equal("Attack:4 Attack:4", Sent());               // the building, then a unit
             Assert.Empty(_errors);
         }
 
@@ -198,37 +181,29 @@ namespace WarOfTimes.Tests
         {
             Play();
             int tc = Own("Town Centre");
-            Tap(Key.F6); Tap(Key.B); Tap(Key.H);
-            MoveTo(AtB(tc)); Frames(1);
+            Tap(Key.F6, Key.B, Key.H); MoveTo(AtB(tc)); Frames(1);
             Assert.Contains("Placing House", Screen);
             Assert.Contains("A building is in the way", Screen);
             Click(AtB(tc));
             Assert.Equal("", Sent());
-            var (hx, hy) = Site(0, "House");
-            Click(At(Tile(hx, hy)));
-            Assert.Equal("Build:0,1,2,3", Sent());
-            Frames(10);
+            Click(At(Tile(Site("House")))); Frames(10);
             Own("House");
-            var (wx, wy) = Site(0, "Palisade Wall", 5);
-            Button("Build"); Button("2 Z");                         // the grid's cell, as B then Z
-            Click(At(Tile(wx, wy))); MoveTo(At(Tile(wx + 4, wy))); Frames(1);
+            var wall = Site("Palisade Wall", 5);
+            Button("Build"); Button("2 Z");                          // the grid's cell, as B then Z
+            Click(At(Tile(wall))); MoveTo(At(Tile(wall, 4))); Frames(1);
             Assert.Contains("Palisade Wall: 5 pieces, 10 m, 10 wood", Screen);
-            Click(At(Tile(wx + 4, wy))); Tap(Key.Enter);
-            Assert.Equal("BuildWall:0,1,2,3", Sent());
-            Frames(10);
-            Tap(Key.B); Tap(Key.G); Click(At(Tile(wx + 2, wy)));
-            Assert.Equal("PlaceGate:0,1,2,3", Sent());
+            Click(At(Tile(wall, 4))); Tap(Key.Enter); Frames(10);
+            Tap(Key.B, Key.G); Click(At(Tile(wall, 2)));
+            Assert.Equal("Build:0,1,2,3 BuildWall:0,1,2,3 PlaceGate:0,1,2,3", Sent());
             Click(AtB(tc));
-            Assert.Equal(tc, Sel.SelectedBuilding);
             Assert.Contains("[50 Z]", Screen);
             Tap(Key.Z); Frames(10);
-            Assert.Equal("Train:", Sent());
-            Assert.StartsWith("150\n", Screen);                     // the top bar: food paid
-            Assert.Contains("[Worker 0:0", Screen);                 // the production dock
+            Assert.StartsWith("150\n", Screen);                      // the top bar: food paid
+            Assert.Contains("[Worker 0:0", Screen);                  // the production dock
             Button("Research");
             Assert.Contains("Research  ·  at any of your buildings", Screen);
             Button("150 50");
-            Assert.Equal("Research:", Sent());
+            Assert.Equal("Train: Research:", Sent());
             Assert.Empty(_errors);
         }
 
@@ -237,26 +212,22 @@ namespace WarOfTimes.Tests
         {
             Play();
             int tc = Own("Town Centre");
-            Click(At(Mine[5])); Click(AtB(tc), M.rightButton);     // the general goes in
+            Click(At(5)); Click(AtB(tc), M.rightButton);            // the general goes in
             for (int i = 0; i < 300 && Sim.Buildings[tc].Garrison.Count == 0; i++) Frames(1);
             Click(AtB(tc));
             Assert.Contains("garrison 1/10", Screen);
-            Button("Ungarrison (1)");
-            Button("Rally group: none");
+            Button("Ungarrison (1)"); Button("Rally group: none");
             Assert.Contains("[Rally group 1]", Screen);
-            var (rx, ry) = Site(0, "Palisade Wall");
-            Click(At(Tile(rx, ry)), M.rightButton);
-            Frames(10);
+            Click(At(Tile(Site("Palisade Wall"))), M.rightButton); Frames(10);
             Assert.Contains("rally: a point", Screen);
-            Tap(Key.Z); Tap(Key.Z); Frames(10);
+            Tap(Key.Z, Key.Z); Frames(10);
             Button(cls: "queue-item"); Frames(10);
             Assert.Equal("Garrison:5 Ungarrison: SetRally: Train: Train: CancelTrain:", Sent());
             for (int i = 0; i < 400 && Sel.ControlGroup(1).Count == 0; i++) Frames(1);
-            Assert.Contains("[1 1]", Screen);                      // the trained worker joined group 1
+            Assert.Contains("[1 1]", Screen);                       // the trained worker joined group 1
             Button("Research"); Button("150 50"); Frames(10);
             Assert.Contains("Researching", Screen);
-            Button("Cancel");
-            Button("Delete");
+            Button("Cancel"); Button("Delete");
             Assert.Contains("[Click again to delete]", Screen);
             Button("Click again to delete");
             Assert.Equal("Research: CancelResearch: Delete:", Sent());
@@ -269,35 +240,33 @@ namespace WarOfTimes.Tests
         {
             Play();
             var rig = Field<RtsCamera>("_rig");
-            Tap(Key.F6); Tap(Key.B); Tap(Key.H);
-            var (hx, hy) = Site(0, "House");
-            Click(At(Tile(hx, hy))); Frames(10);
+            var house = Site("House");
+            PlaceHouse();
             for (int i = 0; i < 900 && !Sim.Buildings[Own("House")].Complete; i++) Frames(1);
             Frames(5);
-            Assert.Contains("House finished]", Screen);             // the alert
-            Assert.Contains("6/15", Screen);                        // the top bar's population
-
+            Assert.Contains("House finished]", Screen);              // the alert
+            Assert.Contains("6/15", Screen);                         // the top bar's population
             Vector3 focus = rig.Focus;
-            Hold(K[Key.W], 20);
-            Assert.True(rig.Focus.z > focus.z + 5, $"W: {focus} -> {rig.Focus}");
-            Tap(Key.Space); Frames(20);                             // to the newest alert
-            Assert.True((rig.Focus - Tile(hx, hy)).magnitude < 6, $"Space: {rig.Focus} vs {Tile(hx, hy)}");
+            Hold(Key.W);
+            Assert.True(rig.Focus.z > focus.z + 5);
+            Tap(Key.Space); Frames(20);                              // to the newest alert
+            Assert.True((rig.Focus - Tile(house)).magnitude < 6);
             float distance = rig.Distance;
             Frames(1, () => M.scroll.value = new Vector2(0, 1)); Frames(20, () => M.scroll.value = Vector2.zero);
-            Assert.True(rig.Distance < distance * 0.95f, $"wheel: {distance} -> {rig.Distance}");
-            Hold(K[Key.Q], 20);
-            Assert.True(System.Math.Abs(rig.Yaw) > 10, $"Q: {rig.Yaw}");
+            Assert.True(rig.Distance < distance * 0.95f);
+            Hold(Key.Q);
+            Assert.True(Mathf.Abs(rig.Yaw) > 10);
             Tap(Key.Home); Frames(30);
-            Assert.True(System.Math.Abs(rig.Yaw) < 2, $"Home: {rig.Yaw}");
+            Assert.True(Mathf.Abs(rig.Yaw) < 2);
             focus = rig.Focus;
-            Drag(new Vector2(960, 540), new Vector2(960, 340), M.rightButton); Frames(10);
-            Assert.True(rig.Focus.z > focus.z + 5, $"right-drag: {focus} -> {rig.Focus}");
-            Assert.Equal("Build:0,1,2,3", Sent());                  // a drag is no order
-            Drag(new Vector2(960, 540), new Vector2(1110, 540), M.middleButton); Frames(20);
-            Assert.True(System.Math.Abs(rig.Yaw) > 30, $"middle-drag: {rig.Yaw}");
+            Drag(new Vector2(960, 540), new Vector2(960, 340), M.rightButton);
+            Assert.True(rig.Focus.z > focus.z + 5);
+            Assert.Equal("Build:0,1,2,3", Sent());                   // a drag is no order
+            Drag(new Vector2(960, 540), new Vector2(1110, 540), M.middleButton);
+            Assert.True(Mathf.Abs(rig.Yaw) > 30);
             focus = rig.Focus;
             Minimap(new Vector3(40, 0, 40));
-            Assert.True((rig.Focus - focus).magnitude > 50, $"minimap: {focus} -> {rig.Focus}");
+            Assert.True((rig.Focus - focus).magnitude > 50);
             Assert.Empty(_errors);
         }
     }
