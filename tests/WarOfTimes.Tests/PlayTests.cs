@@ -43,7 +43,8 @@ namespace WarOfTimes.Tests
         int[] Mine => Enumerable.Range(0, Sim.Units.Count).Where(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] == Me).ToArray();
         int Own(string name) => Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Alive && Sim.Buildings[b].Owner == Me && Sim.Buildings[b].Def.Name == name);
         string Screen => (string)Host("ScreenText");
-        string Selected => string.Join(",", Sel.Selected);
+        void Is(string selected) => Assert.Equal(selected, string.Join(",", Sel.Selected));
+        void Shows(params string[] texts) { foreach (var t in texts) Assert.Contains(t, Screen); }
         // The orders given since the last call, as "Type:units".
         string Sent() { var s = string.Join(" ", _sent.Select(c => c.Type + ":" + string.Join(",", c.Units))); _sent.Clear(); return s; }
         static Mouse M => Mouse.current;
@@ -98,8 +99,7 @@ namespace WarOfTimes.Tests
         Vector3 W(FixVec2 p) => W(p.X.ToFloat(), p.Z.ToFloat());
         Vector3 W(float x, float z) => new Vector3(x, Field<WorldView>("_world").GroundHeight(x, z), z);
         static float T => TerrainMeshBuilder.TileSize;
-        Vector3 Tile((int x, int y) t, int dx = 0) => W((t.x + dx + 0.5f) * T, (t.y + 0.5f) * T);
-        // The nearest tile to worker 0 where n of a building fit in a row.
+        Vector3 Tile((int x, int y) t, int dx = 0) => W((t.x + dx + 0.5f) * T, (t.y + 0.5f) * T); // The nearest tile to worker 0 where n of a building fit in a row.
         (int x, int y) Site(string building, int n = 1)
         {
             int def = Sim.Data.Buildings.First(d => d.Name == building).Index, ux = (int)(W(Sim.Units.Position[0]).x / T), uy = (int)(W(Sim.Units.Position[0]).z / T);
@@ -115,35 +115,20 @@ namespace WarOfTimes.Tests
         {
             Play();
             int[] me = Mine; // four workers, a scout, the general
-            Click(At(me[0]));
-            Assert.Equal("0", Selected);
-            Assert.Contains("25/25 HP", Screen);
-            Click(At(me[1]), null, Key.LeftShift);
-            Assert.Equal("0,1", Selected);
-            Click(At(me[1])); Click(At(me[1]));                      // double-click: the kind on screen
-            Assert.Equal("0,1,2,3", Selected);
-            Tap(Key.Escape);
-            Assert.Equal("", Selected);
-            Drag(At(me[0]) - new Vector2(80, 80), At(me[0]) + new Vector2(80, 80), M.leftButton);
-            Assert.Equal("0,1,2,3,4", Selected);
-            Press(K[Key.A], Key.LeftCtrl);
-            Assert.Equal("0,1,2,3,4,5", Selected);
-            Press(K[Key.Digit1], Key.LeftCtrl); Tap(Key.Escape, Key.Digit1);
-            Assert.Equal("0,1,2,3,4,5", Selected);
-            Tap(Key.Escape); Button("1 6");                         // the group's chip
-            Assert.Equal("0,1,2,3,4,5", Selected);
-            Tap(Key.Period);
-            Assert.Equal("0", Selected);
-            Button("4");                                             // the top bar's idle workers: the next one
-            Assert.Equal("1", Selected);
-            Tap(Key.F1);
-            Assert.Equal("4", Selected);
-            Tap(Key.Comma);
-            Assert.Equal("0,1,2,3", Selected);
-            Button(cls: "armybar__btn");                             // the army chip
-            Assert.Equal("4", Selected);
-            Tap(Key.F5);
-            Assert.Contains("None of those", Screen);
+            Click(At(me[0])); Is("0"); Shows("25/25 HP");
+            Click(At(me[1]), null, Key.LeftShift); Is("0,1");
+            Click(At(me[1])); Click(At(me[1])); Is("0,1,2,3"); // double-click: the kind on screen
+            Tap(Key.Escape); Is("");
+            Drag(At(me[0]) - new Vector2(80, 80), At(me[0]) + new Vector2(80, 80), M.leftButton); Is("0,1,2,3,4");
+            Press(K[Key.A], Key.LeftCtrl); Is("0,1,2,3,4,5");
+            Press(K[Key.Digit1], Key.LeftCtrl); Tap(Key.Escape, Key.Digit1); Is("0,1,2,3,4,5");
+            Tap(Key.Escape); Button("1 6"); Is("0,1,2,3,4,5"); // the group's chip
+            Tap(Key.Period); Is("0");
+            Button("4"); Is("1"); // the top bar's idle workers: the next one
+            Tap(Key.F1); Is("4");
+            Tap(Key.Comma); Is("0,1,2,3");
+            Button(cls: "armybar__btn"); Is("4"); // the army chip
+            Tap(Key.F5); Shows("None of those");
             Assert.Empty(_errors);
         }
 
@@ -152,27 +137,23 @@ namespace WarOfTimes.Tests
         {
             Play("-wotFog", "None");
             Vector3 here = W(Sim.Units.Position[0]);
-            Click(At(0)); Click(At(here + new Vector3(6, 0, 0)), M.rightButton);
-            Assert.Equal("Move:0", Sent());
+            Click(At(0)); Click(At(here + new Vector3(6, 0, 0)), M.rightButton); Assert.Equal("Move:0", Sent());
             Click(At(Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0)
                 .Select(n => W(Sim.Resources.Center(n))).OrderBy(n => (n - here).sqrMagnitude).First()), M.rightButton);
-            Frames(30);
-            Assert.Equal(WorkerTask.Gather, Sim.Workers.TaskOf(0));
-            Tap(Key.X, Key.H, Key.G, Key.V); Frames(10);
-            Assert.Equal((1, 1), (Sim.Units.FormationOf[0], Sim.Units.StanceOf[0]));
-            Click(At(5));                                            // the general
+            Frames(30); Assert.Equal(WorkerTask.Gather, Sim.Workers.TaskOf(0));
+            Tap(Key.X, Key.H, Key.G, Key.V); Frames(10); Assert.Equal((1, 1), (Sim.Units.FormationOf[0], Sim.Units.StanceOf[0]));
+            Click(At(5)); // the general
             Tap(Key.T); Click(At(here - new Vector3(6, 0, 0)));
             Click(AtB(Own("Town Centre")), M.rightButton);
             PlaceHouse();
-            Click(At(1)); Click(AtB(Own("House")), M.rightButton);  // a second worker to the foundation
+            Click(At(1)); Click(AtB(Own("House")), M.rightButton); // a second worker to the foundation
             Assert.Equal("Gather:0 Stop:0 HoldPosition:0 SetFormation:0 SetStance:0 AttackMove:5 Garrison:5 Build:0,1,2,3 Gather:1", Sent());
-            Frames(10);
-            Assert.Equal(WorkerTask.Build, Sim.Workers.TaskOf(1));
+            Frames(10); Assert.Equal(WorkerTask.Build, Sim.Workers.TaskOf(1));
             int theirs = Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
             Click(At(4)); Minimap(W(Sim.Buildings[theirs].Center)); // the scout, and the minimap to the enemy
             Click(AtB(theirs), M.rightButton);
             Click(At(Enumerable.Range(0, Sim.Units.Count).First(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] != Me)), M.rightButton);
-            Assert.Equal("Attack:4 Attack:4", Sent());               // the building, then a unit
+            Assert.Equal("Attack:4 Attack:4", Sent()); // the building, then a unit
             Assert.Empty(_errors);
         }
 
@@ -181,29 +162,19 @@ namespace WarOfTimes.Tests
         {
             Play();
             int tc = Own("Town Centre");
-            Tap(Key.F6, Key.B, Key.H); MoveTo(AtB(tc)); Frames(1);
-            Assert.Contains("Placing House", Screen);
-            Assert.Contains("A building is in the way", Screen);
-            Click(AtB(tc));
-            Assert.Equal("", Sent());
-            Click(At(Tile(Site("House")))); Frames(10);
-            Own("House");
+            Tap(Key.F6, Key.B, Key.H); MoveTo(AtB(tc)); Frames(1); Shows("Placing House", "A building is in the way");
+            Click(AtB(tc)); Assert.Equal("", Sent());
+            Click(At(Tile(Site("House")))); Frames(10); Own("House");
             var wall = Site("Palisade Wall", 5);
-            Button("Build"); Button("2 Z");                          // the grid's cell, as B then Z
-            Click(At(Tile(wall))); MoveTo(At(Tile(wall, 4))); Frames(1);
-            Assert.Contains("Palisade Wall: 5 pieces, 10 m, 10 wood", Screen);
+            Button("Build"); Button("2 Z"); // the grid's cell, as B then Z
+            Click(At(Tile(wall))); MoveTo(At(Tile(wall, 4))); Frames(1); Shows("Palisade Wall: 5 pieces, 10 m, 10 wood");
             Click(At(Tile(wall, 4))); Tap(Key.Enter); Frames(10);
             Tap(Key.B, Key.G); Click(At(Tile(wall, 2)));
             Assert.Equal("Build:0,1,2,3 BuildWall:0,1,2,3 PlaceGate:0,1,2,3", Sent());
-            Click(AtB(tc));
-            Assert.Contains("[50 Z]", Screen);
-            Tap(Key.Z); Frames(10);
-            Assert.StartsWith("150\n", Screen);                      // the top bar: food paid
-            Assert.Contains("[Worker 0:0", Screen);                  // the production dock
-            Button("Research");
-            Assert.Contains("Research  ·  at any of your buildings", Screen);
-            Button("150 50");
-            Assert.Equal("Train: Research:", Sent());
+            Click(AtB(tc)); Shows("[50 Z]");
+            Tap(Key.Z); Frames(10); Assert.StartsWith("150\n", Screen); Shows("[Worker 0:0"); // food paid; the production dock
+            Button("Research"); Shows("Research  ·  at any of your buildings");
+            Button("150 50"); Assert.Equal("Train: Research:", Sent());
             Assert.Empty(_errors);
         }
 
@@ -212,25 +183,19 @@ namespace WarOfTimes.Tests
         {
             Play();
             int tc = Own("Town Centre");
-            Click(At(5)); Click(AtB(tc), M.rightButton);            // the general goes in
+            Click(At(5)); Click(AtB(tc), M.rightButton); // the general goes in
             for (int i = 0; i < 300 && Sim.Buildings[tc].Garrison.Count == 0; i++) Frames(1);
-            Click(AtB(tc));
-            Assert.Contains("garrison 1/10", Screen);
-            Button("Ungarrison (1)"); Button("Rally group: none");
-            Assert.Contains("[Rally group 1]", Screen);
-            Click(At(Tile(Site("Palisade Wall"))), M.rightButton); Frames(10);
-            Assert.Contains("rally: a point", Screen);
+            Click(AtB(tc)); Shows("garrison 1/10");
+            Button("Ungarrison (1)"); Button("Rally group: none"); Shows("[Rally group 1]");
+            Click(At(Tile(Site("Palisade Wall"))), M.rightButton); Frames(10); Shows("rally: a point");
             Tap(Key.Z, Key.Z); Frames(10);
             Button(cls: "queue-item"); Frames(10);
             Assert.Equal("Garrison:5 Ungarrison: SetRally: Train: Train: CancelTrain:", Sent());
             for (int i = 0; i < 400 && Sel.ControlGroup(1).Count == 0; i++) Frames(1);
-            Assert.Contains("[1 1]", Screen);                       // the trained worker joined group 1
-            Button("Research"); Button("150 50"); Frames(10);
-            Assert.Contains("Researching", Screen);
-            Button("Cancel"); Button("Delete");
-            Assert.Contains("[Click again to delete]", Screen);
-            Button("Click again to delete");
-            Assert.Equal("Research: CancelResearch: Delete:", Sent());
+            Shows("[1 1]"); // the trained worker joined group 1
+            Button("Research"); Button("150 50"); Frames(10); Shows("Researching");
+            Button("Cancel"); Button("Delete"); Shows("[Click again to delete]");
+            Button("Click again to delete"); Assert.Equal("Research: CancelResearch: Delete:", Sent());
             Assert.Equal(-1, Sel.SelectedBuilding);
             Assert.Empty(_errors);
         }
@@ -243,30 +208,20 @@ namespace WarOfTimes.Tests
             var house = Site("House");
             PlaceHouse();
             for (int i = 0; i < 900 && !Sim.Buildings[Own("House")].Complete; i++) Frames(1);
-            Frames(5);
-            Assert.Contains("House finished]", Screen);              // the alert
-            Assert.Contains("6/15", Screen);                         // the top bar's population
+            Frames(5); Shows("House finished]", "6/15"); // the alert; the top bar's population
             Vector3 focus = rig.Focus;
-            Hold(Key.W);
-            Assert.True(rig.Focus.z > focus.z + 5);
-            Tap(Key.Space); Frames(20);                              // to the newest alert
-            Assert.True((rig.Focus - Tile(house)).magnitude < 6);
+            Hold(Key.W); Assert.True(rig.Focus.z > focus.z + 5);
+            Tap(Key.Space); Frames(20); Assert.True((rig.Focus - Tile(house)).magnitude < 6); // to the newest alert
             float distance = rig.Distance;
-            Frames(1, () => M.scroll.value = new Vector2(0, 1)); Frames(20, () => M.scroll.value = Vector2.zero);
-            Assert.True(rig.Distance < distance * 0.95f);
-            Hold(Key.Q);
-            Assert.True(Mathf.Abs(rig.Yaw) > 10);
-            Tap(Key.Home); Frames(30);
-            Assert.True(Mathf.Abs(rig.Yaw) < 2);
+            Frames(1, () => M.scroll.value = new Vector2(0, 1)); Frames(20, () => M.scroll.value = Vector2.zero); Assert.True(rig.Distance < distance * 0.95f);
+            Hold(Key.Q); Assert.True(Mathf.Abs(rig.Yaw) > 10);
+            Tap(Key.Home); Frames(30); Assert.True(Mathf.Abs(rig.Yaw) < 2);
             focus = rig.Focus;
-            Drag(new Vector2(960, 540), new Vector2(960, 340), M.rightButton);
-            Assert.True(rig.Focus.z > focus.z + 5);
-            Assert.Equal("Build:0,1,2,3", Sent());                   // a drag is no order
-            Drag(new Vector2(960, 540), new Vector2(1110, 540), M.middleButton);
-            Assert.True(Mathf.Abs(rig.Yaw) > 30);
+            Drag(new Vector2(960, 540), new Vector2(960, 340), M.rightButton); Assert.True(rig.Focus.z > focus.z + 5);
+            Assert.Equal("Build:0,1,2,3", Sent()); // a drag is no order
+            Drag(new Vector2(960, 540), new Vector2(1110, 540), M.middleButton); Assert.True(Mathf.Abs(rig.Yaw) > 30);
             focus = rig.Focus;
-            Minimap(new Vector3(40, 0, 40));
-            Assert.True((rig.Focus - focus).magnitude > 50);
+            Minimap(new Vector3(40, 0, 40)); Assert.True((rig.Focus - focus).magnitude > 50);
             Assert.Empty(_errors);
         }
     }
