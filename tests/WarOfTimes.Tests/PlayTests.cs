@@ -19,9 +19,8 @@ using UI = UnityEngine.UIElements;
 
 namespace WarOfTimes.Tests
 {
-    /// <summary>A single-player match (AI off, small map) played as a player does: the mouse moved to where the camera
-    /// shows a unit, building or tile, keys and buttons held a frame, UI buttons clicked, the screen read as the host
-    /// writes it. The orders given are watched on their way to the session.</summary>
+    /// <summary>A match played as a player does: the mouse moved to where the camera shows a unit, building or tile,
+    /// keys and buttons held a frame, UI buttons clicked, the screen read as the host writes it; no errors logged.</summary>
     [Collection(nameof(GameHostTests))]
     public class PlayTests : IDisposable
     {
@@ -32,7 +31,7 @@ namespace WarOfTimes.Tests
         MatchRunner _runner;
 
         public PlayTests() { Directory.CreateDirectory(Path.Combine(_dir, "Documents")); Environment.SetEnvironmentVariable("HOME", _dir); Application.logMessageReceived += OnLog; }
-        public void Dispose() { Application.logMessageReceived -= OnLog; Environment.SetEnvironmentVariable("HOME", _home); }
+        public void Dispose() { Application.logMessageReceived -= OnLog; Environment.SetEnvironmentVariable("HOME", _home); Assert.Empty(_errors); }
         void OnLog(string text, string stack, LogType type) { if (type is LogType.Exception or LogType.Error) _errors.Add(text); }
 
         static object Host(string method, params object[] args) => typeof(Program).GetMethod(method, Private, args.Select(a => a.GetType()).ToArray()).Invoke(null, args);
@@ -122,6 +121,8 @@ namespace WarOfTimes.Tests
             Drag(At(me[0]) - new Vector2(80, 80), At(me[0]) + new Vector2(80, 80), M.leftButton); Is("0,1,2,3,4");
             Press(K[Key.A], Key.LeftCtrl); Is("0,1,2,3,4,5");
             Press(K[Key.Digit1], Key.LeftCtrl); Tap(Key.Escape, Key.Digit1); Is("0,1,2,3,4,5");
+            Hold(Key.W); Tap(Key.Digit1, Key.Digit1); Frames(20); // twice: the camera jumps to the group
+            Assert.True((Field<RtsCamera>("_rig").Focus - W(Sim.Units.Position[2])).magnitude < 4);
             Tap(Key.Escape); Button("1 6"); Is("0,1,2,3,4,5"); // the group's chip
             Tap(Key.Period); Is("0");
             Button("4"); Is("1"); // the top bar's idle workers: the next one
@@ -129,7 +130,6 @@ namespace WarOfTimes.Tests
             Tap(Key.Comma); Is("0,1,2,3");
             Button(cls: "armybar__btn"); Is("4"); // the army chip
             Tap(Key.F5); Shows("None of those");
-            Assert.Empty(_errors);
         }
 
         [Fact]
@@ -154,7 +154,6 @@ namespace WarOfTimes.Tests
             Click(AtB(theirs), M.rightButton);
             Click(At(Enumerable.Range(0, Sim.Units.Count).First(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] != Me)), M.rightButton);
             Assert.Equal("Attack:4 Attack:4", Sent()); // the building, then a unit
-            Assert.Empty(_errors);
         }
 
         [Fact]
@@ -175,7 +174,6 @@ namespace WarOfTimes.Tests
             Tap(Key.Z); Frames(10); Assert.StartsWith("150\n", Screen); Shows("[Worker 0:0"); // food paid; the production dock
             Button("Research"); Shows("Research  ·  at any of your buildings");
             Button("150 50"); Assert.Equal("Train: Research:", Sent());
-            Assert.Empty(_errors);
         }
 
         [Fact]
@@ -197,7 +195,6 @@ namespace WarOfTimes.Tests
             Button("Cancel"); Button("Delete"); Shows("[Click again to delete]");
             Button("Click again to delete"); Assert.Equal("Research: CancelResearch: Delete:", Sent());
             Assert.Equal(-1, Sel.SelectedBuilding);
-            Assert.Empty(_errors);
         }
 
         [Fact]
@@ -222,7 +219,6 @@ namespace WarOfTimes.Tests
             Drag(new Vector2(960, 540), new Vector2(1110, 540), M.middleButton); Assert.True(Mathf.Abs(rig.Yaw) > 30);
             focus = rig.Focus;
             Minimap(new Vector3(40, 0, 40)); Assert.True((rig.Focus - focus).magnitude > 50);
-            Assert.Empty(_errors);
         }
     }
 }
