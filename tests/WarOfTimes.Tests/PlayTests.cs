@@ -220,5 +220,18 @@ namespace WarOfTimes.Tests
             focus = rig.Focus;
             Minimap(new Vector3(40, 0, 40)); Assert.True((rig.Focus - focus).magnitude > 50);
         }
+
+        [Fact]
+        public void GeneralFallsAndIsRevivedFromTheArmyBar()
+        {
+            Play("-wotFog", "None", "-wotSpeed", "8");
+            int theirs = Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
+            Click(At(5)); Minimap(W(Sim.Buildings[theirs].Center));
+            Click(AtB(theirs) + new Vector2(0, -100), M.rightButton); // into the enemy town centre's arrows
+            for (int i = 0; i < 3000 && !Sim.Generals.CanRevive(Me); i++) Frames(1);
+            Button(cls: "armybar__btn"); // the revive button, before the army chips
+            Assert.Equal("Move:5 ReviveGeneral:", Sent());
+            Frames(30); Assert.True(Sim.Generals.IsReviving(Me));
+        }
     }
 }
