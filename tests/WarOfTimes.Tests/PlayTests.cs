@@ -41,6 +41,7 @@ namespace WarOfTimes.Tests
         int Me => (int)typeof(MatchRunner).GetProperty("LocalPlayer", Private).GetValue(_runner);
         int[] Mine => Enumerable.Range(0, Sim.Units.Count).Where(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] == Me).ToArray();
         int Own(string name) => Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Alive && Sim.Buildings[b].Owner == Me && Sim.Buildings[b].Def.Name == name);
+        int Theirs => Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
         string Screen => (string)Host("ScreenText");
         void Is(string selected) => Assert.Equal(selected, string.Join(",", Sel.Selected));
         void Shows(params string[] texts) { foreach (var t in texts) Assert.Contains(t, Screen); }
@@ -86,8 +87,8 @@ namespace WarOfTimes.Tests
         {
             float size = Field<float>("_minimapSize"), map = Sim.Map.Width * T;
             var at = new Vector3(world.x / map * size, size - world.z / map * size, 0);
-            Field<UI.VisualElement>("_minimapEl").SendEvent(new UI.PointerDownEvent { localPosition = at });
-            Field<UI.VisualElement>("_minimapEl").SendEvent(new UI.PointerUpEvent { localPosition = at });
+            var minimap = Field<UI.VisualElement>("_minimapEl");
+            minimap.SendEvent(new UI.PointerDownEvent { localPosition = at }); minimap.SendEvent(new UI.PointerUpEvent { localPosition = at });
             Frames(30);
         }
 
@@ -149,7 +150,7 @@ namespace WarOfTimes.Tests
             Click(At(1)); Click(AtB(Own("House")), M.rightButton); // a second worker to the foundation
             Assert.Equal("Gather:0 Stop:0 HoldPosition:0 SetFormation:0 SetStance:0 AttackMove:5 Garrison:5 Build:0,1,2,3 Gather:1", Sent());
             Frames(10); Assert.Equal(WorkerTask.Build, Sim.Workers.TaskOf(1));
-            int theirs = Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
+            int theirs = Theirs;
             Click(At(4)); Minimap(W(Sim.Buildings[theirs].Center)); // the scout, and the minimap to the enemy
             Click(AtB(theirs), M.rightButton);
             Click(At(Enumerable.Range(0, Sim.Units.Count).First(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] != Me)), M.rightButton);
@@ -225,7 +226,7 @@ namespace WarOfTimes.Tests
         public void GeneralFallsAndIsRevivedFromTheArmyBar()
         {
             Play("-wotFog", "None", "-wotSpeed", "8");
-            int theirs = Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
+            int theirs = Theirs;
             Click(At(5)); Minimap(W(Sim.Buildings[theirs].Center));
             Click(AtB(theirs) + new Vector2(0, -100), M.rightButton); // into the enemy town centre's arrows
             for (int i = 0; i < 3000 && !Sim.Generals.CanRevive(Me); i++) Frames(1);
