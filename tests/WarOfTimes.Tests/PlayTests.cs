@@ -56,17 +56,12 @@ namespace WarOfTimes.Tests
             Player.Boot(new[] { "WarOfTimes", "-wotMode", "sp", "-wotAi", "off", "-wotSize", "Small", "-wotPlayers", "2", "-wotLobby", "127.0.0.1:9" }
                 .Concat(args).ToArray(), "Match", s => Host("Build", s));
             _runner = UnityEngine.Object.FindAnyObjectByType<MatchRunner>();
-            Frames(45);
-            Sel.Submit += _sent.Add;
+            Frames(45); Sel.Submit += _sent.Add;
         }
 
         void Frames(int n, Action input = null) { for (int i = 0; i < n; i++) Player.Frame(1f / 30f, i == 0 ? input : null); }
         void Press(ButtonControl b, params Key[] held)
-        {
-            Frames(1, () => { foreach (var h in held) K[h].Set(true); b.Set(true); });
-            Frames(1, () => b.Set(false));
-            Frames(1, () => { foreach (var h in held) K[h].Set(false); });
-        }
+        { Frames(1, () => { foreach (var h in held) K[h].Set(true); b.Set(true); }); Frames(1, () => b.Set(false)); Frames(1, () => { foreach (var h in held) K[h].Set(false); }); }
         void Tap(params Key[] keys) { foreach (var k in keys) Press(K[k]); }
         void Hold(Key k) { Frames(20, () => K[k].Set(true)); Frames(1, () => K[k].Set(false)); }
         void MoveTo(Vector2 p) => Frames(1, () => M.position.value = p);
@@ -79,10 +74,7 @@ namespace WarOfTimes.Tests
         }
         // A button the screen shows, by its text as the host writes it, or by class.
         void Button(string text = null, string cls = null)
-        {
-            ((IEnumerable<UI.VisualElement>)Host("Shown")).OfType<UI.Button>().First(b => cls != null ? b.ClassListContains(cls) : (string)Host("Text", b) == text).Click();
-            Frames(1);
-        }
+        { ((IEnumerable<UI.VisualElement>)Host("Shown")).OfType<UI.Button>().First(b => cls != null ? b.ClassListContains(cls) : (string)Host("Text", b) == text).Click(); Frames(1); }
         void Minimap(Vector3 world)
         {
             float size = Field<float>("_minimapSize"), map = Sim.Map.Width * T;
@@ -99,7 +91,8 @@ namespace WarOfTimes.Tests
         Vector3 W(FixVec2 p) => W(p.X.ToFloat(), p.Z.ToFloat());
         Vector3 W(float x, float z) => new Vector3(x, Field<WorldView>("_world").GroundHeight(x, z), z);
         static float T => TerrainMeshBuilder.TileSize;
-        Vector3 Tile((int x, int y) t, int dx = 0) => W((t.x + dx + 0.5f) * T, (t.y + 0.5f) * T); // The nearest tile to worker 0 where n of a building fit in a row.
+        Vector3 Tile((int x, int y) t, int dx = 0) => W((t.x + dx + 0.5f) * T, (t.y + 0.5f) * T);
+        // The nearest tile to worker 0 where n of a building fit in a row.
         (int x, int y) Site(string building, int n = 1)
         {
             int def = Sim.Data.Buildings.First(d => d.Name == building).Index, ux = (int)(W(Sim.Units.Position[0]).x / T), uy = (int)(W(Sim.Units.Position[0]).z / T);
