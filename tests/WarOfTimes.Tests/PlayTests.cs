@@ -14,6 +14,7 @@ using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Economy;
+using WarOfTimes.Sim.Map;
 using Xunit;
 using UI = UnityEngine.UIElements;
 
@@ -226,6 +227,29 @@ namespace WarOfTimes.Tests
             Button(cls: "armybar__btn"); // the revive button, before the army chips
             Assert.Equal("Move:5 ReviveGeneral:", Sent());
             Frames(30); Assert.True(Sim.Generals.IsReviving(Me));
+        }
+
+        [Fact]
+        public void ASecondTownCentreIsMadeTheCapital()
+        {
+            Play("-wotSpeed", "32");
+            Vector3 Near(ResourceKind k) => Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0 && Sim.Resources.Kind(n) == k)
+                .Select(n => W(Sim.Resources.Center(n))).OrderBy(n => (n - W(Sim.Units.Position[0])).sqrMagnitude).First();
+            var me = Sim.Player(Me);
+            int tc = Own("Town Centre");
+            Click(AtB(tc)); Click(At(Near(ResourceKind.Stone)), M.rightButton); Press(K[Key.Z], Key.LeftShift); // four to dig stone
+            Click(At(3)); Click(At(Near(ResourceKind.Gold)), M.rightButton);
+            Tap(Key.Comma); Click(At(Near(ResourceKind.Tree)), M.rightButton);                   // the idle three cut wood
+            for (int i = 0; i < 300 && !me.CanAfford(Sim.BuildingCost(Me, Sim.Buildings[tc].Def.Index)); i++) Frames(2);
+            var site = Site("Town Centre");
+            Tap(Key.B, Key.C); Click(At(W((site.x + 2.2f) * T, (site.y + 2.2f) * T))); Frames(5);
+            int tc2 = Sim.Buildings.Count - 1;
+            for (int i = 0; i < 300 && !Sim.Buildings[tc2].Complete; i++) Frames(2);
+            Click(At(Near(ResourceKind.Stone)), M.rightButton);
+            for (int i = 0; i < 300 && !me.CanAfford(Sim.Data.Combat.RelocateCost); i++) Frames(2);
+            Click(AtB(tc2)); Button("Make capital 200S 200G"); Frames(5);
+            Assert.Equal("SetRally: Train: Gather:3 Gather:0,1,2 Build:0,1,2 Gather:0,1,2 RelocateCapital:", Sent());
+            Assert.Equal(tc2, me.Capital); Shows("Town Centre  ·  Capital");
         }
     }
 }
