@@ -40,9 +40,11 @@ namespace WarOfTimes.Tests
         GameSimulation Sim => Field<GameSimulation>("_sim");
         SelectionController Sel => Field<SelectionController>("_selection");
         int Me => (int)typeof(MatchRunner).GetProperty("LocalPlayer", Private).GetValue(_runner);
-        int[] Mine => Enumerable.Range(0, Sim.Units.Count).Where(u => Sim.Units.IsActive(u) && Sim.Units.Owner[u] == Me).ToArray();
         int Own(string name) => Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Alive && Sim.Buildings[b].Owner == Me && Sim.Buildings[b].Def.Name == name);
         int Theirs => Enumerable.Range(0, Sim.Buildings.Count).First(b => Sim.Buildings[b].Owner != Me);
+        // The nearest resource of a kind to worker 0.
+        Vector3 Near(ResourceKind k) => Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0 && Sim.Resources.Kind(n) == k)
+            .Select(n => W(Sim.Resources.Center(n))).OrderBy(n => (n - W(Sim.Units.Position[0])).sqrMagnitude).First();
         string Screen => (string)Host("ScreenText");
         void Is(string selected) => Assert.Equal(selected, string.Join(",", Sel.Selected));
         void Shows(params string[] texts) { foreach (var t in texts) Assert.Contains(t, Screen); }
@@ -107,13 +109,12 @@ namespace WarOfTimes.Tests
         [Fact]
         public void SelectionByClickBoxKeysAndChips()
         {
-            Play();
-            int[] me = Mine; // four workers, a scout, the general
-            Click(At(me[0])); Is("0"); Shows("25/25 HP");
-            Click(At(me[1]), null, Key.LeftShift); Is("0,1");
-            Click(At(me[1])); Click(At(me[1])); Is("0,1,2,3"); // double-click: the kind on screen
+            Play(); // units 0-3 are workers, 4 the scout, 5 the general
+            Click(At(0)); Is("0"); Shows("25/25 HP");
+            Click(At(1), null, Key.LeftShift); Is("0,1");
+            Click(At(1)); Click(At(1)); Is("0,1,2,3"); // double-click: the kind on screen
             Tap(Key.Escape); Is("");
-            Drag(At(me[0]) - new Vector2(80, 80), At(me[0]) + new Vector2(80, 80), M.leftButton); Is("0,1,2,3,4");
+            Drag(At(0) - new Vector2(80, 80), At(0) + new Vector2(80, 80), M.leftButton); Is("0,1,2,3,4");
             Press(K[Key.A], Key.LeftCtrl); Is("0,1,2,3,4,5");
             Press(K[Key.Digit1], Key.LeftCtrl); Tap(Key.Escape, Key.Digit1); Is("0,1,2,3,4,5");
             Hold(Key.W); Tap(Key.Digit1, Key.Digit1); Frames(20); // twice: the camera jumps to the group
@@ -133,8 +134,7 @@ namespace WarOfTimes.Tests
             Play("-wotFog", "None");
             Vector3 here = W(Sim.Units.Position[0]);
             Click(At(0)); Click(At(here + new Vector3(6, 0, 0)), M.rightButton); Assert.Equal("Move:0", Sent());
-            Click(At(Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0)
-                .Select(n => W(Sim.Resources.Center(n))).OrderBy(n => (n - here).sqrMagnitude).First()), M.rightButton);
+            Click(At(Near(ResourceKind.Berries)), M.rightButton);
             Frames(30); Assert.Equal(WorkerTask.Gather, Sim.Workers.TaskOf(0));
             Tap(Key.X, Key.H, Key.G, Key.V); Frames(10); Assert.Equal((1, 1), (Sim.Units.FormationOf[0], Sim.Units.StanceOf[0]));
             Click(At(5)); // the general
@@ -233,8 +233,6 @@ namespace WarOfTimes.Tests
         public void ASecondTownCentreIsMadeTheCapital()
         {
             Play("-wotSpeed", "32");
-            Vector3 Near(ResourceKind k) => Enumerable.Range(0, Sim.Resources.Count).Where(n => Sim.Resources.Amount(n) > 0 && Sim.Resources.Kind(n) == k)
-                .Select(n => W(Sim.Resources.Center(n))).OrderBy(n => (n - W(Sim.Units.Position[0])).sqrMagnitude).First();
             var me = Sim.Player(Me);
             int tc = Own("Town Centre");
             Click(AtB(tc)); Click(At(Near(ResourceKind.Stone)), M.rightButton); Press(K[Key.Z], Key.LeftShift); // four to dig stone
