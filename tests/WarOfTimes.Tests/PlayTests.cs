@@ -23,7 +23,7 @@ namespace WarOfTimes.Tests
     /// <summary>A match played as a player does: the mouse moved to where the camera shows a unit, building or tile,
     /// keys and buttons held a frame, UI buttons clicked, the screen read as the host writes it; no errors logged.</summary>
     [Collection(nameof(GameHostTests))]
-    public class PlayTests : IDisposable
+    public partial class PlayTests : IDisposable
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
         readonly string _dir = Directory.CreateTempSubdirectory("wot-play").FullName, _home = Environment.GetEnvironmentVariable("HOME");
