@@ -4,6 +4,7 @@ using UnityEngine.InputSystem;
 using WarOfTimes.Math;
 using Xunit;
 using WarOfTimes.Presentation.Match;
+using WarOfTimes.Sim.Economy;
 using UI = UnityEngine.UIElements;
 
 namespace WarOfTimes.Tests
@@ -31,6 +32,20 @@ namespace WarOfTimes.Tests
             for (int i = 0; i < 90 && Sim.Combat.BattleCryReady(band2); i++) Frames(1);
             Assert.Equal((foe, foe), (Sim.Combat.TargetOf(band), Sim.Combat.TargetOf(band2)));
             Hover("R"); Shows("Ready in 30 s");
+        }
+
+        [Fact]
+        public void AWorkerRepairsADamagedBuildingByRightClick()
+        {
+            Play();
+            var tc = Sim.Buildings[Own("Town Centre")];
+            Sim.SetBuildingHitPoints(tc, Fix64.FromInt(1000));
+            Click(AtB(tc.Id)); Shows("1000/2000 HP");
+            Click(At(0)); Click(AtB(tc.Id), M.rightButton);
+            Assert.Equal("Repair:0", Sent());
+            for (int i = 0; i < 300 && tc.HitPoints.ToFloat() < 1010; i++) Frames(1);
+            Assert.Equal(WorkerTask.Repair, Sim.Workers.TaskOf(0));
+            Click(AtB(tc.Id)); Assert.DoesNotContain("1000/2000 HP", Screen); Shows("10", "/2000 HP"); // the panel shows it mended
         }
     }
 }
