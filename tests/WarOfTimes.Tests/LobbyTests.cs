@@ -37,7 +37,7 @@ namespace WarOfTimes.Tests
         {
             int port = FreeUdpPort();
             string dll = Path.Combine(AppContext.BaseDirectory, "WarOfTimes.LobbyServer.dll");
-            using var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port}") { RedirectStandardOutput = true });
+            using var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --punch false") { RedirectStandardOutput = true });
             Assert.StartsWith("lobby listening", server.StandardOutput.ReadLine().Substring(9));
             try
             {

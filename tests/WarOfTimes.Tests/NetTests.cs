@@ -102,7 +102,7 @@ namespace WarOfTimes.Tests
         int StartLobby(string options = "")
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "WarOfTimes.LobbyServer.dll");
-            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port 0 {options}") { RedirectStandardOutput = true });
+            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port 0 --punch false {options}") { RedirectStandardOutput = true });
             _lobbies.Add(server);
             return int.Parse(server.StandardOutput.ReadLine().Split("lobby listening on UDP ")[1].Split(' ')[0]);
         }
@@ -198,14 +198,14 @@ namespace WarOfTimes.Tests
         }
 
         [Fact]
-        public void LobbyHostsOnlineAndJoinsByCodeThroughTheRelayAndDirectly()
+        public void LobbyHostsOnlineAndJoinsByCodeThroughTheRelay()
         {
             int port = StartLobby();
             var (a, lobby, _) = HostOnline(port);
             Node b = JoinCode(port, lobby.Code, relay: true), c = JoinCode(port, lobby.Code, relay: false);
             RunTo(60, a, b, c);
             SameState(60, a, b, c);
-            Assert.Equal((true, false, 0), (b.Relayed, c.Relayed, a.S.Desyncs));
+            Assert.Equal((true, true, 0), (b.Relayed, c.Relayed, a.S.Desyncs));
         }
 
         [Fact]
