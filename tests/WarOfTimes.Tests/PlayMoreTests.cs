@@ -5,6 +5,7 @@ using WarOfTimes.Math;
 using Xunit;
 using WarOfTimes.Presentation.Match;
 using WarOfTimes.Sim.Economy;
+using WarOfTimes.Sim.Buildings;
 using UI = UnityEngine.UIElements;
 
 namespace WarOfTimes.Tests
@@ -45,7 +46,30 @@ namespace WarOfTimes.Tests
             Assert.Equal("Repair:0", Sent());
             for (int i = 0; i < 300 && tc.HitPoints.ToFloat() < 1010; i++) Frames(1);
             Assert.Equal(WorkerTask.Repair, Sim.Workers.TaskOf(0));
-            Click(AtB(tc.Id)); Assert.DoesNotContain("1000/2000 HP", Screen); Shows("10", "/2000 HP"); // the panel shows it mended
+            Click(AtB(tc.Id)); Assert.Matches("10(0[1-9]|[1-9][0-9])/2000 HP", Screen); // the panel shows it mended
+        }
+
+        [Fact]
+        public void CaptureBarsShowWhileAnEnemyTakesABuilding()
+        {
+            Play("-wotFog", "None", "-wotSpeed", "4");
+            int def = Sim.Data.Buildings.First(d => d.Name == "Town Centre").Index;
+            Sim.SetStockpile(Me, new WarOfTimes.Data.Cost(0, 500, 500, 0));
+            var (ux, uy) = Site("House"); // a second town centre 12 tiles off, out of the defenders' reach
+            var (x, y) = Enumerable.Range(0, 1089).Select(i => (x: ux - 16 + i % 33, y: uy - 16 + i / 33)).OrderBy(t => System.Math.Abs(System.Math.Max(System.Math.Abs(t.x - ux), System.Math.Abs(t.y - uy)) - 12))
+                .First(t => Sim.CheckPlacement(Me, def, t.x, t.y) == PlacementResult.Ok);
+            var tc2 = Sim.PlaceFinishedBuilding((byte)Me, def, x, y);
+            Sim.SetBuildingHitPoints(tc2, Fix64.FromInt(400)); // below a quarter: capturable
+            Sim.SetStockpile(Me, default); // nothing to repair with
+            Click(At(4)); Tap(Key.H); Frames(10);  // the scout holds its ground
+            Spawn((byte)(1 - Me), "spearman", Tile((x, y)) + new Vector3(-1, 0, -1));
+            for (int i = 0; i < 300 && tc2.CaptureProgress.ToFloat() < 0.3f; i++) Frames(1);
+            var bar = Field<System.Collections.Generic.List<UI.VisualElement>>("_captureBars")[0]; // over the building, filled as far as the capture
+            Shows("Capturing", "Your town centre is being captured]");
+            Assert.InRange(bar.style.left.value.value + 60 - AtB(tc2.Id).x, -30, 30);
+            Assert.InRange(bar[1][0].style.width.value.value - tc2.CaptureProgress.ToFloat() * 100, -1, 1);
+            for (int i = 0; i < 300 && tc2.Owner == Me; i++) Frames(1);
+            Frames(5); Assert.DoesNotContain("Capturing", Screen); Shows("6/10"); // theirs now: the bar gone, its houses lost
         }
     }
 }
