@@ -71,5 +71,23 @@ namespace WarOfTimes.Tests
             for (int i = 0; i < 300 && tc2.Owner == Me; i++) Frames(1);
             Frames(5); Assert.DoesNotContain("Capturing", Screen); Shows("6/10"); // theirs now: the bar gone, its houses lost
         }
+
+        [Fact]
+        public void TheEraAdvancePicksACivilisation()
+        {
+            Play("-wotSpeed", "32");
+            Sim.SetStockpile(Me, new WarOfTimes.Data.Cost(500, 0, 0, 300));
+            Click(AtB(Own("Town Centre"))); Button("Research");
+            Hover("400 200"); Shows("Medieval Era", "Click to choose your civilisation");
+            Button("400 200"); Shows("Choose your civilisation", "[Play as English]", "[Play as Chinese]", "[Play as Persian]");
+            Button("Cancel"); Assert.DoesNotContain("Choose your civilisation", Screen);
+            Button("400 200"); Tap(Key.F10); Assert.DoesNotContain("Choose your civilisation", Screen);
+            Button("400 200"); Button("Play as English"); Assert.DoesNotContain("Choose your civilisation", Screen);
+            Assert.Equal("Research:", Sent());
+            Frames(3); Hover("400 200"); Shows("You become English");
+            int tech = Sim.Data.Tech("medieval_era").Index;
+            for (int i = 0; i < 300 && !Sim.Research.HasResearched(Me, tech); i++) Frames(1);
+            Frames(5); Assert.Equal("English", Sim.CivOf(Me).Name); Shows("Medieval Era", "You have reached the Medieval Era]");
+        }
     }
 }
