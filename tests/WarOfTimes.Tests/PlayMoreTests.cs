@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using WarOfTimes.Data;
 using WarOfTimes.Math;
 using Xunit;
 using WarOfTimes.Presentation.Match;
@@ -16,7 +18,7 @@ namespace WarOfTimes.Tests
         int Spawn(byte player, string kind, Vector3 at) => Sim.SpawnUnitAt(player, Sim.Data.Units.First(d => d.Id == kind).Kind, FixVec2.FromInts((int)at.x, (int)at.z));
 
         // The pointer over a button the screen shows, for its tip.
-        void Hover(string text) { ((System.Collections.Generic.IEnumerable<UI.VisualElement>)Host("Shown")).OfType<UI.Button>().First(b => (string)Host("Text", b) == text).SendEvent(new UI.PointerEnterEvent()); Frames(1); }
+        void Hover(string text) { ((IEnumerable<UI.VisualElement>)Host("Shown")).OfType<UI.Button>().First(b => (string)Host("Text", b) == text).SendEvent(new UI.PointerEnterEvent()); Frames(1); }
 
         [Fact]
         public void BattleCryByKeyAndGridChargesTheNearestEnemy()
@@ -54,7 +56,7 @@ namespace WarOfTimes.Tests
         {
             Play("-wotFog", "None", "-wotSpeed", "4");
             int def = Sim.Data.Buildings.First(d => d.Name == "Town Centre").Index;
-            Sim.SetStockpile(Me, new WarOfTimes.Data.Cost(0, 500, 500, 0));
+            Sim.SetStockpile(Me, new Cost(0, 500, 500, 0));
             var (ux, uy) = Site("House"); // a second town centre 12 tiles off, out of the defenders' reach
             var (x, y) = Enumerable.Range(0, 1089).Select(i => (x: ux - 16 + i % 33, y: uy - 16 + i / 33)).OrderBy(t => System.Math.Abs(System.Math.Max(System.Math.Abs(t.x - ux), System.Math.Abs(t.y - uy)) - 12))
                 .First(t => Sim.CheckPlacement(Me, def, t.x, t.y) == PlacementResult.Ok);
@@ -64,7 +66,7 @@ namespace WarOfTimes.Tests
             Click(At(4)); Tap(Key.H); Frames(10);  // the scout holds its ground
             Spawn((byte)(1 - Me), "spearman", Tile((x, y)) + new Vector3(-1, 0, -1));
             for (int i = 0; i < 300 && tc2.CaptureProgress.ToFloat() < 0.3f; i++) Frames(1);
-            var bar = Field<System.Collections.Generic.List<UI.VisualElement>>("_captureBars")[0]; // over the building, filled as far as the capture
+            var bar = Field<List<UI.VisualElement>>("_captureBars")[0]; // over the building, filled as far as the capture
             Shows("Capturing", "Your town centre is being captured]");
             Assert.InRange(bar.style.left.value.value + 60 - AtB(tc2.Id).x, -30, 30);
             Assert.InRange(bar[1][0].style.width.value.value - tc2.CaptureProgress.ToFloat() * 100, -1, 1);
@@ -76,7 +78,7 @@ namespace WarOfTimes.Tests
         public void TheEraAdvancePicksACivilisation()
         {
             Play("-wotSpeed", "32");
-            Sim.SetStockpile(Me, new WarOfTimes.Data.Cost(500, 0, 0, 300));
+            Sim.SetStockpile(Me, new Cost(500, 0, 0, 300));
             Click(AtB(Own("Town Centre"))); Button("Research");
             Hover("400 200"); Shows("Medieval Era", "Click to choose your civilisation");
             Button("400 200"); Shows("Choose your civilisation", "[Play as English]", "[Play as Chinese]", "[Play as Persian]");
