@@ -1,5 +1,5 @@
 // Stands in for the Unity engine (a host engine that can't be had here): particles and audio. Nothing is
-// simulated or heard: particle systems count what they emit, audio sources hold what they are told to play.
+// simulated or heard: particle systems and audio sources only hold their settings and whether they are playing.
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
@@ -21,16 +21,12 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; }
-        public GradientAlphaKey[] alphaKeys { get; private set; }
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public class AnimationCurve
     {
-        public readonly float timeStart, valueStart, timeEnd, valueEnd;
-        AnimationCurve(float t0, float v0, float t1, float v1) { timeStart = t0; valueStart = v0; timeEnd = t1; valueEnd = v1; }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(timeStart, valueStart, timeEnd, valueEnd);
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve();
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -43,21 +39,13 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            public float constant, curveMultiplier;
-            public AnimationCurve curve;
-            public MinMaxCurve(float constant) : this() { this.constant = constant; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { }
+            public static implicit operator MinMaxCurve(float constant) => default;
         }
 
         public struct MinMaxGradient
         {
-            public Color color;
-            public Gradient gradient;
-            public MinMaxGradient(Color color) : this() { this.color = color; }
-            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+            public static implicit operator MinMaxGradient(Gradient gradient) => default;
         }
 
         public struct EmitParams
@@ -92,9 +80,8 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
 
         public bool isPlaying { get; private set; }
-        public int emitted { get; private set; }
         public void Play() => isPlaying = true;
-        public void Emit(EmitParams emitParams, int count) => emitted += count;
+        public void Emit(EmitParams emitParams, int count) { }
     }
 
     public class AudioClip : Object
@@ -113,8 +100,7 @@ namespace UnityEngine
         public float panStereo { get; set; }
         public float spatialBlend { get; set; }
         public float time { get; set; }
-        public int playCount { get; private set; }
-        public void Play() { isPlaying = clip != null; playCount++; }
+        public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
     }
 

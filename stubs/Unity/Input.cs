@@ -92,7 +92,7 @@ namespace UnityEngine.InputSystem
 
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null)
         {
-            var a = new InputAction(name, type, this);
+            var a = new InputAction(name, this);
             if (binding != null) a.AddBinding(binding);
             _actions.Add(a);
             return a;
@@ -117,9 +117,8 @@ namespace UnityEngine.InputSystem
         readonly List<string> _bindings = new List<string>();
         readonly List<Dictionary<string, string>> _composites = new List<Dictionary<string, string>>();
         public string name { get; }
-        public InputActionType type { get; }
 
-        internal InputAction(string name, InputActionType type, InputActionMap map) { this.name = name; this.type = type; _map = map; }
+        internal InputAction(string name, InputActionMap map) { this.name = name; _map = map; }
 
         public void AddBinding(string path) => _bindings.Add(path);
 

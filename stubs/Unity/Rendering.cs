@@ -1,5 +1,6 @@
 // Stands in for the Unity engine (a host engine that can't be had here): cameras, meshes, materials, textures,
-// draw calls, GUI and URP. Nothing is drawn: draws are counted, and textures, meshes and materials hold their data.
+// draw calls, GUI and URP. Nothing is drawn: draws are listed and blits counted; textures, meshes and materials keep
+// only what is read back (sizes, names, a mesh's vertices for its bounds).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,8 +27,7 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect => pixelWidth / (float)pixelHeight;
-        public int renderCount { get; private set; }
-        public void Render() => renderCount++;
+        public void Render() { }
 
         float TanHalf => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
@@ -82,20 +82,17 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
-        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
-        public Color[] colors { get; set; } = Array.Empty<Color>();
-        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public int[] triangles { get; set; } = Array.Empty<int>();
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = (Vector3[])v.Clone();
-        public void SetNormals(List<Vector3> n) => normals = n.ToArray();
-        public void SetNormals(Vector3[] n) => normals = (Vector3[])n.Clone();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(Color[] c) => colors = (Color[])c.Clone();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = (Vector2[])uvs.Clone(); }
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = (int[])t.Clone();
+        // Only the vertices are kept, for the bounds: nothing reads the rest back.
+        public void SetNormals(List<Vector3> n) { }
+        public void SetNormals(Vector3[] n) { }
+        public void SetColors(List<Color> c) { }
+        public void SetColors(Color[] c) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetUVs(int channel, Vector2[] uvs) { }
+        public void SetTriangles(List<int> t, int submesh) { }
+        public void SetTriangles(int[] t, int submesh) { }
 
         public void RecalculateBounds()
         {
@@ -105,17 +102,7 @@ namespace UnityEngine
             bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
         }
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                Vector3 f = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            normals = n.Select(v => v.normalized).ToArray();
-        }
+        public void RecalculateNormals() { }
 
         public void UploadMeshData(bool markNoLongerReadable) { }
     }
@@ -123,37 +110,35 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        internal static readonly Dictionary<int, object> s_globals = new Dictionary<int, object>();
         public static int PropertyToID(string name)
         {
             if (!s_ids.TryGetValue(name, out int id)) s_ids[name] = id = s_ids.Count + 1;
             return id;
         }
-        public static void SetGlobalFloat(int id, float value) => s_globals[id] = value;
-        public static void SetGlobalVector(int id, Vector4 value) => s_globals[id] = value;
-        public static void SetGlobalTexture(int id, Texture value) => s_globals[id] = value;
+        public static void SetGlobalFloat(int id, float value) { }
+        public static void SetGlobalVector(int id, Vector4 value) { }
+        public static void SetGlobalTexture(int id, Texture value) { }
     }
 
-    // Holds the properties set on it, by id.
+    // Takes the properties set on it; nothing reads them back.
     public class PropertyHolder : Object
     {
-        public readonly Dictionary<int, object> properties = new Dictionary<int, object>();
-        public void SetColor(int id, Color value) => properties[id] = value;
-        public void SetColor(string name, Color value) => properties[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => properties[id] = value;
-        public void SetTexture(int id, Texture value) => properties[id] = value;
+        public void SetColor(int id, Color value) { }
+        public void SetColor(string name, Color value) { }
+        public void SetFloat(int id, float value) { }
+        public void SetTexture(int id, Texture value) { }
     }
 
     public class Material : PropertyHolder
     {
         public Material(Shader shader) { }
-        public Material(Material source) { name = source.name; foreach (var kv in source.properties) properties[kv.Key] = kv.Value; }
+        public Material(Material source) { name = source.name; }
     }
 
     public sealed class MaterialPropertyBlock : PropertyHolder
     {
-        public void SetBuffer(string name, GraphicsBuffer value) => properties[Shader.PropertyToID(name)] = value;
-        public void SetVectorArray(int id, Vector4[] values) => properties[id] = values.ToArray();
+        public void SetBuffer(string name, GraphicsBuffer value) { }
+        public void SetVectorArray(int id, Vector4[] values) { }
     }
 
     public class Texture : Object
@@ -166,19 +151,14 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public readonly TextureFormat format;
-        public byte[] data;
-        public Color32[] pixels;
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
         public static Texture2D whiteTexture { get; } = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct =>
-            this.data = System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex)).ToArray();
+        public void SetPixels32(Color32[] colors) { }
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
         public byte[] EncodeToPNG() => Array.Empty<byte>();
@@ -200,11 +180,9 @@ namespace UnityEngine
     public sealed class GraphicsBuffer : IDisposable
     {
         [Flags] public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
-        public readonly int count, stride;
-        public Array data;
-        public GraphicsBuffer(Target target, int count, int stride) { this.count = count; this.stride = stride; }
-        public void SetData<T>(List<T> data) where T : struct => this.data = data.ToArray();
-        public void SetData<T>(T[] data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct => this.data = data.Skip(managedBufferStartIndex).Take(count).ToArray();
+        public GraphicsBuffer(Target target, int count, int stride) { }
+        public void SetData<T>(List<T> data) where T : struct { }
+        public void SetData<T>(T[] data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct { }
         public void Release() { }
         public void Dispose() { }
     }
@@ -219,12 +197,12 @@ namespace UnityEngine
         public RenderParams(Material mat) : this() { material = mat; shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; }
     }
 
-    // Draws are counted (meshes and instances), not drawn; this frame's are listed (the player clears the list each frame).
+    // Draws are listed (mesh, material, instances), not drawn, and blits are counted; the player clears the list each frame.
     public static class Graphics
     {
-        public static int drawCalls, instancesDrawn, blits;
+        public static int blits;
         public static readonly List<(string mesh, string material, int instances)> drawn = new List<(string, string, int)>();
-        static void Count(in RenderParams rp, Mesh mesh, int instances) { drawCalls++; instancesDrawn += instances; drawn.Add((mesh?.name, rp.material?.name, instances)); }
+        static void Count(in RenderParams rp, Mesh mesh, int instances) => drawn.Add((mesh?.name, rp.material?.name, instances));
         public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) => Count(rparams, mesh, 1);
         public static void RenderMeshInstanced<T>(in RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData, int instanceCount = -1, int startInstance = 0) where T : unmanaged =>
             Count(rparams, mesh, instanceCount < 0 ? instanceData.Length : instanceCount);
@@ -284,9 +262,8 @@ namespace UnityEngine.Rendering
     public class VolumeParameter<T>
     {
         public T value;
-        public bool overrideState;
         public VolumeParameter(T value = default) { this.value = value; }
-        public void Override(T x) { overrideState = true; value = x; }
+        public void Override(T x) => value = x;
     }
 
     public sealed class VolumeProfile : ScriptableObject

@@ -65,7 +65,6 @@ namespace UnityEngine.UIElements
     public struct Background
     {
         public Texture2D texture;
-        public VectorImage vectorImage;
     }
 
     public struct StyleBackground
@@ -73,7 +72,7 @@ namespace UnityEngine.UIElements
         public Background value;
         public StyleKeyword keyword;
         public StyleBackground(Texture2D v) : this() { value.texture = v; }
-        public StyleBackground(VectorImage v) : this() { value.vectorImage = v; }
+        public StyleBackground(VectorImage v) : this() { }
         public StyleBackground(StyleKeyword k) : this() { keyword = k; }
     }
 
@@ -127,10 +126,9 @@ namespace UnityEngine.UIElements
     {
         public float lineWidth { get; set; } = 1f;
         public Color strokeColor { get; set; } = new Color(0, 0, 0);
-        public int strokes { get; private set; }
         public void BeginPath() { }
         public void Arc(Vector2 center, float radius, float startAngle, float endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
-        public void Stroke() => strokes++;
+        public void Stroke() { }
     }
 
     public sealed class MeshGenerationContext
@@ -142,8 +140,7 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase
     {
-        public bool isPropagationStopped { get; private set; }
-        public void StopPropagation() => isPropagationStopped = true;
+        public void StopPropagation() { }
     }
 
     public abstract class PointerEventBase : EventBase
@@ -161,7 +158,6 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase
     {
-        public T previousValue { get; set; }
         public T newValue { get; set; }
     }
 
@@ -266,7 +262,7 @@ namespace UnityEngine.UIElements
             set
             {
                 if (value == _value) return;
-                var e = new ChangeEvent<string> { previousValue = _value, newValue = value };
+                var e = new ChangeEvent<string> { newValue = value };
                 SetValueWithoutNotify(value);
                 SendEvent(e);
             }

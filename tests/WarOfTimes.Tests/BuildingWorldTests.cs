@@ -7,6 +7,7 @@ using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Sim.Pathing;
 using Xunit;
+using static WarOfTimes.Tests.UnitWorldTests;
 
 namespace WarOfTimes.Tests
 {
@@ -38,8 +39,6 @@ namespace WarOfTimes.Tests
 
         // ---- through the game, as the program joins it ----
 
-        static GameSimulation Game() => new GameSimulation(new MatchSettings { Map = new MapSettings(5, MapSize.Small, 2) });
-
         /// <summary>A spot near player 0's capital where a house may go.</summary>
         static void Spot(GameSimulation sim, out int x, out int y)
         {
@@ -48,13 +47,6 @@ namespace WarOfTimes.Tests
                 for (y = cap.Y - r; y <= cap.Y + r; y++)
                     for (x = cap.X - r; x <= cap.X + r; x++)
                         if (sim.CheckPlacement(0, Def("house").Index, x, y) == PlacementResult.Ok) return;
-        }
-
-        static void Turn(GameSimulation sim, Command c)
-        {
-            var t = new TurnBundle(sim.Turn);
-            t.Commands.Add(c);
-            sim.RunTurn(t);
         }
 
         [Fact]

@@ -17,9 +17,17 @@ namespace WarOfTimes.Tests
     [Collection(nameof(GameHostTests))]
     public class GameHostTests : IDisposable
     {
-        readonly string _dir = Directory.CreateTempSubdirectory("wot-host").FullName, _home = Environment.GetEnvironmentVariable("HOME");
-        public GameHostTests() { Directory.CreateDirectory(F("Documents")); Environment.SetEnvironmentVariable("HOME", _dir); }
+        readonly string _home = Environment.GetEnvironmentVariable("HOME"), _dir = NewHome("wot-host");
         public void Dispose() => Environment.SetEnvironmentVariable("HOME", _home);
+
+        /// <summary>A new temporary folder with a Documents folder, made HOME; the caller puts the old HOME back.</summary>
+        internal static string NewHome(string prefix)
+        {
+            string dir = Directory.CreateTempSubdirectory(prefix).FullName;
+            Directory.CreateDirectory(Path.Combine(dir, "Documents"));
+            Environment.SetEnvironmentVariable("HOME", dir);
+            return dir;
+        }
 
         string F(string name) => Path.Combine(_dir, name);
         string Screen => File.ReadAllText(F("screen.txt"));

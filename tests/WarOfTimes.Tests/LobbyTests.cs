@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using WarOfTimes.Net;
 using WarOfTimes.Net.Lobby;
 using WarOfTimes.Sim.Map;
@@ -15,12 +13,6 @@ namespace WarOfTimes.Tests
     /// <summary>The lobby server program, started as README starts it, serving the game's own lobby clients on 127.0.0.1.</summary>
     public class LobbyTests
     {
-        static int FreeUdpPort()
-        {
-            using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-        }
-
         static void Pump(Func<bool> done, params Action[] steps)
         {
             var clock = Stopwatch.StartNew();
@@ -35,7 +27,7 @@ namespace WarOfTimes.Tests
         [Fact]
         public void HostIsListedAndJoinedByCode()
         {
-            int port = FreeUdpPort();
+            int port = OnlineTests.FreeUdpPort();
             string dll = Path.Combine(AppContext.BaseDirectory, "WarOfTimes.LobbyServer.dll");
             using var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --punch false") { RedirectStandardOutput = true });
             Assert.StartsWith("lobby listening", server.StandardOutput.ReadLine().Substring(9));

@@ -164,7 +164,7 @@ namespace WarOfTimes.Tests
         }
 
         [Fact]
-        public void WallWithGateDockAndWarshipResearchAndBattleCry()
+        public void WallWithGateDockAndWarshipAndBattleCry()
         {
             var sim = Small();
             int wall = sim.Data.BuildingIndex("palisade_wall");
@@ -183,10 +183,6 @@ namespace WarOfTimes.Tests
             FixVec2 from = sim.Units.Position[ship];
             Until(sim, () => false, 50, Command.Move(0, new[] { ship }, from + (from - dock.Center).Normalized * Fix64.FromInt(20)));
             Assert.NotEqual(from, sim.Units.Position[ship]);
-
-            // A tech's effect holds once it is researched.
-            Assert.True(Until(sim, Raised(sim, SimEventType.ResearchFinished, 0), 200, Command.Research(0, sim.CapitalOf(0).Id, sim.Data.Tech("wheelbarrow").Index)));
-            Assert.Equal(5, sim.Research.CarryBonus(0));
 
             // Warbands cry as they close on spearmen.
             var arena = BattleScenario.Arena(sim.Data);

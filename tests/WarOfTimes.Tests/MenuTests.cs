@@ -23,9 +23,8 @@ namespace WarOfTimes.Tests
     [Collection(nameof(GameHostTests))]
     public class MenuTests : IDisposable
     {
-        readonly string _dir = Directory.CreateTempSubdirectory("wot-menu").FullName, _home = Environment.GetEnvironmentVariable("HOME");
+        readonly string _home = Environment.GetEnvironmentVariable("HOME"), _dir = GameHostTests.NewHome("wot-menu");
         readonly List<string> _log = new List<string>();
-        public MenuTests() { Directory.CreateDirectory(F("Documents")); Environment.SetEnvironmentVariable("HOME", _dir); }
         public void Dispose() => Environment.SetEnvironmentVariable("HOME", _home);
 
         string F(string name) => Path.Combine(_dir, name);

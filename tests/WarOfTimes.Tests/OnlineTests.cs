@@ -21,7 +21,7 @@ namespace WarOfTimes.Tests
     {
         static readonly string Bin = AppContext.BaseDirectory;
 
-        static int FreeUdpPort()
+        internal static int FreeUdpPort()
         {
             using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             return ((IPEndPoint)probe.Client.LocalEndPoint).Port;

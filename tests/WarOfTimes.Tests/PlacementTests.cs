@@ -7,6 +7,7 @@ using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using Xunit;
+using static WarOfTimes.Tests.UnitWorldTests;
 
 namespace WarOfTimes.Tests
 {
@@ -14,7 +15,6 @@ namespace WarOfTimes.Tests
     public class PlacementTests
     {
         static BuildingDef Def(string id) => GameData.Default.Building(id);
-        static GameSimulation Game() => new GameSimulation(new MatchSettings { Map = new MapSettings(5, MapSize.Small, 2) });
 
         /// <summary>The first low corner, row by row, that passes the test.</summary>
         static (int x, int y) Find(GameSimulation sim, Func<int, int, bool> ok)
@@ -23,13 +23,6 @@ namespace WarOfTimes.Tests
                 for (int x = 0; x < sim.Map.Width; x++)
                     if (ok(x, y)) return (x, y);
             throw new Xunit.Sdk.XunitException("no such site");
-        }
-
-        static void Turn(GameSimulation sim, Command c)
-        {
-            var t = new TurnBundle(sim.Turn);
-            t.Commands.Add(c);
-            sim.RunTurn(t);
         }
 
         static int[] Worker(GameSimulation sim)

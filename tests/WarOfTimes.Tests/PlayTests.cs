@@ -26,12 +26,12 @@ namespace WarOfTimes.Tests
     public partial class PlayTests : IDisposable
     {
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
-        readonly string _dir = Directory.CreateTempSubdirectory("wot-play").FullName, _home = Environment.GetEnvironmentVariable("HOME");
+        readonly string _home = Environment.GetEnvironmentVariable("HOME");
         readonly List<string> _errors = new List<string>();
         readonly List<Command> _sent = new List<Command>();
         MatchRunner _runner;
 
-        public PlayTests() { Directory.CreateDirectory(Path.Combine(_dir, "Documents")); Environment.SetEnvironmentVariable("HOME", _dir); Application.logMessageReceived += OnLog; }
+        public PlayTests() { GameHostTests.NewHome("wot-play"); Application.logMessageReceived += OnLog; }
         public void Dispose() { Application.logMessageReceived -= OnLog; Environment.SetEnvironmentVariable("HOME", _home); Assert.Empty(_errors); }
         void OnLog(string text, string stack, LogType type) { if (type is LogType.Exception or LogType.Error) _errors.Add(text); }
 

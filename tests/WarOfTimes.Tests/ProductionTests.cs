@@ -5,6 +5,7 @@ using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
 using Xunit;
+using static WarOfTimes.Tests.UnitWorldTests;
 
 namespace WarOfTimes.Tests
 {
@@ -17,13 +18,6 @@ namespace WarOfTimes.Tests
             var sim = new GameSimulation(new MatchSettings { Map = new MapSettings(7, MapSize.Small, 2) });
             sim.SetStockpile(0, new Cost(food, 1000, 1000, 1000));
             return sim;
-        }
-
-        static void Run(GameSimulation sim, params Command[] commands)
-        {
-            var bundle = new TurnBundle(sim.Turn);
-            bundle.Commands.AddRange(commands);
-            sim.RunTurn(bundle);
         }
 
         static int Trained(GameSimulation sim)
@@ -40,19 +34,19 @@ namespace WarOfTimes.Tests
             int worker = sim.Data.UnitKind("worker"), pop = sim.Player(0).PopUsed;
             FixVec2 rally = tc.Center + (sim.DefaultExit(tc) - tc.Center).Normalized * Fix64.FromInt(20);
 
-            Run(sim, Command.SetRally(0, 0, rally), Command.Train(0, 0, worker, 1));
+            Turn(sim, Command.SetRally(0, 0, rally), Command.Train(0, 0, worker, 1));
             Assert.Equal(150, sim.Player(0).Food);
             Assert.Equal(pop + 1, sim.Player(0).PopUsed);                // reserved as it starts
 
             int u = -1;
-            while (u < 0 && sim.Turn < 40) { Run(sim); u = Trained(sim); }
+            while (u < 0 && sim.Turn < 40) { Turn(sim); u = Trained(sim); }
             Assert.InRange(sim.Turn, 30, 31);                            // 6 s at 10 ticks a second, 2 a turn
             Assert.Equal(worker, sim.Units.Kind[u]);
             Assert.Empty(tc.Queue);
             Assert.Equal(pop + 1, sim.Player(0).PopUsed);
 
             Fix64 before = FixVec2.DistanceSquared(sim.Units.Position[u], rally);
-            for (int i = 0; i < 15; i++) Run(sim);
+            for (int i = 0; i < 15; i++) Turn(sim);
             Assert.True(FixVec2.DistanceSquared(sim.Units.Position[u], rally) < before);
         }
 
@@ -61,17 +55,17 @@ namespace WarOfTimes.Tests
         {
             var sim = NewSim(1000);
             Building tc = sim.Buildings[0];
-            Run(sim, Command.Train(0, 0, sim.Data.UnitKind("worker"), 5));
+            Turn(sim, Command.Train(0, 0, sim.Data.UnitKind("worker"), 5));
             Assert.Equal(750, sim.Player(0).Food);
 
-            while (!tc.Housed && sim.Turn < 200) Run(sim);
-            for (int i = 0; i < 10; i++) Run(sim);
+            while (!tc.Housed && sim.Turn < 200) Turn(sim);
+            for (int i = 0; i < 10; i++) Turn(sim);
             Assert.True(tc.Housed);
             Assert.Single(tc.Queue);                                     // four fitted in the ten the capital houses
             Assert.Equal(sim.Player(0).PopCap, sim.Player(0).PopUsed);
             Assert.Equal(Fix64.Zero, tc.TrainProgress);
 
-            Run(sim, Command.CancelTrain(0, 0, 0));
+            Turn(sim, Command.CancelTrain(0, 0, 0));
             Assert.Equal(800, sim.Player(0).Food);
             Assert.Empty(tc.Queue);
             Assert.False(tc.Housed);
@@ -83,10 +77,10 @@ namespace WarOfTimes.Tests
             var sim = NewSim(1000);
             Building tc = sim.Buildings[0];
             int tech = sim.Data.Tech("wheelbarrow").Index;
-            Run(sim, Command.Research(0, 0, tech), Command.Train(0, 0, sim.Data.UnitKind("worker"), 1));
+            Turn(sim, Command.Research(0, 0, tech), Command.Train(0, 0, sim.Data.UnitKind("worker"), 1));
             Assert.Equal(tech, tc.Research);
 
-            while (tc.Research >= 0 && sim.Turn < 200) Run(sim);
+            while (tc.Research >= 0 && sim.Turn < 200) Turn(sim);
             Assert.InRange(sim.Turn, 125, 126);                          // 25 s
             Assert.True(sim.Research.HasResearched(0, tech));
             Assert.Equal(5, sim.Research.CarryBonus(0));
@@ -99,12 +93,12 @@ namespace WarOfTimes.Tests
         {
             var sim = NewSim(1000);
             int pop = sim.Player(0).PopUsed;
-            Run(sim, Command.Train(0, 0, sim.Data.UnitKind("worker"), 3));
+            Turn(sim, Command.Train(0, 0, sim.Data.UnitKind("worker"), 3));
             Assert.Equal(pop + 1, sim.Player(0).PopUsed);
-            Run(sim, Command.Research(0, 0, sim.Data.Tech("wheelbarrow").Index));
+            Turn(sim, Command.Research(0, 0, sim.Data.Tech("wheelbarrow").Index));
             Assert.Equal(700, sim.Player(0).Food);
 
-            Run(sim, Command.Delete(0, 0));
+            Turn(sim, Command.Delete(0, 0));
             Assert.False(sim.Buildings[0].Alive);
             Assert.Equal(1000, sim.Player(0).Food);
             Assert.Equal(1000, sim.Player(0).Wood);

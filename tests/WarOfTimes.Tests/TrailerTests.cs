@@ -15,14 +15,13 @@ namespace WarOfTimes.Tests
     [Collection(nameof(GameHostTests))]
     public class TrailerTests : IDisposable
     {
-        readonly string _dir = Directory.CreateTempSubdirectory("wot-trailer").FullName, _home = Environment.GetEnvironmentVariable("HOME");
+        readonly string _home = Environment.GetEnvironmentVariable("HOME");
         readonly List<string> _ready = new List<string>(), _finished = new List<string>();
         readonly Action<string> _onReady, _onFinished;
 
         public TrailerTests()
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "Documents"));
-            Environment.SetEnvironmentVariable("HOME", _dir);
+            GameHostTests.NewHome("wot-trailer");
             MatchRunner.TrailerReady += _onReady = _ready.Add;
             MatchRunner.TrailerFinished += _onFinished = _finished.Add;
         }

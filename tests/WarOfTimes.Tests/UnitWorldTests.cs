@@ -12,9 +12,10 @@ namespace WarOfTimes.Tests
     /// <summary>The unit store: start units, slots and generations, orders by owner, formations, snapshot.</summary>
     public class UnitWorldTests
     {
-        static GameSimulation Game() => new GameSimulation(new MatchSettings { Map = new MapSettings(5, MapSize.Small, 2) });
+        internal static GameSimulation Game() => new GameSimulation(new MatchSettings { Map = new MapSettings(5, MapSize.Small, 2) });
 
-        static void Turn(GameSimulation sim, params Command[] commands)
+        /// <summary>Runs one turn with these commands (shared with the other sim tests).</summary>
+        internal static void Turn(GameSimulation sim, params Command[] commands)
         {
             var t = new TurnBundle(sim.Turn);
             t.Commands.AddRange(commands);

@@ -59,7 +59,7 @@ namespace WarOfTimes.Sim.Buildings
         public PlacementResult Check(int player, BuildingDef def, int x, int y, bool needTerritory)
         {
             int size = def.Size;
-            if (x < 0 || y < 0 || x + size > _map.Width || y + size > _map.Height) return PlacementResult.OutOfBounds;
+            if (!OnMap(x, y, size)) return PlacementResult.OutOfBounds;
 
             bool depositMine = def.Mine is { Deposit: true };
             bool water = false, cliff = false, steep = false, building = false, resource = false, rubble = false;
@@ -92,6 +92,9 @@ namespace WarOfTimes.Sim.Buildings
             return PlacementResult.Ok;
         }
 
+        /// <summary>Whether the whole size-square footprint with its low corner at (x, y) lies on the map.</summary>
+        private bool OnMap(int x, int y, int size) => x >= 0 && y >= 0 && x + size <= _map.Width && y + size <= _map.Height;
+
         /// <summary>
         /// How far the building would claim from here, before the owner's research bonus (Territory adds that).
         /// A hill building adds its hill's territory when it crowns an outcrop no other hill building holds.
@@ -111,7 +114,7 @@ namespace WarOfTimes.Sim.Buildings
         /// </summary>
         private bool IsHill(HillDef hill, int x, int y, int size)
         {
-            if (x < 0 || y < 0 || x + size > _map.Width || y + size > _map.Height) return false;
+            if (!OnMap(x, y, size)) return false;
             long site = MeanCorner(x, y, size);
             int r = hill.Radius;
             long sum = 0;

@@ -67,7 +67,7 @@ namespace WarOfTimes.Sim
             b.TrainProgress = Fix64.Zero;
             b.TrainStarted = false;
             int u = _sim.SpawnUnit(b.Owner, kind, at, popReserved: true);
-            Rally(b, u, at);
+            Rally(b, u, at, toward);
 
             var events = _sim.Events;
             if (!events.Enabled) return;
@@ -77,8 +77,11 @@ namespace WarOfTimes.Sim
             events.Add(in e);
         }
 
-        /// <summary>Sends a new unit on: to the point, or to gather the node if it can, else to stand by it.</summary>
-        private void Rally(Building b, int u, FixVec2 from)
+        /// <summary>
+        /// Sends a new unit on: to the point, or to gather the node if it can, else to stand by it.
+        /// <paramref name="goal"/> is the rally point or the node's centre, as the spawn point was sought toward.
+        /// </summary>
+        private void Rally(Building b, int u, FixVec2 from, FixVec2 goal)
         {
             if (b.Rally == RallyKind.None) return;
             if (b.Rally == RallyKind.Node && _sim.Workers.CanGather(u, b.RallyNode))
@@ -86,7 +89,6 @@ namespace WarOfTimes.Sim
                 _sim.Workers.AssignGather(u, b.RallyNode);
                 return;
             }
-            FixVec2 goal = b.Rally == RallyKind.Point ? b.RallyPoint : _sim.Resources.Center(b.RallyNode);
             _sim.Units.MoveTo(u, goal, _sim.Units.CapFor(from, goal));
         }
 
@@ -118,8 +120,7 @@ namespace WarOfTimes.Sim
             if (!Own(player, building, out Building b)) return false;
             if (kind == RallyKind.Point)
             {
-                var grid = _sim.Units.Grid;
-                if (point.X.Raw < 0 || point.Z.Raw < 0 || point.X >= grid.WorldWidth || point.Z >= grid.WorldHeight) return false;
+                if (!UnitWorld.InWorld(_sim.Units.Grid, point)) return false;
                 b.RallyPoint = point;
                 b.RallyNode = -1;
             }

@@ -482,9 +482,13 @@ namespace WarOfTimes.Sim
             return p;
         }
 
+        /// <summary>Whether the point lies on the grid's ground: within [0, world size) on both axes.</summary>
+        internal static bool InWorld(NavGrid grid, FixVec2 p)
+            => p.X.Raw >= 0 && p.Z.Raw >= 0 && p.X < grid.WorldWidth && p.Z < grid.WorldHeight;
+
         private static bool CanStand(NavGrid grid, FixVec2 p, int owner, bool trapped)
         {
-            if (p.X.Raw < 0 || p.Z.Raw < 0 || p.X >= grid.WorldWidth || p.Z >= grid.WorldHeight) return false;
+            if (!InWorld(grid, p)) return false;
             if (trapped) return true;
             grid.CellOf(p, out int x, out int y);
             return !grid.IsBlockedFor(x, y, owner);
@@ -498,8 +502,7 @@ namespace WarOfTimes.Sim
         private static int OpenCellNear(NavGrid grid, FixVec2 goal, int owner, out FixVec2 point)
         {
             grid.CellOf(goal, out int gx, out int gy);
-            bool inside = goal.X.Raw >= 0 && goal.Z.Raw >= 0 && goal.X < grid.WorldWidth && goal.Z < grid.WorldHeight;
-            point = inside ? goal : grid.CellCenter(gx, gy);
+            point = InWorld(grid, goal) ? goal : grid.CellCenter(gx, gy);
             if (!grid.IsBlockedFor(gx, gy, owner)) return grid.Index(gx, gy);
             for (int ring = 1; ring <= GoalSearchRings; ring++)
             {

@@ -23,8 +23,8 @@ namespace WarOfTimes.Sim
         private readonly int[] _diedAt;
         private readonly List<int> _group = new List<int>();
 
-        internal Fix64[] KindSpeed = new Fix64[256], KindRadius = new Fix64[256];
-        internal bool[] KindNaval = new bool[256];
+        private readonly Fix64[] KindSpeed = new Fix64[256], KindRadius = new Fix64[256];
+        private readonly bool[] KindNaval = new bool[256];
 
         public UnitWorld(NavGrid grid, int capacity, int ticksPerSecond, NavGrid waterGrid = null)
         {
