@@ -68,52 +68,39 @@ namespace WarOfTimes.Tests
         }
 
         [Fact]
-        public void ASnapshotGivesTheSameHashAndKeepsAGateOpenToItsOwner()
+        public void AGateOpensToItsOwnerOnlyOnceFinishedKeepsThatInASnapshotAndClosesNothingWhenGone()
         {
             var sim = Game();
             Spot(sim, out int x, out int y);
-            sim.PlaceFinishedBuilding(0, Def("palisade_gate").Index, x, y);
+            var gate = sim.Buildings.Add(Def("palisade_gate"), 0, x, y, 0);
+            Assert.True(sim.Units.Grid.IsBlockedFor(x, y, 0));   // a foundation is no gate yet
+            sim.Buildings.Finish(gate);
             Turn(sim, Command.Train(0, 0, Data.Unit("worker").Kind));
             var back = GameSimulation.FromSnapshot(sim.SaveSnapshot(), Data);
             Assert.Equal(sim.Buildings.ComputeHash(), back.Buildings.ComputeHash());
             Assert.Equal(sim.ComputeHash(), back.ComputeHash());
             Assert.False(back.Units.Grid.IsBlockedFor(x, y, 0));
             Assert.True(back.Units.Grid.IsBlockedFor(x, y, 1));
+            Turn(back, Command.Delete(0, gate.Id));
+            Assert.Equal((false, 0), (back.Units.Grid.IsBlockedFor(x, y, 1), back.Units.Grid.GateCount));
         }
 
         // ---- the rules, on a blank map ----
 
         [Fact]
-        public void FoundationsIndexAndBlockTheirTilesAndRemovalFreesThemButNotAResource()
+        public void AFarmIsIndexedButWalkedOverAndItsRemovalFreesNotTheResourceUnderIt()
         {
             int v = _w.Version;
-            var house = _w.Add(Def("house"), 0, 2, 2, 0);
             var farm = _w.Add(Def("farm"), 0, 8, 8, 0);     // covers the tree at (9, 9)
-            Assert.Equal(v + 2, _w.Version);
-            Assert.Equal(house.Id, _w.At(3, 3));
-            Assert.True(_grid.IsBlocked(3, 3));              // a site blocks before it is built
+            Assert.Equal(v + 1, _w.Version);
             Assert.Equal(farm.Id, _w.At(_map.Index(10, 10)));
             Assert.False(_grid.IsBlocked(10, 10));           // a farm is walked over
 
-            _w.Remove(house); _w.Remove(farm);
-            Assert.Equal(-1, _w.At(3, 3));
-            Assert.False(_grid.IsBlocked(3, 3));
+            _w.Remove(farm);
+            Assert.Equal(-1, _w.At(10, 10));
             Assert.True(_grid.IsBlocked(9, 9));              // the tree still stands
-            Assert.Equal(2, _w.Count);                       // ids stay: the dead keep their place
-            Assert.Contains(house, _w);
-        }
-
-        [Fact]
-        public void AGateOpensToItsOwnerOnlyOnceFinishedAndClosesNothingWhenGone()
-        {
-            var gate = _w.Add(Def("palisade_gate"), 1, 5, 5, 0);
-            Assert.True(_grid.IsBlockedFor(5, 5, 1));
-            _w.Finish(gate);
-            Assert.False(_grid.IsBlockedFor(5, 5, 1));
-            Assert.True(_grid.IsBlockedFor(5, 5, 0));
-            _w.Remove(gate);
-            Assert.False(_grid.IsBlockedFor(5, 5, 0));
-            Assert.Equal(0, _grid.GateCount);
+            Assert.Equal(1, _w.Count);                       // ids stay: the dead keep their place
+            Assert.Contains(farm, _w);
         }
 
         [Fact]

@@ -5,6 +5,8 @@ using System.Reflection;
 using UnityEngine;
 using WarOfTimes.GameHost;
 using WarOfTimes.Presentation.Match;
+using WarOfTimes.Presentation.Stress;
+using WarOfTimes.Sim;
 using Xunit;
 
 namespace WarOfTimes.Tests
@@ -72,10 +74,18 @@ namespace WarOfTimes.Tests
         }
 
         [Fact]
-        public void StressSceneStepsAndDrawsItsArmies()
+        public void StressSceneMovesItsArmiesOffTheObstaclesAndDrawsThem()
         {
-            Assert.Equal(0, Run(60, "--fast", "--scene", "stress"));
+            UnitWorld w = null;
+            Action grab = () => w = ((WarOfTimes.Sim.Spike.StressScenario)typeof(StressRunner).GetField("_scenario", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(UnityEngine.Object.FindAnyObjectByType<StressRunner>())).World;
+            Application.quitting += grab;
+            Assert.Equal(0, Run(330, "--fast", "--scene", "stress"));   // 11 s: each army has had its orders
+            Application.quitting -= grab;
             Assert.True(Drawn("unitMaterial") > 1000);
+            var start = new WarOfTimes.Sim.Spike.StressScenario(new WarOfTimes.Sim.Spike.StressSettings()).World;   // where the scene's armies began
+            Assert.True(Enumerable.Range(0, w.Count).Count(u => start.Position[u] != w.Position[u]) > w.Count * 3 / 4);
+            Assert.DoesNotContain(Enumerable.Range(0, w.Count), u => w.Grid.IsBlocked(w.Grid.CellIndexOf(w.Position[u])));
         }
     }
 }

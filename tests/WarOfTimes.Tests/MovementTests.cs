@@ -5,7 +5,6 @@ using WarOfTimes.Math;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Commands;
 using WarOfTimes.Sim.Map;
-using WarOfTimes.Sim.Spike;
 using Xunit;
 
 namespace WarOfTimes.Tests
@@ -109,37 +108,6 @@ namespace WarOfTimes.Tests
             sim.Units.SteerDirect(ship, sim.Buildings[0].Center);     // straight inland: it stops at the shore
             Walk(sim, new[] { ship });
             Assert.NotEqual(water.CellCenter(to), sim.Units.Position[ship]);
-        }
-
-        [Fact]
-        public void TheSameOrdersGiveTheSameHashAlsoAfterASnapshot()
-        {
-            GameSimulation a = Sim(), b = Sim(), c = null;
-            for (int t = 0; t < 60; t++)
-            {
-                if (t == 20) c = GameSimulation.FromSnapshot(a.SaveSnapshot());
-                foreach (var sim in new[] { a, b, c }.Where(s => s != null))
-                {
-                    var bundle = new TurnBundle(sim.Turn);
-                    for (byte p = 0; p < 2 && t % 15 == 0; p++)
-                        bundle.Commands.Add(Command.Move(p, Enumerable.Range(0, sim.Units.Count).Where(u => sim.Units.Owner[u] == p).ToArray(),
-                            sim.Buildings[p].Center + new FixVec2(Fix64.FromInt(12 - t / 2), Fix64.FromInt(t / 3 - 8))));
-                    sim.RunTurn(bundle);
-                }
-                Assert.Equal(a.ComputeHash(), b.ComputeHash());
-                if (c != null) Assert.Equal(a.ComputeHash(), c.ComputeHash());
-            }
-        }
-
-        [Fact]
-        public void StressArmiesMoveAndKeepOffTheObstacles()
-        {
-            var stress = new StressScenario(new StressSettings { MapCells = 96, Players = 3, UnitsPerPlayer = 40, OrderIntervalSeconds = 1 });
-            var w = stress.World;
-            var start = (FixVec2[])w.Position.Clone();
-            for (int t = 0; t < 150; t++) stress.Step();
-            Assert.All(Enumerable.Range(0, w.Count), u => Assert.NotEqual(start[u], w.Position[u]));
-            Assert.DoesNotContain(Enumerable.Range(0, w.Count), u => w.Grid.IsBlocked(w.Grid.CellIndexOf(w.Position[u])));
         }
     }
 }

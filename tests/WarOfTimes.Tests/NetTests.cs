@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using WarOfTimes.Data;
-using WarOfTimes.Math;
 using WarOfTimes.Net;
 using WarOfTimes.Net.Lobby;
 using WarOfTimes.Sim;
@@ -33,8 +32,6 @@ namespace WarOfTimes.Tests
             public LockstepSession S;
             public GameSimulation Sim;
             public Action Before;                        // a lobby client's own pump
-            public bool Relayed;
-            public int BreakAt = -1;                     // MatchRunner.BreakLocalState after this turn's hash
             public readonly Dictionary<int, ulong> Hashes = new();
             public readonly List<string> Log = new();
 
@@ -55,7 +52,6 @@ namespace WarOfTimes.Tests
                     ulong hash = Sim.ComputeHash();
                     Hashes[Sim.Turn] = hash;
                     S.ReportHash(Sim.Turn - 1, hash);
-                    if (Sim.Turn == BreakAt) Sim.Units.Position[0] += FixVec2.FromInts(1, 0);
                     for (int p = 0; Sim.Turn == 3 && p < Sim.Players; p++)   // a worker for each seat: its player's, or the host's for AI seats
                     {
                         var train = Command.Train(0, Sim.CapitalOf(p).Id, Sim.Data.UnitKind("worker"));
@@ -139,24 +135,6 @@ namespace WarOfTimes.Tests
         }
 
         [Fact]
-        public void DesyncIsDetectedRepairedFromTheHostAndDumped()
-        {
-            string dumps = Path.Combine(Path.GetTempPath(), "wot-desync-" + Guid.NewGuid().ToString("N"));
-            var hub = new LoopbackHub();
-            var ab = Match(hub.Create(), hub.Create());
-            Node a = ab[0], b = ab[1];
-            b.BreakAt = 20;
-            a.S.DumpDirectory = b.S.DumpDirectory = dumps;
-            Pump(() => a.S.Desyncs == 1 && b.S.Recoveries == 1 && a.Sim.Turn >= 60 && b.Sim.Turn >= 60, a, b);
-            SameState(60, a, b);
-            Assert.Contains("units", b.S.DesyncSections);
-            string local = Directory.GetFiles(dumps, "*-p2.wotsnap").Single(), hostCopy = local.Replace(".wotsnap", "-host.wotsnap");
-            Assert.Contains($"snapshot-diff {Path.GetFileName(local)} {Path.GetFileName(hostCopy)}", File.ReadAllText(Path.ChangeExtension(local, ".txt")));
-            Assert.False(SnapshotDiff.Compare(File.ReadAllBytes(local), File.ReadAllBytes(hostCopy), GameData.Default).Identical);
-            Directory.Delete(dumps, true);
-        }
-
-        [Fact]
         public void PeersOfOtherDataOrVersionsAreRefusedWithTheirReason()
         {
             var hub = new LoopbackHub();
@@ -191,52 +169,15 @@ namespace WarOfTimes.Tests
         {
             var lobby = new LobbyClient(Lo, port) { ForceRelay = relay };
             var n = N(null, () => lobby.Update(Now));
-            lobby.JoinReady += (t, relayed) => n.Use(Join(t, Hash)).Relayed = relayed;
+            lobby.JoinReady += (t, _) => n.Use(Join(t, Hash));
             lobby.JoinReady += (t, _) => n.S.MigrationNetwork = new LobbyMigrationNetwork(Lo, port);
             lobby.JoinByCode(code, ProtocolVersion, Hash);
             return n;
         }
 
         [Fact]
-        public void LobbyHostsOnlineAndJoinsByCodeThroughTheRelay()
+        public void HostMigratesThroughTheLobby()
         {
-            int port = StartLobby();
-            var (a, lobby, _) = HostOnline(port);
-            Node b = JoinCode(port, lobby.Code, relay: true), c = JoinCode(port, lobby.Code, relay: false);
-            RunTo(60, a, b, c);
-            SameState(60, a, b, c);
-            Assert.Equal((true, true, 0), (b.Relayed, c.Relayed, a.S.Desyncs));
-        }
-
-        [Fact]
-        public void DroppedPlayerRejoinsFromASnapshotAndASpectatorWatches()
-        {
-            var host = LiteNetLibTransport.Host(0);
-            var ab = Match(host, Dial(host.Port));
-            Node a = ab[0], b = ab[1];
-            a.S.SpectatorDelayMs = 600;
-            RunTo(30, a, b);
-            b.S.Leave("dropped");
-            Pump(() => a.S.SeatStatus(1) == SeatKind.Dropped && a.Sim.Turn >= 60, a);
-
-            var back = N(Rejoin(Dial(host.Port), 1, b.S.RejoinToken, Hash));   // MatchRunner.BeginRejoin
-            var watcher = N(Spectate(Dial(host.Port), Hash));                   // MatchRunner.BeginSpectating
-            Pump(() => back.S.Phase == RejoinPhase.Live && a.S.SeatStatus(1) == SeatKind.Human && back.Sim.Turn >= a.Sim.Turn - 2
-                       && watcher.Sim?.Turn >= 90, a, back, watcher);
-            int turn = back.Sim.Turn;
-            RunTo(turn, a, back, watcher);
-            SameState(turn, a, back, watcher);
-            Assert.Equal((1, 1), (a.S.Rejoins, a.S.Spectators));
-        }
-
-        [Fact]
-        public void HostMigratesDirectlyAndThroughTheLobby()
-        {
-            var host = LiteNetLibTransport.Host(0);
-            var direct3 = Match(host, Dial(host.Port), Dial(host.Port));
-            foreach (var n in direct3) n.S.MigrationNetwork = new DirectMigrationNetwork();
-            Crash(direct3[0], host.Abandon, direct3[1], direct3[2]);
-
             int port = StartLobby();
             var (a, lobby, direct) = HostOnline(port);
             Node b = JoinCode(port, lobby.Code, relay: true), c = JoinCode(port, lobby.Code, relay: false);

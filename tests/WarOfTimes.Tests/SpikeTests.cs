@@ -38,7 +38,7 @@ namespace WarOfTimes.Tests
 
             var (battle, battleText) = Run("battle", "spearman", "5", "archer", "5");
             Assert.Equal(0, battle);
-            Assert.StartsWith("5 spearman (A) v 5 archer (B): ", battleText);
+            Assert.Matches(@"^5 spearman \(A\) v 5 archer \(B\): A wins after [\d.]+ s, survivors [1-5] v 0,", battleText);
         }
     }
 }

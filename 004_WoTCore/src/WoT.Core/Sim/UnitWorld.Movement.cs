@@ -386,7 +386,7 @@ namespace WarOfTimes.Sim
         {
             int kind = Kind[u];
             int owner = Owner[u];
-            Fix64 speed = KindSpeed[kind];
+            Fix64 speed = _kindSpeed[kind];
             Fix64[] research = _speedBonus[owner];
             if (research != null) speed = speed * (Fix64.One + research[kind]);
             Fix64 road = Fix64.Zero;

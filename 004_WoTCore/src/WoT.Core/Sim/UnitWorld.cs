@@ -23,8 +23,8 @@ namespace WarOfTimes.Sim
         private readonly int[] _diedAt;
         private readonly List<int> _group = new List<int>();
 
-        private readonly Fix64[] KindSpeed = new Fix64[256], KindRadius = new Fix64[256];
-        private readonly bool[] KindNaval = new bool[256];
+        private readonly Fix64[] _kindSpeed = new Fix64[256], _kindRadius = new Fix64[256];
+        private readonly bool[] _kindNaval = new bool[256];
 
         public UnitWorld(NavGrid grid, int capacity, int ticksPerSecond, NavGrid waterGrid = null)
         {
@@ -48,7 +48,7 @@ namespace WarOfTimes.Sim
             Holding = new bool[capacity];
             AttackMove = new bool[capacity];
             _diedAt = new int[capacity];
-            for (int k = 0; k < 256; k++) { KindSpeed[k] = DefaultSpeed; KindRadius[k] = DefaultRadius; }
+            for (int k = 0; k < 256; k++) { _kindSpeed[k] = DefaultSpeed; _kindRadius[k] = DefaultRadius; }
             InitMovement(capacity);
         }
 
@@ -77,14 +77,14 @@ namespace WarOfTimes.Sim
         public NavGrid GridOf(int u) => IsNaval(u) ? WaterGrid : Grid;
         /// <summary>Garrisoned units are off the map but still alive.</summary>
         public bool IsActive(int u) => Alive[u] && GarrisonedIn[u] < 0;
-        public bool IsNaval(int u) => KindNaval[Kind[u]];
-        public Fix64 RadiusOf(int kind) => KindRadius[kind];
+        public bool IsNaval(int u) => _kindNaval[Kind[u]];
+        public Fix64 RadiusOf(int kind) => _kindRadius[kind];
 
         public void SetKindStats(int kind, Fix64 speed, Fix64 radius, bool naval)
         {
-            KindSpeed[kind] = speed;
-            KindRadius[kind] = radius;
-            KindNaval[kind] = naval;
+            _kindSpeed[kind] = speed;
+            _kindRadius[kind] = radius;
+            _kindNaval[kind] = naval;
         }
 
         /// <summary>
