@@ -401,7 +401,7 @@ internal sealed class MainForm : Form
             _server.Status = ServerStatus.Checking;
         }
 
-        ServerStatus status = await LobbyStatus.QueryAsync(_settings.Lobby, _gameExe, TimeSpan.FromSeconds(6));
+        ServerStatus status = await LobbyStatus.QueryAsync(_settings.RunLobby ?? _settings.Lobby, _gameExe, TimeSpan.FromSeconds(6));
 
         if (!_closing)
         {

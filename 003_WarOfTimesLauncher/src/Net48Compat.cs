@@ -66,7 +66,10 @@ internal static class Net48Compat
     }
 }
 
-/// <summary>Appends each argument to <see cref="ProcessStartInfo.Arguments"/>, quoted as .NET's own ArgumentList does.</summary>
+/// <summary>
+/// Appends each argument to <see cref="ProcessStartInfo.Arguments"/>, escaped as .NET's own ArgumentList does
+/// but always in double quotes: Mono splits the line shell-style, where a bare ' or \ is taken apart.
+/// </summary>
 internal readonly struct ArgumentList(ProcessStartInfo info)
 {
     public void Add(string argument)
@@ -75,12 +78,6 @@ internal readonly struct ArgumentList(ProcessStartInfo info)
         if (line.Length > 0)
         {
             line.Append(' ');
-        }
-
-        if (argument.Length > 0 && argument.IndexOfAny([' ', '\t', '"']) < 0)
-        {
-            info.Arguments = line.Append(argument).ToString();
-            return;
         }
 
         line.Append('"');

@@ -23,6 +23,16 @@ internal static class Program
         bool autoPlay = args.Contains("--play");
         string[] gameArgs = args.Where(a => a is not ("--just-updated" or "--play")).ToArray();
 
-        Application.Run(new MainForm(LauncherSettings.Load(LauncherSettings.DefaultPath), gameArgs, justUpdated, autoPlay));
+        LauncherSettings settings = LauncherSettings.Load(LauncherSettings.DefaultPath);
+        settings.RunLobby = LobbyOf(gameArgs);
+
+        Application.Run(new MainForm(settings, gameArgs, justUpdated, autoPlay));
+    }
+
+    /// <summary>The lobby the game will dial: the last <c>-wotLobby</c> value, as the game reads them; null when none.</summary>
+    internal static string? LobbyOf(string[] gameArgs)
+    {
+        int at = Array.LastIndexOf(gameArgs, "-wotLobby");
+        return at >= 0 && at + 1 < gameArgs.Length ? gameArgs[at + 1] : null;
     }
 }

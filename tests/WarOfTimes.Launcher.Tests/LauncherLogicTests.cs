@@ -128,7 +128,8 @@ public class LauncherLogicTests
         try
         {
             Assert.Contains("lobby listening", await lobby.StandardOutput.ReadLineAsync());
-            Assert.Equal(LobbyState.Online, (await LobbyStatus.QueryAsync($"127.0.0.1:{port}", null, TimeSpan.FromSeconds(6))).State);
+            string lobbyArg = Program.LobbyOf(["-wotLobby", "127.0.0.1:1", "-wotLobby", $"127.0.0.1:{port}", "-wotBot"])!; // the last one, as the game reads them
+            Assert.Equal(LobbyState.Online, (await LobbyStatus.QueryAsync(lobbyArg, null, TimeSpan.FromSeconds(6))).State);
         }
         finally
         {

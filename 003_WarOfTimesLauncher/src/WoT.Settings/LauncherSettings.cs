@@ -17,8 +17,15 @@ internal sealed class LauncherSettings
     /// <summary>An update feed tried before the built-in one (a mirror, or a test feed).</summary>
     public string? Feed { get; set; }
 
-    /// <summary>The lobby the server light asks, as host[:port].</summary>
-    public string Lobby { get; set; } = "127.0.0.1:7780";
+    /// <summary>
+    /// The lobby the server light asks, as host[:port]: by default the one the game dials when it is
+    /// given no -wotLobby (its <c>_lobbyAddress</c>).
+    /// </summary>
+    public string Lobby { get; set; } = "203.0.113.10:37325";
+
+    /// <summary>This run's -wotLobby, which the game will dial, so the light asks it instead; never saved.</summary>
+    [JsonIgnore]
+    public string? RunLobby { get; set; }
 
     /// <summary>The banner shown last time, so the next launch shows another.</summary>
     public int LastBanner { get; set; } = -1;
