@@ -90,6 +90,7 @@ namespace WarOfTimes.GameHost
                     {
                         foreach (var c in released) c.Set(false);
                         released.Clear();
+                        Mouse.current.scroll.value = Vector2.zero; // the wheel's delta lasts one frame
                         while (script.Count > 0 && float.Parse(script.Peek()[0], CultureInfo.InvariantCulture) <= Time.time)
                             Press(script.Dequeue(), released);
                     });
@@ -115,6 +116,10 @@ namespace WarOfTimes.GameHost
         /// <summary>Loads a scene as its scene file would: the main camera, the sun, and the runner with its serialized fields.</summary>
         private static void Build(string scene)
         {
+            // The project's quality settings give every scene its URP asset; GameSettings.Apply makes the "(settings)" copy.
+            var pipe = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+            pipe.name = "URP";
+            QualitySettings.renderPipeline = pipe;
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             camera.transform.position = new Vector3(0f, 60f, -60f);
             new GameObject("Sun").AddComponent<Light>().transform.rotation = Quaternion.Euler(50f, -30f, 0f);
@@ -129,7 +134,7 @@ namespace WarOfTimes.GameHost
         }
 
         /// <summary>The trailer scene's extras: the runner's trailer mode and noise, the camera's brain, the
-        /// post-processing volume and the runtime copy of the URP asset the trailer may change.</summary>
+        /// post-processing volume.</summary>
         private static void Trailer(Component runner, Camera camera)
         {
             runner.GetType().GetField("trailerMode", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(runner, true);
@@ -138,15 +143,13 @@ namespace WarOfTimes.GameHost
             var profile = new GameObject("Volume").AddComponent<Volume>().profile;
             profile.components.AddRange(new VolumeComponent[] { ScriptableObject.CreateInstance<DepthOfField>(),
                 ScriptableObject.CreateInstance<WhiteBalance>(), ScriptableObject.CreateInstance<ColorAdjustments>() });
-            var pipe = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
-            pipe.name = "URP (settings)";
-            QualitySettings.renderPipeline = pipe;
         }
 
         /// <summary>
         /// One line of the input script: "SECONDS key|keydown|keyup KEY", "SECONDS move X Y",
-        /// "SECONDS click|mousedown|mouseup left|right|middle" or "SECONDS button TEXT[#N]" (a UI button by its text or name; #N the Nth).
-        /// A key or click is held for one frame.
+        /// "SECONDS click|mousedown|mouseup left|right|middle", "SECONDS scroll DY", "SECONDS button TEXT[#N]" (a UI button by its
+        /// text or name; #N the Nth) or "SECONDS point NAME X Y [left|right]" (a press and release at X,Y inside the shown element of
+        /// that name or class). A key, click or scroll lasts one frame.
         /// </summary>
         private static void Press(string[] line, List<ButtonControl> released)
         {
@@ -164,11 +167,21 @@ namespace WarOfTimes.GameHost
                     string[] xy = what.Split(' ');
                     mouse.position.value = new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
                     break;
+                case "scroll": mouse.scroll.value = new Vector2(0f, float.Parse(what, CultureInfo.InvariantCulture)); break;
                 case "button":
                     string[] nth = what.Split('#'); // "TEXT#N": the Nth button of that text
                     var b = Shown().OfType<Button>().Where(e => e.enabledSelf && (Text(e) == nth[0] || e.name == nth[0]))
                         .ElementAtOrDefault(nth.Length > 1 ? int.Parse(nth[1]) - 1 : 0);
                     if (b != null) b.Click(); else Debug.LogWarning("input: no button " + what);
+                    break;
+                case "point": // the events a click at X,Y inside that element sends it: local position, button 0 left, 1 right
+                    string[] p = what.Split(' ');
+                    var el = Shown().FirstOrDefault(e => e.name == p[0] || e.ClassListContains(p[0]));
+                    var at = new Vector3(float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture), 0f);
+                    int side = p.Length > 3 && p[3] == "right" ? 1 : 0;
+                    if (el == null) { Debug.LogWarning("input: no element " + p[0]); break; }
+                    el.SendEvent(new PointerDownEvent { localPosition = at, button = side });
+                    el.SendEvent(new PointerUpEvent { localPosition = at, button = side });
                     break;
             }
         }

@@ -130,8 +130,6 @@ namespace WarOfTimes.Tests
         public void SettingsAreAppliedSavedAndKeptAndARebindingWorksInTheNextMatch()
         {
             var project = QualitySettings.renderPipeline;   // the project's render pipeline asset, as its quality settings hold it
-            QualitySettings.renderPipeline = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
-            QualitySettings.renderPipeline.name = "URP";
             try
             {
                 const string change = "0.1 button Settings; 0.2 button Low; 0.3 button Windowed; 0.4 button VSync on; 0.5 button Frame cap: none; " +

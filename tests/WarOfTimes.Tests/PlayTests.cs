@@ -68,6 +68,7 @@ namespace WarOfTimes.Tests
         void Tap(params Key[] keys) { foreach (var k in keys) Press(K[k]); }
         void Hold(Key k) { Frames(20, () => K[k].Set(true)); Frames(1, () => K[k].Set(false)); }
         void MoveTo(Vector2 p) => Frames(1, () => M.position.value = p);
+        void Line(string line) => Frames(1, () => Host("Press", line.Split(' ', 3), new List<ButtonControl>())); // a line of the host's input script
         void Click(Vector2 p, ButtonControl b = null, params Key[] held) { MoveTo(p); Press(b ?? M.leftButton, held); }
         void Drag(Vector2 a, Vector2 b, ButtonControl button)
         {
@@ -81,10 +82,7 @@ namespace WarOfTimes.Tests
         void Minimap(Vector3 world)
         {
             float size = Field<float>("_minimapSize"), map = Sim.Map.Width * T;
-            var at = new Vector3(world.x / map * size, size - world.z / map * size, 0);
-            var minimap = Field<UI.VisualElement>("_minimapEl");
-            minimap.SendEvent(new UI.PointerDownEvent { localPosition = at }); minimap.SendEvent(new UI.PointerUpEvent { localPosition = at });
-            Frames(30);
+            Line($"0 point minimap {(int)(world.x / map * size)} {(int)(size - world.z / map * size)}"); Frames(30);
         }
 
         // Where the camera shows a unit (its body, as the game picks it), a building or a point on the ground.
@@ -205,7 +203,7 @@ namespace WarOfTimes.Tests
             Hold(Key.W); Assert.True(rig.Focus.z > focus.z + 5);
             Tap(Key.Space); Frames(20); Assert.True((rig.Focus - Tile(house)).magnitude < 6); // to the newest alert
             float distance = rig.Distance;
-            Frames(1, () => M.scroll.value = new Vector2(0, 1)); Frames(20, () => M.scroll.value = Vector2.zero); Assert.True(rig.Distance < distance * 0.95f);
+            Line("0 scroll 1"); Frames(20, () => M.scroll.value = Vector2.zero); Assert.True(rig.Distance < distance * 0.95f);
             Hold(Key.Q); Assert.True(Mathf.Abs(rig.Yaw) > 10);
             Tap(Key.Home); Frames(30); Assert.True(Mathf.Abs(rig.Yaw) < 2);
             focus = rig.Focus;
