@@ -182,14 +182,14 @@ namespace WarOfTimes.Tests
         public void JoinerTakesOverWhenTheHostIsKilled()
         {
             int port = FreeUdpPort();
-            using var host = Proc.Game(9, NewHome(), "-wotMode", "host", "-wotPort", port.ToString(), "-wotBot", "-wotMinutes", "0.4");
-            using var joiner = Proc.Game(9, NewHome(), "-wotJoin", "127.0.0.1", "-wotPort", port.ToString(), "-wotBot", "-wotMinutes", "0.4");
+            using var host = Proc.Game(9, NewHome(), "-wotMode", "host", "-wotPort", port.ToString(), "-wotBot", "-wotMinutes", "2");
+            using var joiner = Proc.Game(9, NewHome(), "-wotJoin", "127.0.0.1", "-wotPort", port.ToString(), "-wotBot", "-wotMinutes", "2");
             joiner.WaitFor("match: .* you are player 2");
-            Thread.Sleep(1000);
+            Thread.Sleep(1000);   // a fast match runs about 100 turns a second: killed well before its end
             host.Kill();
             joiner.WaitFor("you host the match now");
             joiner.Exit(90);
-            Assert.Equal(("host", 120, 0), (joiner.Result.GetProperty("mode").GetString(), joiner.R("turns"), joiner.R("desyncs")));
+            Assert.Equal(("host", 600, 0), (joiner.Result.GetProperty("mode").GetString(), joiner.R("turns"), joiner.R("desyncs")));
         }
 
         [Fact]
