@@ -15,8 +15,8 @@ using Xunit;
 namespace WarOfTimes.Tests
 {
     /// <summary>A two-seat AI match on the small map, Normal AIs hurried to their era and first attack, played once
-    /// for the checks that share it until both seats have advanced and struck (at most 20 minutes): hashes by turn,
-    /// a snapshot at turn 1500, what each seat did.</summary>
+    /// for the checks that share it until both seats have advanced, launched and struck (at most 20 minutes): hashes
+    /// by turn, a snapshot at turn 1500, what each seat did.</summary>
     public sealed class AiMatchRun
     {
         public const int SnapshotTurn = 1500, MaxTurns = 6000;
@@ -39,7 +39,7 @@ namespace WarOfTimes.Tests
         {
             var sim = Match.Sim;
             Hashes[0] = sim.ComputeHash();
-            while (sim.Turn < MaxTurns && !(Struck.All(x => x) && sim.EraOf(0) + sim.EraOf(1) == 2))
+            while (sim.Turn < MaxTurns && !(Struck.All(x => x) && Match.Ai.All(ai => ai.Military.Launches > 0) && sim.EraOf(0) + sim.EraOf(1) == 2))
             {
                 if (sim.Turn == SnapshotTurn) Snapshot = sim.SaveSnapshot();
                 Match.RunTurn();
@@ -80,6 +80,30 @@ namespace WarOfTimes.Tests
             var seen = new HashSet<(SimEventType, int)>();
             for (int t = 0; t < 900; t++) { match.RunTurn(); foreach (var e in match.Sim.Events.Events) seen.Add((e.Type, e.Player)); }
             for (int p = 0; p < 4; p++) Assert.True(seen.Contains((SimEventType.BuildingFinished, p)) && seen.Contains((SimEventType.UnitTrained, p)));
+        }
+
+        /// <summary>On a river-to-the-sea map the AIs lay docks on the coast behind their towns, their boats fish, and
+        /// warships sail on the enemy's ships or dock once it is known (here before 25 minutes).</summary>
+        [Fact]
+        public void SeatsOnTheSeaLayDocksFishAndSendWarshipsOnTheEnemy()
+        {
+            var match = new AIMatch(new MatchSettings { Map = new MapSettings(12, MapSize.Medium, 2, RiverMode.ToSea) },
+                new[] { SeatSettings.Ai(AIDifficulty.Normal), SeatSettings.Ai(AIDifficulty.Normal) });
+            var sim = match.Sim;
+            int Fish() => Enumerable.Range(0, sim.Resources.Count).Where(n => sim.Resources.Kind(n) == ResourceKind.Fish).Sum(sim.Resources.Amount);
+            int fish = Fish();
+            bool docked = false, struck = false;
+            while (!struck && match.Seconds < 1800)
+            {
+                match.RunTurn();
+                foreach (var e in sim.Events.Events)
+                {
+                    docked |= e.Type == SimEventType.BuildingFinished && sim.Buildings[e.Building].Def.Shore;
+                    struck |= e.Type == SimEventType.AttackLanded && e.Unit >= 0 && sim.UnitDefOf(e.Unit).Naval && e.OtherPlayer != e.Player
+                        && (e.TargetIsBuilding ? sim.Buildings[e.Target].Def.Shore : sim.UnitDefOf(e.Target).Naval);
+                }
+            }
+            Assert.True(docked && Fish() < fish && struck);
         }
 
         [Fact]

@@ -54,7 +54,9 @@ namespace WarOfTimes.Sim.Buildings
         /// <summary>
         /// Whether the building may stand with its low corner at (x, y). The rules are tried in a fixed order and
         /// the first one the footprint breaks is the answer, so the player is told the most basic problem.
-        /// Territory is only asked for when <paramref name="needTerritory"/> (scenario and ring set-up skip it).
+        /// Territory is only asked for when <paramref name="needTerritory"/> (scenario and ring set-up skip it), and
+        /// never of a shore building: the map puts the coast well beyond a town's territory, behind each start, and
+        /// that is where the AI looks for its dock.
         /// </summary>
         public PlacementResult Check(int player, BuildingDef def, int x, int y, bool needTerritory)
         {
@@ -78,7 +80,7 @@ namespace WarOfTimes.Sim.Buildings
                 resource |= (_map.Occupant[t] >= 0 && !(depositMine && node >= 0)) || _resources.AnimalOn(tx, ty);
                 rubble |= !def.IsMine && _resources.RubbleAt(tx, ty) >= 0;
                 deposit |= depositMine && node >= 0 && def.Mine.Yields(_resources.DepositResource(node));
-                owned &= !needTerritory || _territory.IsOwnedBy(t, player);
+                owned &= !needTerritory || def.Shore || _territory.IsOwnedBy(t, player);
             }
             if (water) return PlacementResult.Water;
             if (cliff) return PlacementResult.Cliff;
