@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using WarOfTimes.Data;
 using WarOfTimes.Sim.Map;
@@ -25,6 +26,9 @@ namespace WarOfTimes.Tests
         {
             Assert.Empty(GameDataLoader.Validate(Shipped()));
             Assert.Equal(GameDataLoader.Load(Shipped()).Hash, GameDataLoader.Load(Shipped()).Hash);
+            var files = Shipped();   // two sets that differ only in a mine's rate must not pass for one
+            Edit(files, "buildings.json", o => o["buildings"].First(b => b["mine"] != null)["mine"]["rate"] = 0.5);
+            Assert.NotEqual(GameDataLoader.Load(Shipped()).Hash, GameDataLoader.Load(files).Hash);
         }
 
         [Fact]

@@ -1365,6 +1365,7 @@ namespace WarOfTimes.Data
                 if (b.Income != null) { h.Add(0x494E434D); h.Add((byte)b.Income.Resource); h.Add(b.Income.Amount); h.Add(b.Income.Every); }   // "INCM"
                 if (b.Shore) h.Add(0x53484F52);   // "SHOR"
                 if (b.Ring != null) { h.Add(0x52494E47); h.Add(b.Ring.Wall); h.Add(b.Ring.Gap); }   // "RING"
+                if (b.Mine != null) { h.Add(0x4D494E45); h.Add(b.Mine.Deposit ? 1 : 0); h.Add(b.Mine.Rate); h.Add(b.Mine.Workers); h.Add(b.Mine.Resources.Count); foreach (ResourceType mr in b.Mine.Resources) h.Add((byte)mr); }   // "MINE"
                 // nothing added when there is none: every base number keeps its hash
             }
             Add(ref h, d.Start.Resources);
@@ -1456,7 +1457,7 @@ namespace WarOfTimes.Data
             public string Str(string key, string fallback = null)
             {
                 JToken t = Get(key, fallback == null);
-                if (t == null) return fallback;
+                if (t == null) return fallback ?? "";
                 if (t.Type != JTokenType.String) { _ctx.Error(Path, "'" + key + "' must be a string"); return fallback ?? ""; }
                 return (string)t;
             }

@@ -646,6 +646,7 @@ namespace WarOfTimes.Data
                 }
                 if (b.Shore) h.Add(0x53484F52); // 'SHOR'
                 if (b.Ring != null) { h.Add(0x52494E47); h.Add(b.Ring.Wall); h.Add(b.Ring.Gap); } // 'RING'
+                if (b.Mine != null) { h.Add(0x4D494E45); h.Add(b.Mine.Deposit ? 1 : 0); h.Add(b.Mine.Rate); h.Add(b.Mine.Workers); h.Add(b.Mine.Resources.Count); foreach (ResourceType mr in b.Mine.Resources) h.Add((byte)mr); } // 'MINE'
             }
             Add(ref h, d.Start.Resources);
             h.Add(d.Start.Building);
