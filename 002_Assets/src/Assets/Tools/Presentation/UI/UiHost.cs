@@ -56,7 +56,7 @@ namespace WarOfTimes.Presentation.UI
             Root = new VisualElement { name = "wot-root", pickingMode = PickingMode.Ignore };
             Root.styleSheets.Add(Resources.Load<StyleSheet>("UI/Theme"));
             Root.AddToClassList("wot-root");
-            Root.AddToClassList("era-" + era);
+            SetEra(era);
             _doc.rootVisualElement.Add(Root);
             _doc.rootVisualElement.pickingMode = PickingMode.Ignore;
 
