@@ -232,6 +232,7 @@ namespace WarOfTimes.Presentation.Match
                 Ui.Show(_capitalLost, true);
                 Ui.Set(_capitalLost, "Capital lost! Retake it or make another town centre your capital: " + (g / 60) + ":" + (g % 60).ToString("00"));
             }
+            else Ui.Show(_capitalLost, false);
         }
         /// <summary>
         /// A bar floating over each building that is being taken over, so the
