@@ -166,6 +166,7 @@ namespace WarOfTimes.Presentation.World
                     minDistance, maxDistance);
 
             _targetFocus = ClampFocus(_targetFocus);
+            _targetFocus.y = _focus.y;
 
             // Shared smoothing for rig and moves alike; panning stays direct.
             var t = 1f - Mathf.Exp(-smoothing * dt);
