@@ -565,7 +565,13 @@ internal sealed class MainForm : Form
         {
             using var stream = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("banner_" + era + ".png");
-            return stream is null ? null : Image.FromStream(stream);
+            if (stream is null)
+            {
+                return null;
+            }
+
+            using var image = Image.FromStream(stream);
+            return new Bitmap(image);
         }
         catch (Exception e)
         {
