@@ -7,7 +7,7 @@ internal static class Banners
     /// <summary>A banner index in [0, count), never <paramref name="last"/> when there is another.</summary>
     public static int Next(int last, int count)
     {
-        if (last < 0 || last >= count)
+        if (last < 0 || last >= count || count <= 1)
         {
             return Random.Next(count);
         }
