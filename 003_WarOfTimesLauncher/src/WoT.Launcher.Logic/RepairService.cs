@@ -31,7 +31,10 @@ internal static class RepairService
             using ZipArchive zip = ZipFile.OpenRead(package);
             foreach (ZipArchiveEntry entry in zip.Entries.Where(e => e.FullName.StartsWith(GamePrefix, StringComparison.Ordinal) && e.Name.Length > 0))
             {
-                string target = Path.Combine(gameDir, entry.FullName.Substring(GamePrefix.Length));
+                string target = Path.GetFullPath(Path.Combine(gameDir, entry.FullName.Substring(GamePrefix.Length)));
+                string root = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!target.StartsWith(root, StringComparison.Ordinal))
+                    throw new InvalidDataException($"Package entry {entry.FullName} lies outside the game folder.");
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 entry.ExtractToFile(target, overwrite: true);
             }
