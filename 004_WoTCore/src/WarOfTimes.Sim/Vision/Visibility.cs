@@ -246,7 +246,9 @@ public sealed class Visibility
     public void MoveSource(int id, int tile)
     {
         var s = _sources[id];
-        if (!s.Active || s.Tile == tile) return;
+        if (!s.Active) return;
+        s.PendingTile = tile;
+        if (s.Tile == tile) return;
         Release(s);
         s.Tile = tile;
         Recompute(s);
