@@ -340,6 +340,7 @@ namespace WarOfTimes.AI
             _held = _ramReserved ? ramCost : default;
             if (ramGold > _held.Gold) { _held = _held.With(ResourceType.Gold, ramGold); }
             _ctx.Reserve(_held);
+            rams += queuedRams;
 
             // A caretaker serves the buildings whose units the mix wants most first;
             // otherwise the town's own order.
