@@ -132,7 +132,7 @@ namespace WarOfTimes.Sim
         {
             if (c.Arg > 1) return false;
             var kind = c.Arg == 0 ? TargetKind.Unit : TargetKind.Building;
-            if (kind == TargetKind.Unit ? c.Id >= Units.Count : c.Id >= Buildings.Count) return false;
+            if (c.Id < 0 || (kind == TargetKind.Unit ? c.Id >= Units.Count : c.Id >= Buildings.Count)) return false;
             var ours = OwnActive(c);
             if (ours.Count == 0) return true;                  // live orders, nobody fit to act
             if (kind == TargetKind.Unit && (!Units.IsActive(c.Id) || Units.Owner[c.Id] == c.Player)) return true;
@@ -435,8 +435,8 @@ namespace WarOfTimes.Sim
                 if (settings.Start == StartMode.Sandbox) SpawnArmy((byte)p);
                 else
                 {
-                    SpawnStartUnits((byte)p, Buildings[p]);
-                    SpawnGeneral((byte)p, Buildings[p]);
+                    SpawnStartUnits((byte)p, CapitalOf(p));
+                    SpawnGeneral((byte)p, CapitalOf(p));
                 }
             }
         }
