@@ -7,6 +7,7 @@ using WarOfTimes.Math;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
+using WarOfTimes.Sim.Economy;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Sim.Spike;
 using WarOfTimes.Sim.Vision;
@@ -197,6 +198,12 @@ namespace WarOfTimes.Tests
             var run = sim.Buildings.Where(b => b.Alive && b.Def.Id.StartsWith("palisade")).ToList();
             Assert.Equal(new[] { 4, 3 }, new[] { run.Count(b => b.Def.IsWall), run.Count(b => b.Def.Id == "palisade_gate") });
             Assert.True(Until(sim, () => run.All(b => b.Complete), 1500));
+
+            // A lone wall piece deleted while it is being built leaves its builder idle, not bound to the ruin.
+            int builder = Own(sim, 0, d => d.IsWorker)[0];
+            var (px, py) = Spot(sim, 1, (x, y) => sim.CheckPlacement(0, wall, x, y) == PlacementResult.Ok);
+            Assert.True(Until(sim, () => sim.Workers.TaskOf(builder) == WorkerTask.Build, 10, Command.BuildWall(0, new[] { builder }, wall, px, py, px, py)));
+            Assert.True(Until(sim, () => sim.Workers.IsIdle(builder), 10, Command.Delete(0, sim.Workers.TargetOf(builder))));
 
             // A dock on the nearest shore, whatever the territory, trains a galley that sails.
             var def = sim.Data.Building("dock");

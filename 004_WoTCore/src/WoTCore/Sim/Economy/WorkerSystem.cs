@@ -556,7 +556,7 @@ public sealed class WorkerSystem
         for (int n = 0; n < _wallQueue.Count && n < MaxWallSearch; n++)
         {
             Building b = _buildings[_wallQueue[n]];
-            if (!b.Complete && (!skipDone || !ReferenceEquals(b, done)))
+            if (b.Alive && b.Owner == owner && !b.Complete && (!skipDone || !ReferenceEquals(b, done)))
             {
                 Fix64 d = FixVec2.DistanceSquared(b.Center, pos);
                 if (d < pickDist) { pickDist = d; pick = b.Id; }
