@@ -244,6 +244,12 @@ namespace WarOfTimes.Tests
             int[] takers = Spawn(sim, 1, 6, cap0.Center + V(6, 0));
             Assert.True(Until(sim, Raised(sim, SimEventType.CapitalCaptured, 1), 200, Command.Move(1, takers, cap0.Center)));
             Assert.True(cap0.Owner == 1 && Until(sim, () => sim.Outcome.IsOver, 200) && sim.Outcome.Winner == 1);
+
+            // Both seats losing their last holdings on the same tick is a draw, and that ends the match too.
+            var draw = Small();
+            for (int u = 0; u < draw.Units.Count; u++) draw.KillUnit(u);
+            for (int b = 0; b < draw.Buildings.Count; b++) if (draw.Buildings[b].Alive) draw.DestroyBuilding(draw.Buildings[b]);
+            Assert.True(Until(draw, () => draw.Outcome.IsOver, 1) && draw.Outcome.Winner == -1);
         }
 
         [Fact]

@@ -404,11 +404,11 @@ namespace WarOfTimes.Presentation.Match
 
             _results.Clear();
             bool iWon = over && result.Winner == localId;
-            string banner = over ? (iWon ? "Victory" : localId < 0 ? $"Player {result.Winner + 1} wins" : "Defeat") : "Defeat";
+            string banner = over ? (iWon ? "Victory" : localId < 0 ? (result.Winner >= 0 ? $"Player {result.Winner + 1} wins" : "Draw") : "Defeat") : "Defeat";
             var bannerPanel = Ui.El("results__banner", _results);
             Ui.Text(banner, "results__title" + (iWon ? " results__title--won" : ""), bannerPanel);
             Ui.El("results__rule", bannerPanel);
-            string lead = over && !iWon && localId >= 0 ? $"Player {result.Winner + 1} wins  ·  " : "";
+            string lead = over && !iWon && localId >= 0 && result.Winner >= 0 ? $"Player {result.Winner + 1} wins  ·  " : "";
             Ui.Text($"{lead}{FormatTime(_sim.Turn)} played  ·  {_sim.Settings.Map.Size} map, seed {_sim.Settings.Map.Seed}",
                 "results__sub", bannerPanel);
 

@@ -40,7 +40,7 @@ namespace WarOfTimes.Sim.Combat
         private readonly GameSimulation _sim;
         private readonly bool[] _hasAnything;
 
-        public bool IsOver => Winner >= 0;
+        public bool IsOver => EndTurn >= 0;
 
         /// <summary>-1 while the match is running; after that, whoever is left standing, or -1 for no one.</summary>
         public int Winner { get; private set; } = -1;
@@ -111,13 +111,14 @@ namespace WarOfTimes.Sim.Combat
                 if (!_hasAnything[i]) _sim.Defeat((byte)i, -1);
             }
 
-            if (Winner >= 0 || players < 2) return;
+            if (IsOver || players < 2) return;
 
             int sole = -1, standing = 0;
             for (int i = 0; i < players; i++)
                 if (!_sim.Player(i).Defeated) { sole = i; standing++; }
 
             if (standing == 1) { Winner = sole; EndTurn = _sim.Turn; }
+            else if (standing == 0) EndTurn = _sim.Turn;
             // standing == 0 is a draw: Winner stays -1.
         }
 
