@@ -7,6 +7,7 @@ using WarOfTimes.Math;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
+using WarOfTimes.Sim.Economy;
 using WarOfTimes.Sim.Map;
 using WarOfTimes.Sim.Spike;
 using WarOfTimes.Sim.Vision;
@@ -198,6 +199,12 @@ namespace WarOfTimes.Tests
             Assert.Equal(new[] { 4, 3 }, new[] { run.Count(b => b.Def.IsWall), run.Count(b => b.Def.Id == "palisade_gate") });
             Assert.True(Until(sim, () => run.All(b => b.Complete), 1500));
 
+            // A lone wall piece deleted while it is being built leaves its builder idle, not bound to the ruin.
+            int builder = Own(sim, 0, d => d.IsWorker)[0];
+            var (px, py) = Spot(sim, 1, (x, y) => sim.CheckPlacement(0, wall, x, y) == PlacementResult.Ok);
+            Assert.True(Until(sim, () => sim.Workers.TaskOf(builder) == WorkerTask.Build, 10, Command.BuildWall(0, new[] { builder }, wall, px, py, px, py)));
+            Assert.True(Until(sim, () => sim.Workers.IsIdle(builder), 10, Command.Delete(0, sim.Workers.TargetOf(builder))));
+
             // A dock on the nearest shore, whatever the territory, trains a galley that sails.
             var def = sim.Data.Building("dock");
             var (dx, dy) = Spot(sim, 1, (x, y) => sim.Placement.Check(0, def, x, y, false) == PlacementResult.Ok);
@@ -237,6 +244,12 @@ namespace WarOfTimes.Tests
             int[] takers = Spawn(sim, 1, 6, cap0.Center + V(6, 0));
             Assert.True(Until(sim, Raised(sim, SimEventType.CapitalCaptured, 1), 200, Command.Move(1, takers, cap0.Center)));
             Assert.True(cap0.Owner == 1 && Until(sim, () => sim.Outcome.IsOver, 200) && sim.Outcome.Winner == 1);
+
+            // Both seats losing their last holdings on the same tick is a draw, and that ends the match too.
+            var draw = Small();
+            for (int u = 0; u < draw.Units.Count; u++) draw.KillUnit(u);
+            for (int b = 0; b < draw.Buildings.Count; b++) if (draw.Buildings[b].Alive) draw.DestroyBuilding(draw.Buildings[b]);
+            Assert.True(Until(draw, () => draw.Outcome.IsOver, 1) && draw.Outcome.Winner == -1);
         }
 
         [Fact]
