@@ -233,7 +233,7 @@ namespace WarOfTimes.Sim.Spike
             var stock = new int[] { p.Food, p.Wood, p.Stone, p.Gold, p.Iron, p.Coal };
             var workers = new List<int>();
             var idle = new List<int>();
-            var byResource = new int[6];   // workers we think are already at work on it
+            var byResource = new int[Cost.Count];   // workers we think are already at work on it
             for (int u = 0; u < sim.Units.Count; u++)
             {
                 if (sim.Units.Owner[u] != Player || sim.Units.Kind[u] != _worker || !sim.Units.IsActive(u)) continue;
@@ -358,7 +358,7 @@ namespace WarOfTimes.Sim.Spike
                       int defIndex, int nearX, int nearY, int[] stock)
         {
             var def = sim.Data.Buildings[defIndex];
-            for (int r = 0; r < 6; r++) if (stock[r] < def.Cost[r]) return false;   // food..coal order
+            for (int r = 0; r < Cost.Count; r++) if (stock[r] < def.Cost[r]) return false;   // food..coal order
             if (!sim.Placement.FindSpotNear(Player, def, nearX, nearY, 16, out int tx, out int tz)) return false;
 
             int builder = idle.Count > 0 ? idle[0] : -1;
@@ -373,7 +373,7 @@ namespace WarOfTimes.Sim.Spike
 
             idle.Remove(builder);
             orders.Add(Command.Build(Player, new[] { builder }, defIndex, tx, tz));
-            for (int r = 0; r < 6; r++) stock[r] -= def.Cost[r];
+            for (int r = 0; r < Cost.Count; r++) stock[r] -= def.Cost[r];
             return true;
         }
     }

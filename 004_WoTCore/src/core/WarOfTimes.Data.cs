@@ -6,7 +6,7 @@ using WarOfTimes.Math;
 
 namespace WarOfTimes.Data
 {
-    /// <summary>Everything a building does — see Data/buildings.json5 for semantics.</summary>
+    /// <summary>Everything a building does — see data/buildings.json for semantics.</summary>
     public sealed class BuildingDef
     {
         public string Id { get; internal set; }
@@ -92,7 +92,7 @@ namespace WarOfTimes.Data
         }
     }
 
-    /// <summary>One civilization — see Data/civs.json5 for semantics.</summary>
+    /// <summary>One civilization — see data/civs.json for semantics.</summary>
     public sealed class CivDef
     {
         public string Id { get; internal set; }
@@ -160,7 +160,7 @@ namespace WarOfTimes.Data
         public int Amount { get; internal set; }
     }
 
-    /// <summary>One research project — see Data/techs.json5 for semantics.</summary>
+    /// <summary>One research project — see data/techs.json for semantics.</summary>
     public sealed class TechDef
     {
         public string Id { get; internal set; }

@@ -53,7 +53,7 @@ namespace WarOfTimes.Sim.Buildings {
         var radius = self.TerritoryRadius;
         if (!self.Alive || !self.Complete || radius <= 0) continue;
         // The owner's bonus adds whole tiles; the scan widens to match.
-        radius += _bonus[(int)self.Owner];
+        radius += _bonus[self.Owner];
         // Fractional (half-tile) center; scan radius radius*2 in the same half-unit grid.
         var cx2 = 2 * self.X + self.Size;
         var cy2 = 2 * self.Y + self.Size;

@@ -44,7 +44,7 @@ namespace WarOfTimes.Sim.Combat
         public bool IsCapturable(Building b) =>
             b.Alive && b.Complete && b.Def.Capturable && b.HitPoints < _rules.CaptureHpFraction * b.Def.Hp;
 
-        /// <summary>Once per combat turn (§4.2 step 8).</summary>
+        /// <summary>Once per combat turn.</summary>
         internal void Step()
         {
             var buildings = _sim.Buildings;

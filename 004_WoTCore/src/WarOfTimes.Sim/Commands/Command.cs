@@ -102,7 +102,7 @@ namespace WarOfTimes.Sim.Commands
         public static Command CancelResearch(byte player, int building) =>
             new Command { Player = player, Type = CommandType.CancelResearch, Id = building };
 
-        /// <param name="wallIndex">Index into Data.Walls.</param>
+        /// <param name="wallIndex">Index into Data.Buildings.</param>
         public static Command PlaceGate(byte player, int[] units, int wallIndex, int x, int y) => new Command
         { Player = player, Type = CommandType.PlaceGate, Units = units, Arg = (byte)wallIndex, X = x, Y = y };
 

@@ -36,7 +36,7 @@ namespace WarOfTimes.Sim.Commands
         /// <summary>ZigZag encoded VarUInt.</summary>
         public void VarInt(long v) => VarUInt(unchecked((ulong)((v << 1) ^ (v >> 63))));
 
-        /// <summary>A Fix64 as its raw 32.32 value.</summary>
+        /// <summary>A Fix64 as its raw Q47.16 value.</summary>
         public void Fix(Fix64 v) => VarInt(v.Raw);
 
         public void Vec(FixVec2 v)

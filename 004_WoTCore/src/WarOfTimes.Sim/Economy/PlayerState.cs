@@ -42,7 +42,7 @@ public sealed class PlayerState
     public int PopCap => System.Math.Min(PopHousing, _maxPopulation);
     public bool HasRoomFor(int pop) => PopUsed + pop <= PopCap;
 
-    /// <summary>Tile index of the Keep, or -1 before one exists.</summary>
+    /// <summary>Building id of the capital, or -1 before one exists.</summary>
     public int Capital { get; internal set; } = -1;
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace WarOfTimes.Sim.Map;
 
 /// <summary>
-/// Pristine terrain, cached keyed on the MAP SETTINGS rather than the Game:
+/// Pristine terrain, cached keyed on the MAP SETTINGS rather than the GameSimulation:
 /// seed + size + player count + river mode are the map's identity.
 ///
 /// <para>
@@ -24,7 +24,7 @@ public static class GeneratedMaps
 
     /// <summary>
     /// Build the map and warm the cache for these settings, so the FIRST
-    /// Game.Create for them is a deep copy instead of a regeneration. A hit
+    /// new GameSimulation for them is a deep copy instead of a regeneration. A hit
     /// returns the cached entry without rebuilding.
     /// </summary>
     public static void Warm(MapSettings settings) => Find(settings);

@@ -183,18 +183,14 @@ public sealed class MapGenerator
     /// </summary>
     void CarveSea()
     {
-        var seedCoast = _seedCoast;
-        var center = _centre;
-        var sizeCoast = _radius;
-        var spreadCoast = _wobble;
         for (int y = 0; y < _h; y++)
         {
             for (int x = 0; x < _w; x++)
             {
-                var center_offset = Fix64.FromInt(x) + Fix64.Half - center;
-                var center_offsetY = Fix64.FromInt(y) + Fix64.Half - center;
-                var pos = new FixVec2(center_offset, center_offsetY);
-                var rad = sizeCoast + (FixNoise.Fractal(seedCoast, x, y, 96, 4) - Fix64.Half) * 2 * spreadCoast;
+                var offsetX = Fix64.FromInt(x) + Fix64.Half - _centre;
+                var offsetY = Fix64.FromInt(y) + Fix64.Half - _centre;
+                var pos = new FixVec2(offsetX, offsetY);
+                var rad = _radius + (FixNoise.Fractal(_seedCoast, x, y, 96, 4) - Fix64.Half) * 2 * _wobble;
                 if (pos.LengthSquared > rad * rad)
                 {
                     _water[_map.Index(x, y)] = WaterSea;
@@ -203,10 +199,10 @@ public sealed class MapGenerator
         }
 
         int mid = _map.Index(_w / 2, _h / 2);
-        int[] waterLabels = LabelComponents((i) => _water[i] == WaterNone, out _);
-        for (int i = 0; i < waterLabels.Length; i++)
+        int[] landLabels = LabelComponents((i) => _water[i] == WaterNone, out _);
+        for (int i = 0; i < landLabels.Length; i++)
         {
-            if (_water[i] == WaterNone && waterLabels[i] != waterLabels[mid]) _water[i] = WaterSea;
+            if (_water[i] == WaterNone && landLabels[i] != landLabels[mid]) _water[i] = WaterSea;
         }
         int[] seaLabels = LabelComponents((i) => _water[i] == WaterSea, out _);
         for (int i = 0; i < seaLabels.Length; i++)
@@ -773,7 +769,7 @@ public sealed class MapGenerator
         foreach (int s in _map.StartTiles)
         {
             int dx = Math.Abs(x - s % _w), dy = Math.Abs(y - s / _w);
-            if (dx <= 6 && dy <= 6) return false;
+            if (dx <= StartSquareHalf && dy <= StartSquareHalf) return false;
         }
         return true;
     }
@@ -971,15 +967,15 @@ public sealed class MapGenerator
                 var kind = _map.Terrain[i];
                 if (_keepClear[i] || _map.Occupant[i] >= 0 || _forcedOpen[i]) continue;
                 if (kind is not TerrainKind.Grass and not TerrainKind.Rock) continue;
-                if (NearestStartD2(i) < 16 * 16) continue;
+                if (NearestStartD2(i) < StartClearRadius * StartClearRadius) continue;
                 score[i] = (int)(FixNoise.Fractal(_seedForest, x, y, 36, 3).Raw >> 6);
                 histogram[score[i]]++;
             }
         }
         // The quota is a share of all land tiles.
-        int waterTiles = 0;
-        foreach (byte w in _water) if (w == WaterNone) waterTiles++;
-        int quota = waterTiles * ForestCoverPercent / 100;
+        int landTiles = 0;
+        foreach (byte w in _water) if (w == WaterNone) landTiles++;
+        int quota = landTiles * ForestCoverPercent / 100;
 
         // A few eligible tiles, per mille, get a stray tree whatever the noise says.
         const int strayTreePerMille = 12;

@@ -494,10 +494,7 @@ namespace WarOfTimes.Sim
             {
                 for (int i = 0; i < kv.Value; i++)
                 {
-                    Building cap = capital;
-                    FixVec2 t = toward;
-                    int s = idx++;
-                    if (!SpawnPointNear(cap, t, s, out FixVec2 at)) at = capital.Center;
+                    if (!SpawnPointNear(capital, toward, idx++, out FixVec2 at)) at = capital.Center;
                     int u = SpawnUnit(player, kv.Key, at, false);
                     Units.Facing[u] = (toward - capital.Center).Normalized;
                 }
@@ -697,14 +694,14 @@ namespace WarOfTimes.Sim
 
         private bool Apply(Command c)
         {
-            if (c.Player >= Players || (byte)c.Type < 1 || (byte)c.Type > 23) return false;
+            if (c.Player >= Players || c.Type < Command.FirstType || c.Type > Command.LastType) return false;
             if (Command.IsBuildingCommand(c.Type))
             {
                 if (c.Units.Length != 0) return false;
             }
             else
             {
-                if (c.Units.Length == 0 || c.Units.Length > 2048) return false;
+                if (c.Units.Length == 0 || c.Units.Length > CommandCodec.MaxUnitsPerCommand) return false;
                 foreach (int u in c.Units) if (u < 0 || u >= Units.Count) return false;
             }
 
@@ -1086,7 +1083,7 @@ namespace WarOfTimes.Sim
         {
             if (Placement.Check(owner, piece, x, y, false) != PlacementResult.Ok) return false;
             byte t = Territory.OwnerAt(Map.Index(x, y));
-            return t == 255 || t == owner;
+            return t == Territory.None || t == owner;
         }
 
         // ---- structural mutation: production reserves pop, removal refunds it ----

@@ -75,7 +75,7 @@ namespace WarOfTimes.Sim
             ulong tag = r.UInt64();
             if ((uint)tag != Magic) throw new FormatException("Not a War of Times replay");
             ulong version = tag >> 32;
-            if (version < (ulong)OldestFormatVersion || version > (ulong)FormatVersion)
+            if (version < OldestFormatVersion || version > FormatVersion)
                 throw new FormatException($"Replay format {version} is not supported (this build reads {OldestFormatVersion} to {FormatVersion})");
 
             var rep = new Replay(MatchSettings.Read(r), r.UInt64(), r.UInt64())

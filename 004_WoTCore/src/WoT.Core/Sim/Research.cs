@@ -21,8 +21,8 @@ namespace WarOfTimes.Sim
             public int Count;
 
             // Rebuilt from Done whenever it changes.
-            public readonly Fix64[] Gather = new Fix64[6];
-            public readonly Fix64[] Mine   = new Fix64[6];
+            public readonly Fix64[] Gather = new Fix64[Cost.Count];
+            public readonly Fix64[] Mine   = new Fix64[Cost.Count];
             public int    Carry;
             public int    Territory;
             public Fix64  Build;
@@ -240,7 +240,7 @@ namespace WarOfTimes.Sim
         {
             Player p = _p[player];
             int units = _data.Units.Count;
-            for (int r = 0; r < 6; r++) p.Gather[r] = p.Mine[r] = Fix64.Zero;
+            for (int r = 0; r < Cost.Count; r++) p.Gather[r] = p.Mine[r] = Fix64.Zero;
             p.Carry = 0;
             p.Territory = 0;
             p.Build = p.BuildingArmour = p.Research = Fix64.Zero;

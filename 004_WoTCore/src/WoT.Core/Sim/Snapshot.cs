@@ -29,8 +29,8 @@ namespace WarOfTimes.Sim
             ulong tag = r.UInt64();
             if ((uint)tag != Magic) throw new FormatException("Not a War of Times snapshot");
             int v = (int)(tag >> 32);
-            if (v != 11) throw new FormatException(
-                $"Snapshot format {v} is not supported (this build reads 11)");
+            if (v != GameSimulation.SnapshotFormatVersion) throw new FormatException(
+                $"Snapshot format {v} is not supported (this build reads {GameSimulation.SnapshotFormatVersion})");
             var h = new Header { FormatVersion = v, DataHash = r.UInt64(), Settings = MatchSettings.Read(r) };
             ulong s = r.VarUInt();
             if (s > 256) throw new FormatException("Too many snapshot sections");

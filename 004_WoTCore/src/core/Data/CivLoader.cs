@@ -655,7 +655,7 @@ namespace WarOfTimes.Data
             h.Add(ru.MaxPopulation); h.Add(ru.QueueSize); h.Add(ru.MaxReliefPerTile); h.Add(ru.MaxWallLength);
             h.Add(ru.Reach); h.Add(ru.ResourceSearchRadius); h.Add(ru.IdleHelpRadius);
             CombatDef cm = d.Combat;
-            for (int t = 0; t < 4; t++) for (int a = 0; a < 6; a++) h.Add(cm.Multiplier((DamageType)t, (ArmourClass)a));
+            for (int t = 0; t < AttackDef.DamageTypeCount; t++) for (int a = 0; a < AttackDef.ArmourClassCount; a++) h.Add(cm.Multiplier((DamageType)t, (ArmourClass)a));
             h.Add(cm.ProjectileHitRadius); h.Add(cm.HighGroundHeight); h.Add(cm.HighGroundBonus); h.Add(cm.HighGroundPenalty);
             h.Add(cm.Veterancy.Count);
             foreach (VeterancyRank r in cm.Veterancy) { h.Add(r.Damage); h.Add(r.Attack); h.Add(r.Armour); }
@@ -683,7 +683,7 @@ namespace WarOfTimes.Data
                 foreach (Fix64 r in civ.ResearchSpeeds) h.Add(r);
                 h.Add(civ.ExtraStartUnits.Count);
                 foreach (KeyValuePair<int, int> p in civ.ExtraStartUnits) { h.Add(p.Key); h.Add(p.Value); }
-                for (int n = 0; n < 6; n++)
+                for (int n = 0; n < Cost.Count; n++)
                     if (civ.NodeGatherRates[n] != Fix64.One || civ.NodeUses[n] != Fix64.One)
                     { h.Add(n); h.Add(civ.NodeGatherRates[n]); h.Add(civ.NodeUses[n]); }
             }

@@ -94,10 +94,10 @@ namespace WarOfTimes.Data
     {
         // The matrix is (DamageType, ArmourClass): one 4 by 6 grid. Growing either axis
         // is code, not a json file.
-        public Fix64 Multiplier(DamageType type, ArmourClass armour) => _multiplier[(int)type * 6 + (int)armour];
+        public Fix64 Multiplier(DamageType type, ArmourClass armour) => _multiplier[(int)type * AttackDef.ArmourClassCount + (int)armour];
 
-        readonly Fix64[] _multiplier = new Fix64[24];
-        internal void SetMultiplier(int type, int armour, Fix64 v) => _multiplier[type * 6 + armour] = v;
+        readonly Fix64[] _multiplier = new Fix64[AttackDef.DamageTypeCount * AttackDef.ArmourClassCount];
+        internal void SetMultiplier(int type, int armour, Fix64 v) => _multiplier[type * AttackDef.ArmourClassCount + armour] = v;
 
         public Fix64 ProjectileHitRadius { get; internal set; }
         public Fix64 HighGroundHeight { get; internal set; }

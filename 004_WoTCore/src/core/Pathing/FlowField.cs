@@ -433,7 +433,7 @@ namespace WarOfTimes.Sim.Pathing
         /// </summary>
         private static FixVec2[] BuildDirVectors()
         {
-            Fix64 side = Fix64.FromRaw(46341); // ceil(1 / sqrt(2)) in raw Q16.16
+            Fix64 side = Fix64.FromRaw(46341); // ceil(1 / sqrt(2)) in raw Q47.16
             Fix64 one = Fix64.One;
             Fix64 zero = Fix64.Zero;
             return new FixVec2[]
@@ -528,16 +528,16 @@ namespace WarOfTimes.Sim.Pathing
             };
             ByteReader cells = new ByteReader(r.Blob());
             int total = ff._cost.Length;
-            int orderInt = 0;
-            bool zero = false;
-            while (orderInt < total)
+            int cell = 0;
+            bool nonzero = false;
+            while (cell < total)
             {
                 ulong run = cells.VarUInt();
-                if (run > (ulong)(total - orderInt))
+                if (run > (ulong)(total - cell))
                     throw new System.FormatException("Snapshot flow field: run past the end");
                 for (ulong k = 0; k < run; k++)
-                    ff._cost[orderInt++] = zero ? 1 : 0;
-                zero = !zero;
+                    ff._cost[cell++] = nonzero ? 1 : 0;
+                nonzero = !nonzero;
             }
 
             long prev = 0;

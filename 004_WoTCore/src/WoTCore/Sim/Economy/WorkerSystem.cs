@@ -6,7 +6,7 @@ using WarOfTimes.Sim.Map;
 namespace WarOfTimes.Sim.Economy;
 
 /// <summary>
-/// The worker brain. What a worker DOES comes from its unit type's [Worker] section
+/// The worker brain. What a worker DOES comes from its unit type's "worker" block in data/units.json
 /// (data-driven, never hard-coded): how fast it builds and gathers, how much it carries.
 ///
 /// The tasks are build and repair, gathering one node until the carry is full or the
@@ -83,7 +83,7 @@ public sealed class WorkerSystem
     public int DropOffOf(int unit) => _phase[unit] == WorkerPhase.ToDropOff ? _dropOff[unit] : -1;
     public ResourceType CarryTypeOf(int unit) => _carryType[unit];
 
-    /// <summary>Is this unit a worker? [Worker] in units.cfg.</summary>
+    /// <summary>Is this unit a worker? A "worker" block in data/units.json.</summary>
     public bool IsWorker(int unit) => _sim.Data.Units[_units.Kind[unit]].IsWorker;
 
     /// <summary>Is this unit a fisher — the second worker kind, its own count and need?</summary>
@@ -118,25 +118,25 @@ public sealed class WorkerSystem
     {
         if (mine == null || !mine.Alive || !mine.Complete || mine.Def.Mine == null) return Fix64.Zero;
         int owner = mine.Owner;
-        ResourceType give = mine.MineResource;
-        Fix64 wan = _sim.Research.GatherBonus(owner, give);
+        ResourceType resource = mine.MineResource;
+        Fix64 gatherBonus = _sim.Research.GatherBonus(owner, resource);
 
         Fix64 baseRate;
         if (mine.Deposit >= 0 && _res.Amount(mine.Deposit) > 0)
         {
             NodeDef def = _res.Def(mine.Deposit);
-            Fix64 faith = _sim.CivOf(owner).NodeGatherRate(give);
-            baseRate = faith != Fix64.One ? def.GatherRate * faith : def.GatherRate;
+            Fix64 civRate = _sim.CivOf(owner).NodeGatherRate(resource);
+            baseRate = civRate != Fix64.One ? def.GatherRate * civRate : def.GatherRate;
         }
         else                                     // record-only mine: one unit every Rate seconds
         {
             baseRate = mine.Def.Mine.Rate;
-            Fix64 record = _sim.Research.MineBonus(owner, give);
-            if (record.Raw != 0) baseRate = baseRate + baseRate * record;
+            Fix64 mineBonus = _sim.Research.MineBonus(owner, resource);
+            if (mineBonus.Raw != 0) baseRate = baseRate + baseRate * mineBonus;
         }
 
         // The gather upgrades stack on top of the mine's own rate.
-        return wan.Raw != 0 ? baseRate + baseRate * wan : baseRate;
+        return gatherBonus.Raw != 0 ? baseRate + baseRate * gatherBonus : baseRate;
     }
 
     /// <summary>Is this unit a free worker? A worker is free once it has no task and is
@@ -162,8 +162,8 @@ public sealed class WorkerSystem
     private Fix64 BuildRate(int unit)
     {
         Fix64 baseRate = Stats(unit).BuildRate;
-        Fix64 wan = _sim.Research.BuildBonus(_units.Owner[unit]);
-        return wan.Raw != 0 ? baseRate + baseRate * wan : baseRate;
+        Fix64 buildBonus = _sim.Research.BuildBonus(_units.Owner[unit]);
+        return buildBonus.Raw != 0 ? baseRate + baseRate * buildBonus : baseRate;
     }
 
     // === the worker's state ==================================================
@@ -343,13 +343,13 @@ public sealed class WorkerSystem
 
         byte owner = _units.Owner[u];
         int cap = Capacity(u);
-        Fix64 wan = _sim.Research.GatherBonus(owner, nd.Resource);
+        Fix64 gatherBonus = _sim.Research.GatherBonus(owner, nd.Resource);
         CivDef civ = _sim.CivOf(owner);
-        Fix64 faith = civ.NodeGatherRate(nd.Resource);
+        Fix64 rate = civ.NodeGatherRate(nd.Resource);
         Fix64 use = civ.NodeUse(nd.Resource);
-        if (faith != Fix64.One) faith = nd.GatherRate * faith;
-        else faith = nd.GatherRate;
-        Fix64 worked = wan.Raw != 0 ? faith + faith * wan : faith;
+        if (rate != Fix64.One) rate = nd.GatherRate * rate;
+        else rate = nd.GatherRate;
+        Fix64 worked = gatherBonus.Raw != 0 ? rate + rate * gatherBonus : rate;
         _progress[u] += worked * _sim.Dt;
 
         // Each gathered unit takes from the node what the civ's use ratio says: UsedBy
@@ -399,8 +399,8 @@ public sealed class WorkerSystem
         if (_carry[u] > 0 && _carryType[u] != ResourceType.Food) _carry[u] = 0;
         _carryType[u] = ResourceType.Food;
         Fix64 yield = _sim.CivOf(farm.Owner).FarmRate(farm.Def.Index);
-        Fix64 wan = _sim.Research.GatherBonus(farm.Owner, ResourceType.Food);
-        if (wan.Raw != 0) yield += yield * wan;
+        Fix64 gatherBonus = _sim.Research.GatherBonus(farm.Owner, ResourceType.Food);
+        if (gatherBonus.Raw != 0) yield += yield * gatherBonus;
         int cap = stats.Carry + _sim.Research.CarryBonus(farm.Owner);
         _progress[u] += yield * _sim.Dt;
         while (_progress[u] >= Fix64.One && _carry[u] < cap)
@@ -430,9 +430,9 @@ public sealed class WorkerSystem
         if (!InReach(u, mine.X, mine.Y, mine.Size)) { _phase[u] = WorkerPhase.ToTarget; return; }
         _fails[u] = 0;
 
-        ResourceType give = mine.MineResource;
-        if (_carry[u] > 0 && _carryType[u] != give) _carry[u] = 0;
-        _carryType[u] = give;
+        ResourceType resource = mine.MineResource;
+        if (_carry[u] > 0 && _carryType[u] != resource) _carry[u] = 0;
+        _carryType[u] = resource;
 
         int cap = Capacity(u);
         _progress[u] += MineRate(mine) * _sim.Dt;
@@ -440,7 +440,7 @@ public sealed class WorkerSystem
         // Take from the mine's deposit as the worker gathers, by the civ's use ratio like a
         // node. Once the deposit runs dry the mine goes on at its record rate.
         int deposit = mine.Deposit;
-        Fix64 ratio = deposit >= 0 ? _sim.CivOf(mine.Owner).NodeUse(give) : Fix64.One;
+        Fix64 ratio = deposit >= 0 ? _sim.CivOf(mine.Owner).NodeUse(resource) : Fix64.One;
         while (_progress[u] >= Fix64.One && _carry[u] < cap)
         {
             if (deposit >= 0 && _res.Amount(deposit) > 0)
@@ -453,10 +453,10 @@ public sealed class WorkerSystem
         }
 
         // Delivered at the mine, straight away: a miner never walks to a drop-off.
-        if (_carry[u] >= cap) { _sim.Player(mine.Owner).Deliver(give, _carry[u]); _carry[u] = 0; }
+        if (_carry[u] >= cap) { _sim.Player(mine.Owner).Deliver(resource, _carry[u]); _carry[u] = 0; }
     }
 
-    /// <summary>At a building site: build at [Worker] BuildRate.</summary>
+    /// <summary>At a building site: build at the "worker" build_rate.</summary>
     private void StepBuild(int u)
     {
         Building b = _buildings[_target[u]];
@@ -485,7 +485,7 @@ public sealed class WorkerSystem
         }
     }
 
-    /// <summary>At a damaged building: mend at [Worker] BuildRate times the repair speed, with
+    /// <summary>At a damaged building: mend at the "worker" build_rate times the repair speed, with
     /// the repair's material share drawn from the owner's stock as the health goes back. A
     /// building the owner cannot afford to mend just stops growing — nothing is free, and the
     /// player's stock is never driven negative.</summary>
@@ -515,8 +515,8 @@ public sealed class WorkerSystem
 
         PlayerState player = _sim.Player(b.Owner);
         Cost full = _sim.BuildingCost(b.Owner, b.Def.Index);
-        int[] due = new int[6];
-        for (int i = 0; i < 6; i++)
+        int[] due = new int[Cost.Count];
+        for (int i = 0; i < Cost.Count; i++)
         {
             Fix64 owed = b.RepairOwed[i] +
                 Fix64.FromInt(full[i]) * combat.RepairCostFraction * hp / maxHp;
@@ -524,7 +524,7 @@ public sealed class WorkerSystem
         }
         Cost draw = new Cost(due[0], due[1], due[2], due[3], due[4], due[5]);
         if (!player.TryPay(draw)) return;                        // hold what is owed, try again later
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < Cost.Count; i++)
             b.RepairOwed[i] = b.RepairOwed[i]
                 + Fix64.FromInt(full[i]) * combat.RepairCostFraction * hp / maxHp
                 - Fix64.FromInt(due[i]);
@@ -685,7 +685,7 @@ public sealed class WorkerSystem
     {
         Cost c = _sim.BuildingCost(b.Owner, b.Def.Index);
         PlayerState player = _sim.Player(b.Owner);
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < Cost.Count; i++)
             if (c[i] > 0 && player.Stock((ResourceType)i) <= 0) return false;
         return true;
     }
@@ -693,11 +693,11 @@ public sealed class WorkerSystem
     /// <summary>Squared distance from a point to a building footprint.</summary>
     private static Fix64 DistanceSquaredToRect(FixVec2 p, int x, int y, int size)
     {
-        Fix64 size0 = GameMap.TileSize * x, size1 = GameMap.TileSize * (x + size);
-        Fix64 size2 = GameMap.TileSize * y, size3 = GameMap.TileSize * (y + size);
-        Fix64 dx2 = p.X < size0 ? size0 - p.X : p.X > size1 ? p.X - size1 : Fix64.Zero;
-        Fix64 dy2 = p.Z < size2 ? size2 - p.Z : p.Z > size3 ? p.Z - size3 : Fix64.Zero;
-        return dx2 * dx2 + dy2 * dy2;
+        Fix64 minX = GameMap.TileSize * x, maxX = GameMap.TileSize * (x + size);
+        Fix64 minZ = GameMap.TileSize * y, maxZ = GameMap.TileSize * (y + size);
+        Fix64 dx = p.X < minX ? minX - p.X : p.X > maxX ? p.X - maxX : Fix64.Zero;
+        Fix64 dy = p.Z < minZ ? minZ - p.Z : p.Z > maxZ ? p.Z - maxZ : Fix64.Zero;
+        return dx * dx + dy * dy;
     }
 
     /// <summary>The nearest node a fresh camp's drop-off accepts, among the resource
@@ -846,10 +846,10 @@ public sealed class WorkerSystem
     private bool InReach(int u, int x, int y, int size)
     {
         FixVec2 p = _units.Position[u];
-        Fix64 size0 = GameMap.TileSize * x, size1 = GameMap.TileSize * (x + size);
-        Fix64 size2 = GameMap.TileSize * y, size3 = GameMap.TileSize * (y + size);
-        Fix64 dx = p.X < size0 ? size0 - p.X : p.X > size1 ? p.X - size1 : Fix64.Zero;
-        Fix64 dy = p.Z < size2 ? size2 - p.Z : p.Z > size3 ? p.Z - size3 : Fix64.Zero;
+        Fix64 minX = GameMap.TileSize * x, maxX = GameMap.TileSize * (x + size);
+        Fix64 minZ = GameMap.TileSize * y, maxZ = GameMap.TileSize * (y + size);
+        Fix64 dx = p.X < minX ? minX - p.X : p.X > maxX ? p.X - maxX : Fix64.Zero;
+        Fix64 dy = p.Z < minZ ? minZ - p.Z : p.Z > maxZ ? p.Z - maxZ : Fix64.Zero;
         Fix64 r = _reach + _units.RadiusOf(_units.Kind[u]);         // the unit's OWN size leaves room
         return dx * dx + dy * dy <= r * r;
     }

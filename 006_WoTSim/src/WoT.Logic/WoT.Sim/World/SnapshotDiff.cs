@@ -146,7 +146,7 @@ namespace WarOfTimes.Sim
                 report.Differences.Add(new Difference
                 {
                     Section = section,
-                    Path = string.Format("{0}[{1}]", (object)entry.Path, (object)i),
+                    Path = string.Format("{0}[{1}]", entry.Path, i),
                     A = inA ? a.Format(i) : "-",
                     B = inB ? b.Format(i) : "-",
                 });
@@ -183,7 +183,7 @@ namespace WarOfTimes.Sim
         public string Format(int k) => Kind switch
         {
             SnapshotValueKind.Fix => Fix64.FromRaw(Values[k]).ToString(),
-            SnapshotValueKind.Vec => string.Format("({0}, {1})", (object)Fix64.FromRaw(Values[2 * k]), (object)Fix64.FromRaw(Values[2 * k + 1])),
+            SnapshotValueKind.Vec => string.Format("({0}, {1})", Fix64.FromRaw(Values[2 * k]), Fix64.FromRaw(Values[2 * k + 1])),
             SnapshotValueKind.Hash => ((ulong)Values[k]).ToString("X16"),
             _ => Values[k].ToString(),
         };

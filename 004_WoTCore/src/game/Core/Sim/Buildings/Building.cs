@@ -70,8 +70,8 @@ namespace WarOfTimes.Sim.Buildings
         /// <summary>Who last hit it, and on what tick.</summary>
         internal int LastHitBy = -1;
         internal int LastHitTick = -1;
-        /// <summary>Indexed by damage type.</summary>
-        internal readonly Fix64[] RepairOwed = new Fix64[6];
+        /// <summary>Indexed by resource.</summary>
+        internal readonly Fix64[] RepairOwed = new Fix64[Cost.Count];
 
         public int Group { get; internal set; }
 
@@ -109,7 +109,7 @@ namespace WarOfTimes.Sim.Buildings
 
         /// <summary>Which upgrade is being researched, -1 for none.</summary>
         public int Research { get; internal set; } = -1;
-        /// <summary>Whose pocket the research is being paid out of.</summary>
+        /// <summary>The civ the research will pick, -1 for none.</summary>
         public int ResearchCiv { get; internal set; } = -1;
         public Fix64 ResearchProgress { get; internal set; }
 
