@@ -398,7 +398,7 @@ namespace WarOfTimes.AI
             var view = _ctx.View;
             int gold = 0, stone = 0;
             foreach (var b in view.OwnBuildings)
-                if (b.IsMine) { if (b.Mine == 3) gold++; else if (b.Mine == 2) stone++; }
+                if (b.IsMine) { if (b.Mine == (int)ResourceType.Gold) gold++; else if (b.Mine == (int)ResourceType.Stone) stone++; }
             var def = _ctx.Data.Buildings[_ctx.Mine];
 
             // Gold first, then stone.

@@ -82,7 +82,6 @@ namespace WarOfTimes.AI
 
         public void Step()
         {
-            var view = _ctx.View;    // refresh
             Count();
             TrainWorkers();
             if (_ctx.Profile.LazyPercent > 0 && _ctx.Rng.Chance(_ctx.Profile.LazyPercent)) return;    // not now
@@ -493,7 +492,7 @@ namespace WarOfTimes.AI
         /// </summary>
         private void GoldCampInTerritory()
         {
-            if ((NoSource & (1 << (int)ResourceType.Gold)) == 0 || Split[3] == 0) return;
+            if ((NoSource & (1 << (int)ResourceType.Gold)) == 0 || Split[(int)ResourceType.Gold] == 0) return;
             var view = _ctx.View;
             int spot = view.FindNearestNode(ResourceKind.Gold, _ctx.Home, 120,
                 n => !view.IsOwnTerritory(view.TileOf(view.NodeCenter(n))) || Banned(n));
@@ -533,8 +532,7 @@ namespace WarOfTimes.AI
                                                    22, out _);
                     foraging += berries * 3 + fish;
                 }
-            int planned = FarmCount;
-            if (need <= foraging + planned) return;
+            if (need <= foraging + FarmCount) return;
             // This only queues; the build manager starts the building whenever it can spend.
             if (_build.Pending(_ctx.Farm) >= 2) return;
             var center = _ctx.Home;

@@ -240,7 +240,7 @@ namespace WarOfTimes.AI
                     info.QueueCount = b.Queue.Count;
                     info.Farmer = b.Farmer;
                     info.TrainingBlockedByHousing = b.Housed;
-                    info.HasRally = (byte)b.Rally != 0;
+                    info.HasRally = b.Rally != RallyKind.None;
                     info.Research = b.Research;
                     if (b.Def.Mine != null)
                     {
@@ -295,9 +295,9 @@ namespace WarOfTimes.AI
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int mid_id = Own[mid].Id;
-                if (mid_id == id) { info = Own[mid]; return info.Generation == generation; }
-                if (mid_id < id) lo = mid + 1; else hi = mid - 1;
+                int midId = Own[mid].Id;
+                if (midId == id) { info = Own[mid]; return info.Generation == generation; }
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             info = default;
             return false;
@@ -310,9 +310,9 @@ namespace WarOfTimes.AI
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int mid_id = Own[mid].Id;
-                if (mid_id == id) { info = Own[mid]; return true; }
-                if (mid_id < id) lo = mid + 1; else hi = mid - 1;
+                int midId = Own[mid].Id;
+                if (midId == id) { info = Own[mid]; return true; }
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             info = default;
             return false;
@@ -325,9 +325,9 @@ namespace WarOfTimes.AI
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int mid_id = Enemies[mid].Id;
-                if (mid_id == id) { info = Enemies[mid]; return true; }
-                if (mid_id < id) lo = mid + 1; else hi = mid - 1;
+                int midId = Enemies[mid].Id;
+                if (midId == id) { info = Enemies[mid]; return true; }
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             info = default;
             return false;

@@ -178,11 +178,11 @@ namespace WarOfTimes.AI
             Fix64 sumX = Fix64.Zero, sumZ = Fix64.Zero; int n = 0;
             foreach (var u in v.Enemies)
             {
-                var ub = u; UnitRole role = _ctx.RoleOf(ub.Kind);
-                if (role != UnitRole.Worker && role != UnitRole.None && role != UnitRole.Navy && NearOwnBase(ub.Position))
+                UnitRole role = _ctx.RoleOf(u.Kind);
+                if (role != UnitRole.Worker && role != UnitRole.None && role != UnitRole.Navy && NearOwnBase(u.Position))
                 {
-                    value += role == UnitRole.Scout ? 20 : _ctx.ValueOf(ub.Kind);
-                    sumX += ub.Position.X; sumZ += ub.Position.Z; n++;
+                    value += role == UnitRole.Scout ? 20 : _ctx.ValueOf(u.Kind);
+                    sumX += u.Position.X; sumZ += u.Position.Z; n++;
                 }
             }
             // One of our buildings being captured counts as an attack too.
@@ -335,17 +335,16 @@ namespace WarOfTimes.AI
         public void StepScout()
         {
             var v = _ctx.View;
-            if (!v.TryGetOwn(_scoutUnit, _scoutGen, out var su))
+            if (!v.TryGetOwn(_scoutUnit, _scoutGen, out var unit))
             {
                 _scoutUnit = -1;
                 foreach (var c in v.Own)
-                    if (c.Kind == _ctx.ScoutKind && c.GarrisonedIn < 0) { _scoutUnit = c.Id; _scoutGen = c.Generation; su = c; break; }
+                    if (c.Kind == _ctx.ScoutKind && c.GarrisonedIn < 0) { _scoutUnit = c.Id; _scoutGen = c.Generation; unit = c; break; }
                 if (_scoutUnit < 0) return;
                 _scoutTarget = -1;
             }
             if (!_ctx.CanAct) return;
 
-            var unit = su;
             // Below half health and away from home: go home.
             if (unit.HpFraction < Fix64.Parse("0.5") && _ctx.HasHome && !AIContext.Within(unit.Position, _ctx.Home, 30))
             {

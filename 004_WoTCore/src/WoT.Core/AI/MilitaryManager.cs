@@ -872,13 +872,13 @@ namespace WarOfTimes.AI
             Fix64 sx = Fix64.Zero, sz = Fix64.Zero;
             foreach (var e in _ctx.View.Enemies)
             {
-                var u = e; _ctx.Work++;
-                var role = _ctx.RoleOf(u.Kind);
+                _ctx.Work++;
+                var role = _ctx.RoleOf(e.Kind);
                 if (role != UnitRole.Army && role != UnitRole.General) continue;
-                if (!AIContext.Within(u.Position, p, metres)) continue;
+                if (!AIContext.Within(e.Position, p, metres)) continue;
                 // By what it cost, scaled by how much of it is left.
-                value += (u.HpFraction * _ctx.ValueOf(u.Kind)).RoundToInt();
-                sx += u.Position.X; sz += u.Position.Z; counted++;
+                value += (e.HpFraction * _ctx.ValueOf(e.Kind)).RoundToInt();
+                sx += e.Position.X; sz += e.Position.Z; counted++;
             }
             centre = counted > 0 ? new FixVec2(sx / counted, sz / counted) : p;
             return value;

@@ -69,13 +69,13 @@ namespace WarOfTimes.AI
         // civilisation pick - never in the fighting loop.
         private void UpdateCounters()
         {
-            long changed = _ctx.View.Era;
+            long key = _ctx.View.Era;
             foreach (int f in _fighters)
             {
-                changed = changed * 31 + _ctx.View.TrainKind(f);
+                key = key * 31 + _ctx.View.TrainKind(f);
             }
-            if (changed == _countersFor) { return; }
-            _countersFor = changed;
+            if (key == _countersFor) { return; }
+            _countersFor = key;
             for (int k = 0; k < _counter.Length; k++)
             {
                 _counter[k] = BestCounter(k);
@@ -320,7 +320,7 @@ namespace WarOfTimes.AI
                 have[_ctx.LineOf(u.Kind)] += _ctx.ValueOf(u.Kind);
                 armyValue += _ctx.ValueOf(u.Kind);
             }
-            int queue = (byte)_ctx.Profile.Difficulty == (byte)AIDifficulty.Easy || _ctx.Caretaker ? 1 : 2;
+            int queue = _ctx.Profile.Difficulty == AIDifficulty.Easy || _ctx.Caretaker ? 1 : 2;
 
             // Rams already in a queue count toward the ones wanted.
             int queuedRams = 0;
@@ -421,7 +421,7 @@ namespace WarOfTimes.AI
             bool strong = armyValue >= _ctx.Profile.AttackMinValue * 3 / 4;
             if (rammer && rams < WantRams && strong && CanBuyRam()) { rams++; return _ctx.Ram; }
             if (scout && scouts == 0 && _ctx.View.TrainKind(_ctx.ScoutKind) == _ctx.ScoutKind && !AnyEnemyBaseKnown()
-                && (byte)_ctx.Profile.Difficulty != (byte)AIDifficulty.Easy && !_ctx.Caretaker)
+                && _ctx.Profile.Difficulty != AIDifficulty.Easy && !_ctx.Caretaker)
             {
                 scouts++;
                 return _ctx.ScoutKind;
@@ -467,7 +467,7 @@ namespace WarOfTimes.AI
             }
             if (_reviveAt < 0)
             {
-                _reviveAt = me.Turn + ((byte)_ctx.Profile.Difficulty == (byte)AIDifficulty.Easy ? 60 * me.TurnsPerSecond : 0);
+                _reviveAt = me.Turn + (_ctx.Profile.Difficulty == AIDifficulty.Easy ? 60 * me.TurnsPerSecond : 0);
             }
             if (me.Turn < _reviveAt) { return; }
             Cost c = _ctx.UnitCost(_ctx.General);

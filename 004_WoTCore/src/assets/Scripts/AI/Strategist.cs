@@ -143,7 +143,7 @@ namespace WarOfTimes.AI
             // Expansion (DESIGN.md 17.2, 17.5): only with the wood in hand, or with a base
             // already up while the gold near home runs low.
             bool safeToSpend = v.Stock(ResourceType.Wood) >= p.ExpandWood
-                || _ctx.TownCentres.Count >= 1 && _build.LocalGold() < 2400;
+                || _ctx.TownCentres.Count >= 1 && _build.LocalGold() < BuildManager.GoldLowWater;
             Scores[(int)Goal.Expand] = (!p.Expand || _ctx.Caretaker && !_ctx.CaretakerExpands || _ctx.TownCentres.Count >= MaxTownCentres()
                 || workers < p.ExpandAtWorkers || _intel.ThreatActive || !safeToSpend)
                 ? 0 : 600;
@@ -211,7 +211,7 @@ namespace WarOfTimes.AI
             int first = p.FirstAttackSeconds * patience / 1000;
             if (_ctx.Seconds < first) return 0;
             int fight = p.AttackMinValue * patience / 1000;
-            int mine_ = _military.HomeValue;
+            int homeArmy = _military.HomeValue;
             // The enemy is measured at no less than 70% of its recent peak, not only at
             // its latest head count.
             int body = Math.Max(enemyArmy, _peakEnemyArmy * 7 / 10);
@@ -221,16 +221,16 @@ namespace WarOfTimes.AI
                 body = Math.Max(body, (int)Math.Min(
                     (long)_maxEnemyArmySeen * p.TradeEstimateCap / 100L,
                     (long)TradeEstimate() * p.TradeEstimate / 100L));
-            if (Punishing && mine_ >= fight / 2 && mine_ >= body)
+            if (Punishing && homeArmy >= fight / 2 && homeArmy >= body)
                 return 1000;
             if (!(_ctx.View.Me.PopUsed < _ctx.Data.Rules.MaxPopulation * (p.FullPopPercent > 0 ? p.FullPopPercent : 95) / 100)
-                && p.TradeEstimate > 0 && mine_ >= fight && mine_ * 2 >= Math.Max(enemyArmy, _peakEnemyArmy * 7 / 10) * 3)
+                && p.TradeEstimate > 0 && homeArmy >= fight && homeArmy * 2 >= Math.Max(enemyArmy, _peakEnemyArmy * 7 / 10) * 3)
                 return 1000; // near full population and half again the enemy's size: attack
-            if (mine_ < fight) return 0;
+            if (homeArmy < fight) return 0;
             long scale = (p.AttackRatio * Math.Max(body, fight / 2)).RoundToInt() * patience / 1000;
             int failed = Math.Max(0, _military.FailedAttacks - _military.Captures);
             scale = scale * Math.Min(200, 100 + 25 * failed) / 100;
-            long s = 1000L * mine_ / Math.Max(1L, scale);
+            long s = 1000L * homeArmy / Math.Max(1L, scale);
             // Near pop cap even a first attempt beats sitting on a quarter of an army forever.
             if (_ctx.View.Me.PopUsed >= _ctx.Data.Rules.MaxPopulation - 10)
                 s += 500;
@@ -388,7 +388,7 @@ namespace WarOfTimes.AI
         {
             var p = _ctx.Profile;
             int target = Math.Min(p.EarlyTownCentres, p.MaxTownCentres);
-            if (_ctx.TownCentres.Count < target || _build.LocalGold() >= 2400) return target;
+            if (_ctx.TownCentres.Count < target || _build.LocalGold() >= BuildManager.GoldLowWater) return target;
             return Math.Min(p.MaxTownCentres, _ctx.TownCentres.Count + 1);
         }
 
@@ -412,7 +412,7 @@ namespace WarOfTimes.AI
             _build.WantExpansion = Current == Goal.Expand || (Scores[(int)Goal.Expand] > 0 && _ctx.Profile.Expand);
             _build.WantTownCentre = false;
 
-            // Handed back (30): put back the key buildings the base had when it was handed
+            // Handed back: put back the key buildings the base had when it was handed
             // over, then at most one more trainer while food and wood allow.
             _build.Rebuild.Clear();
             if (_ctx.Caretaker)
@@ -420,8 +420,8 @@ namespace WarOfTimes.AI
                 PlanRebuild();
                 if (_build.Rebuild.Count > 0 || _ctx.HandingBack || _intel.ThreatActive) return;
                 if (_ctx.View.Stock(ResourceType.Food) + _ctx.View.Stock(ResourceType.Wood) < 1000) return;
-                int foot = NextTrainer();
-                if (foot >= 0) _build.MilitaryPlan.Add(foot);
+                int trainer = NextTrainer();
+                if (trainer >= 0) _build.MilitaryPlan.Add(trainer);
                 return;
             }
             // A playing computer forgets the old base; the list is taken again at the next hand over.
@@ -462,7 +462,7 @@ namespace WarOfTimes.AI
         private bool KeyBuilding(BuildingDef d) => d.Index == _ctx.Tower || _ctx.IsTownCentre(d.Index) || d.Trains.Count > 0;
 
         /// <summary>
-        /// What a rebuild puts back (30): the key buildings (towers, town centres, trainers)
+        /// What a rebuild puts back: the key buildings (towers, town centres, trainers)
         /// the base had when the list was taken, once each. Nothing is rebuilt while handing
         /// back, under threat, with the capital lost, with fewer than 10 workers, or with an
         /// enemy near the site.
@@ -476,13 +476,13 @@ namespace WarOfTimes.AI
                 foreach (var b in v.OwnBuildings)
                     if (KeyBuilding(b.Def)) _keep.Add((b.Def.Index, b.Center));
                 // Nothing but town centres and towers: add a trainer for the main unit kind
-                // near home, toward the map centre (30).
-                bool hasHome = false;
-                foreach (var k in _keep) if (!_ctx.IsTownCentre(k.Def) && k.Def != _ctx.Tower) hasHome = true;
-                if (!hasHome && _ctx.HasHome)
+                // near home, toward the map centre.
+                bool hasTrainer = false;
+                foreach (var k in _keep) if (!_ctx.IsTownCentre(k.Def) && k.Def != _ctx.Tower) hasTrainer = true;
+                if (!hasTrainer && _ctx.HasHome)
                 {
-                    int home = _production.PlayerMainKind();
-                    int trainer = home >= 0 ? TrainerOf(home) : -1;
+                    int mainKind = _production.PlayerMainKind();
+                    int trainer = mainKind >= 0 ? TrainerOf(mainKind) : -1;
                     _keep.Add((trainer >= 0 ? trainer : _ctx.Barracks,
                         AIContext.Toward(_ctx.Home, v.MapCentre, 20)));
                 }
@@ -571,8 +571,8 @@ namespace WarOfTimes.AI
                 _military.SendReinforcements(p.ReinforceBatch);
             // With an attack under way, another one goes only while the home army far
             // outweighs it.
-            bool onGoing = _military.AttackUnderway && _military.HomeValue > 2 * _military.AttackValue + p.AttackMinValue;
-            if (Current != Goal.Attack || (_military.AttackUnderway && !onGoing) || v.CapitalLost) return;
+            bool secondAttackAllowed = _military.AttackUnderway && _military.HomeValue > 2 * _military.AttackValue + p.AttackMinValue;
+            if (Current != Goal.Attack || (_military.AttackUnderway && !secondAttackAllowed) || v.CapitalLost) return;
             if (v.Turn - _lastAttackTurn < p.AttackCooldownSeconds * v.TurnsPerSecond) return;
             int rams = _ctx.SiegeCount;
             // Ready when the rams are there, after three minutes of waiting for them, or

@@ -101,15 +101,15 @@ namespace WarOfTimes.AI
             if (_ctx.Profile.Docks <= 0 || _dock < 0 || !_ctx.HasHome) return;
             var v = _ctx.View;
 
-            BuildingInfo draw = default;
+            BuildingInfo dock = default;
             bool haveDock = false;
             int docksStanding = 0, docksPending = 0;
             foreach (var b in v.OwnBuildings)
             {
                 if (b.Def.Index != _dock) continue;
                 if (!b.Complete) { docksPending++; continue; }
-                if (!haveDock || AIContext.Dist2(b.Center, _ctx.Home) < AIContext.Dist2(draw.Center, _ctx.Home))
-                    draw = b;
+                if (!haveDock || AIContext.Dist2(b.Center, _ctx.Home) < AIContext.Dist2(dock.Center, _ctx.Home))
+                    dock = b;
                 haveDock = true;
                 docksStanding++;
             }
@@ -127,16 +127,16 @@ namespace WarOfTimes.AI
             }
             _docksHeld = docksStanding + docksPending;
 
-            HomeWater = haveDock ? BodyBeside(draw) : -1;
+            HomeWater = haveDock ? BodyBeside(dock) : -1;
             ListShips();
 
             if (docksStanding + docksPending < _ctx.Profile.Docks && !_ctx.Caretaker)
                 PlanDock();
 
             if (!haveDock) return;
-            Fish(draw);
-            Train(draw);
-            Fleet(draw);
+            Fish(dock);
+            Train(dock);
+            Fleet(dock);
         }
 
         private void ListShips()
