@@ -15,11 +15,11 @@ namespace WarOfTimes.Net {
     IUnreliableSend, ISendBacklog {
     private const int MaxClients = 11;      // seats 2..12
     private const string KeyName = "WarOfTimes";
-    private static string Key => KeyName + "/" + 24;
+    private static string Key => KeyName + "/" + LockstepSession.ProtocolVersion;
 
     /// <summary>Our half of the handshake: the protocol, then our build id — which
     /// the host reports back when it refuses us for differing from theirs.</summary>
-    private static NetDataWriter ConnectData(int protocol = 24) {
+    private static NetDataWriter ConnectData(int protocol = LockstepSession.ProtocolVersion) {
       var w = new NetDataWriter();
       w.Put(KeyName + "/" + protocol);
       w.Put(NetVersion.Game ?? "", 32);
@@ -92,7 +92,7 @@ namespace WarOfTimes.Net {
       if (protocol < 0) { request.Reject(); return; }
       // A different protocol is refused with a reason naming both build ids, so whoever is
       // behind knows what to update.
-      if (protocol != 24) {
+      if (protocol != LockstepSession.ProtocolVersion) {
         request.Reject(LockstepSession.RejectedMessage(LockstepSession.VersionRefusal((ulong)protocol, build)));
         return;
       }
@@ -108,7 +108,7 @@ namespace WarOfTimes.Net {
 
     /// <summary>Direct connect. localPort, when given, is tried as the socket's local port first,
     /// falling back to any free port.</summary>
-    public static LiteNetLibTransport Join(string address, int port, int localPort = 0, int protocol = 24) {
+    public static LiteNetLibTransport Join(string address, int port, int localPort = 0, int protocol = LockstepSession.ProtocolVersion) {
       var t = new LiteNetLibTransport(false);
       bool started = localPort > 0 && t._net.Start(localPort);
       if (!started && !t._net.Start()) throw new SocketException(-1);

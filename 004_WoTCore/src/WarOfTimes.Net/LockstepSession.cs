@@ -3129,9 +3129,9 @@ namespace WarOfTimes.Net {
             }
             case Msg.SnapshotChunk: {
                 int id = r.Int32Checked(0, int.MaxValue);
-                int index = r.Int32Checked(0, 1364);
-                int total = r.Int32Checked(1, 1365);
-                int rawLength = r.Int32Checked(0, 67108864);
+                int index = r.Int32Checked(0, SnapshotTransfer.MaxChunks - 1);
+                int total = r.Int32Checked(1, SnapshotTransfer.MaxChunks);
+                int rawLength = r.Int32Checked(0, SnapshotTransfer.MaxSnapshotBytes);
                 ulong rawHash = r.UInt64();
                 byte[] data = r.Bytes();
                 if (!_recovering || id != _recoveryId) {
@@ -3215,9 +3215,9 @@ namespace WarOfTimes.Net {
                 return;
             case Msg.RejoinChunk: {
                 int turn = r.Int32Checked(0, int.MaxValue);
-                int index = r.Int32Checked(0, 1364);
-                int total = r.Int32Checked(1, 1365);
-                int rawLength = r.Int32Checked(0, 67108864);
+                int index = r.Int32Checked(0, SnapshotTransfer.MaxChunks - 1);
+                int total = r.Int32Checked(1, SnapshotTransfer.MaxChunks);
+                int rawLength = r.Int32Checked(0, SnapshotTransfer.MaxSnapshotBytes);
                 ulong rawHash = r.UInt64();
                 byte[] data = r.Bytes();
                 if (Phase != RejoinPhase.ReceivingSnapshot) {

@@ -27,7 +27,7 @@ namespace WarOfTimes.Net.Lobby
         private readonly LobbyClient _lobby;
         private readonly ITransport _direct;          // null on a client
         private readonly Queue<TransportEvent> _events = new Queue<TransportEvent>();
-        private readonly bool[] _open = new bool[11]; // index = relay slot
+        private readonly bool[] _open = new bool[LobbyProtocol.RelaySlots]; // index = relay slot
         private bool _disposed;
         private bool _replaced;   // we gave the connection away, we no longer own it
         private byte[] _notice;

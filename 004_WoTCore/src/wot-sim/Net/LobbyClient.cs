@@ -137,7 +137,7 @@ public sealed class LobbyClient : IDisposable
     /// <summary>The lobby's protocol, as its server info said; -1 before any.</summary>
     public int ServerProtocol { get; private set; } = -1;
 
-    public LobbyClient(string host, int port = 7780, string gameVersion = null)
+    public LobbyClient(string host, int port = LobbyProtocol.DefaultPort, string gameVersion = null)
     {
         _host = host;
         _port = port;
@@ -288,7 +288,7 @@ public sealed class LobbyClient : IDisposable
             _punch.Poll();
             if (_punch.IsConnected)
             {
-                var direct = (LiteNetLibTransport)_punch;
+                var direct = _punch;
                 _punch = null;
                 Phase = JoinPhase.Connected;
                 Relayed = false;
@@ -382,7 +382,7 @@ public sealed class LobbyClient : IDisposable
     }
 
     /// <summary>Messages accepted but not yet sent: the host's transport reads it to see what its backpressure has cost, since delivery over the lobby is as late as its reliable queue is deep.</summary>
-    internal int ReliableBacklog => _disposed || _server == null ? 0 : _server.GetPacketsCountInReliableQueue((byte)0, true);
+    internal int ReliableBacklog => _disposed || _server == null ? 0 : _server.GetPacketsCountInReliableQueue(0, true);
 
     /// <summary>A host's gossip path: small frames only, dropped rather than queued behind a user's own traffic when the relayed link is busy.</summary>
     internal bool SendRelayUnreliable(int slot, byte[] payload)
@@ -435,7 +435,7 @@ public sealed class LobbyClient : IDisposable
                 {
                     // A frame is proof of nothing: the cap of 100 is checked rather than believed.
                     var count = reader.VarUInt();
-                    if (count > 100) throw new FormatException("list too long");
+                    if (count > LobbyProtocol.MaxListed) throw new FormatException("list too long");
                     var matches = new List<LobbyMatch>((int)count);
                     for (ulong i = 0; i < count; i++) matches.Add(LobbyMatch.Read(reader));
                     ListReceived?.Invoke(matches);
@@ -478,7 +478,7 @@ public sealed class LobbyClient : IDisposable
                     var compatible = reader.Byte() != 0;
                     string mismatch = reader.String();
                     if (compatible || VersionMismatch != null) break;
-                    VersionMismatch = mismatch.Length > 0 ? mismatch : NetVersion.MismatchText("this lobby", "lobby protocol", ServerProtocol, ServerGameVersion, 3, _gameVersion);
+                    VersionMismatch = mismatch.Length > 0 ? mismatch : NetVersion.MismatchText("this lobby", "lobby protocol", ServerProtocol, ServerGameVersion, LobbyProtocol.Version, _gameVersion);
                     VersionMismatchFound?.Invoke(VersionMismatch);
                     _net.DisconnectAll();
                     OnLobbyLost(VersionMismatch);

@@ -78,7 +78,7 @@ namespace WarOfTimes.Net.Lobby
                 _net = net; _target = target;
                 if (!net.SkipDirect && !lobbyOnly
                     && HostMigration.TrySplitAddress(target.Address, out string ip, out int port)) {
-                    _direct = LiteNetLibTransport.Join(ip, port, net._port, 24);
+                    _direct = LiteNetLibTransport.Join(ip, port, net._port, LockstepSession.ProtocolVersion);
                     DirectPort = _direct.Port;
                     _directStart = net.Now;
                 } else {
@@ -93,7 +93,7 @@ namespace WarOfTimes.Net.Lobby
                 _lobby = _net.NewClient();
                 _lobby.JoinReady += (t, _) => { if (_inner == null) _inner = t; };
                 _lobby.JoinFailed += _ => _retryAt = _net.Now + _net.JoinRetryMs;
-                _lobby.JoinByCode(_code, 24, _target.DataHash, _target.Spectator);
+                _lobby.JoinByCode(_code, LockstepSession.ProtocolVersion, _target.DataHash, _target.Spectator);
             }
             public void Poll() {
                 if (_disposed) return;
@@ -116,7 +116,7 @@ namespace WarOfTimes.Net.Lobby
                 _lobby.Update(_net.Now);
                 if (_retryAt >= 0 && _net.Now >= _retryAt && _inner == null) {
                     _retryAt = -1;
-                    _lobby.JoinByCode(_code, 24, _target.DataHash, _target.Spectator);
+                    _lobby.JoinByCode(_code, LockstepSession.ProtocolVersion, _target.DataHash, _target.Spectator);
                 }
             }
             public bool TryNextEvent(out TransportEvent e) {

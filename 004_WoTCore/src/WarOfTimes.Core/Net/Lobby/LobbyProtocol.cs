@@ -57,7 +57,7 @@ namespace WarOfTimes.Net.Lobby
     public sealed class LobbyListing
     {
         public string Name = "";
-        public MapSize Size; public int Players, HumansWanted, GameProtocol = 24;
+        public MapSize Size; public int Players, HumansWanted, GameProtocol = LockstepSession.ProtocolVersion;
         public ulong DataHash;
         public int MaxSpectators = LobbyProtocol.MaxSpectatorSlots;
         public bool AllowsSpectators => MaxSpectators > 0;
@@ -76,7 +76,7 @@ namespace WarOfTimes.Net.Lobby
             if (l.Name.Length > LobbyProtocol.MaxNameLength)
                 l.Name = l.Name.Substring(0, LobbyProtocol.MaxNameLength);
             if ((byte)l.Size > 2 || l.Players < 1 || l.Players > 8
-                || l.HumansWanted < 1 || l.HumansWanted > l.Players || l.MaxSpectators > 4)
+                || l.HumansWanted < 1 || l.HumansWanted > l.Players || l.MaxSpectators > LobbyProtocol.MaxSpectatorSlots)
                 throw new FormatException("bad listing");
             return l;
         }

@@ -172,7 +172,7 @@ namespace WarOfTimes.Net.Lobby
             string gameVersion = "";
             try
             {
-                protocol = NetVersion.ParseKey(request.Data.GetString(), "WarOfTimesLobby");
+                protocol = NetVersion.ParseKey(request.Data.GetString(), LobbyProtocol.KeyName);
                 if (protocol >= 0 && request.Data.AvailableBytes > 0)
                     gameVersion = request.Data.GetString(32);
             }
@@ -244,7 +244,7 @@ namespace WarOfTimes.Net.Lobby
             try
             {
                 var reader = new ByteReader(data);
-                if (reader.Byte() != 10) return;
+                if ((LobbyMsg)reader.Byte() != LobbyMsg.LastWords) return;
                 int count = reader.Int32Checked(0, 16);
                 for (int i = 0; i < count; i++)
                 {
@@ -331,7 +331,7 @@ namespace WarOfTimes.Net.Lobby
                     else
                     {
                         int slot = r.Byte();   // hosts can close individual nodes' slots
-                        if (c.Hosting != null && slot < 11 && c.Hosting.Relay[slot] != null)
+                        if (c.Hosting != null && slot < LobbyProtocol.RelaySlots && c.Hosting.Relay[slot] != null)
                             CloseRelay(c.Hosting, slot, "closed by the host");
                     }
                     break;
@@ -420,7 +420,7 @@ namespace WarOfTimes.Net.Lobby
             var found = new List<Match>();
             foreach (var m in _order)
                 if ((m.Open || (spectateOnly && m.Listing.AllowsSpectators && m.OrphanedAtMs < 0))
-                    && m.Listing.GameProtocol == protocol && m.Listing.DataHash == hash && found.Count < 100)
+                    && m.Listing.GameProtocol == protocol && m.Listing.DataHash == hash && found.Count < LobbyProtocol.MaxListed)
                     found.Add(m);
             var w = new ByteWriter(64);
             w.Byte((byte)LobbyMsg.MatchList);
@@ -470,7 +470,7 @@ namespace WarOfTimes.Net.Lobby
                 { Send(c, Error(LobbyMsg.RelayOpen, "no such match or the join ticket expired")); return; }
             if (m.OrphanedAtMs >= 0) { Send(c, Error(LobbyMsg.RelayOpen, OrphanedReason)); return; }
             if (c.Relaying != null) { Send(c, Error(LobbyMsg.RelayOpen, "already relaying")); return; }
-            int slot = t.Spectator ? System.Array.IndexOf(m.Relay, null, 7) : System.Array.IndexOf(m.Relay, null, 0, 7);
+            int slot = t.Spectator ? System.Array.IndexOf(m.Relay, null, LobbyProtocol.MaxRelaySlots) : System.Array.IndexOf(m.Relay, null, 0, LobbyProtocol.MaxRelaySlots);
             if (slot < 0)
                 { Send(c, Error(LobbyMsg.RelayOpen, t.Spectator ? "the match's relay has no room for more spectators" : "the match's relay is full")); return; }
             m.Relay[slot] = c;
@@ -505,7 +505,7 @@ namespace WarOfTimes.Net.Lobby
             {
                 m = c.Hosting;
                 slot = data[1];
-                if (slot >= 11 || (recipient = m.Relay[slot]) == null) return;
+                if (slot >= LobbyProtocol.RelaySlots || (recipient = m.Relay[slot]) == null) return;
             }
             else return;
             bool priority = IsSpectatorSlot(slot);
@@ -522,11 +522,11 @@ namespace WarOfTimes.Net.Lobby
         /// <summary>
         /// Relay slots 7 and up carry spectators.
         /// </summary>
-        private static bool IsSpectatorSlot(int slot) => slot >= 7;
+        private static bool IsSpectatorSlot(int slot) => slot >= LobbyProtocol.MaxRelaySlots;
 
         private void CloseRelay(Match m, int slot, string reason)
         {
-            if (slot < 0 || slot >= 11) return;
+            if (slot < 0 || slot >= LobbyProtocol.RelaySlots) return;
             var c = m.Relay[slot];
             if (c == null) return;
             m.Relay[slot] = null;
@@ -644,7 +644,7 @@ namespace WarOfTimes.Net.Lobby
             public long LastHeartbeatMs;
             public readonly Dictionary<ulong, Ticket> Tickets = new Dictionary<ulong, Ticket>();
             // Indexed by relay slot: 0..6 players, 7..10 spectators.
-            public readonly Client[] Relay = new Client[11];
+            public readonly Client[] Relay = new Client[LobbyProtocol.RelaySlots];
             public TokenBucket Bandwidth;
             public int HumansJoined = 1;  // the host itself
             public bool Open = true;
