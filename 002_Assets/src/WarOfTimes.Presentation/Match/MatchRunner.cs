@@ -441,7 +441,7 @@ namespace WarOfTimes.Presentation.Match
 
         private static Fix64 Fx(float v)
         {
-            return Fix64.FromRaw((long)(v * 65536f));
+            return Fix64.FromRaw((long)(v * Fix64.OneRaw));
         }
 
         private static float Ease(float x)

@@ -42,7 +42,7 @@ namespace WarOfTimes.Presentation.Match
 
         // HUD refs, rebuilt with the layout.
         private readonly Button[] _tabButtons = new Button[3];
-        private readonly List<(VisualElement bar, Label pct)> _prodBars =
+        private readonly List<(VisualElement bar, Label left)> _prodBars =
             new List<(VisualElement, Label)>();
         private readonly Button[] _armyButtons = new Button[8];
         private readonly Label[] _armyCounts = new Label[8];

@@ -234,11 +234,11 @@ namespace WarOfTimes.Presentation.Match
             if (producer != null && workers.Count > 0 && turn - _botBuildTurn > 25)
             {
                 int houseDef = BotBuildingIndex("house");
-                int near = producer.X + producer.Size / 2, nearY = producer.Y + producer.Size / 2;
+                int nearX = producer.X + producer.Size / 2, nearY = producer.Y + producer.Size / 2;
                 // Keep the population cap ahead of actual units, or training stops dead.
                 if (houseDef >= 0 && state.PopCap - state.PopUsed <= 2 && state.PopCap < _sim.Data.Rules.MaxPopulation &&
                     _sim.Buildings.CountOf(me, houseDef, false) == _sim.Buildings.CountOf(me, houseDef, true))
-                    BotBuild(houseDef, near + _botRng.Range(-10, 11), nearY + _botRng.Range(-10, 11), workers);
+                    BotBuild(houseDef, nearX + _botRng.Range(-10, 11), nearY + _botRng.Range(-10, 11), workers);
                 else if (_botRng.Chance(4))
                 {
                     // Slow expansion: farms by the base, camps by their resource.
@@ -248,15 +248,15 @@ namespace WarOfTimes.Presentation.Match
                     if (def >= 0 && _sim.Buildings.CountOf(me, def, false) < (which == 0 ? 4 : 1))
                     {
                         if (which == 0)
-                            BotBuild(def, near + _botRng.Range(-8, 9), nearY + _botRng.Range(-8, 9), workers);
+                            BotBuild(def, nearX + _botRng.Range(-8, 9), nearY + _botRng.Range(-8, 9), workers);
                         else
                         {
-                            int kind = _sim.Resources.FindNearest(
+                            int node = _sim.Resources.FindNearest(
                                 which == 1 ? ResourceKind.Tree : ResourceKind.Berries, producer.Center,
                                 40);
-                            if (kind >= 0)
+                            if (node >= 0)
                             {
-                                FixVec2 at = _sim.Resources.Center(kind);
+                                FixVec2 at = _sim.Resources.Center(node);
                                 BotBuild(def, (at.X / GameMap.TileSize).FloorToInt(),
                                          (at.Z / GameMap.TileSize).FloorToInt(), workers);
                             }
@@ -269,15 +269,15 @@ namespace WarOfTimes.Presentation.Match
             if (soldiers.Count > 0 && turn * TurnMs >= 180_000 && turn - _botAttackTurn >= 300)
             {
                 _botAttackTurn = turn;
-                FixVec2 own = _sim.Map.StartPosition(me), baited = own;
+                FixVec2 own = _sim.Map.StartPosition(me), target = own;
                 Fix64 dist = Fix64.MaxValue;
                 for (int p = 0; p < _sim.Players; p++)
                     if (p != me && !_sim.Player(p).Defeated &&
                         FixVec2.DistanceSquared(own, _sim.Map.StartPosition(p)) < dist)
-                    { dist = FixVec2.DistanceSquared(own, _sim.Map.StartPosition(p)); baited = _sim.Map.StartPosition(p); }
+                    { dist = FixVec2.DistanceSquared(own, _sim.Map.StartPosition(p)); target = _sim.Map.StartPosition(p); }
                 if (dist != Fix64.MaxValue)
                 {
-                    _session.Submit(Command.Move(0, soldiers.ToArray(), baited, attack: true));
+                    _session.Submit(Command.Move(0, soldiers.ToArray(), target, attack: true));
                     return;
                 }
             }
@@ -304,10 +304,10 @@ namespace WarOfTimes.Presentation.Match
         private void BotGather(int u)
         {
             FixVec2 workerAt = _sim.Units.Position[u];
-            int kind = _sim.Resources.FindNearest(BotKinds[_botRng.NextInt(BotKinds.Length)], workerAt, 60);
-            if (kind < 0) kind = _sim.Resources.FindNearest(ResourceKind.Tree, workerAt, 120);
+            int node = _sim.Resources.FindNearest(BotKinds[_botRng.NextInt(BotKinds.Length)], workerAt, 60);
+            if (node < 0) node = _sim.Resources.FindNearest(ResourceKind.Tree, workerAt, 120);
             _botOrdered[u] = _sim.Turn;
-            if (kind >= 0) _session.Submit(Command.Gather(0, new[] { u }, kind));
+            if (node >= 0) _session.Submit(Command.Gather(0, new[] { u }, node));
         }
 
         private void BotBuild(int index, int nearX, int nearY, List<int> workers)

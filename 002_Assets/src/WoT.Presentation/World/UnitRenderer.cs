@@ -301,7 +301,7 @@ namespace WarOfTimes.Presentation.World
                 case WorkerTask.Gather:
                     // The swing depends on what is being gathered.
                     int target = Sim.Workers.TargetOf(i);
-                    var kind = target < 0 || target >= Sim.Resources.Count ? 0 : (ResourceKind)Sim.Resources.Kind(target);
+                    var kind = target < 0 || target >= Sim.Resources.Count ? 0 : Sim.Resources.Kind(target);
                     if (kind == ResourceKind.Tree || kind == ResourceKind.Berries || kind == ResourceKind.Deer) { hz = 0.9f; degrees = 14f; }
                     else if (kind == ResourceKind.Stone || kind == ResourceKind.Gold && !Sim.Resources.IsAlive(target)) { hz = 0.7f; degrees = 26f; }
                     else { hz = 1.4f; degrees = 8f; }
@@ -384,9 +384,9 @@ namespace WarOfTimes.Presentation.World
         {
             var list = Sim.Combat.Projectiles;
             if (list.Count == 0 || _ground == null) return;
-            DrawProjectiles(rp, list, 0, _arrow, 0.12f);
-            DrawProjectiles(rp, list, 1, _bullet, 0.02f);
-            DrawProjectiles(rp, list, 2, _cannonball, 0.07f);
+            DrawProjectiles(rp, list, Guns.None, _arrow, 0.12f);
+            DrawProjectiles(rp, list, Guns.Musket, _bullet, 0.02f);
+            DrawProjectiles(rp, list, Guns.Cannon, _cannonball, 0.07f);
         }
 
         void DrawProjectiles(RenderParams rp, IReadOnlyList<Projectile> list, int gun, Mesh mesh, float arcFactor)

@@ -66,7 +66,7 @@ namespace WarOfTimes.Presentation.Match
         public void Check(GameSimulation sim, int player)
         {
             if (player < 0) return;
-            bool first = _primed;
+            bool primed = _primed;
             _primed = true;
             _turn = sim.Turn;
             float tile = TerrainMeshBuilder.TileSize;
@@ -76,7 +76,7 @@ namespace WarOfTimes.Presentation.Match
             {
                 _unitHp = new float[units.Position.Length];
                 _unitGen = new int[units.Position.Length];
-                first = false; // a refit after a load: take the new baseline quietly
+                primed = false; // a refit after a load: take the new baseline quietly
             }
             for (int u = 0; u < units.Count; u++)
             {
@@ -85,7 +85,7 @@ namespace WarOfTimes.Presentation.Match
                 // _unitGen guards against a recycled slot: a brave replacing a fallen
                 // worker must not raise a phantom alert.
                 bool known = _unitGen[u] == units.Generation[u] && _unitHp[u] >= 0f;
-                if (first && known && hp < _unitHp[u] - 0.001f)
+                if (primed && known && hp < _unitHp[u] - 0.001f)
                 {
                     bool worker = sim.Workers.IsWorker(u);
                     Vector3 at = new Vector3(units.Position[u].X.ToFloat(), 0, units.Position[u].Z.ToFloat());
@@ -112,7 +112,7 @@ namespace WarOfTimes.Presentation.Match
                 bool known = _buildingHp[b] >= 0;
                 Vector3 at = new Vector3((building.X + building.Size * 0.5f) * tile, 0,
                     (building.Y + building.Size * 0.5f) * tile);
-                if (first && known)
+                if (primed && known)
                 {
                     if (building.Complete && building.Hp < _buildingHp[b])
                         AttackAlert(1000 + b, at, $"Your {building.Def.Name.ToLowerInvariant()} is under attack");
@@ -135,7 +135,7 @@ namespace WarOfTimes.Presentation.Match
 
             // Eras and discoveries are logged into the turn's events, not raised as edges
             // on state.
-            if (!first) return;
+            if (!primed) return;
             var events = sim.Events;
             for (int i = 0; i < events.Count; i++)
             {

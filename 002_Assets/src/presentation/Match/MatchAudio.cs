@@ -385,8 +385,8 @@ namespace WarOfTimes.Presentation.Match
         // than any other gun's.
         public void Shot(int gun, UnitDef shooter, Vector3 from, Vector3 at, bool onBuilding)
         {
-            if (gun == 1) { Play("musket_shot", from); return; }
-            if (gun != 2) return;
+            if (gun == Guns.Musket) { Play("musket_shot", from); return; }
+            if (gun != Guns.Cannon) return;
             // The impact is the crash of the shot hitting: a building taking its step of
             // damage would otherwise be the whole sound of the battery's shell.
             Play("cannon_shot", from, pitch: shooter != null && shooter.Id == "bombard" ? 0.85f : 1f);
@@ -399,7 +399,7 @@ namespace WarOfTimes.Presentation.Match
             // A gun is a shot, not a strike: its crack is played by Shot, and a
             // cannon's thump on a unit is cannon_impact.
             int gun = Guns.Of(sim.Data, e.UnitKind);
-            if (gun == 2 && !e.TargetIsBuilding) return;
+            if (gun == Guns.Cannon && !e.TargetIsBuilding) return;
 
             if (e.TargetIsBuilding)
             {
@@ -410,7 +410,7 @@ namespace WarOfTimes.Presentation.Match
                     Play(stone ? "ram_stone" : "ram_wood", at);
                     // Its weight on the return swing - gunpowder does none: no gun
                     // swings back, and its report was already the shot above.
-                    if (gun == 0) Later(0.35f, "ram_swing", at);
+                    if (gun == Guns.None) Later(0.35f, "ram_swing", at);
                 }
                 else if (e.Attack == AttackKind.Melee)
                     Play(stone ? "ram_stone" : "melee_heavy", at, stone ? 0.35f : 0.8f);
@@ -471,7 +471,7 @@ namespace WarOfTimes.Presentation.Match
         // specific to say still has something to say.
         public void Alert(Alerts.Alert a)
         {
-            if (a.Sound == "-") return;
+            if (a.Sound == Alerts.Silent) return;
             if (a.Sound == "era") { Play(EraCue()); _duckUntil = Time.unscaledTime + 4f; return; }
             if (a.Sound == "researched") { Play("research_finished"); return; }
             if (a.Sound != null) { Play(a.Sound); return; }
@@ -599,7 +599,7 @@ namespace WarOfTimes.Presentation.Match
                 float full = def.Speed.ToFloat();
                 AudioSource loop = _loops[s];
                 loop.pitch = Mathf.Lerp(0.85f, 1.15f, Mathf.Clamp01(full > 0 ? speed / full : 1f));
-                float target = Distance(new Vector3(units.Position[unit].X.ToFloat(), 0, units.Position[unit].Z.ToFloat()), 1f, out float pan) * LoopVolume * vol * duck;
+                float target = Loudness(new Vector3(units.Position[unit].X.ToFloat(), 0, units.Position[unit].Z.ToFloat()), 1f, out float pan) * LoopVolume * vol * duck;
                 loop.volume = Mathf.MoveTowards(loop.volume, target, Time.unscaledDeltaTime * 1.5f);
                 loop.panStereo = pan;
             }
@@ -620,7 +620,7 @@ namespace WarOfTimes.Presentation.Match
         // How far a sound can be heard. It scales with how far back the camera pulled.
         private float Hear(float range) => Mathf.Max(70f, _rig.Distance * 1.6f) * range;
 
-        private float Distance(Vector3 p, float range, out float pan)
+        private float Loudness(Vector3 p, float range, out float pan)
         {
             pan = 0f;
             if (_rig == null || _camera == null) return 1f;
@@ -651,7 +651,7 @@ namespace WarOfTimes.Presentation.Match
 
             float vol = cue.Volume * level * gain;
             float pan = 0f;
-            if (at.HasValue && !cue.Ui) vol *= Distance(at.Value, cue.Range, out pan);
+            if (at.HasValue && !cue.Ui) vol *= Loudness(at.Value, cue.Range, out pan);
             if (vol < 0.01f) return;
 
             int voice = -1;

@@ -8,7 +8,6 @@ using WarOfTimes.Data;
 using WarOfTimes.Math;
 using WarOfTimes.Net;
 using WarOfTimes.Presentation.World;
-using W = WarOfTimes.Presentation.World.TerrainMeshBuilder;
 using WarOfTimes.Sim;
 using WarOfTimes.Sim.Buildings;
 using WarOfTimes.Sim.Commands;
@@ -41,7 +40,7 @@ namespace WarOfTimes.Presentation.Match
         {
             if (_sim == null || e.Unit < 0) return;
             int gun = Guns.Of(_sim.Data, e.UnitKind);
-            if (gun == 0 || (e.Unit == _shotUnit && e.Tick == _shotTick)) return;
+            if (gun == Guns.None || (e.Unit == _shotUnit && e.Tick == _shotTick)) return;
             _shotUnit = e.Unit;
             _shotTick = e.Tick;
             var def = _sim.Data.Units[e.UnitKind];
@@ -53,7 +52,7 @@ namespace WarOfTimes.Presentation.Match
                 var p = _sim.Units.Position[e.Unit];
                 float px = p.X.ToFloat(), pz = p.Z.ToFloat();
                 from = new Vector3(px, _world.GroundHeight(px, pz), pz);
-                if (def.Naval) from.y = Mathf.Max(from.y, W.WaterLevel);
+                if (def.Naval) from.y = Mathf.Max(from.y, TerrainMeshBuilder.WaterLevel);
             }
             _audio?.Shot(gun, def, from, at, e.TargetIsBuilding);
             _vfx?.Shot(gun, from, at, e.TargetIsBuilding);
@@ -407,7 +406,7 @@ namespace WarOfTimes.Presentation.Match
 
         private static void Fell(GameSimulation sim, int x0, int y0, int w, int h)
         {
-            float s = W.TileSize;
+            float s = TerrainMeshBuilder.TileSize;
             var res = sim.Resources;
             for (int i = 0; i < res.Count; i++)
             {

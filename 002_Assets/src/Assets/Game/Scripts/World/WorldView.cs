@@ -25,7 +25,7 @@ namespace WarOfTimes.Presentation.World
             Root = new GameObject("Map").transform;
             Root.SetParent(parent, false);
 
-            const int chunk = 32;
+            const int chunk = TerrainMeshBuilder.ChunkTiles;
             for (var cz = 0; cz < map.Height; cz += chunk)
                 for (var cx = 0; cx < map.Width; cx += chunk)
                 {
@@ -49,7 +49,7 @@ namespace WarOfTimes.Presentation.World
             if (_editsApplied == edits.Count)
                 return;
             var dirty = new HashSet<int>();
-            const int chunk = 32;
+            const int chunk = TerrainMeshBuilder.ChunkTiles;
             while (_editsApplied < edits.Count)
             {
                 var edit = edits[_editsApplied];
@@ -83,7 +83,7 @@ namespace WarOfTimes.Presentation.World
         }
 
         public float GroundHeight(float x, float z)
-            => Map.HeightAt(new FixVec2(Fix64.FromRaw((long)(x * 65536f)), Fix64.FromRaw((long)(z * 65536f)))).ToFloat();
+            => Map.HeightAt(new FixVec2(Fix64.FromRaw((long)(x * Fix64.OneRaw)), Fix64.FromRaw((long)(z * Fix64.OneRaw)))).ToFloat();
 
         /// <summary>Ray pick straight against the voxel surface: step along the ray in fixed steps
         /// until it drops below the ground (or sea), then interpolate the crossing between the last

@@ -303,7 +303,7 @@ namespace WarOfTimes.Presentation.Match
             var at = new Vector2((x + size * 0.5f) * t, (y + size * 0.5f) * t);
             Nearest(sim, player, at, w => sim.Workers.IsIdle(w), AutoIdle, chosen);
             if (chosen.Count == 0)
-                Nearest(sim, player, at, w => { WorkerTask k = sim.Workers.TaskOf(w); return k == WorkerTask.Gather; }, AutoGatherers, chosen);
+                Nearest(sim, player, at, w => sim.Workers.TaskOf(w) == WorkerTask.Gather, AutoGatherers, chosen);
             chosen.Sort();   // the same order on every peer, which keeps the sim deterministic
             return chosen.ToArray();
         }

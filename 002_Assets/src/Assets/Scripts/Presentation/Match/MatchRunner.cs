@@ -311,7 +311,7 @@ namespace WarOfTimes.Presentation.Match
             VisualElement buttons = Ui.El("row", card);
             buttons.style.justifyContent = Justify.Center;
             buttons.style.marginTop = 12;
-            ((VisualElement)Ui.Btn("Cancel", CloseCivPicker, null, buttons)).style.width = 170;
+            Ui.Btn("Cancel", CloseCivPicker, null, buttons).style.width = 170;
         }
 
         private static void Unique(VisualElement list, string id, string name)

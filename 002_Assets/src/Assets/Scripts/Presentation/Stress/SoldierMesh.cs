@@ -35,38 +35,38 @@ namespace WarOfTimes.Presentation.Stress
 
             // Legs only at 0.9 tall, not a full stance: at the game camera a soldier is a
             // few pixels, and rigging is the first thing that goes.
-            b.Box(new Vector3(-0.10f, 0.45f, 0f), new Vector3(0.13f, 0.90f, 0.16f), kit, Body, LegL);
-            b.Box(new Vector3(0.10f, 0.45f, 0f), new Vector3(0.13f, 0.90f, 0.16f), kit, Body, LegR);
+            b.Box(new Vector3(-0.10f, 0.45f, 0f), new Vector3(0.13f, 0.90f, 0.16f), kit, 0f, LegL);
+            b.Box(new Vector3(0.10f, 0.45f, 0f), new Vector3(0.13f, 0.90f, 0.16f), kit, 0f, LegR);
 
             // Body: team-tinted, never swings.
             b.Box(new Vector3(0f, 1.17f, 0f), new Vector3(0.42f, 0.56f, 0.24f), cloth, 1f, Body);
-            b.Box(new Vector3(0f, 0.98f, 0f), new Vector3(0.44f, 0.08f, 0.26f), wood, Body, 0f); // belt
+            b.Box(new Vector3(0f, 0.98f, 0f), new Vector3(0.44f, 0.08f, 0.26f), wood, 0f, Body); // belt
 
             // Sleeves are team-tinted too; hands, head and helmet keep their own colour.
             b.Box(new Vector3(-0.27f, 1.12f, 0f), new Vector3(0.11f, 0.50f, 0.12f), cloth, 1f, ArmL);
             b.Box(new Vector3(0.27f, 1.12f, 0f), new Vector3(0.11f, 0.50f, 0.12f), cloth, 1f, ArmR);
-            b.Box(new Vector3(-0.27f, 0.83f, 0f), new Vector3(0.09f, 0.1f, 0.1f), tan, Body, ArmL);
-            b.Box(new Vector3(0.27f, 0.83f, 0f), new Vector3(0.09f, 0.1f, 0.1f), tan, Body, ArmR);
-            b.Box(new Vector3(0f, 1.57f, 0f), new Vector3(0.2f, 0.22f, 0.2f), tan, Body, 0f);  // head
-            b.Box(new Vector3(0f, 1.70f, 0f), new Vector3(0.24f, 0.09f, 0.24f), steel, Body, 0f); // helmet
+            b.Box(new Vector3(-0.27f, 0.83f, 0f), new Vector3(0.09f, 0.1f, 0.1f), tan, 0f, ArmL);
+            b.Box(new Vector3(0.27f, 0.83f, 0f), new Vector3(0.09f, 0.1f, 0.1f), tan, 0f, ArmR);
+            b.Box(new Vector3(0f, 1.57f, 0f), new Vector3(0.2f, 0.22f, 0.2f), tan, 0f, Body);  // head
+            b.Box(new Vector3(0f, 1.70f, 0f), new Vector3(0.24f, 0.09f, 0.24f), steel, 0f, Body); // helmet
 
             // Rifle stands upright at the right hand and swings with the right arm.
-            b.Box(new Vector3(0.27f, 1.25f, 0.06f), new Vector3(0.04f, 2.10f, 0.04f), wood, Body, ArmR); // stock→muzzle
-            b.Box(new Vector3(0.27f, 2.35f, 0.06f), new Vector3(0.06f, 0.16f, 0.03f), steel, Body, ArmR); // bayonet
+            b.Box(new Vector3(0.27f, 1.25f, 0.06f), new Vector3(0.04f, 2.10f, 0.04f), wood, 0f, ArmR); // stock→muzzle
+            b.Box(new Vector3(0.27f, 2.35f, 0.06f), new Vector3(0.06f, 0.16f, 0.03f), steel, 0f, ArmR); // bayonet
 
             return b.ToMesh("Soldier");
         }
 
         private sealed class Builder
         {
-            private readonly int _n;
+            private readonly int _subdivisions;
             private readonly List<Vector3> _v = new List<Vector3>();
-            private readonly List<Vector3> _n2 = new List<Vector3>();
+            private readonly List<Vector3> _normals = new List<Vector3>();
             private readonly List<Color> _c = new List<Color>();
             private readonly List<Vector2> _uv = new List<Vector2>();
             private readonly List<int> _t = new List<int>();
 
-            public Builder(int subdivisions) => _n = subdivisions;
+            public Builder(int subdivisions) => _subdivisions = subdivisions;
 
             public void Box(Vector3 centre, Vector3 size, Color colour, float teamMask, float limb)
             {
@@ -89,22 +89,22 @@ namespace WarOfTimes.Presentation.Stress
                 // the winding is flipped.
                 bool flip = Vector3.Dot(Vector3.Cross(up, side), normal) < 0f;
                 int start = _v.Count;
-                for (int i = 0; i <= _n; i++)
+                for (int i = 0; i <= _subdivisions; i++)
                 {
-                    for (int j = 0; j <= _n; j++)
+                    for (int j = 0; j <= _subdivisions; j++)
                     {
-                        float a = -1f + 2f * i / _n;
-                        float m = -1f + 2f * j / _n;
+                        float a = -1f + 2f * i / _subdivisions;
+                        float m = -1f + 2f * j / _subdivisions;
                         _v.Add(o + du * a + dv * m);
-                        _n2.Add(normal);
+                        _normals.Add(normal);
                         _c.Add(colour);
                         _uv.Add(new Vector2(mask, limb));
                     }
                 }
-                int row = _n + 1;
-                for (int i = 0; i < _n; i++)
+                int row = _subdivisions + 1;
+                for (int i = 0; i < _subdivisions; i++)
                 {
-                    for (int j = 0; j < _n; j++)
+                    for (int j = 0; j < _subdivisions; j++)
                     {
                         int a = start + i * row + j, ad = a + row, bc = ad + 1, b = a + 1;
                         if (flip) { _t.Add(a); _t.Add(bc); _t.Add(ad); _t.Add(a); _t.Add(b); _t.Add(bc); }
@@ -117,7 +117,7 @@ namespace WarOfTimes.Presentation.Stress
             {
                 var m = new Mesh { name = name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
                 m.SetVertices(_v);
-                m.SetNormals(_n2);
+                m.SetNormals(_normals);
                 m.SetColors(_c);
                 m.SetUVs(0, _uv);
                 m.SetTriangles(_t, 0);

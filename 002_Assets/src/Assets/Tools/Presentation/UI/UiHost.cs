@@ -174,10 +174,9 @@ namespace WarOfTimes.Presentation.UI
                 var cost = Ui.El("row tip__cost", tip);
                 foreach (var (icon, amount, warn) in Cost)
                 {
-                    var (ci, ca, cw) = (icon, amount, warn);
                     var row = Ui.El("row tip__res", cost);
-                    Ui.Icon(ci, null, row);
-                    Ui.Text(ca.ToString(), cw ? "bad bold" : "bold", row);
+                    Ui.Icon(icon, null, row);
+                    Ui.Text(amount.ToString(), warn ? "bad bold" : "bold", row);
                 }
             }
             if (!string.IsNullOrEmpty(Body)) Ui.Text(Body, Warning ? "tip__body bad" : "tip__body", tip);

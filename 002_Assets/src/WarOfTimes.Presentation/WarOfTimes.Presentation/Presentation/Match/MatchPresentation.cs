@@ -377,18 +377,18 @@ namespace WarOfTimes.Presentation.Match
 
         private void UpdateResults()
         {
-            bool victorious = false;
+            bool showResults = false;
             MatchResult result = null;
             int localId = LocalPlayer;
             if (_sim != null && !_resultsClosed)
             {
                 bool finished = _sim.Outcome.IsOver;
                 bool beaten = localId >= 0 && _sim.Player(localId).Defeated;
-                victorious = finished || beaten;
-                if (victorious) result = _sim.Outcome.Result();
+                showResults = finished || beaten;
+                if (showResults) result = _sim.Outcome.Result();
             }
-            Ui.Show(_results, victorious);
-            if (!victorious) { _resultsSig = null; return; }
+            Ui.Show(_results, showResults);
+            if (!showResults) { _resultsSig = null; return; }
 
             // The results depend on nothing that changes after the match ends, so
             // they are rebuilt only when their signature changes.

@@ -344,7 +344,7 @@ namespace WarOfTimes.Presentation.Match
             {
                 Ui.Set(_armyCounts[k], _armyTally[k].ToString());
                 Ui.Show(_armyButtons[k], _armyTally[k] > 0);
-                if (_armyTally[k] > 0) { if (k < 6) military = true; else worker = true; }
+                if (_armyTally[k] > 0) { if (k < (int)UnitGroup.Workers) military = true; else worker = true; }
             }
             Ui.Show(_armyDivider, military && worker);
 
@@ -524,9 +524,9 @@ namespace WarOfTimes.Presentation.Match
                     total = _sim.Data.Units[b.Queue[0]].TrainTime.ToFloat();
                 }
                 float frac = total > 0f ? Mathf.Clamp01(done / total) : 0f;
-                Ui.SetBar(_prodBars[i].Item1, frac, new Color(0.87f, 0.66f, 0.27f));
+                Ui.SetBar(_prodBars[i].bar, frac, new Color(0.87f, 0.66f, 0.27f));
                 int secs = Mathf.CeilToInt(Mathf.Max(0f, total - done));
-                Ui.Set(_prodBars[i].Item2, b.Research < 0 && b.Housed ? "houses!" : secs / 60 + ":" + (secs % 60).ToString("00"));
+                Ui.Set(_prodBars[i].left, b.Research < 0 && b.Housed ? "houses!" : secs / 60 + ":" + (secs % 60).ToString("00"));
             }
         }
 
@@ -548,7 +548,7 @@ namespace WarOfTimes.Presentation.Match
                 if (t.At != b.Def.Index) continue;
                 ResearchResult r = b.Complete ? _sim.CheckResearch(me, b.Id, t.Index) : ResearchResult.WrongBuilding;
                 if (!ShowsResearch(b, t, r)) continue;
-                if (!any) { while (_cells.Count % 6 != 0) _cells.Add(default); any = true; }
+                if (!any) { while (_cells.Count % GridColumns != 0) _cells.Add(default); any = true; }
                 _cells.Add(ResearchCell(b, t, r, ps));
             }
         }

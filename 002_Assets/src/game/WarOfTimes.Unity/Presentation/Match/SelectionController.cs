@@ -425,7 +425,7 @@ namespace WarOfTimes.Presentation.Match
                 float bestD = float.MaxValue;
                 foreach (Building f in frees)
                 {
-                    float dd = Distance(sim, u, f);
+                    float dd = DistanceSquared(sim, u, f);
                     if (dd < bestD) { bestD = dd; best = f; }
                 }
                 if (best == null) { withdrawn++; continue; }
@@ -448,13 +448,13 @@ namespace WarOfTimes.Presentation.Match
                 foreach (int u in pool)
                 {
                     if (pass == 0 && sim.Workers.TaskOf(u) == WorkerTask.Farm) continue;
-                    float d = Distance(sim, u, b);
+                    float d = DistanceSquared(sim, u, b);
                     if (d < bd) { bd = d; best = u; }
                 }
             return best;
         }
 
-        static float Distance(GameSimulation sim, int unit, Building b)
+        static float DistanceSquared(GameSimulation sim, int unit, Building b)
         {
             FixVec2 p = sim.Units.Position[unit], c = b.Center;
             return new Vector2(p.X.ToFloat(), p.Z.ToFloat()) - new Vector2(c.X.ToFloat(), c.Z.ToFloat()) is var d
@@ -473,12 +473,12 @@ namespace WarOfTimes.Presentation.Match
             Building b = sim.Buildings[SelectedBuilding];
             if (!b.Alive || b.Owner != _localPlayer() || b.Def.Trains.Count == 0) return;
             Ray ray = _camera.ScreenPointToRay(screen);
-            var green = new Color(0.98f, 0.8f, 0.25f);
+            var yellow = new Color(0.98f, 0.8f, 0.25f);
             if (PickBuilding(sim, ray, ownOnly: true) == b.Id)
             {
                 Send(Command.ClearRally(0, b.Id));
                 Vector3 c = BuildingCentre(b);
-                _renderer.AddClickMarker(new Vector3(c.x, _world.GroundHeight(c.x, c.z), c.z), green);
+                _renderer.AddClickMarker(new Vector3(c.x, _world.GroundHeight(c.x, c.z), c.z), yellow);
                 Notify("Rally point cleared");
                 return;
             }
@@ -493,7 +493,7 @@ namespace WarOfTimes.Presentation.Match
             {
                 Send(Command.SetRallyNode(0, b.Id, node));
                 FixVec2 n = sim.Resources.Center(node);
-                _renderer.AddClickMarker(new Vector3(n.X.ToFloat(), hit.y, n.Z.ToFloat()), green);
+                _renderer.AddClickMarker(new Vector3(n.X.ToFloat(), hit.y, n.Z.ToFloat()), yellow);
             }
             else
             {
@@ -606,7 +606,7 @@ namespace WarOfTimes.Presentation.Match
 
         static FixVec2 ToFix(Vector3 p)
         {
-            return new FixVec2(Fix64.FromRaw((long)(p.x * 65536f)), Fix64.FromRaw((long)(p.z * 65536f)));
+            return new FixVec2(Fix64.FromRaw((long)(p.x * Fix64.OneRaw)), Fix64.FromRaw((long)(p.z * Fix64.OneRaw)));
         }
 
         void OrderMoveAt(Vector2 screen, bool attack)
@@ -616,7 +616,7 @@ namespace WarOfTimes.Presentation.Match
             if (!_world.Raycast(ray, out Vector3 hit)) return;
 
             Send(Command.Move(0, Selected.ToArray(), ToFix(hit), attack));
-            _renderer.AddClickMarker(hit, attack ? new Color(0.95f, 0.25f, 0.2f)
+            _renderer.AddClickMarker(hit, attack ? AttackColour
                 : new Color(0.35f, 0.95f, 0.35f));
         }
 
@@ -737,7 +737,7 @@ namespace WarOfTimes.Presentation.Match
             if (Selected.Count == 0) return;
             world.y = _world.GroundHeight(world.x, world.z);
             Send(Command.Move(0, Selected.ToArray(), ToFix(world), attack));
-            _renderer.AddClickMarker(world, attack ? new Color(0.95f, 0.25f, 0.2f)
+            _renderer.AddClickMarker(world, attack ? AttackColour
                 : new Color(0.35f, 0.95f, 0.35f));
         }
 

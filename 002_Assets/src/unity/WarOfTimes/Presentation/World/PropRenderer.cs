@@ -39,8 +39,8 @@ namespace WarOfTimes.Presentation.World
         }
 
         private readonly List<Mesh> _meshes = new List<Mesh>();
-        private readonly int[] _firstMesh = new int[11];   // prop type -> first variant index
-        private readonly int[] _variants = new int[11];    // variant count per prop type
+        private readonly int[] _firstMesh = new int[(int)Prop.Count];   // prop type -> first variant index
+        private readonly int[] _variants = new int[(int)Prop.Count];    // variant count per prop type
         private readonly Material _material;
         private readonly Chunk[] _chunks;
         private readonly int _chunksX;
@@ -60,7 +60,7 @@ namespace WarOfTimes.Presentation.World
             _material = material;
             // Built models per type, up to four variants each; missing ones fall back to the
             // procedural mesh.
-            for (int t = 0; t < 11; t++)
+            for (int t = 0; t < (int)Prop.Count; t++)
             {
                 _firstMesh[t] = _meshes.Count;
                 for (int v = 1; v <= MaxVariants; v++)
@@ -212,8 +212,8 @@ namespace WarOfTimes.Presentation.World
             float y = prop == Prop.Fish
                 ? TerrainMeshBuilder.WaterLevel
                 : map.HeightAt(new WarOfTimes.Math.FixVec2(
-                    WarOfTimes.Math.Fix64.FromRaw((long)(x * 65536f)),
-                    WarOfTimes.Math.Fix64.FromRaw((long)(z * 65536f)))).ToFloat();
+                    WarOfTimes.Math.Fix64.FromRaw((long)(x * WarOfTimes.Math.Fix64.OneRaw)),
+                    WarOfTimes.Math.Fix64.FromRaw((long)(z * WarOfTimes.Math.Fix64.OneRaw)))).ToFloat();
 
             Matrix4x4 m = Matrix4x4.TRS(new Vector3(x, y, z), Quaternion.Euler(0f, jx * 360f, 0f),
                                        Vector3.one * scale);

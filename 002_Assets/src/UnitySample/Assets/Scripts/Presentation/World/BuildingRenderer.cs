@@ -66,7 +66,7 @@ namespace WarOfTimes.Presentation.World
 
         private Mesh MeshOf(GameSimulation sim, Building b)
         {
-            Mesh mesh = MeshFor(b.Def.Index, sim.EraOf((int)b.Owner));
+            Mesh mesh = MeshFor(b.Def.Index, sim.EraOf(b.Owner));
             if (b.Def.Mine == null) return mesh;
             int key = b.Def.Index * 8 + (int)b.MineResource;
             if (!_mineMeshes.TryGetValue(key, out Mesh m))
@@ -143,7 +143,7 @@ namespace WarOfTimes.Presentation.World
                 // A wall and a gate are drawn from the pieces of the run of wall joining them,
                 // each turned toward the neighbouring wall or gate, instead of one solid slab.
                 // With no parts there is nothing to assemble it from.
-                FenceParts fence = _fence[Mathf.Clamp(sim.EraOf((int)b.Owner), 0, _fence.Length - 1)][b.Def.Index];
+                FenceParts fence = _fence[Mathf.Clamp(sim.EraOf(b.Owner), 0, _fence.Length - 1)][b.Def.Index];
                 if (fence != null)
                 {
                     if (!b.Complete)
@@ -377,8 +377,7 @@ namespace WarOfTimes.Presentation.World
                 Vector2 dir = new Vector2(gx - centre.x, gz - centre.z);
                 float length = dir.magnitude;
                 Vector2 unit = length > 0.01f ? dir / length : Vector2.zero;
-                Color line = TeamColours.For(b.Owner);
-                Vector4 lineColour = line.linear; lineColour.w = 0.85f;
+                Vector4 lineColour = TeamColours.For(b.Owner).linear; lineColour.w = 0.85f;
                 for (float d = b.Size * tile * 0.5f + 0.8f; d < length && count < Batch; d += RallyDotSpacing)
                 {
                     float px = centre.x + unit.x * d, pz = centre.z + unit.y * d;
@@ -397,8 +396,7 @@ namespace WarOfTimes.Presentation.World
 
             if (hasPoint)
             {
-                Color team = TeamColours.For(b.Owner);
-                Color tc = team.linear;
+                Color tc = TeamColours.For(b.Owner).linear;
                 _matrices[0] = Matrix4x4.Translate(flag);
                 _colours[0] = new Vector4(tc.r, tc.g, tc.b, 1f);
                 // The flag is drawn lit with the team material, casting a shadow.

@@ -27,7 +27,7 @@ namespace WarOfTimes.Presentation.Match
             _root = new GameObject("Match effects");
             _fall  = Make("Sparks and debris", material, 1.3f, false);
             _drift = Make("Dust and shimmer", material, -0.02f, true);
-            _rise  = Make("Fire and smoke", material, -0.06f, true, BurnBelow);
+            _rise  = Make("Fire and smoke", material, -0.06f, true, .35f);
         }
 
         ParticleSystem Make(string name, Material material, float gravity, bool grow, float dragAmount = 2.5f)
@@ -109,7 +109,7 @@ namespace WarOfTimes.Presentation.Match
         {
             var dir = at - from; dir.y = 0f;
             dir = dir.sqrMagnitude > .01f ? dir.normalized : Vector3.forward;
-            bool cannon = gun == 2;
+            bool cannon = gun == Guns.Cannon;
             var muzzle = from + Vector3.up * (cannon ? 1f : 1.45f) + dir * (cannon ? 1.6f : .9f);
             Emit(_fall, muzzle, cannon ? 8 : 3, Flash, cannon ? .7f : .35f, cannon ? 3f : 1.5f, .12f, .3f, .1f);
             Emit(_drift, muzzle + dir * .4f, cannon ? 10 : 4, PowderSmoke, cannon ? 2.6f : 1.1f, cannon ? 1.6f : .7f, cannon ? 2.4f : 1.5f, .35f, cannon ? .6f : .2f);
@@ -136,19 +136,19 @@ namespace WarOfTimes.Presentation.Match
                 if (viewer >= 0 && b.Owner != viewer
                     && !sim.Vision.IsVisible(viewer, sim.Map.Index(b.X + b.Size / 2, b.Y + b.Size / 2))) continue;
 
-                float tile = b.Size * TerrainMeshBuilder.TileSize;
+                float span = b.Size * TerrainMeshBuilder.TileSize;
                 float top = Mathf.Max(2f, renderer.TopOf(sim, b));
                 float scale = Mathf.Clamp(b.Size * b.Size / 9f, .5f, 2.2f);
                 var centre = renderer.CentreOf(b.X, b.Y, b.Size);
-                float severity = 1f - hp / .6f;
-                bool burning = hp < .35f;
-                float heat = burning ? 1f - hp / .35f : 0f;
+                float severity = 1f - hp / SmokeBelow;
+                bool burning = hp < BurnBelow;
+                float heat = burning ? 1f - hp / BurnBelow : 0f;
 
                 // Smoke is continuous; a full destruction has flame scattered over the footprint and
                 // a little glowing ash drifting up out of it.
                 for (int n = Count((3f + 7f * severity) * scale * dt); n > 0; n--)
                 {
-                    var p = centre + new Vector3(Range(-.2f, .2f) * tile, top * Range(.75f, .95f), Range(-.2f, .2f) * tile);
+                    var p = centre + new Vector3(Range(-.2f, .2f) * span, top * Range(.75f, .95f), Range(-.2f, .2f) * span);
                     One(_rise, p, burning ? FireSmoke : LightSmoke, (1.6f + 1.6f * severity) * Mathf.Sqrt(scale),
                         Range(4f, 7f), new Vector3(Range(-.4f, .4f) + .6f, Range(1.6f, 2.6f), Range(-.4f, .4f)));
                 }
@@ -156,13 +156,13 @@ namespace WarOfTimes.Presentation.Match
                 {
                     for (int n = Count((18f + 30f * heat) * scale * dt); n > 0; n--)
                     {
-                        var p = centre + new Vector3(Range(-.3f, .3f) * tile, top * Range(.55f, .95f), Range(-.3f, .3f) * tile);
+                        var p = centre + new Vector3(Range(-.3f, .3f) * span, top * Range(.55f, .95f), Range(-.3f, .3f) * span);
                         One(_rise, p, Range(0f, 1f) < .5f ? FlameHot : FlameRed, Range(.8f, 1.6f) * Mathf.Sqrt(scale),
                             Range(.4f, .8f), new Vector3(Range(-.3f, .3f), Range(2.5f, 4f), Range(-.3f, .3f)));
                     }
                     for (int n = Count((3f + 5f * heat) * scale * dt); n > 0; n--)
                     {
-                        var p = centre + new Vector3(Range(-.3f, .3f) * tile, top * Range(.7f, 1f), Range(-.3f, .3f) * tile);
+                        var p = centre + new Vector3(Range(-.3f, .3f) * span, top * Range(.7f, 1f), Range(-.3f, .3f) * span);
                         One(_rise, p, Ember, Range(.08f, .15f), Range(1.6f, 2.8f), new Vector3(Range(-1.2f, 1.2f), Range(3f, 5.5f), Range(-1.2f, 1.2f)));
                     }
                 }

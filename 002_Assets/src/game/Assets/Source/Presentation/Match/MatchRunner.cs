@@ -94,7 +94,7 @@ namespace WarOfTimes.Presentation.Match {
             _clock=0;
             // Start 1.5 s before shot-relative zero so camera work
             // authored at t=0 catches the first frame.
-            _tTime=-1.5f;
+            _tTime=-TrailerPreroll;
             FogView.Disable();
             ApplyLook(shot.Look);
             _tWaiting=!string.IsNullOrEmpty(TrailerShotId);

@@ -187,15 +187,15 @@ namespace WarOfTimes.Presentation.Match
                 head = "Orders" + (canBuild ? "  ·  " + K(Settings.GameAction.BuildMenu) + " to build" : "");
                 var formation = (Formation)_sim.Units.FormationOf[selected[0]];
                 var stance = (Stance)_sim.Units.StanceOf[selected[0]];
-                _cells.Add(new Cell { Icon = "attack_move", Key = KeyIf(Settings.GameAction.AttackMove), Enabled = true, Lit = _selection.AttackArmed, Click = () => _selection.ArmAttack(),
+                _cells.Add(new Cell { Icon = "attack_move", Key = K(Settings.GameAction.AttackMove), Enabled = true, Lit = _selection.AttackArmed, Click = () => _selection.ArmAttack(),
                     Tip = OrderCard("Attack-move", K(Settings.GameAction.AttackMove), "Walk there and fight anything met on the way", "Or Ctrl + right-click") });
-                _cells.Add(new Cell { Icon = "stop", Key = KeyIf(Settings.GameAction.Stop), Enabled = true, Click = () => _selection.Send(Command.Simple(0, CommandType.Stop, _selection.Selected.ToArray())),
+                _cells.Add(new Cell { Icon = "stop", Key = K(Settings.GameAction.Stop), Enabled = true, Click = () => _selection.Send(Command.Simple(0, CommandType.Stop, _selection.Selected.ToArray())),
                     Tip = OrderCard("Stop", K(Settings.GameAction.Stop), "Drop the current order") });
-                _cells.Add(new Cell { Icon = "hold", Key = KeyIf(Settings.GameAction.HoldPosition), Enabled = true, Click = () => _selection.Send(Command.Simple(0, CommandType.HoldPosition, _selection.Selected.ToArray())),
+                _cells.Add(new Cell { Icon = "hold", Key = K(Settings.GameAction.HoldPosition), Enabled = true, Click = () => _selection.Send(Command.Simple(0, CommandType.HoldPosition, _selection.Selected.ToArray())),
                     Tip = OrderCard("Hold position", K(Settings.GameAction.HoldPosition), "Stay put; fight only what comes in range") });
-                _cells.Add(new Cell { Icon = "formation", Key = KeyIf(Settings.GameAction.Formation), Enabled = true, Click = () => _selection.CycleFormation(),
+                _cells.Add(new Cell { Icon = "formation", Key = K(Settings.GameAction.Formation), Enabled = true, Click = () => _selection.CycleFormation(),
                     Tip = OrderCard("Formation", K(Settings.GameAction.Formation), "Now: " + formation, "Cycles Loose, Line, Column and Box (spears in front)") });
-                _cells.Add(new Cell { Icon = "stance", Key = KeyIf(Settings.GameAction.Stance), Enabled = true, Click = () => _selection.CycleStance(),
+                _cells.Add(new Cell { Icon = "stance", Key = K(Settings.GameAction.Stance), Enabled = true, Click = () => _selection.CycleStance(),
                     Tip = OrderCard("Stance", K(Settings.GameAction.Stance), "Now: " + stance, "How far your units chase an enemy") });
 
                 // One button for the whole selection, like a formation or a stance; the tooltip says how many are ready.
@@ -211,7 +211,7 @@ namespace WarOfTimes.Presentation.Match
                     var cry = _sim.UnitDefOf(heroes[0]).BattleCry;
                     string during = ready > 0 ? $"{ready} of {heroes.Count} ready"
                         : $"Ready in {Mathf.CeilToInt(longest / (float)_sim.Settings.TicksPerSecond)} s";
-                    _cells.Add(new Cell { Icon = "battle_cry", Key = KeyIf(Settings.GameAction.BattleCry), Enabled = ready > 0, Click = () => _selection.BattleCry(),
+                    _cells.Add(new Cell { Icon = "battle_cry", Key = K(Settings.GameAction.BattleCry), Enabled = ready > 0, Click = () => _selection.BattleCry(),
                         Tip = OrderCard("Battle cry", K(Settings.GameAction.BattleCry),
                             $"Charge the nearest enemy within {cry.Range.ToFloat():0.#} m at +{Mathf.RoundToInt(cry.Speed.ToFloat() * 100f)}% speed for {cry.Duration.ToFloat():0.#} s (cooldown {cry.Cooldown.ToFloat():0} s)",
                             during) });
@@ -220,7 +220,6 @@ namespace WarOfTimes.Presentation.Match
 
 
             if (_cells.Count > 36) _cells.RemoveAll(c => c.Icon == null); // keep the grid 4x9
-            string KeyIf(Settings.GameAction re) => K(re);
 
             Ui.Set(_gridHead, head);
             _gridHead.EnableInClassList("accent", _selection.BuildKeysArmed);
@@ -249,12 +248,12 @@ namespace WarOfTimes.Presentation.Match
                     bool two = c.Tip.Cost.Count > 2;
                     b.EnableInClassList("cell--costed2", two);
                     cost.EnableInClassList("cell__cost--wrap", two);
-                    foreach (var (label, amount, missing2) in c.Tip.Cost)
+                    foreach (var (label, amount, lacking) in c.Tip.Cost)
                     {
                         var it = Ui.El("cell__cost-item", cost);
                         Ui.Ignore(it);
                         Ui.Ignore(Ui.Icon(label, "cell__cost-icon", it));
-                        Ui.Ignore(Ui.Text(amount.ToString(), missing2 ? "cell__cost-amount bad" : "cell__cost-amount", it));
+                        Ui.Ignore(Ui.Text(amount.ToString(), lacking ? "cell__cost-amount bad" : "cell__cost-amount", it));
                     }
                 }
                 if (!string.IsNullOrEmpty(c.Key)) Ui.Ignore(Ui.Text(c.Key, "cell__key", b));
@@ -290,14 +289,12 @@ if (!s.Gate)
     cost = _sim.BuildingCost(me, s.Building);
 else
 {
-    var gg = _sim.BuildingCost(me, def.Gate);
-    cost = gg.Times(3);
+    cost = _sim.BuildingCost(me, def.Gate).Times(3);
 }
-var costs = cost;
 
 var shown = s.Gate ? _sim.Data.Buildings[def.Gate] : def;
-                string hp = s.Gate ? $"Click 3 of your wall pieces in a row: they become a gate your units walk through  ·  {shown.Hp} HP a piece" : def.IsWall ? $"Click the corners (straight or 45°), right-click to finish  ·  {CostText(costs)} a piece  ·  {def.Hp} HP" : $"{def.Hp} HP  ·  builds in {def.BuildTime.ToFloat():0.#} s";
-                var card = CostCard(s.Label, K(Settings.GameAction.BuildMenu) + " " + CommandGrid.Name(s.Key), costs, ps, hp, null);
+                string hp = s.Gate ? $"Click 3 of your wall pieces in a row: they become a gate your units walk through  ·  {shown.Hp} HP a piece" : def.IsWall ? $"Click the corners (straight or 45°), right-click to finish  ·  {CostText(cost)} a piece  ·  {def.Hp} HP" : $"{def.Hp} HP  ·  builds in {def.BuildTime.ToFloat():0.#} s";
+                var card = CostCard(s.Label, K(Settings.GameAction.BuildMenu) + " " + CommandGrid.Name(s.Key), cost, ps, hp, null);
                 string icon = Ui.IconImage(shown.Id) != null ? shown.Id : (s.Gate ? "palisade_gate" : def.IsWall ? "palisade_wall" : def.Id);
                 _cells.Add(new Cell { Icon = icon, Key = CommandGrid.Name(s.Key), Enabled = true, Lit = armed, Tip = card, Click = () => _selection.BeginPlacing(_sim, s.Building, s.Gate) });
             }
