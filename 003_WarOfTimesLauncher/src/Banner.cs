@@ -53,49 +53,49 @@ internal sealed class Banner : Control
             g.FillRectangle(veil, 0, 0, Width, 60);
         }
 
-        float scale2 = Width / 998F;
+        float widthScale = Width / 998F;
         g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
 
         // Sizes scale with the banner's width and are taken back out of the display's DPI,
         // so this whole banner group scales together.
-        float titleEm = 36F * scale2 * 96F / DeviceDpi;
-        float markEm = 10.5F * scale2 * 96F / DeviceDpi;
-        float metaEm = 9F * scale2 * 96F / DeviceDpi;
+        float titleEm = 36F * widthScale * 96F / DeviceDpi;
+        float markEm = 10.5F * widthScale * 96F / DeviceDpi;
+        float metaEm = 9F * widthScale * 96F / DeviceDpi;
 
         using var title = Fonts.Title(titleEm);
         using var mark = Fonts.Title(markEm);
         using var meta = Fonts.Body(metaEm);
 
-        var origin = new PointF(36 * scale2, 222 * scale2);
+        var origin = new PointF(36 * widthScale, 222 * widthScale);
 
         using (var shade = new SolidBrush(Color.FromArgb(170, 0, 0, 0)))
         {
-            g.DrawString("WAR OF TIMES", title, shade, origin.X + 2 * scale2, origin.Y + 3 * scale2);
-            g.DrawString(_era, mark, shade, 41 * scale2, 283 * scale2 + 1);
+            g.DrawString("WAR OF TIMES", title, shade, origin.X + 2 * widthScale, origin.Y + 3 * widthScale);
+            g.DrawString(_era, mark, shade, 41 * widthScale, 283 * widthScale + 1);
         }
 
         // The gradient runs down the height of the title.
         using (var gradient = new LinearGradientBrush(
-            new RectangleF(0, origin.Y, 10, 60 * scale2), Theme.GoldLight, Theme.Bronze, LinearGradientMode.Vertical))
+            new RectangleF(0, origin.Y, 10, 60 * widthScale), Theme.GoldLight, Theme.Bronze, LinearGradientMode.Vertical))
         {
             g.DrawString("WAR OF TIMES", title, gradient, origin);
         }
 
         using (var rule = new Pen(Color.FromArgb(160, Theme.Bronze), 1))
         {
-            g.DrawLine(rule, 42 * scale2, 278 * scale2, 300 * scale2, 278 * scale2);
+            g.DrawLine(rule, 42 * widthScale, 278 * widthScale, 300 * widthScale, 278 * widthScale);
         }
 
         using (var text = new SolidBrush(Theme.Text))
         {
-            g.DrawString(_era, mark, text, 40 * scale2, 283 * scale2);
+            g.DrawString(_era, mark, text, 40 * widthScale, 283 * widthScale);
         }
 
         if (_version.Length > 0)
         {
             SizeF size = g.MeasureString(_version, meta);
             using var muted = new SolidBrush(Theme.Muted);
-            g.DrawString(_version, meta, muted, Width - size.Width - 30 * scale2, 290 * scale2);
+            g.DrawString(_version, meta, muted, Width - size.Width - 30 * widthScale, 290 * widthScale);
         }
     }
 }

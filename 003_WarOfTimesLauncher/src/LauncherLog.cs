@@ -9,12 +9,12 @@ namespace WarOfTimes.Launcher;
 internal static class LauncherLog
 {
     private static readonly object Gate = new();
-    private static readonly string Path_ =
+    private static readonly string LogPath =
         System.IO.Path.Combine(System.IO.Path.GetDirectoryName(LauncherSettings.DefaultPath)!, "launcher.log");
 
     private const long MaxBytes = 256 * 1024;
 
-    public static string FilePath => Path_;
+    public static string FilePath => LogPath;
 
     public static void Write(string message)
     {
@@ -22,15 +22,15 @@ internal static class LauncherLog
         {
             lock (Gate)
             {
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path_)!);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LogPath)!);
 
-                var info = new System.IO.FileInfo(Path_);
+                var info = new System.IO.FileInfo(LogPath);
                 if (info.Exists && info.Length > MaxBytes)
                 {
-                    System.IO.File.Move(Path_, Path_ + ".old", overwrite: true);
+                    System.IO.File.Move(LogPath, LogPath + ".old", overwrite: true);
                 }
 
-                System.IO.File.AppendAllText(Path_, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
+                System.IO.File.AppendAllText(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
             }
         }
         catch

@@ -33,7 +33,7 @@ internal sealed class MainForm : Form
 
     private string? _gameExe;
     private string? _installedVersion;
-    private string _feed = "https://updates.example/";
+    private string _feed = Feeds.Default;
     private bool _busy;
     private bool _closing;
     private Links _links = new();
@@ -468,9 +468,9 @@ internal sealed class MainForm : Form
 
         try
         {
-            string current = Path.Combine(AppContext.BaseDirectory, "Game");
+            string gameDir = Path.Combine(AppContext.BaseDirectory, "Game");
 
-            await RepairService.RunAsync(_feed, _settings.Channel, _installedVersion, current, (pct, detail) =>
+            await RepairService.RunAsync(_feed, _settings.Channel, _installedVersion, gameDir, (pct, detail) =>
                 BeginInvoke(() => { if (!_closing && _busy) { Show("Repairing the game files", Theme.Text, detail, pct); } }));
 
             _busy = false;
