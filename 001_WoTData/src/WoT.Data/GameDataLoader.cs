@@ -187,7 +187,7 @@ namespace WarOfTimes.Data
         {
             Obj o = owner.Child(key, required);
             if (o == null) return default;
-            var a = new int[6];
+            var a = new int[Cost.Count];
             foreach (string id in o.Keys)
             {
                 int i = ResourceIndex(id);
@@ -227,9 +227,9 @@ namespace WarOfTimes.Data
                 if (!(ns[i] is JObject no)) { root.Error($"nodes[{i}] must be an object"); continue; }
                 var o = new Obj(no, ctx, $"resources.json nodes[{i}]");
                 var node = new NodeDef { Id = o.Str("id") };
-                string res2 = o.Str("resource");
-                int idx = ResourceIndex(res2);
-                if (idx < 0) o.Error($"unknown resource '{res2}'");
+                string resourceId = o.Str("resource");
+                int idx = ResourceIndex(resourceId);
+                if (idx < 0) o.Error($"unknown resource '{resourceId}'");
                 node.Resource = (ResourceType)(byte)System.Math.Max(0, idx);
                 node.GatherRate = o.Fix("gather_rate", Fix64.Parse("0.01"), Fix64.FromInt(100));
                 node.Hp = o.Int("hp", 0, MaxCost, 0);
@@ -408,7 +408,7 @@ namespace WarOfTimes.Data
                 b.IsWall = o.Bool("wall", false);
                 b.IsGate = o.Bool("is_gate", false);
 
-                var drop = new bool[6];
+                var drop = new bool[Cost.Count];
                 foreach (JToken t in o.Array("drop_off", false))
                 {
                     int i = t.Type == JTokenType.String ? ResourceIndex((string)t) : -1;
@@ -579,17 +579,17 @@ namespace WarOfTimes.Data
             if (ti < 0) o.Error($"unknown damage type '{type}' (melee, pierce, blast, fire)");
             a.Type = (DamageType)(byte)System.Math.Max(0, ti);
 
-            var bonus = new Fix64[6];
+            var bonus = new Fix64[AttackDef.ArmourClassCount];
             for (int i = 0; i < bonus.Length; i++) bonus[i] = Fix64.One;
-            var race = o.Child("bonus", required: false);
-            if (race != null)
+            var bonusObj = o.Child("bonus", required: false);
+            if (bonusObj != null)
             {
-                foreach (string k in race.Keys)
+                foreach (string k in bonusObj.Keys)
                 {
                     int ai = Array.IndexOf(ArmourIds, k);
-                    if (ai >= 0) bonus[ai] = race.Fix(k, Fix64.Zero, Fix64.FromInt(100));
+                    if (ai >= 0) bonus[ai] = bonusObj.Fix(k, Fix64.Zero, Fix64.FromInt(100));
                 }
-                race.Done();
+                bonusObj.Done();
             }
             a.Bonus = bonus;
 
@@ -743,7 +743,7 @@ namespace WarOfTimes.Data
 
             if (data.Start == null || data.Start.Building < 0 || data.Buildings.Count == 0) return;
             BuildingDef cap = data.Buildings[data.Start.Building];
-            for (int r = 0; r < 6; r++)
+            for (int r = 0; r < Cost.Count; r++)
                 if (!cap.DropOff[r]) ctx.Error("start.json", $"start building '{cap.Id}' must accept every resource as a drop-off ({ResourceIds[r]} missing)");
             if (cap.Territory <= 0) ctx.Error("start.json", $"start building '{cap.Id}' must claim territory, or nothing could ever be built");
             if (cap.Trains.Count == 0) ctx.Error("start.json", $"start building '{cap.Id}' must train something");
@@ -760,7 +760,7 @@ namespace WarOfTimes.Data
             // Nothing may cost more than the cost field can ever be paid in
             // (the same ceiling the per-file read enforces).
             foreach (BuildingDef b in data.Buildings)
-                for (int r = 0; r < 6; r++) if (b.Cost[r] > MaxCost) ctx.Error("buildings.json " + b.Id, "cost above " + MaxCost);
+                for (int r = 0; r < Cost.Count; r++) if (b.Cost[r] > MaxCost) ctx.Error("buildings.json " + b.Id, "cost above " + MaxCost);
 
             // Who can train, and which units somebody must be able to train:
             // the first unit of every line except the General, who is
@@ -859,8 +859,8 @@ namespace WarOfTimes.Data
                 FarmRates = new Fix64[buildings],
                 UnitTrainTimes = new Fix64[units],
                 ResearchSpeeds = new Fix64[TechCategoryIds.Length],
-                NodeGatherRates = new Fix64[6],
-                NodeUses = new Fix64[6],
+                NodeGatherRates = new Fix64[Cost.Count],
+                NodeUses = new Fix64[Cost.Count],
                 UniqueUnits = new List<int>(),
                 UniqueBuildings = new List<int>(),
                 ExtraStartUnits = new List<KeyValuePair<int, int>>(),
@@ -877,7 +877,7 @@ namespace WarOfTimes.Data
                 c.BuildingCosts[i] = data.Buildings[i].Cost;
                 c.FarmRates[i] = data.Buildings[i].FarmRate;
             }
-            for (int r = 0; r < 6; r++) c.NodeGatherRates[r] = c.NodeUses[r] = Fix64.One;
+            for (int r = 0; r < Cost.Count; r++) c.NodeGatherRates[r] = c.NodeUses[r] = Fix64.One;
             return c;
         }
 
@@ -1135,7 +1135,7 @@ namespace WarOfTimes.Data
             if (root == null) return;                       // nothing to research: every unit keeps its own line
             int unitCount = data.Units.Count;
             var techIds = new Dictionary<string, int>();
-            var deferredReplaces = new List<(TechEffect Effect, List<int> Names)>();   // unit lines are known only after every tech
+            var unitEffects = new List<(TechEffect Effect, List<int> Units)>();   // unit lines are known only after every tech
             List<JToken> arr = root.Array("techs", true);
             if (arr.Count > MaxTechs) root.Error($"at most {MaxTechs} techs");
             for (int i = 0; i < arr.Count; i++)
@@ -1241,7 +1241,7 @@ namespace WarOfTimes.Data
                                 }
                                 else q.Error($"unknown unit {t}");
                             }
-                            deferredReplaces.Add((ef, names));
+                            unitEffects.Add((ef, names));
                             break;
                     }
                     q.Done();
@@ -1283,10 +1283,10 @@ namespace WarOfTimes.Data
             }
 
             // A unit effect also reaches every unit its named units upgrade into.
-            foreach (var d in deferredReplaces)
+            foreach (var d in unitEffects)
             {
                 var kinds = new List<int>();
-                foreach (int k in d.Names)
+                foreach (int k in d.Units)
                     for (int hop = k, steps = 0; hop >= 0 && steps <= unitCount; hop = data.Units[hop].UpgradesTo, steps++)
                         if (!kinds.Contains(hop)) kinds.Add(hop);
                 kinds.Sort();
@@ -1354,7 +1354,7 @@ namespace WarOfTimes.Data
                 Add(ref h, b.Id); Add(ref h, b.Name); h.Add(b.Size); Add(ref h, b.Cost); h.Add(b.BuildTime); h.Add(b.Hp); h.Add(b.Pop);
                 h.Add(b.Territory); h.Add(b.Sight); h.Add(b.Eye); h.Add(b.FarmRate); h.Add(b.Gate);
                 h.Add((b.Blocks ? 1 : 0) | (b.Level ? 2 : 0) | (b.IsWall ? 4 : 0) | (b.IsGate ? 8 : 0));
-                for (int i = 0; i < 6; i++) h.Add(b.DropOff[i] ? 1 : 0);
+                for (int i = 0; i < Cost.Count; i++) h.Add(b.DropOff[i] ? 1 : 0);
                 h.Add(b.Trains.Count);
                 foreach (int k in b.Trains) h.Add(k);
                 Add(ref h, b.Attack);
@@ -1375,7 +1375,7 @@ namespace WarOfTimes.Data
             h.Add(rules.MaxPopulation); h.Add(rules.QueueSize); h.Add(rules.MaxReliefPerTile); h.Add(rules.MaxWallLength); h.Add(rules.Reach);
             h.Add(rules.ResourceSearchRadius); h.Add(rules.IdleHelpRadius);
             CombatDef c = d.Combat;
-            for (int dt = 0; dt < 4; dt++) for (int a = 0; a < 6; a++) h.Add(c.Multiplier((DamageType)dt, (ArmourClass)a));
+            for (int dt = 0; dt < AttackDef.DamageTypeCount; dt++) for (int a = 0; a < AttackDef.ArmourClassCount; a++) h.Add(c.Multiplier((DamageType)dt, (ArmourClass)a));
             h.Add(c.ProjectileHitRadius); h.Add(c.HighGroundHeight); h.Add(c.HighGroundBonus); h.Add(c.HighGroundPenalty);
             h.Add(c.Veterancy.Count);
             foreach (VeterancyRank v in c.Veterancy) { h.Add(v.Damage); h.Add(v.Attack); h.Add(v.Armour); }
@@ -1397,7 +1397,7 @@ namespace WarOfTimes.Data
                 foreach (Fix64 f in s.ResearchSpeeds) h.Add(f);
                 h.Add(s.ExtraStartUnits.Count);
                 foreach (KeyValuePair<int, int> su in s.ExtraStartUnits) { h.Add(su.Key); h.Add(su.Value); }
-                for (int r = 0; r < 6; r++)
+                for (int r = 0; r < Cost.Count; r++)
                     if (s.NodeGatherRates[r] != Fix64.One || s.NodeUses[r] != Fix64.One) { h.Add(r); h.Add(s.NodeGatherRates[r]); h.Add(s.NodeUses[r]); }
             }
             foreach (UnitDef u in d.Units) { h.Add(u.Era); h.Add(u.LineRoot); h.Add(u.UpgradesTo); h.Add(u.UpgradeTech); }

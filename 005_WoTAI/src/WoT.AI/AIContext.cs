@@ -289,12 +289,12 @@ namespace WarOfTimes.AI
         // ---------------- money ----------------
 
         /// <summary>What has been claimed this turn, per resource; claimed money counts as spent.</summary>
-        public int[] Reserved = new int[6];
+        public int[] Reserved = new int[Cost.Count];
 
         public int Spendable(ResourceType r) => View.Stock(r) - Reserved[(int)r];
         public bool CanSpend(Cost c)
         {
-            for (int r = 0; r < 6; r++) if (c[r] > 0 && View.Stock((ResourceType)r) - Reserved[r] < c[r])
+            for (int r = 0; r < Cost.Count; r++) if (c[r] > 0 && View.Stock((ResourceType)r) - Reserved[r] < c[r])
                 return false;
             return true;
         }
@@ -304,15 +304,15 @@ namespace WarOfTimes.AI
         /// </summary>
         public bool CanSpendReserved(Cost c)
         {
-            for (int r = 0; r < 6; r++) if (c[r] > 0 && View.Stock((ResourceType)r) - System.Math.Max(0, Reserved[r] - c[r]) < c[r])
+            for (int r = 0; r < Cost.Count; r++) if (c[r] > 0 && View.Stock((ResourceType)r) - System.Math.Max(0, Reserved[r] - c[r]) < c[r])
                 return false;
             return true;
         }
         /// <summary>Claim for now, spendable or hoardable.</summary>
-        public void Reserve(Cost c) { for (int r = 0; r < 6; r++) Reserved[r] += c[r]; }
+        public void Reserve(Cost c) { for (int r = 0; r < Cost.Count; r++) Reserved[r] += c[r]; }
         /// <summary>Let go of a claim that turned out not to be needed after all, so another
         /// question may spend what it was holding.</summary>
-        public void Release(Cost c) { for (int r = 0; r < 6; r++) Reserved[r] = System.Math.Max(0, Reserved[r] - c[r]); }
+        public void Release(Cost c) { for (int r = 0; r < Cost.Count; r++) Reserved[r] = System.Math.Max(0, Reserved[r] - c[r]); }
         // Same as Reserve.
         public void Spend(Cost c) => Reserve(c);
 

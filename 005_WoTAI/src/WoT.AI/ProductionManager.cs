@@ -394,8 +394,7 @@ namespace WarOfTimes.AI
         void ReviveGeneral()
         {
             var v = _ctx.View;
-            bool cap = _ctx.HasCapital;
-            if (!v.GeneralDead || !v.CanReviveGeneral || !cap)
+            if (!v.GeneralDead || !v.CanReviveGeneral || !_ctx.HasCapital)
             { _reviveAt = -1; return; }
             if (_reviveAt < 0)
                 _reviveAt = v.Turn + (_ctx.Profile.Difficulty == AIDifficulty.Easy

@@ -83,24 +83,24 @@ namespace WarOfTimes.AI
                 || _ctx.MilitaryBuildings == 0) return false;
             if (_ctx.UnderThreat) return false;
             // While saving for the era nothing else is researched.
-            int techDestination = _ctx.Data.Techs[tech].PicksCiv ? _ctx.CivPick : -1;
-            var cand = _ctx.Data.Techs[tech].Cost;
+            int civ = _ctx.Data.Techs[tech].PicksCiv ? _ctx.CivPick : -1;
+            var cost = _ctx.Data.Techs[tech].Cost;
             SavingForEra = true;
-            string era_name = _ctx.Data.Eras[era + 1].Name;
-            if (era == 0 && SavingSince < 0) { SavingSince = _ctx.Seconds; _ctx.Note("saving for " + era_name); }
-            if (era == 1 && GunpowderSavingSince < 0) { GunpowderSavingSince = _ctx.Seconds; _ctx.Note("saving for " + era_name); }
-            if (era == 2 && IndustrialSavingSince < 0) { IndustrialSavingSince = _ctx.Seconds; _ctx.Note("saving for " + era_name); }
-            _ctx.ResearchWaiting = cand;
-            if (!_ctx.CanSpend(cand) || _ctx.Capital.Research >= 0 || !_ctx.CanAct
-                || v.CheckResearch(_ctx.Capital.Id, tech) != ResearchResult.Allowed) { Hold(cand); return true; }
+            string eraName = _ctx.Data.Eras[era + 1].Name;
+            if (era == 0 && SavingSince < 0) { SavingSince = _ctx.Seconds; _ctx.Note("saving for " + eraName); }
+            if (era == 1 && GunpowderSavingSince < 0) { GunpowderSavingSince = _ctx.Seconds; _ctx.Note("saving for " + eraName); }
+            if (era == 2 && IndustrialSavingSince < 0) { IndustrialSavingSince = _ctx.Seconds; _ctx.Note("saving for " + eraName); }
+            _ctx.ResearchWaiting = cost;
+            if (!_ctx.CanSpend(cost) || _ctx.Capital.Research >= 0 || !_ctx.CanAct
+                || v.CheckResearch(_ctx.Capital.Id, tech) != ResearchResult.Allowed) { Hold(cost); return true; }
             // An era tech that picks a civilization is ordered with the chosen one.
-            if (!_ctx.Issue(Command.Research(_ctx.Player, _ctx.Capital.Id, tech, techDestination))) return true;
-            _ctx.Spend(cand);
+            if (!_ctx.Issue(Command.Research(_ctx.Player, _ctx.Capital.Id, tech, civ))) return true;
+            _ctx.Spend(cost);
             if (era == 0) AdvancedAt = _ctx.Seconds;
             else if (era == 1) GunpowderAt = _ctx.Seconds;
             else IndustrialAt = _ctx.Seconds;
             Ordered++;
-            _ctx.Note("advance to " + era_name + (techDestination >= 0 ? " as " + _ctx.Data.Civs[techDestination].Name : ""));
+            _ctx.Note("advance to " + eraName + (civ >= 0 ? " as " + _ctx.Data.Civs[civ].Name : ""));
             return true;
         }
 

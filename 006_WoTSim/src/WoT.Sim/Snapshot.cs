@@ -29,9 +29,9 @@ namespace WarOfTimes.Sim
                 throw new FormatException("Not a War of Times snapshot");
             }
             int version = (int)(magic >> 32);
-            if (version != 11)
+            if (version != GameSimulation.SnapshotFormatVersion)
             {
-                throw new FormatException($"Snapshot format {version} is not supported (this build reads {11})");
+                throw new FormatException($"Snapshot format {version} is not supported (this build reads {GameSimulation.SnapshotFormatVersion})");
             }
             Header header = new Header
             {

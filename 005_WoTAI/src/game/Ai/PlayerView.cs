@@ -277,9 +277,9 @@ namespace WarOfTimes.AI
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int mid_id = Own[mid].Id;
-                if (mid_id == id) { info = Own[mid]; return info.Generation == generation; }
-                if (mid_id < id) lo = mid + 1; else hi = mid - 1;
+                int midId = Own[mid].Id;
+                if (midId == id) { info = Own[mid]; return info.Generation == generation; }
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             info = default;
             return false;
@@ -295,9 +295,9 @@ namespace WarOfTimes.AI
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int mid_id = Own[mid].Id;
-                if (mid_id == id) { info = Own[mid]; return true; }
-                if (mid_id < id) lo = mid + 1; else hi = mid - 1;
+                int midId = Own[mid].Id;
+                if (midId == id) { info = Own[mid]; return true; }
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             info = default;
             return false;
@@ -309,9 +309,9 @@ namespace WarOfTimes.AI
             while (lo <= hi)
             {
                 int mid = (lo + hi) >> 1;
-                int mid_id = Enemies[mid].Id;
-                if (mid_id == id) { info = Enemies[mid]; return true; }
-                if (mid_id < id) lo = mid + 1; else hi = mid - 1;
+                int midId = Enemies[mid].Id;
+                if (midId == id) { info = Enemies[mid]; return true; }
+                if (midId < id) lo = mid + 1; else hi = mid - 1;
             }
             info = default;
             return false;
@@ -427,7 +427,7 @@ namespace WarOfTimes.AI
         /// </summary>
         public int FindNearestNode(ResourceKind kind, FixVec2 from, int radiusTiles, Func<int, bool> skip = null)
         {
-            var r = (Fix64)(GameMap.TileSize * radiusTiles);
+            var r = GameMap.TileSize * radiusTiles;
             var r2 = r * r;
             var best2 = Fix64.MaxValue;
             int best = -1;
@@ -444,7 +444,7 @@ namespace WarOfTimes.AI
             {
                 if (best >= 0)
                 {
-                    var ringDist = (Fix64)(GameMap.TileSize * (Bucket * (ring - 1)));
+                    var ringDist = GameMap.TileSize * (Bucket * (ring - 1));
                     if (ring > 1 && ringDist * ringDist > best2) break;
                 }
                 for (int by = homeY - ring; by <= homeY + ring; by++)
@@ -491,7 +491,7 @@ namespace WarOfTimes.AI
         public void DepositsNear(ResourceKind kind, FixVec2 from, int radiusTiles, List<int> into)
         {
             into.Clear();
-            var r2 = (Fix64)(GameMap.TileSize * radiusTiles);
+            var r2 = GameMap.TileSize * radiusTiles;
             r2 *= r2;
             var lists = _buckets[(int)kind];
             int homeTile = TileOf(from);
@@ -520,8 +520,8 @@ namespace WarOfTimes.AI
         /// </summary>
         public void NodesNear(ResourceKind kind, FixVec2 from, int radiusTiles, List<int> into)
         {
-            var r2r = (Fix64)(GameMap.TileSize * radiusTiles);
-            var r2 = r2r * r2r;
+            var r = GameMap.TileSize * radiusTiles;
+            var r2 = r * r;
             var lists = _buckets[(int)kind];
             int homeTile = TileOf(from);
             int bx0 = System.Math.Max(0, ((homeTile % MapWidth) - radiusTiles) / Bucket);
@@ -545,7 +545,7 @@ namespace WarOfTimes.AI
 
         public int CountNodesNear(ResourceKind kind, FixVec2 from, int radiusTiles, out int amount)
         {
-            var r = (Fix64)(GameMap.TileSize * radiusTiles);
+            var r = GameMap.TileSize * radiusTiles;
             var r2 = r * r;
             int count = 0;
             amount = 0;

@@ -319,7 +319,7 @@ namespace WarOfTimes.Sim
         {
             Player p = _p[player];
             int n = _data.Units.Count;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Cost.Count; i++)
             {
                 p.Gather[i] = p.Mine[i] = Math.Fix64.Zero;
             }
@@ -492,8 +492,8 @@ namespace WarOfTimes.Sim
 
         private sealed class Player
         {
-            public readonly Fix64[] Gather = new Fix64[6];
-            public readonly Fix64[] Mine = new Fix64[6];
+            public readonly Fix64[] Gather = new Fix64[Cost.Count];
+            public readonly Fix64[] Mine = new Fix64[Cost.Count];
             public int Era;
             /// <summary>The civilisation picked, or -1 until then.</summary>
             public int Civ = -1;
